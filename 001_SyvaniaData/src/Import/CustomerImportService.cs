@@ -18,7 +18,7 @@ public sealed class CustomerImportService(
     {
         // Only owners and administrators of a non-empty company may import, and only while
         // canWrite returns true.
-        if (companyId == Guid.Empty || role is not (UserRole.CompanyOwner or UserRole.Administrator) || !canWrite())
+        if (companyId == Guid.Empty || role is not UserRole.BrokerageAdministrator || !canWrite())
             throw new CustomerImportException("denied");
     }
 

@@ -34,6 +34,8 @@ public static class DatabaseInitializer
         await CommunicationSchema.InitializeAsync(database, cancellationToken);
         await PrivateInventorySyncSchema.InitializeAsync(database, cancellationToken);
         await PlatformWorkspaceSchema.InitializeAsync(database, cancellationToken);
+        await ResaleDraftSchema.InitializeAsync(database, cancellationToken);
+        await ResaleSharingSchema.InitializeAsync(database, cancellationToken);
         await RoleAuditSchema.InitializeAsync(database, cancellationToken);
         await OwnershipSchemaInitializer.InitializeAsync(database, cancellationToken);
     }

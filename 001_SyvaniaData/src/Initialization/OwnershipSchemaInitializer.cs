@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Syvania.Data.Ownership;
 using Syvania.Core.Entities;
+using Syvania.Core.Enums;
 using Syvania.Data.Persistence;
 
 namespace Syvania.Data.Initialization;
@@ -45,7 +46,7 @@ public static class OwnershipSchemaInitializer
         // breaks ties so the order is stable between runs.
         var reservations = await database.PropertyReservations
             .Include(item => item.CustomerProfile)
-            .Where(item => item.Status == PropertyReservationStatus.Contracted)
+            .Where(item => item.Status == ReservationStatus.Completed)
             .OrderBy(item => item.ContractSignedAtUtc ?? item.UpdatedAtUtc)
             .ThenBy(item => item.CreatedAtUtc)
             .ToListAsync(cancellationToken);
@@ -69,7 +70,7 @@ public static class OwnershipSchemaInitializer
         var resale = await database.ResaleOfferInterests
             .Include(item => item.CustomerProfile)
             .Include(item => item.PropertyResaleOffer)
-            .Where(item => item.Status == ResaleOfferInterestStatus.Accepted &&
+            .Where(item => item.Status == ResaleInterestStatus.Completed &&
                 item.CompletedAtUtc != null &&
                 item.PropertyResaleOffer != null)
             .OrderBy(item => item.CompletedAtUtc)

@@ -58,7 +58,7 @@ public static class PropertyOwnershipService
         var current = await CurrentOwnershipAsync(database, propertyUnitId, cancellationToken);
         var now = DateTime.UtcNow;
 
-        if (action == OwnershipConflictResolutionAction.AcceptReportedOwner)
+        if (action == OwnershipConflictResolutionAction.ConfirmRegisteredOwner)
         {
             // Accept only confirms the owner already on record. A name mismatch means the record
             // changed after the case was loaded, so the decision is refused rather than silently
@@ -74,7 +74,7 @@ public static class PropertyOwnershipService
                 // An administrative resolution cannot serve as its own proof of first ownership. A
                 // real earlier source, such as a sale with a non-empty id, must be named.
                 if (confirmedSourceEntityId == Guid.Empty
-                    || confirmedSourceType == OwnershipSourceType.AdministrativeResolution)
+                    || confirmedSourceType == OwnershipSourceType.ManualCorrection)
                 {
                     return OwnershipDecision.Rejected(
                         "Die bestätigte ursprüngliche Eigentumsquelle fehlt.");
@@ -154,8 +154,8 @@ public static class PropertyOwnershipService
 
         // Every action other than Accept, Apply and Restore is rejected here, before anything is
         // written.
-        if (action is not OwnershipConflictResolutionAction.ApplyReportedOwner
-            and not OwnershipConflictResolutionAction.RestorePriorOwner)
+        if (action is not OwnershipConflictResolutionAction.AcceptClaimedOwner
+            and not OwnershipConflictResolutionAction.CorrectOwner)
         {
             return OwnershipDecision.Rejected(
                 "Die ausgewählte Eigentümerentscheidung ist ungültig.");
@@ -166,7 +166,7 @@ public static class PropertyOwnershipService
         // duplicate event is written.
         if (await SourceWasAppliedAsync(
             database,
-            OwnershipSourceType.AdministrativeResolution,
+            OwnershipSourceType.ManualCorrection,
             resolutionOperationId,
             cancellationToken))
         {
@@ -181,7 +181,7 @@ public static class PropertyOwnershipService
         if (current is null
             && !string.IsNullOrWhiteSpace(priorOwnerName)
             && confirmedSourceEntityId != Guid.Empty
-            && confirmedSourceType != OwnershipSourceType.AdministrativeResolution)
+            && confirmedSourceType != OwnershipSourceType.ManualCorrection)
         {
             // Same one-unit-per-source check as in the accept path, here for the proven prior
             // ownership that is recreated before the administrative change is applied on top of
@@ -258,7 +258,7 @@ public static class PropertyOwnershipService
             current.Revision += 1;
         }
 
-        var appliesReportedOwner = action == OwnershipConflictResolutionAction.ApplyReportedOwner;
+        var appliesReportedOwner = action == OwnershipConflictResolutionAction.AcceptClaimedOwner;
         // The administratively set owner is not tied to a customer profile, so any earlier link is
         // cleared.
         current.OwnerCustomerProfileId = null;
@@ -270,7 +270,7 @@ public static class PropertyOwnershipService
         current.LastVerifiedAtUtc = now;
         // From here on the current row points at the resolution operation as its source, which
         // lets the idempotency check above find it on a retry.
-        current.SourceType = OwnershipSourceType.AdministrativeResolution;
+        current.SourceType = OwnershipSourceType.ManualCorrection;
         current.SourceEntityId = resolutionOperationId;
         current.UpdatedAtUtc = now;
 
@@ -283,7 +283,7 @@ public static class PropertyOwnershipService
             PropertyUnitId = propertyUnitId,
             PreviousOwnerName = previousOwnerName,
             NewOwnerName = current.OwnerName,
-            SourceType = OwnershipSourceType.AdministrativeResolution,
+            SourceType = OwnershipSourceType.ManualCorrection,
             SourceEntityId = resolutionOperationId,
             ChangedByCompanyId = changedByCompanyId,
             ChangedByUserAccountId = changedByUserAccountId,
@@ -339,7 +339,7 @@ public static class PropertyOwnershipService
             return await ReportConflictAsync(
                 database,
                 propertyUnitId,
-                OwnershipSourceType.ResaleTransfer,
+                OwnershipSourceType.Resale,
                 sourceEntityId,
                 null,
                 sellerName,
@@ -355,7 +355,7 @@ public static class PropertyOwnershipService
             return await ReportConflictAsync(
                 database,
                 propertyUnitId,
-                OwnershipSourceType.ResaleTransfer,
+                OwnershipSourceType.Resale,
                 sourceEntityId,
                 current,
                 sellerName,
@@ -414,7 +414,7 @@ public static class PropertyOwnershipService
         var blockingConflict = await database.OwnershipConflicts.AnyAsync(conflict =>
             conflict.PropertyUnitId == reservation.PropertyUnitId
             && !(conflict.SourceType == OwnershipSourceType.InitialSale && conflict.SourceEntityId == reservation.Id)
-            && (conflict.Status == OwnershipConflictStatus.Open || conflict.Status == OwnershipConflictStatus.UnderReview),
+            && (conflict.Status == OwnershipConflictStatus.Open || conflict.Status == OwnershipConflictStatus.InReview),
             cancellationToken);
         if (blockingConflict)
         {
@@ -523,7 +523,7 @@ public static class PropertyOwnershipService
     {
         var current = await CurrentOwnershipAsync(database, propertyUnitId, cancellationToken);
 
-        if (await SourceWasAppliedAsync(database, OwnershipSourceType.ResaleTransfer, sourceEntityId, cancellationToken))
+        if (await SourceWasAppliedAsync(database, OwnershipSourceType.Resale, sourceEntityId, cancellationToken))
         {
             if (current is not null)
             {
@@ -535,7 +535,7 @@ public static class PropertyOwnershipService
             return await ReportConflictAsync(
                 database,
                 propertyUnitId,
-                OwnershipSourceType.ResaleTransfer,
+                OwnershipSourceType.Resale,
                 sourceEntityId,
                 null,
                 buyer.FullName,
@@ -551,7 +551,7 @@ public static class PropertyOwnershipService
             return await ReportConflictAsync(
                 database,
                 propertyUnitId,
-                OwnershipSourceType.ResaleTransfer,
+                OwnershipSourceType.Resale,
                 sourceEntityId,
                 null,
                 buyer.FullName,
@@ -564,7 +564,7 @@ public static class PropertyOwnershipService
 
         // The current row already comes from this resale, so the call is returned as a repeat
         // before the conflict and name checks run.
-        if (current.SourceType == OwnershipSourceType.ResaleTransfer
+        if (current.SourceType == OwnershipSourceType.Resale
             && current.SourceEntityId == sourceEntityId)
         {
             return OwnershipDecision.Accepted(current);
@@ -575,7 +575,7 @@ public static class PropertyOwnershipService
         var unresolvedConflict = await database.OwnershipConflicts.AnyAsync(conflict =>
             conflict.PropertyUnitId == propertyUnitId
             && (conflict.Status == OwnershipConflictStatus.Open
-                || conflict.Status == OwnershipConflictStatus.UnderReview),
+                || conflict.Status == OwnershipConflictStatus.InReview),
             cancellationToken);
         if (unresolvedConflict)
         {
@@ -588,7 +588,7 @@ public static class PropertyOwnershipService
             return await ReportConflictAsync(
                 database,
                 propertyUnitId,
-                OwnershipSourceType.ResaleTransfer,
+                OwnershipSourceType.Resale,
                 sourceEntityId,
                 current,
                 buyer.FullName,
@@ -608,7 +608,7 @@ public static class PropertyOwnershipService
             return await ReportConflictAsync(
                 database,
                 propertyUnitId,
-                OwnershipSourceType.ResaleTransfer,
+                OwnershipSourceType.Resale,
                 sourceEntityId,
                 current,
                 buyer.FullName,
@@ -627,7 +627,7 @@ public static class PropertyOwnershipService
         current.OwnerAddress = buyer.CurrentAddress.Trim();
         current.AcquiredAtUtc = ToUtc(acquiredAtUtc);
         current.LastVerifiedAtUtc = DateTime.UtcNow;
-        current.SourceType = OwnershipSourceType.ResaleTransfer;
+        current.SourceType = OwnershipSourceType.Resale;
         current.SourceEntityId = sourceEntityId;
         // Revision is raised by exactly one per applied transfer.
         current.Revision += 1;
@@ -639,7 +639,7 @@ public static class PropertyOwnershipService
             PreviousOwnerName = previousOwnerName,
             NewOwnerName = current.OwnerName,
             NewOwnerCustomerProfileId = buyer.Id,
-            SourceType = OwnershipSourceType.ResaleTransfer,
+            SourceType = OwnershipSourceType.Resale,
             SourceEntityId = sourceEntityId,
             ChangedByCompanyId = changedByCompanyId,
             ChangedByUserAccountId = changedByUserAccountId,
@@ -670,7 +670,7 @@ public static class PropertyOwnershipService
         // owner data is written only when this resale has no event yet; on a repeat the existing
         // state is kept and only the cleanup below runs.
         if (!await SourceWasAppliedAsync(
-            database, OwnershipSourceType.ResaleTransfer, sourceEntityId, cancellationToken))
+            database, OwnershipSourceType.Resale, sourceEntityId, cancellationToken))
         {
             var previousOwnerName = current?.OwnerName ?? string.Empty;
             if (current is null)
@@ -691,7 +691,7 @@ public static class PropertyOwnershipService
             current.OwnerAddress = buyer.CurrentAddress.Trim();
             current.AcquiredAtUtc = ToUtc(acquiredAtUtc);
             current.LastVerifiedAtUtc = DateTime.UtcNow;
-            current.SourceType = OwnershipSourceType.ResaleTransfer;
+            current.SourceType = OwnershipSourceType.Resale;
             current.SourceEntityId = sourceEntityId;
             // Revision follows the server's value, not a local increment, and is floored at 1. For
             // example, serverRevision 0 is stored as 1 and 7 as 7.
@@ -704,7 +704,7 @@ public static class PropertyOwnershipService
                 PreviousOwnerName = previousOwnerName,
                 NewOwnerName = current.OwnerName,
                 NewOwnerCustomerProfileId = buyer.Id,
-                SourceType = OwnershipSourceType.ResaleTransfer,
+                SourceType = OwnershipSourceType.Resale,
                 SourceEntityId = sourceEntityId,
                 ChangedByCompanyId = changedByCompanyId,
                 ChangedByUserAccountId = changedByUserAccountId,
@@ -726,28 +726,28 @@ public static class PropertyOwnershipService
         // closed as reconciled.
         var outdated = await database.OwnershipConflicts
             .Where(item => item.PropertyUnitId == propertyUnitId
-                && item.SourceType == OwnershipSourceType.ResaleTransfer
+                && item.SourceType == OwnershipSourceType.Resale
                 && item.SourceEntityId == sourceEntityId
                 && (item.Status == OwnershipConflictStatus.Open
-                    || item.Status == OwnershipConflictStatus.UnderReview))
+                    || item.Status == OwnershipConflictStatus.InReview))
             .ToListAsync(cancellationToken);
         foreach (var conflict in outdated)
         {
-            conflict.Status = OwnershipConflictStatus.ResolvedByReconciliation;
+            conflict.Status = OwnershipConflictStatus.Resolved;
             conflict.ResolutionNotes = "Durch verbindliche Serverbestätigung ersetzt.";
             conflict.ResolvedAtUtc = resolvedAt;
             conflict.UpdatedAtUtc = resolvedAt;
         }
 
-        // The unit is set back to Verified only when no other open or under-review conflict
+        // The owned unit is set back to Sold only when no other open or under-review conflict
         // remains on it. Conflicts closed in the loop above are not yet saved, so they are
         // excluded here by source and not by status.
         var otherConflict = await database.OwnershipConflicts.AnyAsync(item =>
             item.PropertyUnitId == propertyUnitId
-            && !(item.SourceType == OwnershipSourceType.ResaleTransfer
+            && !(item.SourceType == OwnershipSourceType.Resale
                  && item.SourceEntityId == sourceEntityId)
             && (item.Status == OwnershipConflictStatus.Open
-                || item.Status == OwnershipConflictStatus.UnderReview),
+                || item.Status == OwnershipConflictStatus.InReview),
             cancellationToken);
         if (!otherConflict)
         {
@@ -756,7 +756,7 @@ public static class PropertyOwnershipService
                 cancellationToken);
             if (unit is not null)
             {
-                unit.Status = PropertyStatus.Verified;
+                unit.Status = PropertyStatus.Sold;
                 unit.UpdatedAtUtc = resolvedAt;
             }
         }
@@ -831,7 +831,7 @@ public static class PropertyOwnershipService
             && conflict.SourceType == sourceType
             && conflict.SourceEntityId == sourceEntityId
             && (conflict.Status == OwnershipConflictStatus.Open
-                || conflict.Status == OwnershipConflictStatus.UnderReview),
+                || conflict.Status == OwnershipConflictStatus.InReview),
             cancellationToken);
 
         if (existing is null)
@@ -878,7 +878,7 @@ public static class PropertyOwnershipService
                 cancellationToken);
         if (unit is not null)
         {
-            unit.Status = PropertyStatus.NeedsOwnershipReview;
+            unit.Status = PropertyStatus.Blocked;
             unit.UpdatedAtUtc = DateTime.UtcNow;
         }
 

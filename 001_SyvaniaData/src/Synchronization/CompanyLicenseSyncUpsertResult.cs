@@ -9,7 +9,9 @@ public sealed record CompanyLicenseSyncUpsertResult(
     string Detail,
     int AcceptedCount,
     int CreatedCount,
-    int UpdatedCount)
+    int UpdatedCount,
+    IReadOnlyList<Guid>? MissingCompanyIds = null,
+    IReadOnlyList<Guid>? IncludedLicenseIds = null)
 {
     public static CompanyLicenseSyncUpsertResult Succeeded(int accepted, int created, int updated) =>
         new(true, string.Empty, string.Empty, accepted, created, updated);
@@ -17,6 +19,6 @@ public sealed record CompanyLicenseSyncUpsertResult(
     /// <summary>
     /// A failure always reports zero accepted, created and updated records.
     /// </summary>
-    public static CompanyLicenseSyncUpsertResult Failed(string errorCode, string detail) =>
-        new(false, errorCode, detail, 0, 0, 0);
+    public static CompanyLicenseSyncUpsertResult Failed(string errorCode, string detail, IReadOnlyList<Guid>? MissingCompanyIds = null) =>
+        new(false, errorCode, detail, 0, 0, 0, MissingCompanyIds);
 }

@@ -95,7 +95,7 @@ public static class CompanyLicenseSyncUpsertService
             await database.SaveChangesAsync(cancellationToken);
             // Skipped licenses are left out of IncludedLicenseIds; only created and updated ids
             // are reported.
-            return new CompanyLicenseSyncUpsertResult(true, created, updated, skipped, [], IncludedLicenseIds: includedLicenseIds);
+            return CompanyLicenseSyncUpsertResult.Succeeded(created + updated + skipped, created, updated) with { IncludedLicenseIds = includedLicenseIds };
         }
         catch (DbUpdateException)
         {

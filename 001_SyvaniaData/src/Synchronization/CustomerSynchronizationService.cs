@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using Syvania.Core.Abstractions;
 using Syvania.Core.Entities;
 using Syvania.Core.Synchronization;
 using Syvania.Data.Persistence;

@@ -14,8 +14,8 @@ public static class PrivateInventoryStore
         db.RealEstateProjects.Include(p => p.PropertyUnits).ThenInclude(u => u.PaymentPlans);
     /// <summary>Returns only records the active company may upload as its own inventory.</summary>
     public static IQueryable<RealEstateProject> Owned(ImmobilienDbContext db, Guid company) =>
-        Query(db).Where(p => p.OwnerCompanyId == company && p.Origin == ProjectOrigin.CompanyPrivate &&
-            p.IsPrivate && !p.IsVisibleToAllBrokerages && p.SynchronizationMode == SynchronizationMode.LocalAndCentral);
+        Query(db).Where(p => p.OwnerCompanyId == company && p.Origin == ProjectOrigin.BrokeragePrivate &&
+            p.IsPrivate && !p.IsVisibleToAllBrokerages && p.SynchronizationMode == SynchronizationMode.CompanyPrivate);
     public static async Task Apply(ImmobilienDbContext db, RealEstateProject target, PrivateProjectData data,
         CancellationToken ct)
     {
@@ -26,7 +26,7 @@ public static class PrivateInventoryStore
         // Identifier collisions must fail before any table is changed; otherwise EF could move a valid
         // unit/plan to another tenant and subsequently mutate rows that were never visible to this company.
         var unitBelongsToAnotherProject = await db.PropertyUnits
-            .AnyAsync(u => unitIds.Contains(u.Id) && u.ProjectId != target.Id, ct);
+            .AnyAsync(u => unitIds.Contains(u.Id) && u.RealEstateProjectId != target.Id, ct);
         var incomingPlans = data.Units.SelectMany(u => u.PaymentPlans.Select(p => new { p.Id, UnitId = u.Id })).ToArray();
         var planIds = incomingPlans.Select(p => p.Id).ToArray();
         // Throws on a duplicate plan id across incoming units, which also rejects one plan claimed
@@ -52,33 +52,10 @@ public static class PrivateInventoryStore
             {
                 // New units are attached to this project directly; the collision check above
                 // ensures the id is not already used by another project.
-                unit = new PropertyUnit { Id = incoming.Id, ProjectId = target.Id };
+                unit = new PropertyUnit { Id = incoming.Id, RealEstateProjectId = target.Id };
                 target.PropertyUnits.Add(unit);
             }
-            unit.UnitNumber = incoming.UnitNumber; unit.ApartmentNumber = incoming.ApartmentNumber;
-            unit.FloorNumber = incoming.FloorNumber; unit.BlockLetter = incoming.BlockLetter;
-            unit.CountryCode = incoming.CountryCode; unit.StateOrProvince = incoming.StateOrProvince;
-            unit.City = incoming.City; unit.District = incoming.District; unit.AddressLine = incoming.AddressLine;
-            unit.PostalCode = incoming.PostalCode; unit.Latitude = incoming.Latitude; unit.Longitude = incoming.Longitude;
-            unit.Description = incoming.Description; unit.PropertyType = incoming.PropertyType;
-            unit.NumberOfRooms = incoming.NumberOfRooms; unit.BedroomCount = incoming.BedroomCount;
-            unit.BathroomCount = incoming.BathroomCount; unit.LivingAreaSquareMeters = incoming.LivingAreaSquareMeters;
-            unit.GrossAreaSquareMeters = incoming.GrossAreaSquareMeters; unit.BalconyArea = incoming.BalconyArea;
-            unit.TerraceArea = incoming.TerraceArea; unit.GardenArea = incoming.GardenArea;
-            unit.HasElevator = incoming.HasElevator; unit.BuildingAge = incoming.BuildingAge; unit.ParkingSpaces = incoming.ParkingSpaces;
-            unit.ConstructionStatus = incoming.ConstructionStatus; unit.Notes = incoming.Notes;
-            unit.ListingPrice = incoming.ListingPrice; unit.Currency = incoming.Currency;
-            unit.TitleDeedAvailable = incoming.TitleDeedAvailable; unit.LicenseStatus = incoming.LicenseStatus;
-            unit.ConstructionPermitInformation = incoming.ConstructionPermitInformation;
-            unit.LegalNotes = incoming.LegalNotes; unit.CommissionInformation = incoming.CommissionInformation;
-            unit.OfferRules = incoming.OfferRules; unit.CommissionPercentage = incoming.CommissionPercentage;
-            unit.MinimumCommissionPercentage = incoming.MinimumCommissionPercentage; unit.DownPaymentAmount = incoming.DownPaymentAmount;
-            unit.MinimumDownPaymentAmount = incoming.MinimumDownPaymentAmount; unit.MaximumPaymentTermMonths = incoming.MaximumPaymentTermMonths;
-            unit.MaximumPaymentFrequency = incoming.MaximumPaymentFrequency; unit.MarketingStartDate = incoming.MarketingStartDate;
-            unit.MarketingEndDate = incoming.MarketingEndDate; unit.MediaAssetsJson = incoming.MediaAssetsJson;
-            // Ownership always follows the project, never the incoming data, so a unit cannot be
-            // re-homed to another company through this merge.
-            unit.StakeholdersJson = incoming.StakeholdersJson; unit.OwnerCompanyId = target.OwnerCompanyId;
+            incoming.Apply(unit);
             // Plans missing from the incoming unit are deleted, so an empty incoming plan list
             // removes every plan of that unit.
             foreach (var plan in unit.PaymentPlans.Where(p => !incoming.PaymentPlans.Any(x => x.Id == p.Id)).ToArray())
@@ -89,40 +66,17 @@ public static class PrivateInventoryStore
                 // is matched only within its own unit.
                 var plan = unit.PaymentPlans.SingleOrDefault(p => p.Id == item.Id);
                 if (plan is null) { plan = new PropertyPaymentPlan { Id = item.Id, PropertyUnitId = unit.Id }; unit.PaymentPlans.Add(plan); }
-                plan.PlanName = item.Name; plan.IsDefaultPlan = item.IsDefault; plan.DownPaymentPercentage = item.DownPaymentPercentage;
-                plan.MinimumDownPaymentPercentage = item.MinimumDownPaymentPercentage; plan.MonthlyRepaymentAmount = item.MonthlyRepaymentAmount;
-                plan.DeliveryPaymentPercentage = item.DeliveryPaymentPercentage; plan.RemainingPaymentPercentage = item.RemainingPaymentPercentage;
-                plan.NumberOfInstallmentYears = item.NumberOfInstallmentYears; plan.MaximumNumberOfInstallmentYears = item.MaximumNumberOfInstallmentYears;
-                plan.InstallmentFrequency = item.InstallmentFrequency; plan.PaymentCurrency = item.PaymentCurrency;
-                plan.PaymentTerms = item.PaymentTerms; plan.InstallmentTerms = item.InstallmentTerms;
-                plan.AdditionalCosts = item.AdditionalCosts; plan.BaseListingPrice = item.BaseListingPrice;
-                plan.SnapshotDown = item.SnapshotDown; plan.SnapshotMonth = item.SnapshotMonth;
-                plan.InstallmentAmount = item.InstallmentAmount; plan.PlanIdentity = item.PlanIdentity; plan.BasePlanId = item.BasePlanId;
-                plan.ParentPaymentPlanId = item.ParentPaymentPlanId;
-                plan.DeliveryConditionType = item.DeliveryConditionType; plan.DeliveryExactDate = item.DeliveryExactDate;
-                plan.ExpectedDeliveryFrom = item.ExpectedDeliveryFrom; plan.ExpectedDeliveryTo = item.ExpectedDeliveryTo;
-                plan.ExpectedDeliveryText = item.ExpectedDeliveryText; plan.KeyHandoverMilestone = item.KeyHandoverMilestone;
-                plan.RequireFullPaymentBeforeKeys = item.RequireFullPaymentBeforeKeys;
-                plan.OccupancyRequiredBeforeBookingDeadline = item.OccupancyRequiredBeforeBookingDeadline;
-                plan.OccupancyPayableWithPlannedDeliveryPayment = item.OccupancyPayableWithPlannedDeliveryPayment;
-                plan.PlanStatus = item.PlanStatus; plan.DefaultForAllowedRealEstateBrokers =
-                    item.DefaultForAllowedRealEstateBrokers; plan.AllowedRealEstateBrokerCompanyIds =
-                    item.AllowedRealEstateBrokerCompanyIds; plan.PromotionStartDate = item.PromotionStartDate;
-                plan.PromotionEndDate = item.PromotionEndDate; plan.SnapshotChecksumSha256 =
-                    item.SnapshotChecksumSha256;
+                item.Apply(plan);
             }
         }
         // Project fields are written last, after every unit and plan has been merged, and nothing
         // here calls SaveChanges; the caller persists the tracked changes.
-        target.DevelopmentName = data.Name; target.City = data.City; target.District = data.District;
-        target.Address = data.Address; target.CountryCode = data.CountryCode;
-        target.AdditionalBaseOrJointDeveloperCompanyIds = data.AdditionalBaseOrJointDeveloperCompanyIds;
-        target.ProjectImagesJson = data.ProjectImagesJson; target.MasterPlanFileName = data.MasterPlanFileName;
+        data.Apply(target);
     }
     /// <summary>
     /// Sets exactly the flags Owned filters on, so a freshly created project is immediately
     /// selectable as owned by that company.
     /// </summary>
     public static RealEstateProject Create(Guid id, Guid company) => new() { Id = id, OwnerCompanyId = company,
-        Origin = ProjectOrigin.CompanyPrivate, IsPrivate = true, IsVisibleToAllBrokerages = false, SynchronizationMode = SynchronizationMode.LocalAndCentral };
+        Origin = ProjectOrigin.BrokeragePrivate, IsPrivate = true, IsVisibleToAllBrokerages = false, SynchronizationMode = SynchronizationMode.CompanyPrivate };
 }

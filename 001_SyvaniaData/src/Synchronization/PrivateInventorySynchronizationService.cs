@@ -61,7 +61,7 @@ public sealed class PrivateInventorySynchronizationService
             var cursor = 0;
             do
             {
-                Progress?.Report(new(SynchronizationStage.PrivateInventory, pulled));
+                Progress?.Report(new(SynchronizationStage.PrivateDownload, pulled));
                 Authorize();
                 var page = await _transport.DownloadPrivateInventoryAsync(cursor, ct);
                 // Each page holds at most one project, and the next offset must be exactly one
@@ -77,7 +77,7 @@ public sealed class PrivateInventorySynchronizationService
                     if (!seen.Add(remote.Id)) throw new PrivateInventoryException("private_inventory_invalid");
                     await Merge(remote, ct);
                     pulled++;
-                    Progress?.Report(new(SynchronizationStage.PrivateInventory, pulled));
+                    Progress?.Report(new(SynchronizationStage.PrivateDownload, pulled));
                     if (Progress is not null) await Task.Yield();
                 }
                 // A null NextOffset ends the loop. The cap of 100000 stops a service that never
@@ -102,7 +102,7 @@ public sealed class PrivateInventorySynchronizationService
                 var done = 0;
                 foreach (var id in ids)
                 {
-                    Progress?.Report(new(SynchronizationStage.PrivateInventoryUpload, done++, ids.Length));
+                    Progress?.Report(new(SynchronizationStage.PrivateUpload, done++, ids.Length));
                     Authorize(true);
                     PrivateInventoryChange? sent = null;
                     await using (var read = _factory())
@@ -127,7 +127,7 @@ public sealed class PrivateInventorySynchronizationService
                         if (result.Error is null) uploaded++;
                     }
                 }
-                Progress?.Report(new(SynchronizationStage.PrivateInventoryUpload, done, ids.Length));
+                Progress?.Report(new(SynchronizationStage.PrivateUpload, done, ids.Length));
             }
             if (_synchronizeMedia is not null) await _synchronizeMedia(ct);
         }
@@ -234,9 +234,9 @@ public sealed class PrivateInventorySynchronizationService
         var project = await db.RealEstateProjects.SingleAsync(p => p.Id == projectId, ct);
         // Only manual, private, unshared, unblocked projects of this company that are still in
         // remote mode can be switched to private synchronization.
-        if (project.OwnerCompanyId != _company || project.Origin != ProjectOrigin.Manual || !project.IsPrivate || project.IsVisibleToAllBrokerages || project.IsGloballyBlocked || project.SynchronizationMode != SynchronizationMode.Remote) throw new PrivateInventoryException("private_inventory_denied");
+        if (project.OwnerCompanyId != _company || project.Origin != ProjectOrigin.BrokeragePrivate || !project.IsPrivate || project.IsVisibleToAllBrokerages || project.IsGloballyBlocked || project.SynchronizationMode != SynchronizationMode.PrivateLocal) throw new PrivateInventoryException("private_inventory_denied");
         if (await db.ProjectBrokerAccesses.AnyAsync(a => a.RealEstateProjectId == project.Id, ct)) throw new PrivateInventoryException("private_inventory_denied");
-        project.SynchronizationMode = SynchronizationMode.Private;
+        project.SynchronizationMode = SynchronizationMode.CompanyPrivate;
         project.UpdatedAtUtc = DateTime.UtcNow;
         await db.SaveChangesAsync(ct);
         Authorize(true);
@@ -246,7 +246,7 @@ public sealed class PrivateInventorySynchronizationService
     {
         Authorize();
         await using var db = _factory();
-        var projects = await db.RealEstateProjects.AsNoTracking().Where(p => p.OwnerCompanyId == _company && p.Origin == ProjectOrigin.Manual && p.IsPrivate && !p.IsVisibleToAllBrokerages && p.SynchronizationMode == SynchronizationMode.Remote).OrderBy(p => p.Name).ToArrayAsync(ct);
+        var projects = await db.RealEstateProjects.AsNoTracking().Where(p => p.OwnerCompanyId == _company && p.Origin == ProjectOrigin.BrokeragePrivate && p.IsPrivate && !p.IsVisibleToAllBrokerages && p.SynchronizationMode == SynchronizationMode.PrivateLocal).OrderBy(p => p.Name).ToArrayAsync(ct);
         return projects.Select(x => (x.Id, x.Name)).ToArray();
     }
     public async Task ResolveAsync(PrivateInventoryEntry displayed, bool useLocal, CancellationToken ct = default)

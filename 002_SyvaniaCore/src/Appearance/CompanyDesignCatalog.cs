@@ -32,13 +32,13 @@ public static class CompanyDesignCatalog
         "info@harborhomes.example",
         "+00 000 000 0001",
         "1 Example Street, Sample City",
-        PageBackground: "#FFF8EC",
-        PageText: "#17130D",
+        Paper: "#FFF8EC",
+        Ink: "#17130D",
         Accent: "#806025",
         Muted: "#6D6457",
-        Border: "#E9DFCF",
+        Alternate: "#E9DFCF",
         LogoResource: "Syvania.Core.Appearance.Assets.Selsavik.png",
-        CoverBackground: "#070604");
+        LogoBackground: "#070604");
 
     public static readonly Guid EltaFenCompanyId =
         new("683c408d-243b-4b28-aa8e-045edbd61084");
@@ -52,13 +52,13 @@ public static class CompanyDesignCatalog
         "info@coralcoast.example",
         "+00 000 000 0002",
         "2 Sample Road, Sample City",
-        PageBackground: "#F8F5F0",
-        PageText: "#14263D",
+        Paper: "#F8F5F0",
+        Ink: "#14263D",
         Accent: "#986C29",
         Muted: "#536274",
-        Border: "#E5DED2",
+        Alternate: "#E5DED2",
         LogoResource: "Syvania.Core.Appearance.Assets.EltaFen.UserOriginal.png",
-        CoverBackground: "#00000000",
+        LogoBackground: "#00000000",
         LogoViewport: new CompanyLogoViewport(50, 258, 1410, 396, 1536, 1024),
         PanelBackground: "#9BAFC0");
 

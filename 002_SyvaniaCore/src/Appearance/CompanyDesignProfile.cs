@@ -36,7 +36,8 @@ public sealed record CompanyDesignProfile(
     // Optional crop of the logo; Fit() keeps contain/center behavior.
     CompanyLogoViewport? LogoViewport = null,
     string? LogoEdgeLight = null,
-    string? LogoHeaderLight = null);
+    string? LogoHeaderLight = null,
+    string? PanelBackground = null);
 
 /// <summary>
 /// Crop coordinates are expressed in the source image's pixel space. A full-source crop shows the

@@ -5,7 +5,7 @@ namespace Syvania.Core.Common;
 public static class OwnershipConflictStatusPolicy
 {
     public static bool IsUnresolved(OwnershipConflictStatus status) =>
-        status is OwnershipConflictStatus.Open or OwnershipConflictStatus.UnderReview;
+        status is OwnershipConflictStatus.Open or OwnershipConflictStatus.InReview;
 
     /// <summary>
     /// While a conflict is unresolved, Blocked replaces any requested status, including one that is

@@ -1,5 +1,3 @@
-using Syvania.Shared.Crm;
-
 namespace Syvania.Core.Crm;
 
 public sealed record CrmCommand(Guid CommandId, CrmCommandKind Kind, Guid CustomerId)

@@ -18,14 +18,14 @@ public static class CompanyRolePolicy
     public static bool IsValidRole(CompanyType type, UserRole role) => type switch
     {
         CompanyType.PlatformOperator => role is UserRole.PlatformAdministrator or UserRole.SuperAdministrator
-            or UserRole.SupportAgent,
-        CompanyType.Developer => role is UserRole.DeveloperAdministrator or UserRole.DeveloperAssistant
+            or UserRole.PlatformEmployee,
+        CompanyType.Developer => role is UserRole.DeveloperAdministrator or UserRole.DeveloperEmployee
             or UserRole.ReadOnly,
-        CompanyType.Brokerage => role is UserRole.BrokerageAdministrator or UserRole.SalesDirector
-            or UserRole.SalesAgent,
+        CompanyType.Brokerage => role is UserRole.BrokerageAdministrator
+            or UserRole.Agent,
         CompanyType.DeveloperAndBrokerage => role is
-            UserRole.DeveloperAdministrator or UserRole.DeveloperAssistant or UserRole.SalesDirector
-            or UserRole.SalesAgent,
+            UserRole.DeveloperAdministrator or UserRole.DeveloperEmployee or UserRole.BrokerageAdministrator
+            or UserRole.Agent,
         _ => false
     };
 
@@ -37,10 +37,10 @@ public static class CompanyRolePolicy
         {
             throw new InvalidOperationException("The company and employee role do not match.");
         }
-        // For the combined type, developer roles are scoped as Developer. SalesDirector and
-        // SalesAgent are scoped as Brokerage.
+        // For the combined type, developer roles are scoped as Developer. BrokerageAdministrator and
+        // Agent are scoped as Brokerage.
         return type == CompanyType.DeveloperAndBrokerage
-            ? (role is UserRole.DeveloperAdministrator or UserRole.DeveloperAssistant
+            ? (role is UserRole.DeveloperAdministrator or UserRole.DeveloperEmployee
                 ? CompanyType.Developer
                 : CompanyType.Brokerage)
             : type;

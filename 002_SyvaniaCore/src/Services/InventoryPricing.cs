@@ -154,8 +154,8 @@ public static class InventoryPricingPolicy
         var active = reservations.ToArray();
         if (owned || active.Contains(ReservationStatus.Completed) || unit.Status == PropertyStatus.Sold) return PropertyStatus.Sold;
         if (project.IsGloballyBlocked || conflict || unit.Status == PropertyStatus.Blocked) return PropertyStatus.Blocked;
-        if (project.Status is ProjectStatus.SoldOut or ProjectStatus.Archived) return PropertyStatus.Unavailable;
-        if (active.Any(s => s is ReservationStatus.Confirmed or ReservationStatus.CompletionSubmitted or ReservationStatus.CompletionRejected)) return PropertyStatus.Reserved;
+        if (project.Status is ProjectStatus.Cancelled) return PropertyStatus.Unavailable;
+        if (active.Any(s => s is ReservationStatus.Confirmed)) return PropertyStatus.Reserved;
         return unit.Status;
     }
 }

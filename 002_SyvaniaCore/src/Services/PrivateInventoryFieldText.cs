@@ -1,5 +1,3 @@
-using Syvania.Core.Models;
-
 namespace Syvania.Core.Services;
 
 /// <summary>

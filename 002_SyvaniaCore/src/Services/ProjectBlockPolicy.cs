@@ -20,7 +20,7 @@ public static class ProjectBlockPolicy
         (type == Syvania.Core.Enums.CompanyType.PlatformOperator ||
             role == Syvania.Core.Enums.UserRole.BrokerageAdministrator ||
             ((role == Syvania.Core.Enums.UserRole.Agent ||
-                role == Syvania.Core.Enums.UserRole.Developer) &&
+                role == Syvania.Core.Enums.UserRole.DeveloperAdministrator) &&
                 companyId == ownerCompanyId));
 
     /// <summary>

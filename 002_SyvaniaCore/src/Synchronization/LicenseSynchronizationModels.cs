@@ -25,3 +25,9 @@ public sealed record CompanyLicenseSyncItem(
     CompanyBrandingMode MaximumBrandingMode,
     DateTime CreatedAtUtc,
     DateTime UpdatedAtUtc);
+
+/// <summary>
+/// The server's grant for one signed-in account: the licence it rests on and the instant by which
+/// the client must ask again.
+/// </summary>
+public sealed record AccountAccessSnapshot(DateTimeOffset RefreshAtUtc, CompanyLicenseSyncItem? License);

@@ -44,5 +44,5 @@ public sealed record OwnershipConflictListItem(
     OwnershipConflictStatus Status,
     DateTime DetectedAtUtc,
     string ResolutionNotes,
-    OwnershipSourceType SourceType = OwnershipSourceType.CompanyStaff,
+    OwnershipSourceType SourceType = OwnershipSourceType.ManualCorrection,
     Guid SourceEntityId = default);

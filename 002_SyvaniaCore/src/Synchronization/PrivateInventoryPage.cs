@@ -1,5 +1,3 @@
-using Syvania.Core.Primitives;
-
 namespace Syvania.Core.Synchronization;
 /// <summary>
 /// A null NextOffset means no further offset is given.

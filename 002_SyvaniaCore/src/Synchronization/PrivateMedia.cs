@@ -1,4 +1,4 @@
-using Syvania.Core.Enums;using Syvania.Core.Primitives;
+using Syvania.Core.Enums;
 
 namespace Syvania.Core.Synchronization;
 public sealed record PrivateMediaMetadata(Guid Id,Guid? PropertyUnitId,ProjectMediaCategory Category,string OriginalFileName,string ContentHash,long FileSizeBytes,string Description="",DateTime? CapturedAtUtc=null,bool IsCoverImage=false);

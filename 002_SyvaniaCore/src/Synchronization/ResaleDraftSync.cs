@@ -15,7 +15,7 @@ public sealed record ResaleDraftData
     /// <summary>
     /// Starts as Unknown, so a reported area carries no basis until one is set explicitly.
     /// </summary>
-    public ResaleAreaBasis AreaBasis { get; init; } = ResaleAreaBasis.Unknown;
+    public ResaleAreaBasis AreaBasis { get; init; } = ResaleAreaBasis.Unspecified;
 
     public decimal? AskingPrice { get; init; }
 

@@ -37,7 +37,7 @@ public static class ResaleDraftRules
             && Text(d.SourceText, 8_000)
             && Text(d.Notes, 4_000)
             && Enum.IsDefined(d.AreaBasis)
-            && (d.ReportedAreaSquareMeters.HasValue || d.AreaBasis == ResaleAreaBasis.Unknown)
+            && (d.ReportedAreaSquareMeters.HasValue || d.AreaBasis == ResaleAreaBasis.Unspecified)
             && Amount(d.ReportedAreaSquareMeters, 1_000_000)
             && Amount(d.AskingPrice, 9_999_999_999.99m);
         ok =

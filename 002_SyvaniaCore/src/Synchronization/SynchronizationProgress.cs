@@ -1,22 +1,5 @@
 namespace Syvania.Core.Synchronization;
 
-public enum SynchronizationStage
-{
-    CatalogDownload = 1,
-    UnitsLookup = 2,
-    FinancialPush = 3,
-    FinancialPull = 4,
-    CatalogSave = 5,
-    Delta = 6
-}
-
-public enum SynchronizationProgressUnit
-{
-    Projects = 1,
-    ProjectActions = 2,
-    ReservationSalesTeam = 3
-}
-
 /// <summary>
 /// Progresso de execução da sincronização em andamento.
 /// </summary>
