@@ -69,7 +69,7 @@ public static class ApplicationDiagnostics
         // Severity and component are chosen by matching the exact context strings; any other text
         // falls back to Error and UserInterface.
         var severity = context == "Unhandled application-domain exception"
-            ? Syvania.Core.Diagnostics.DiagnosticSeverity.Critical
+            ? Syvania.Core.Diagnostics.DiagnosticSeverity.Fatal
             : Syvania.Core.Diagnostics.DiagnosticSeverity.Error;
         var component = context switch
         {

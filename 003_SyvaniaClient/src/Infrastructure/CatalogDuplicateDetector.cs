@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Text;
 using Microsoft.EntityFrameworkCore;
 using Syvania.Core.Entities;
+using Syvania.Core.Enums;
 using Syvania.Data.Persistence;
 
 namespace Syvania.Client.Infrastructure;
@@ -28,8 +29,8 @@ public static class CatalogDuplicateDetector
 
         var activeBrokerages = await database.Companies
             .AsNoTracking()
-            .Where(company => (company.Type == CompanyType.Maklerfirma
-                || company.Type == CompanyType.Maklerbuero)
+            .Where(company => (company.Type == CompanyType.Brokerage
+                || company.Type == CompanyType.DeveloperAndBrokerage)
                 && company.IsActive)
             .OrderBy(company => company.Name)
             .ToListAsync(cancellationToken);

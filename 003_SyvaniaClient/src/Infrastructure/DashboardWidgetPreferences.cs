@@ -32,6 +32,8 @@ public sealed partial class DashboardWidgetPreferences
         try { File.WriteAllText(temp,JsonSerializer.Serialize(Normalize(ids))); File.Move(temp,path,true); }
         finally { if (File.Exists(temp)) File.Delete(temp); }
     }
+    /// <summary>Keeps the known widget ids, each once, in the given order.</summary>
+    static List<string> Normalize(IEnumerable<string> ids) => ids.Where(id => KnownIds.Contains(id)).Distinct().ToList();
     public static bool Move(List<string> ids, string source, string target)
     {
         int sourceIndex=ids.IndexOf(source),targetIndex=ids.IndexOf(target);

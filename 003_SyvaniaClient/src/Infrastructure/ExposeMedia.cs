@@ -18,11 +18,11 @@ public static class ExposeMediaLoader
 {
     public static IReadOnlyList<ExposeMediaSource> SelectSources(PropertyUnit unit,
         IEnumerable<PropertyFile> files, IEnumerable<ProjectMediaFile> media)
-        => files.Where(f => f.PropertyUnitId == unit.Id && f.Category == PropertyFileCategory.Floorplan)
+        => files.Where(f => f.PropertyUnitId == unit.Id && f.Category == PropertyFileCategory.FloorPlan)
             .Select(f => new ExposeMediaSource(f.StoredFilePath, f.OriginalFileName, false))
             .Concat(media.Where(f => f.RealEstateProjectId == unit.RealEstateProjectId
                 && f.PropertyUnitId == unit.Id && f.IsAssignmentConfirmed
-                && f.Category is ProjectMediaCategory.Floorplan or ProjectMediaCategory.PaymentPlan)
+                && f.Category is ProjectMediaCategory.FloorPlan or ProjectMediaCategory.PaymentPlan)
                 .Select(f => new ExposeMediaSource(f.StoredFilePath, f.OriginalFileName,
                     f.Category == ProjectMediaCategory.PaymentPlan)))
             .DistinctBy(f => (f.StoredPath.ToUpperInvariant(), f.IsPaymentPlan)).ToArray();

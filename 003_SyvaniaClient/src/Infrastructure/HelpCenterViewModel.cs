@@ -1,5 +1,3 @@
-using Syvania.Shared.Support;
-
 namespace Syvania.Client.Infrastructure;
 
 /// <summary>

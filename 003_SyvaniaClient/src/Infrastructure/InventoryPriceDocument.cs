@@ -19,7 +19,7 @@ public static class InventoryPriceDocument
         string S(string key)=>InventoryText.Get(key,language);
         TextBlock T(string value,double size=13,bool bold=false){var x=new TextBlock{Text=value,FontSize=size,FontFamily=new FontFamily("Segoe UI"),FontWeight=bold?FontWeights.SemiBold:FontWeights.Normal,TextWrapping=TextWrapping.Wrap,FlowDirection=rtl?FlowDirection.RightToLeft:FlowDirection.LeftToRight,Foreground=Brushes.Black};return x;}
         void Add(FrameworkElement child,double leftPos,double topPos){FixedPage.SetLeft(child,leftPos);FixedPage.SetTop(child,topPos);page!.Children.Add(child);}
-        void NewPage(){page=new FixedPage{Width=width,Height=height,Background=Brushes.White};var content=new PageContent();content.AddChild(page);doc.Pages.Add(content);
+        void NewPage(){page=new FixedPage{Width=width,Height=height,Background=Brushes.White};var content=new PageContent();((System.Windows.Markup.IAddChild)content).AddChild(page);doc.Pages.Add(content);
             var title=T(snapshot.Project+" · "+S("title"),23,true);title.Width=1038;title.Measure(new Size(title.Width,double.PositiveInfinity));Add(title,left,30);
             var client=T(snapshot.Company+(string.IsNullOrWhiteSpace(snapshot.Developer)?"":" · "+snapshot.Developer)+"\n"+S("asof")+$": {snapshot.AsOfUtc:yyyy-MM-dd HH:mm:ss}",12);client.Width=1038;client.Measure(new Size(client.Width,double.PositiveInfinity));var topY=38+title.DesiredSize.Height;Add(client,left,topY);
             var disclaimer=T(S("disclaimer"),10);disclaimer.Width=838;Add(disclaimer,left,725);

@@ -162,14 +162,14 @@ internal static class OnboardingImportWorkflow
             : Math.Clamp(assigned * 100m / job.ImportedFileCount, 0m, 100m);
 
         // Other statuses, such as Cancelled, keep their status. Only the percentage is updated.
-        if (job.Status is OnboardingJobStatus.Queued
-            or OnboardingJobStatus.Processing
-            or OnboardingJobStatus.ReviewRequired
+        if (job.Status is OnboardingJobStatus.Received
+            or OnboardingJobStatus.Analyzing
+            or OnboardingJobStatus.InReview
             or OnboardingJobStatus.Completed)
         {
             var hasReviewIssues = job.UnresolvedFileCount > 0;
             job.Status = hasReviewIssues
-                ? OnboardingJobStatus.ReviewRequired
+                ? OnboardingJobStatus.InReview
                 : OnboardingJobStatus.Completed;
         }
     }
@@ -279,12 +279,12 @@ internal static class OnboardingImportWorkflow
         // Anything short of a full 100 master-data score forces a review, even when every file is
         // assigned.
         if (metadataScore < 100m &&
-            job.Status is OnboardingJobStatus.Queued
-                or OnboardingJobStatus.Processing
-                or OnboardingJobStatus.ReviewRequired
+            job.Status is OnboardingJobStatus.Received
+                or OnboardingJobStatus.Analyzing
+                or OnboardingJobStatus.InReview
                 or OnboardingJobStatus.Completed)
         {
-            job.Status = OnboardingJobStatus.ReviewRequired;
+            job.Status = OnboardingJobStatus.InReview;
         }
     }
 }

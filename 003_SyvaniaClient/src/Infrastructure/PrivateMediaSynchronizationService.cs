@@ -24,11 +24,11 @@ public sealed class PrivateMediaSynchronizationService(Func<ImmobilienDbContext>
    // Each page holds at most 100 files, and its next offset must be exactly 100 past the current
    // one: 0, 100, 200, and so on. A null next offset ends the loop through -1. Any offset above
    // 100000 rejects the whole inventory.
-   do{Progress?.Report(new(SynchronizationStage.ReadingRemotePrivateInventory,items.Count,null,SynchronizationProgressUnit.Header));Authorize();var page=await transport.ReadMediaAsync(project,offset,ct);if(page.Files.Count>100||page.NextOffset is not null&&page.NextOffset!=offset+100)throw new PrivateInventoryException("private_inventory_invalid");items.AddRange(page.Files);offset=page.NextOffset??-1;if(offset>100000) throw new PrivateInventoryException("private_inventory_invalid");}while(offset>=0);
+   do{Progress?.Report(new(SynchronizationStage.PrivateMediaList,items.Count,null,SynchronizationProgressUnit.Files));Authorize();var page=await transport.ReadMediaAsync(project,offset,ct);if(page.Files.Count>100||page.NextOffset is not null&&page.NextOffset!=offset+100)throw new PrivateInventoryException("private_inventory_invalid");items.AddRange(page.Files);offset=page.NextOffset??-1;if(offset>100000) throw new PrivateInventoryException("private_inventory_invalid");}while(offset>=0);
    // One duplicate id, a file from another project, or invalid metadata rejects the entire remote
    // list before anything is uploaded or written.
    if(items.Select(f=>f.Metadata.Id).Distinct().Count()!=items.Count||items.Any(f=>f.ProjectId!=project||!PrivateMediaRules.ValidMetadata(f.Metadata))) throw new PrivateInventoryException("private_inventory_invalid");
-   if(canWrite()){var files=await db.ProjectMediaFiles.AsNoTracking().Where(f=>f.RealEstateProjectId==project).ToArrayAsync(ct);for(int j=0;j<files.Length;j++){var p=files[j];Progress?.Report(new(SynchronizationStage.ReconcilingPrivateMedia,j,files.Length,SynchronizationProgressUnit.Header));
+   if(canWrite()){var files=await db.ProjectMediaFiles.AsNoTracking().Where(f=>f.RealEstateProjectId==project).ToArrayAsync(ct);for(int j=0;j<files.Length;j++){var p=files[j];Progress?.Report(new(SynchronizationStage.PrivateMediaCheck,j,files.Length,SynchronizationProgressUnit.Files));
     // Unconfirmed files are never uploaded. A confirmed file missing on disk aborts the run.
     if(!p.IsAssignmentConfirmed)continue;Authorize(); if(!canWrite())throw new PrivateInventoryException("private_inventory_denied");var local=ApplicationPaths.ResolveStoredFilePath(p.StoredFilePath);if(!File.Exists(local))throw new PrivateInventoryException("private_media_pending");
     var m=new PrivateMediaMetadata(p.Id,p.PropertyUnitId,p.Category,p.OriginalFileName,await Hash(local,ct),new FileInfo(local).Length,p.RecognitionSummary,p.CapturedAtUtc,p.IsCoverImage);
@@ -38,11 +38,11 @@ public sealed class PrivateMediaSynchronizationService(Func<ImmobilienDbContext>
     if(items.Any(r=>r.Metadata.ContentHash.Equals(m.ContentHash,StringComparison.OrdinalIgnoreCase)&&r.Metadata.PropertyUnitId==m.PropertyUnitId&&r.Metadata.Category==m.Category))continue;
     // The upload result must echo the project, hash, unit and category. It is appended to items so
     // the download pass below also covers it.
-    Progress?.Report(new(SynchronizationStage.UploadingSelectedMedia,j,files.Length,SynchronizationProgressUnit.Header));var result=await transport.UploadMediaAsync(project,m,local,ct);if(result.ProjectId!=project||!PrivateMediaRules.ValidMetadata(result.Metadata)||!result.Metadata.ContentHash.Equals(m.ContentHash,StringComparison.OrdinalIgnoreCase)||result.Metadata.PropertyUnitId!=m.PropertyUnitId||result.Metadata.Category!=m.Category)throw new PrivateInventoryException("private_inventory_invalid");items.Add(result);
+    Progress?.Report(new(SynchronizationStage.PrivateMediaUpload,j,files.Length,SynchronizationProgressUnit.Files));var result=await transport.UploadMediaAsync(project,m,local,ct);if(result.ProjectId!=project||!PrivateMediaRules.ValidMetadata(result.Metadata)||!result.Metadata.ContentHash.Equals(m.ContentHash,StringComparison.OrdinalIgnoreCase)||result.Metadata.PropertyUnitId!=m.PropertyUnitId||result.Metadata.Category!=m.Category)throw new PrivateInventoryException("private_inventory_invalid");items.Add(result);
    }}
    for(int i=0;i<items.Count;i++)
    {
-    Progress?.Report(new(SynchronizationStage.ReconcilingPrivateMedia,i,items.Count,SynchronizationProgressUnit.Header));
+    Progress?.Report(new(SynchronizationStage.PrivateMediaCheck,i,items.Count,SynchronizationProgressUnit.Files));
     // Yielding every 20 items lets progress reports reach the caller during long runs.
     if(i%20==0&&Progress is not null)await Task.Yield();Authorize();var item=items[i]; var m=item.Metadata;await using var db2=factory();
     // A local row with the same id must belong to this project. Once it has a hash, that hash must
@@ -56,7 +56,7 @@ public sealed class PrivateMediaSynchronizationService(Func<ImmobilienDbContext>
     // The final name is the lowercased hash plus the lowercased extension. The temp file sits in
     // the same folder, so the later move stays within one directory.
     var folder=Path.Combine(filesRoot??ApplicationPaths.FilesFolder,"CompanyPrivate",company.ToString("N"),project.ToString("N"));Directory.CreateDirectory(folder);var path=Path.Combine(folder,m.ContentHash.ToLowerInvariant()+Path.GetExtension(m.OriginalFileName).ToLowerInvariant());var temp=Path.Combine(folder,Guid.NewGuid().ToString("N")+".partial");
-    try{Progress?.Report(new(SynchronizationStage.DownloadingSelectedMedia,i,items.Count,SynchronizationProgressUnit.Header));await using(var output=new FileStream(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None,81920,true))await transport.DownloadMediaAsync(project,m.Id,output,ct);
+    try{Progress?.Report(new(SynchronizationStage.PrivateMediaDownload,i,items.Count,SynchronizationProgressUnit.Files));await using(var output=new FileStream(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None,81920,true))await transport.DownloadMediaAsync(project,m.Id,output,ct);
      // A wrong size or hash leaves the final path untouched. The finally block deletes the temp
      // file.
      if(new FileInfo(temp).Length!=m.FileSizeBytes||!(await Hash(temp,ct)).Equals(m.ContentHash,StringComparison.OrdinalIgnoreCase))throw new PrivateInventoryException("private_media_pending");
@@ -68,7 +68,7 @@ public sealed class PrivateMediaSynchronizationService(Func<ImmobilienDbContext>
      f.PropertyUnitId=m.PropertyUnitId;f.Category=m.Category;f.OriginalFileName=m.OriginalFileName;f.ContentHash=m.ContentHash;f.FileSizeBytes=m.FileSizeBytes;f.StoredFilePath=path;f.ContentType=PrivateMediaRules.ContentType(m.OriginalFileName);f.RecognitionSummary=m.Description;f.CapturedAtUtc=m.CapturedAtUtc;f.IsCoverImage=m.IsCoverImage;f.IsAssignmentConfirmed=true;await db2.SaveChangesAsync(ct);
     }finally{if(File.Exists(temp))File.Delete(temp);}
    }
-   Progress?.Report(new(SynchronizationStage.ReconcilingPrivateMedia,items.Count,items.Count,SynchronizationProgressUnit.Header));
+   Progress?.Report(new(SynchronizationStage.PrivateMediaCheck,items.Count,items.Count,SynchronizationProgressUnit.Files));
   }
  }
 }

@@ -12,8 +12,8 @@ internal static class ProjectMediaQuality
 
     public static bool CanConfirmAssignment(ProjectMediaCategory category, Guid? propertyUnitId, PropertyType? propertyType, string? phase) => category switch
     {
-        ProjectMediaCategory.RunningCosts => propertyType.HasValue && !string.IsNullOrWhiteSpace(phase),
-        ProjectMediaCategory.Floorplan or ProjectMediaCategory.Photo => propertyUnitId.HasValue,
+        ProjectMediaCategory.ProjectFloorPlans => propertyType.HasValue && !string.IsNullOrWhiteSpace(phase),
+        ProjectMediaCategory.FloorPlan or ProjectMediaCategory.UnitPhoto => propertyUnitId.HasValue,
         _ => true
     };
 
@@ -23,8 +23,8 @@ internal static class ProjectMediaQuality
     /// </summary>
     public static string IssueText(ProjectMediaCategory category, Guid? propertyUnitId, PropertyType? propertyType, bool isAssignmentConfirmed, string? phase)
         => !isAssignmentConfirmed ? "Zuordnung prüfen"
-           : (category is ProjectMediaCategory.Floorplan or ProjectMediaCategory.Photo) && !propertyUnitId.HasValue ? "Unit fehlt"
-           : category == ProjectMediaCategory.RunningCosts && !propertyType.HasValue ? "Typ fehlt"
-           : category == ProjectMediaCategory.RunningCosts && string.IsNullOrWhiteSpace(phase) ? "Phase fehlt"
+           : (category is ProjectMediaCategory.FloorPlan or ProjectMediaCategory.UnitPhoto) && !propertyUnitId.HasValue ? "Unit fehlt"
+           : category == ProjectMediaCategory.ProjectFloorPlans && !propertyType.HasValue ? "Typ fehlt"
+           : category == ProjectMediaCategory.ProjectFloorPlans && string.IsNullOrWhiteSpace(phase) ? "Phase fehlt"
            : string.Empty;
 }

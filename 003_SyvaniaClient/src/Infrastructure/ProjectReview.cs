@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using System.Text.Json;
 using Syvania.Client;
-using Syvania.Client.Models;
-using Syvania.Client.Services;
 using Syvania.Core.Entities;
 using Syvania.Core.Enums;
 using Syvania.Data.Persistence;

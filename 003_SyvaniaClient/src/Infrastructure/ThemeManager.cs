@@ -6,7 +6,6 @@ using Application = System.Windows.Application;
 using Window = System.Windows.Window;
 using Microsoft.Extensions.DependencyInjection;
 using Syvania.Core.Appearance;
-using Syvania.Client.Services;
 
 namespace Syvania.Client.Infrastructure;
 
