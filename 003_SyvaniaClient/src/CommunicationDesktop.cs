@@ -5,7 +5,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Syvania.Core.Communication;
-using Syvania.Core.Documents;
 
 namespace Syvania.Client;
 

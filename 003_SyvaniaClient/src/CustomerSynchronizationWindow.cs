@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Syvania.Core.Services;
 using Syvania.Core.Synchronization;
-using Syvania.Client.Help;
 using Syvania.Data.Synchronization;
 
 namespace Syvania.Client;

@@ -8,7 +8,6 @@ using Syvania.Core.Enums;
 using Syvania.Client.Infrastructure;
 using Syvania.Client.Localization;
 using Syvania.Data.Persistence;
-using Syvania.Shared.Fonts;
 
 namespace Syvania.Client;
 

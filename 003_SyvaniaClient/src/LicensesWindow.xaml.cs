@@ -5,7 +5,6 @@ using Microsoft.EntityFrameworkCore;
 using Syvania.Client.Infrastructure;
 using Syvania.Core.Enums;
 using Syvania.Core.Entities;
-using Syvania.Core.Models;
 using Syvania.Data.Persistence;
 
 namespace Syvania.Client;

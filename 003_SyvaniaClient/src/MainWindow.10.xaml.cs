@@ -23,12 +23,10 @@ using Syvania.Core.Services;
 using Syvania.Data;
 using Syvania.Data.Import;
 using Syvania.Data.Persistence;
-using Syvania.Data.Sync;
 using Syvania.Data.Synchronization;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using Syvania.Login;
 
 namespace Syvania.Client;
 

@@ -2,17 +2,12 @@ using Microsoft.Extensions.DependencyInjection;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using Syvania.Core.Auth;
 using Clipboard = System.Windows.Clipboard;
 using MessageBox = System.Windows.MessageBox;
 using Syvania.Core.Communication;
-using Syvania.Core.Documents;
 using Syvania.Core.Entities;
-using Syvania.Core.Extensions;
 using Syvania.Core.Import;
-using Syvania.Core.ViewModels;
 using Syvania.Data;
-using Syvania.Data.Repositories;
 using ModalCardControl = System.Windows.Controls.Control;
 
 namespace Syvania.Client;

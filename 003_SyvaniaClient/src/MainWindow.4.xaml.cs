@@ -10,7 +10,6 @@ using Syvania.Client.Localization;
 using Syvania.Client.Security;
 using Syvania.Core.Entities;
 using Syvania.Core.Enums;
-using Syvania.Core.Security;
 using Syvania.Core.Services;
 using Syvania.Core.Synchronization;
 using Syvania.Data.Persistence;

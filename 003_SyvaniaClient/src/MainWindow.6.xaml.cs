@@ -5,10 +5,8 @@ using Syvania.Client.Controls;
 using Syvania.Client.Infrastructure;
 using Syvania.Core;
 using Syvania.Data.Persistence;
-using Syvania.Shared.Api;
 using Microsoft.Win32;
 using Pdf = UglyToad.PdfPig;
-using Syvania.Desktop.Converters;
 using ExReader = ExcelDataReader;
 using ExDataSet = System.Data.DataSet;
 using ExDataTable = System.Data.DataTable;
@@ -20,7 +18,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Diagnostics.CodeAnalysis;
 using Syvania.Shared;
-using Syvania.Data.Entities;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Syvania.Client;

@@ -6,10 +6,8 @@ using System.Windows.Controls;
 using System.Windows.Shapes;
 using Microsoft.Extensions.DependencyInjection;
 using Syvania.Client.Controls;
-using Syvania.Client.Services;
 using Syvania.Core;
 using Syvania.Data;
-using Syvania.Data.Entities;
 
 namespace Syvania.Client;
 

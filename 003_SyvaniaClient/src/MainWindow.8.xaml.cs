@@ -10,7 +10,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
-using Syvania.Client.Backup;
 using Syvania.Client.Infrastructure;
 using Syvania.Client.Security;
 using Syvania.Core.Entities;

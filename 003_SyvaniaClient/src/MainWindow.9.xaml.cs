@@ -7,8 +7,6 @@ using System.Windows.Controls;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Win32;
 using Syvania.Client.Security;
-using Syvania.Client.ViewModels;
-using Syvania.Client.Windows;
 using Syvania.Core.Common;
 using Syvania.Core.Entities;
 using Syvania.Core.Enums;

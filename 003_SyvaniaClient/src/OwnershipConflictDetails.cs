@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Syvania.Core.Enums;
-using Syvania.Core.Helpers;
 using Syvania.Shared;
 
 namespace Syvania.Client;

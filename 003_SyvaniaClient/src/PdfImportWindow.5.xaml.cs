@@ -1,12 +1,7 @@
 using Microsoft.Win32;
 using UglyToad.PdfPig;
 using Syvania.Core.Entities;
-using Syvania.Data.Repositories;
-using Syvania.Infrastructure.Media;
-using Syvania.Infrastructure.FileStorage;
-using Syvania.Shared.Services;
 using Syvania.Client.Localization;
-using Syvania.Services.Projects;
 using ExcelDataReader;
 using Microsoft.EntityFrameworkCore;
 using System.IO.Compression;

@@ -15,7 +15,6 @@ using Microsoft.Win32;
 using Syvania.Client.Infrastructure;
 using Syvania.Client.Localization;
 using Syvania.Core.Enums;
-using Syvania.Core.Models;
 using Syvania.Data.Persistence;
 using Syvania.Shared;
 using UglyToad.PdfPig;

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.EntityFrameworkCore;
 using Syvania.Client.Security;
-using Syvania.Client.Services;
 using Syvania.Core.Entities;
 using Syvania.Core.Enums;
 using Syvania.Core.Services;

@@ -1,3 +1,4 @@
+using System.Windows;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Win32;
 using System.Diagnostics;

@@ -10,7 +10,6 @@ using Syvania.Client.Security;
 using Syvania.Core.Entities;
 using Syvania.Core.Enums;
 using Syvania.Core.Services;
-using Syvania.Core.Setup;
 using Syvania.Core.Synchronization;
 using Syvania.Data.Ownership;
 using Syvania.Data.Persistence;

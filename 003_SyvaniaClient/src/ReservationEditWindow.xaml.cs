@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.EntityFrameworkCore;
 using Syvania.Client.Security;
-using Syvania.Core.Catalog;
 using Syvania.Core.Entities;
 using Syvania.Core.Enums;
 using Syvania.Data.Persistence;
