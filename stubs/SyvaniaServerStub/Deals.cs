@@ -153,7 +153,13 @@ public static partial class Program
                     (ReservationStatus.Confirmed, ReservationStatus.Completed) => isOwner,
                     _ => false
                 };
-                if (!allowed) throw Err(409, "reservation_status_invalid", $"{r.Status} cannot change to {target} by this company.");
+                if (!allowed)
+                {
+                    // A change the owner side could make is refused as forbidden, anything else as an invalid transition.
+                    var possibleForOwner = !isOwner && (r.Status, target) is (ReservationStatus.Requested or ReservationStatus.Held, ReservationStatus.Confirmed or ReservationStatus.Rejected) or (ReservationStatus.Confirmed, ReservationStatus.Completed);
+                    throw possibleForOwner ? Err(403, "reservation_forbidden", $"Only the unit's owner company changes {r.Status} to {target}.")
+                        : Err(409, "reservation_status_invalid", $"{r.Status} cannot change to {target}.");
+                }
                 var now = Now;
                 var unitStatus = target switch
                 {

@@ -302,7 +302,7 @@ public static partial class Program
                 if (S.TooManyAttempts("reset:" + user.Id)) throw Err(429, "too_many_attempts");
                 S.NoteAttempt("reset:" + user.Id);
                 var expires = S.IssuePasswordCode(user, "password reset by " + caller.User.Email);
-                S.Audit(caller, "UserAccount", user.DisplayName, "PasswordReset", "", null, null);
+                S.Audit(caller, "UserAccount", user.DisplayName, "PasswordReset", "", null, null, user.CompanyId);
                 return Ok(new { expiresAtUtc = expires });
             }
         });
