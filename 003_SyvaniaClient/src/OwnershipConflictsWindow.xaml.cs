@@ -290,7 +290,7 @@ public partial class OwnershipConflictsWindow : Window
         // and are flagged as server-side so the details window can tell the two apart. Resale
         // offer files are always added from the local database in either case.
         var proofDocuments = documents.IsSuccessful && documents.Payload is not null
-            ? documents.Payload.ProofDocuments.Select(item => new OwnershipProofDetails(
+            ? documents.Payload.Documents.Select(item => new OwnershipProofDetails(
                 item.DocumentId,
                 item.OriginalFileName,
                 FormatFileSize(item.FileSizeBytes),
@@ -590,20 +590,20 @@ public partial class OwnershipConflictsWindow : Window
 
         var request = new OwnershipConflictOwnerResolutionRequest(
             action,
-            ResaleOfferCheckId: claimedResalePlaceholderId,
-            ConfirmedOwnerName: input.OwnerName,
-            ConfirmedOwnerEmail: input.OwnerEmail,
-            ConfirmedOwnerPhone: input.OwnerPhone,
-            ConfirmedOwnerAddress: input.OwnerAddress,
-            ConfirmedAcquiredAtUtc: input.AcquiredAtUtc,
+            ResolutionOperationId: claimedResalePlaceholderId,
+            OwnerName: input.OwnerName,
+            OwnerEmail: input.OwnerEmail,
+            OwnerPhone: input.OwnerPhone,
+            OwnerAddress: input.OwnerAddress,
+            AcquiredAtUtc: input.AcquiredAtUtc,
             ConfirmedSourceType: fallbackSourceType,
             ConfirmedSourceEntityId: fallbackSourceId,
             ResolutionNotes: input.ResolutionNotes,
-            ExpectedLocalOwnerName: details.RawLocalOwnerName,
-            ExpectedLocalOwnerEmail: details.RawLocalOwnerEmail,
-            ExpectedLocalOwnerPhone: details.RawLocalOwnerPhone,
-            ExpectedLocalOwnerAddress: details.RawLocalOwnerAddress,
-            ExpectedLocalAcquiredAtUtc: details.LocalAcquiredAtUtc);
+            PriorOwnerName: details.RawLocalOwnerName,
+            PriorOwnerEmail: details.RawLocalOwnerEmail,
+            PriorOwnerPhone: details.RawLocalOwnerPhone,
+            PriorOwnerAddress: details.RawLocalOwnerAddress,
+            PriorAcquiredAtUtc: details.LocalAcquiredAtUtc);
 
         var result = await _serverClient.ResolveOwnershipConflictOwnerAsync(selected.Id, request);
         if (!result.IsSuccessful || result.Payload is null)
@@ -654,17 +654,17 @@ public partial class OwnershipConflictsWindow : Window
             ownership.OwnerEmail = response.OwnerEmail;
             ownership.OwnerPhone = response.OwnerPhone;
             ownership.OwnerAddress = response.OwnerAddress;
-            ownership.OwnershipSinceUtc = response.OwnershipSinceUtc;
-            ownership.SourceType = response.ConfirmedSourceType;
+            ownership.OwnershipSinceUtc = response.AcquiredAtUtc;
+            ownership.SourceType = response.SourceType;
             // Only the sale date matching the confirmed source type is overwritten; the other date
             // keeps its old value.
-            if (response.ConfirmedSourceType == OwnershipSourceType.Resale)
+            if (response.SourceType == OwnershipSourceType.Resale)
             {
-                ownership.ResaleOccurredAtUtc = response.OwnershipSinceUtc;
+                ownership.ResaleOccurredAtUtc = response.AcquiredAtUtc;
             }
             else
             {
-                ownership.InitialSaleOccurredAtUtc = response.OwnershipSinceUtc;
+                ownership.InitialSaleOccurredAtUtc = response.AcquiredAtUtc;
             }
             ownership.UpdatedAtUtc = DateTime.UtcNow;
         }
@@ -674,7 +674,7 @@ public partial class OwnershipConflictsWindow : Window
         var relatedLocalCases = await _database.OwnershipConflicts
             .Where(item => item.PropertyUnitId == response.PropertyUnitId)
             .Where(item => item.Id != selected.Id)
-            .Where(item => item.Id != response.ConfirmedSourceEntityId)
+            .Where(item => item.Id != response.SourceEntityId)
             .Where(item => item.Status == OwnershipConflictStatus.Open || item.Status == OwnershipConflictStatus.InReview)
             .ToListAsync();
 

@@ -151,7 +151,7 @@ public partial class ResaleOffersWindow : Window
                     unit.Bathrooms,
                     offer.AskingPrice,
                     offer.CurrencyCode),
-                ResaleAudience.AllPartnerBrokerages,
+                ResaleAudience.AllBrokerages,
                 Array.Empty<Guid>(),
                 true,
                 offer.UpdatedAtUtc);

@@ -74,12 +74,12 @@ public sealed class ResaleSharingWindow : Window
             content.Children.Add(Label($"{T("price")}: {item.AskingPrice:N0} {item.Currency}"));
             content.Children.Add(Label($"{T("owner")}: {current.Company}"));
             content.Children.Add(Label($"{T("audience")}: {T(current.Audience.ToString())}"));
-            if (current.Audience == ResaleAudience.Custom) content.Children.Add(Label($"{T("partners")}: {string.Join(", ", current.Partners)}", 13));
-            // The order here must match ResaleAudience: index 0 is Certified and index 1 is
-            // Custom, because Save casts SelectedIndex straight to the enum.
-            audience.ItemsSource = new[] { T(ResaleAudience.Certified.ToString()), T(ResaleAudience.Custom.ToString()) };
-            audience.SelectedIndex = current.Audience == ResaleAudience.Custom ? 1 : 0;
-            // The partner list is visible only while Custom is selected.
+            if (current.Audience == ResaleAudience.SelectedBrokerages) content.Children.Add(Label($"{T("partners")}: {string.Join(", ", current.Partners)}", 13));
+            // Index 0 is AllBrokerages and index 1 is SelectedBrokerages; Save maps the index back
+            // to the enum.
+            audience.ItemsSource = new[] { T(ResaleAudience.AllBrokerages.ToString()), T(ResaleAudience.SelectedBrokerages.ToString()) };
+            audience.SelectedIndex = current.Audience == ResaleAudience.SelectedBrokerages ? 1 : 0;
+            // The partner list is visible only while SelectedBrokerages is selected.
             audience.SelectionChanged += (_, _) => partners.Visibility = audience.SelectedIndex == 1 ? Visibility.Visible : Visibility.Collapsed;
             content.Children.Add(audience);
             // Sets the initial visibility, because setting SelectedIndex above ran before the
@@ -117,9 +117,9 @@ public sealed class ResaleSharingWindow : Window
                 }
                 foreach (var partner in current.Partners)
                 {
-                    var box = new CheckBox { Content = partner, IsChecked = current.Audience == ResaleAudience.Certified || current.Partners.Contains(partner), Margin = new(0, 5, 0, 5) };
+                    var box = new CheckBox { Content = partner, IsChecked = current.Audience == ResaleAudience.AllBrokerages || current.Partners.Contains(partner), Margin = new(0, 5, 0, 5) };
                     // These entries carry names only, so Guid.Empty stands in for the id. Save
-                    // sends these ids only when Custom is selected.
+                    // sends these ids only when SelectedBrokerages is selected.
                     choices.Add((Guid.Empty, box));
                     partners.Children.Add(box);
                 }
@@ -135,8 +135,8 @@ public sealed class ResaleSharingWindow : Window
     private TextBlock Label(string value, double size = 14) => new() { Text = value, TextWrapping = TextWrapping.Wrap, FontSize = size, Margin = new(0, 0, 0, 12) };
 
     /// <summary>
-    /// Does nothing when no offer is loaded or the user lacks manage rights. Custom needs at least
-    /// one ticked partner, while Certified always sends an empty id list.
+    /// Does nothing when no offer is loaded or the user lacks manage rights. SelectedBrokerages
+    /// needs at least one ticked partner, while AllBrokerages always sends an empty id list.
     /// </summary>
     private async void Save(object sender, RoutedEventArgs e)
     {
@@ -149,7 +149,7 @@ public sealed class ResaleSharingWindow : Window
         {
             // Unit, price and currency come from the local source when present, otherwise from the
             // loaded offer. Id and revision always come from the loaded offer.
-            await server.ShareResaleAsync(new(selected.Id, (source?.Property ?? selected.Property).PropertyUnitId, selected.Revision, (source?.Property ?? selected.Property).AskingPrice, (source?.Property ?? selected.Property).Currency, (ResaleAudience)audience.SelectedIndex, ids, seller));
+            await server.ShareResaleAsync(new(selected.Id, (source?.Property ?? selected.Property).PropertyUnitId, selected.Revision, (source?.Property ?? selected.Property).AskingPrice, (source?.Property ?? selected.Property).Currency, audience.SelectedIndex == 1 ? ResaleAudience.SelectedBrokerages : ResaleAudience.AllBrokerages, ids, seller));
             // Setting DialogResult closes the dialog, so the finally block only matters when the
             // share fails.
             DialogResult = true;

@@ -20,7 +20,8 @@ public sealed record OwnershipConflictOwnerResolutionResponse(
     Guid SourceEntityId,
     long Revision,
     DateTime ResolvedAtUtc,
-    string Message);
+    string Message,
+    string ResolutionNotes = "");
 
 /// <summary>
 /// Request to report a competing ownership claim on a unit. The reported current owner fields are

@@ -20,4 +20,10 @@ public sealed record OwnershipIntegrityAuditResponse(
     int RevisionMismatches,
     int CurrentSourcesWithoutHistory,
     IReadOnlyList<string> Findings,
-    IReadOnlyList<OwnershipIntegrityFindingItem>? Details = null);
+    IReadOnlyList<OwnershipIntegrityFindingItem>? Details = null)
+{
+    /// <summary>
+    /// The open and in-review conflicts the audit covers; empty when the server sends none.
+    /// </summary>
+    public IReadOnlyList<OwnershipConflictListItem> Conflicts { get; init; } = [];
+}

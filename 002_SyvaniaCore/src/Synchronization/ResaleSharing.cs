@@ -3,7 +3,14 @@ using System.Text.Json.Serialization;
 namespace Syvania.Core.Synchronization;
 
 public sealed record ResaleSharedOffer(Guid Id, Guid CompanyId, string Company, long Revision,
-    ResalePublicData Property, ResaleAudience Audience, Guid[] Brokerages, bool CanManage, DateTime UpdatedAtUtc);
+    ResalePublicData Property, ResaleAudience Audience, Guid[] Brokerages, bool CanManage, DateTime UpdatedAtUtc)
+{
+    /// <summary>
+    /// Names of the partner brokerages the offer is shared with, for display; Brokerages holds
+    /// their ids.
+    /// </summary>
+    public string[] Partners { get; init; } = [];
+}
 
 /// <summary>
 /// NextOffset is null when no further page follows.

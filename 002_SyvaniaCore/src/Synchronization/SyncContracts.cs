@@ -4,9 +4,14 @@ using Syvania.Core.Enums;
 
 namespace Syvania.Core.Synchronization;
 
+/// <summary>
+/// DeveloperCompanyIds names the developers a Both-type tenant works for; their broker access
+/// rows travel in Projects.
+/// </summary>
 public sealed record CatalogSyncRequest(
     IReadOnlyList<ProjectSyncItem> Projects,
-    IReadOnlyList<CompanySyncItem>? Companies = null);
+    IReadOnlyList<CompanySyncItem>? Companies = null,
+    IReadOnlyList<Guid>? DeveloperCompanyIds = null);
 
 /// <summary>
 /// Companies and CompanyDataTransfers default to null when omitted, so readers must treat null as

@@ -4,7 +4,8 @@ namespace Syvania.Core.Synchronization;
 
 /// <summary>
 /// Revision is a long here and in WorkspaceAssignment but a string in WorkspaceUnitEdit, so code
-/// comparing revisions across these records cannot share one type.
+/// comparing revisions across these records cannot share one type. WorkspaceDraft's
+/// WorkspaceCompanyId is set once the draft has become a company.
 /// </summary>
 public sealed record WorkspaceDraft(
     Guid Id,
@@ -15,7 +16,8 @@ public sealed record WorkspaceDraft(
     string Email,
     string? Notes,
     string Status,
-    long Revision);
+    long Revision,
+    Guid? WorkspaceCompanyId = null);
 
 public sealed record WorkspaceAssignment(
     Guid UserAccountId,
