@@ -41,13 +41,13 @@ public partial class UpdateAvailableWindow : Window
         // At most 20 pages are fetched, which bounds the requests even if Total is wrong.
         for (var page = 1; page <= 20; page++)
         {
-            InternalReleaseNotes result;
+            InternalReleaseNotesPage result;
             try
             {
                 result = await _updateService.GetInternalReleaseNotesAsync(
                     page: page,
-                    pageSize: InternalReleaseNotes.MaximumPageSize,
-                    releaseChannel: _release.ReleaseChannel,
+                    pageSize: InternalReleaseNotesPage.MaximumPageSize,
+                    releaseChannel: _release.Channel,
                     cancellationToken: _cancellation.Token);
             }
             catch (OperationCanceledException)
@@ -72,7 +72,7 @@ public partial class UpdateAvailableWindow : Window
 
             // This stops when the pages read so far cover Total. For example, page 2 with page
             // size 50 covers 100 entries.
-            if (entries.Length == 0 || page * InternalReleaseNotes.MaximumPageSize >= result.Total)
+            if (entries.Length == 0 || page * InternalReleaseNotesPage.MaximumPageSize >= result.Total)
                 break;
         }
 

@@ -3,6 +3,7 @@ using System.IO;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
+using System.Text.Json;
 using Syvania.Shared.Updates;
 
 namespace Syvania.Client.Infrastructure;
@@ -52,7 +53,9 @@ public sealed class WindowsUpdateService : IDisposable
             var availableVersion = ParseVersion(release.Version);
             // A prerelease suffix is dropped before comparing, so "2.4.0-beta" ranks equal to
             // "2.4.0" and is not offered as newer.
-            return new WindowsUpdateCheckResult(true, availableVersion > installedVersion, release, string.Empty);
+            var isNewer = availableVersion > installedVersion;
+            await SaveStateAsync(new WindowsUpdateState(DateTimeOffset.UtcNow, isNewer ? release.Version : null), cancellationToken);
+            return new WindowsUpdateCheckResult(true, isNewer, release, string.Empty);
         }
         catch (HttpRequestException exception)
         {
@@ -69,6 +72,55 @@ public sealed class WindowsUpdateService : IDisposable
         catch (InvalidOperationException exception)
         {
             return WindowsUpdateCheckResult.Failed(exception.Message);
+        }
+    }
+
+    /// <summary>
+    /// The state of the last successful check; Empty when none was stored or the file is unreadable.
+    /// </summary>
+    public async Task<WindowsUpdateState> LoadStateAsync(CancellationToken cancellationToken = default)
+    {
+        try
+        {
+            if (!File.Exists(StatePath)) return WindowsUpdateState.Empty;
+            await using var stream = File.OpenRead(StatePath);
+            return await JsonSerializer.DeserializeAsync<WindowsUpdateState>(stream, StateJson, cancellationToken) ?? WindowsUpdateState.Empty;
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException)
+        {
+            return WindowsUpdateState.Empty;
+        }
+    }
+
+    /// <summary>
+    /// Internal release notes need the signed-in session, so they are read through the server
+    /// client rather than this service's anonymous HttpClient. Failures throw.
+    /// </summary>
+    public Task<InternalReleaseNotesPage> GetInternalReleaseNotesAsync(
+        int page,
+        int pageSize,
+        string releaseChannel,
+        CancellationToken cancellationToken = default) =>
+        _serverClient.GetInternalReleaseNotesAsync(page, Math.Clamp(pageSize, 1, InternalReleaseNotesPage.MaximumPageSize), releaseChannel, cancellationToken);
+
+    private static string StatePath => Path.Combine(ApplicationPaths.UpdatesFolder, "update-state.json");
+
+    private static readonly JsonSerializerOptions StateJson = new(JsonSerializerDefaults.Web);
+
+    /// <summary>
+    /// A state that cannot be written is not an error of the check itself, so it is only skipped.
+    /// </summary>
+    private static async Task SaveStateAsync(WindowsUpdateState state, CancellationToken cancellationToken)
+    {
+        try
+        {
+            Directory.CreateDirectory(ApplicationPaths.UpdatesFolder);
+            var temporaryPath = StatePath + ".tmp";
+            await File.WriteAllTextAsync(temporaryPath, JsonSerializer.Serialize(state, StateJson), cancellationToken);
+            File.Move(temporaryPath, StatePath, overwrite: true);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
         }
     }
 
@@ -213,4 +265,15 @@ public sealed record WindowsUpdateCheckResult(
     /// A failed result never carries a release and never reports an update as available.
     /// </summary>
     public static WindowsUpdateCheckResult Failed(string error) => new(false, false, null, error);
+}
+
+/// <summary>
+/// What the last successful update check found; AvailableVersion is null when no newer release
+/// was offered.
+/// </summary>
+public sealed record WindowsUpdateState(
+    DateTimeOffset? LastCheckedUtc,
+    string? AvailableVersion)
+{
+    public static WindowsUpdateState Empty { get; } = new(null, null);
 }
