@@ -33,7 +33,7 @@ public sealed class CatalogSynchronizationService
         CancellationToken cancellationToken = default)
     {
         // A failed or empty first download ends the run before any local data changes.
-        Progress?.Report(new SynchronizationProgress(SynchronizationStage.CheckingServer));
+        Progress?.Report(new SynchronizationProgress(SynchronizationStage.CatalogDownload));
         var initialSnapshot = await _serverClient
             .DownloadCatalogAsync(cancellationToken);
         if (!initialSnapshot.IsSuccessful || initialSnapshot.Payload is null)
@@ -41,7 +41,7 @@ public sealed class CatalogSynchronizationService
             return CatalogSynchronizationResult.Failed(initialSnapshot.Detail);
         }
 
-        Progress?.Report(new SynchronizationProgress(SynchronizationStage.ReceivingCompanies));
+        Progress?.Report(new SynchronizationProgress(SynchronizationStage.Companies));
         await ApplyCompaniesAsync(
             initialSnapshot.Payload.Companies,
             cancellationToken);
@@ -71,18 +71,18 @@ public sealed class CatalogSynchronizationService
         // The company's stored type is combined with the session role, and this result decides
         // both the upload and the developer grants that are requested.
         var effectiveType = CompanyRolePolicy.EffectiveType(signedInCompany.Type, AppSession.Role);
-        // Administrators never push, even when the company is a developer. Only an effective
-        // Developer or Both type uploads, and brokerages download only.
-        if (AppSession.Role != Syvania.Core.Enums.UserRole.Administrator &&
-            effectiveType is Core.Enums.CompanyType.Developer or Core.Enums.CompanyType.Both)
+        // Platform administrators never push, even when the company is a developer. Only an effective
+        // Developer or DeveloperAndBrokerage type uploads, and brokerages download only.
+        if (AppSession.Role != Syvania.Core.Enums.UserRole.PlatformAdministrator &&
+            effectiveType is Core.Enums.CompanyType.Developer or Core.Enums.CompanyType.DeveloperAndBrokerage)
         {
-            Progress?.Report(new SynchronizationProgress(SynchronizationStage.PreparingUpload));
+            Progress?.Report(new SynchronizationProgress(SynchronizationStage.CatalogPrepareUpload));
             var upload = await CreateUploadAsync(
                 signedInCompanyId,
                 effectiveType,
                 cancellationToken);
 
-            Progress?.Report(new SynchronizationProgress(SynchronizationStage.PushingRecords));
+            Progress?.Report(new SynchronizationProgress(SynchronizationStage.CatalogUpload));
             var pushResult = await _serverClient.PushCatalogAsync(upload, cancellationToken);
             // A rejected push stops the run. Company data from the first snapshot stays saved, but
             // no catalog records are applied.
@@ -98,7 +98,7 @@ public sealed class CatalogSynchronizationService
 
         if (pushedCatalog)
         {
-            Progress?.Report(new SynchronizationProgress(SynchronizationStage.CheckingServer));
+            Progress?.Report(new SynchronizationProgress(SynchronizationStage.CatalogDownload));
         }
         // Without a push, the first snapshot is reused, so the server is read only once. After a
         // push, the catalog is fetched again so locally applied records include what the server
@@ -121,7 +121,8 @@ public sealed class CatalogSynchronizationService
         }
 
         var receivedProjects = downloadResult.Payload.Projects.Count;
-        Progress?.Report(new SynchronizationProgress(SynchronizationStage.ApplyingServerRecords));
+        var receivedUnits = downloadResult.Payload.Projects.Sum(project => project.Units.Count);
+        Progress?.Report(new SynchronizationProgress(SynchronizationStage.CatalogSave));
         var applied = await ApplyDownloadAsync(
             downloadResult.Payload.Projects,
             signedInCompanyId,
@@ -130,15 +131,15 @@ public sealed class CatalogSynchronizationService
             retryAfterConcurrencyConflict: true);
 
         Progress?.Report(new SynchronizationProgress(
-            SynchronizationStage.Completed,
+            SynchronizationStage.CatalogReady,
             applied,
             null,
-            SynchronizationProgressUnit.Records));
+            SynchronizationProgressUnit.Projects));
         return CatalogSynchronizationResult.Succeeded(
             uploadedProjects,
             uploadedUnits,
             receivedProjects,
-            applied,
+            receivedUnits,
             downloadResult.Payload.ServerTimeUtc);
     }
 
@@ -193,7 +194,7 @@ public sealed class CatalogSynchronizationService
         // carries those broker access rows, and the developers' project/unit
         // edit grants arrive so the partner's shared units stay editable.
         var developerCompanyIds =
-            companyType == Core.Enums.CompanyType.Both
+            companyType == Core.Enums.CompanyType.DeveloperAndBrokerage
                 ? await _serverClient.GetDeveloperCompanyIdsAsync(cancellationToken)
                 : Array.Empty<Guid>();
 
@@ -231,7 +232,7 @@ public sealed class CatalogSynchronizationService
         // whose conflict is not yet resolved cannot be re-broadcast.
         var unresolvedConflictUnitIds = unitIds.Length == 0
             ? new HashSet<Guid>()
-            : await _database.OwnershipConflictReviews
+            : await _database.OwnershipConflicts
                 .AsNoTracking()
                 .Where(r => r.ResolvedAtUtc == null &&
                             unitIds.Contains(r.PropertyUnitId))
@@ -243,7 +244,7 @@ public sealed class CatalogSynchronizationService
                 project,
                 accesses.Where(access => access.RealEstateProjectId == project.Id),
                 unresolvedConflictUnitIds)).ToArray(),
-            developerCompanyIds.ToArray());
+            DeveloperCompanyIds: developerCompanyIds.ToArray());
     }
 
     private async Task<int> ApplyDownloadAsync(
@@ -274,7 +275,7 @@ public sealed class CatalogSynchronizationService
         // server supplies.
         var unresolvedConflictUnitIds = incomingUnitIds.Count == 0
             ? new HashSet<Guid>() :
-            await _database.OwnershipConflictReviews
+            await _database.OwnershipConflicts
                 .AsNoTracking()
                 .Where(r =>
                     r.ResolvedAtUtc == null &&
@@ -344,7 +345,7 @@ public sealed class CatalogSynchronizationService
                         }
                     }
 
-                    var retainedAccessIds = source.BrokerAccess
+                    var retainedAccessIds = source.BrokerAccesses
                         .Select(access => access.Id)
                         .ToHashSet();
                     // Stale grants are taken out of the shared list as well as deleted. Otherwise
@@ -360,7 +361,7 @@ public sealed class CatalogSynchronizationService
                         existingAccesses.Remove(staleAccess);
                     }
 
-                    foreach (var accessItem in source.BrokerAccess)
+                    foreach (var accessItem in source.BrokerAccesses)
                     {
                         var access = existingAccesses.FirstOrDefault(existing =>
                             existing.Id == accessItem.Id);
@@ -395,8 +396,8 @@ public sealed class CatalogSynchronizationService
                 retryAfterConcurrencyConflict: false);
         }
 
-        // This counts incoming projects, not saved rows or pages. An empty payload yields 0, and
-        // the result stores this figure as ApplyBatchCount.
+        // This counts incoming projects, not saved rows or pages. An empty payload yields 0; the
+        // figure is reported as progress only.
         return incomingProjects.Count;
     }
 
@@ -667,6 +668,8 @@ public sealed class CatalogSynchronizationService
     }
 }
 
+// Older copy of the result type; the one in the build is the record in CatalogSynchronizationResult.cs.
+#if false
 /// <summary>
 /// Failed results carry only Detail, with every count left at zero and no server time. Succeeded
 /// results leave Detail null.
@@ -712,3 +715,4 @@ public sealed class CatalogSynchronizationResult
         Detail = detail
     };
 }
+#endif

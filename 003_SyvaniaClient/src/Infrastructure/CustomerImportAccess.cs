@@ -6,8 +6,8 @@ namespace Syvania.Client.Infrastructure;
 public static class CustomerImportAccess
 {
     /// <summary>
-    /// True only for an owner or company admin acting for their own signed-in company under a
-    /// current licence that includes customer management.
+    /// True only for a developer or brokerage administrator acting for their own signed-in company
+    /// under a current licence that includes customer management.
     /// </summary>
     public static bool CanImport(Guid companyId, UserRole role)
     {
@@ -18,10 +18,10 @@ public static class CustomerImportAccess
             && companyId != Guid.Empty
             && companyId == AppSession.CompanyId
             && role == AppSession.Role
-            && role is UserRole.Owner or UserRole.CompanyAdmin;
+            && role is UserRole.DeveloperAdministrator or UserRole.BrokerageAdministrator;
         enabled = enabled && license is not null && license.IncludesCustomerManagement
             && license.MaximumUsers > 0 && license.CompanyId == companyId
-            && license.Status is LicenseStatus.Active or LicenseStatus.Trial or LicenseStatus.DueForRenewal;
+            && license.Status is LicenseStatus.Active or LicenseStatus.Trial or LicenseStatus.GracePeriod;
         // The licence must already have started; an open end date counts as unlimited.
         return enabled && license!.StartsAtUtc <= now && (license.EndsAtUtc is null || license.EndsAtUtc > now);
     }

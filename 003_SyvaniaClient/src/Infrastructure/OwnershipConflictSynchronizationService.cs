@@ -27,13 +27,13 @@ internal static class OwnershipConflictSynchronizationService
         SyvaniaServerClient serverClient,
         CancellationToken cancellationToken = default)
     {
-        var showAll = Client.Security.AppSession.Role is Core.Enums.UserRole.Administrator or Core.Enums.UserRole.SyvaniaEmployee;
+        var showAll = Client.Security.AppSession.Role is Core.Enums.UserRole.PlatformAdministrator or Core.Enums.UserRole.PlatformEmployee;
         var companyId = Client.Security.AppSession.CompanyId;
         var conflicts = await database.OwnershipConflicts
             .AsNoTracking()
             .Include(i => i.PropertyUnit)
             .ThenInclude(i => i.RealEstateProject)
-            .Where(i => i.Status == OwnershipConflictStatus.Open || i.Status == OwnershipConflictStatus.AcceptedByOwnerReview)
+            .Where(i => i.Status == OwnershipConflictStatus.Open || i.Status == OwnershipConflictStatus.InReview)
             .Where(i => showAll || (companyId != Guid.Empty && i.ReportedByCompanyId == companyId))
             .OrderBy(i => i.DetectedAtUtc)
             .ToListAsync(cancellationToken);
@@ -76,7 +76,7 @@ internal static class OwnershipConflictSynchronizationService
                         // locally while the upload ran, so a server answer never reopens a closed
                         // dispute.
                         var updated = await database.OwnershipConflicts
-                            .Where(i => i.Id == conflict.Id && (i.Status == OwnershipConflictStatus.Open || i.Status == OwnershipConflictStatus.AcceptedByOwnerReview))
+                            .Where(i => i.Id == conflict.Id && (i.Status == OwnershipConflictStatus.Open || i.Status == OwnershipConflictStatus.InReview))
                             .ExecuteUpdateAsync(update => update.SetProperty(i => i.Status, status), cancellationToken);
                         // ExecuteUpdateAsync bypasses the change tracker; a tracked copy of the
                         // same dispute would otherwise keep the old status and write it back on
@@ -95,18 +95,18 @@ internal static class OwnershipConflictSynchronizationService
                     }
                     // Documents are only uploaded while the server still treats the dispute as
                     // open or under owner review.
-                    if (status is OwnershipConflictStatus.Open or OwnershipConflictStatus.AcceptedByOwnerReview)
+                    if (status is OwnershipConflictStatus.Open or OwnershipConflictStatus.InReview)
                     {
                         var documents = await database.OwnershipConflictDocuments
                             .AsNoTracking()
                             .Where(d => d.OwnershipConflictId == conflict.Id)
                             .Select(d => new { d.Id, d.StoredFilePath, d.OriginalFileName })
                             .ToListAsync(cancellationToken);
-                        if (conflict.SourceType == OwnershipSourceType.ResaleOffer)
+                        if (conflict.SourceType == OwnershipSourceType.Resale)
                         {
                             documents.AddRange(await database.ResaleOfferFiles
                                 .AsNoTracking()
-                                .Where(f => f.PropertyResaleOfferId == conflict.SourceEntityId && f.Category == ResaleOfferFileCategory.SupportDocument)
+                                .Where(f => f.PropertyResaleOfferId == conflict.SourceEntityId && f.Category == PropertyFileCategory.OwnershipProof)
                                 .Select(f => new { f.Id, f.StoredFilePath, f.OriginalFileName })
                                 .ToListAsync(cancellationToken));
                         }

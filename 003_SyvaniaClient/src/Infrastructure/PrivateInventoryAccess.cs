@@ -12,15 +12,15 @@ public static class PrivateInventoryAccess
         // Read once so the start and end checks compare against the same instant.
         var now=DateTime.UtcNow;
         // Company and role must both match the session, so a role the session doesn't hold is
-        // refused. Offline-mode licenses also pass, and a null end date means no expiry.
+        // refused. Grace-period and trial licences also pass, and a null end date means no expiry.
         return AppSession.HasCurrentAccess
             && AppSession.UserId != Guid.Empty
             && company != Guid.Empty
             && company == AppSession.CompanyId
             && role == AppSession.Role
-            && role is UserRole.Administrator or UserRole.Auditor
+            && role is UserRole.BrokerageAdministrator or UserRole.ReadOnly
             && license is { MaximumUsers:>0 } && license.CompanyId == company
-            && license.Status is LicenseStatus.Active or LicenseStatus.GracePeriod or LicenseStatus.OfflineMode
+            && license.Status is LicenseStatus.Active or LicenseStatus.GracePeriod or LicenseStatus.Trial
             && license.StartsAtUtc <= now
             && (license.EndsAtUtc is null || license.EndsAtUtc > now);
     }
@@ -28,5 +28,5 @@ public static class PrivateInventoryAccess
     /// <summary>
     /// Writing still requires every read condition.
     /// </summary>
-    public static bool CanWrite(Guid company, UserRole role) => role is UserRole.Administrator && CanRead(company, role);
+    public static bool CanWrite(Guid company, UserRole role) => role is UserRole.BrokerageAdministrator && CanRead(company, role);
 }

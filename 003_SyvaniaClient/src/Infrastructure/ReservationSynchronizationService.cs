@@ -99,14 +99,14 @@ public sealed class ReservationSynchronizationService
             .Where(company => company.Id == companyId)
             .Select(company => (CompanyType?)company.Type)
             .SingleOrDefaultAsync(cancellationToken);
-        // Pattern precedence makes this read as Role is (CompanyMaster or SubAgent), not as an or
-        // with the company check.
-        var sourceCompanyCanSend = companyType is CompanyType.Realtor or CompanyType.Agent
-            && AppSession.Role is UserRole.CompanyMaster or UserRole.SubAgent;
-        var recipientCompanyCanSend = companyType is CompanyType.Buyer or CompanyType.Tenant
-            && AppSession.Role == UserRole.CompanyMaster;
-        var ownerCompanyCanSend = companyType == CompanyType.Owner
-            && AppSession.Role is UserRole.Owner or UserRole.SyvaniaAdministrator;
+        // Pattern precedence makes this read as Role is (DeveloperAdministrator or
+        // DeveloperEmployee), not as an or with the company check.
+        var sourceCompanyCanSend = companyType is CompanyType.Developer or CompanyType.DeveloperAndBrokerage
+            && AppSession.Role is UserRole.DeveloperAdministrator or UserRole.DeveloperEmployee;
+        var recipientCompanyCanSend = companyType is CompanyType.Brokerage or CompanyType.DeveloperAndBrokerage
+            && AppSession.Role == UserRole.BrokerageAdministrator;
+        var ownerCompanyCanSend = companyType == CompanyType.PlatformOperator
+            && AppSession.Role is UserRole.SuperAdministrator or UserRole.PlatformAdministrator;
         // Companies and roles outside these three cases have nothing to send and count as a
         // successful run with zero items.
         if (!sourceCompanyCanSend && !recipientCompanyCanSend && !ownerCompanyCanSend)
@@ -119,7 +119,7 @@ public sealed class ReservationSynchronizationService
             .Include(item => item.History)
             .Include(item => item.PropertyUnit)
             .ThenInclude(unit => unit.RealEstateProject)
-            .Where(item => item.Status == ReservationStatus.Sold
+            .Where(item => item.Status == ReservationStatus.Completed
                 && !item.History.Any(history => history.EventCode == ServerRecordMissingEvent));
         // An owner company takes precedence: its filter below replaces the source and recipient
         // filters.
@@ -423,7 +423,7 @@ public sealed class ReservationSynchronizationService
                     {
                         Id = historyItem.Id,
                         PropertyReservationId = reservation.Id,
-                        ChangedByUserAccountId = historyItem.ChangedBy?.Id,
+                        ChangedByUserAccountId = historyItem.ChangedByUserAccountId,
                         EventCode = historyItem.EventCode,
                         OccurredAtUtc = historyItem.OccurredAtUtc,
                         Details = historyItem.Details,

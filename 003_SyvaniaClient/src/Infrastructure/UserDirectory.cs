@@ -15,14 +15,15 @@ internal static class UserDirectory
     {Id = row.Id, CompanyId = row.CompanyId, DisplayName = row.DisplayName, Email = row.Email, Role = row.Role, IsActive = row.IsActive, MustSetPassword = row.MustSetPassword, EmailConfirmed = row.EmailConfirmed};
 
     /// <summary>
-    /// Directors and Assistants see every account in every company; Supervisors and Managers see
-    /// only their own company, limited to the listed roles; every other role sees none.
+    /// Super and platform administrators see every account in every company; developer and
+    /// brokerage administrators see only their own company, limited to the listed roles; every
+    /// other role sees none.
     /// </summary>
     public static bool Visible(Syvania.Core.Entities.UserAccount user, Guid companyId, UserRole role) => role switch
     {
-        UserRole.Director or UserRole.Assistant => true,
-        UserRole.Supervisor when user.CompanyId == companyId && user.Role is UserRole.Supervisor or UserRole.Employee or UserRole.MarketingEmployee => true,
-        UserRole.Manager when user.CompanyId == companyId && user.Role is UserRole.Manager or UserRole.MarketingManager or UserRole.MarketingEmployee => true,
+        UserRole.SuperAdministrator or UserRole.PlatformAdministrator => true,
+        UserRole.DeveloperAdministrator when user.CompanyId == companyId && user.Role is UserRole.DeveloperAdministrator or UserRole.DeveloperEmployee or UserRole.ReadOnly => true,
+        UserRole.BrokerageAdministrator when user.CompanyId == companyId && user.Role is UserRole.BrokerageAdministrator or UserRole.Agent or UserRole.ReadOnly => true,
         _ => false
     };
 
