@@ -53,13 +53,13 @@ public partial class MainWindow : Window
         // Administrators get only global company and user counts and skip all project, reservation
         // and task loading; demo environments are excluded from every count except the trial
         // count.
-        if (_currentRole == UserRole.SystemAdministrator || _currentRole == UserRole.ImpersonatingSystemAdministrator)
+        if (_currentRole == UserRole.PlatformAdministrator || _currentRole == UserRole.SuperAdministrator)
         {
             // These admin queries do not recheck the version, so an overlapping refresh may still
             // write them.
-            AdminCompaniesCountText.Text = (await _database.Companies.AsNoTracking().CountAsync(company => company.Type != CompanyType.SystemAdministration && !company.IsDemoEnvironment && company.IsActive)).ToString();
-            AdminDevelopersCountText.Text = (await _database.Companies.AsNoTracking().CountAsync(company => (company.Type == CompanyType.Developer || company.Type == CompanyType.DeveloperBrokerage) && !company.IsDemoEnvironment && company.IsActive)).ToString();
-            AdminBrokeragesCountText.Text = (await _database.Companies.AsNoTracking().CountAsync(company => (company.Type == CompanyType.Brokerage || company.Type == CompanyType.DeveloperBrokerage) && !company.IsDemoEnvironment && company.IsActive)).ToString();
+            AdminCompaniesCountText.Text = (await _database.Companies.AsNoTracking().CountAsync(company => company.Type != CompanyType.PlatformOperator && !company.IsDemoEnvironment && company.IsActive)).ToString();
+            AdminDevelopersCountText.Text = (await _database.Companies.AsNoTracking().CountAsync(company => (company.Type == CompanyType.Developer || company.Type == CompanyType.DeveloperAndBrokerage) && !company.IsDemoEnvironment && company.IsActive)).ToString();
+            AdminBrokeragesCountText.Text = (await _database.Companies.AsNoTracking().CountAsync(company => (company.Type == CompanyType.Brokerage || company.Type == CompanyType.DeveloperAndBrokerage) && !company.IsDemoEnvironment && company.IsActive)).ToString();
             AdminTrialAccessCountText.Text = (await _database.Companies.AsNoTracking().CountAsync(company => company.IsDemoEnvironment)).ToString();
             AdminUsersCountText.Text = (await _database.UserAccounts.AsNoTracking().CountAsync(user => user.Company != null && !user.Company.IsDemoEnvironment)).ToString();
             return;
@@ -67,9 +67,9 @@ public partial class MainWindow : Window
 
         IQueryable<RealEstateProject> countable = _database.RealEstateProjects.AsNoTracking()
             .Include(project => project.PropertyUnits);
-        if (dashboardRole == UserRole.Developer || dashboardRole == UserRole.SalesEmployee || dashboardRole == UserRole.CompanyAdministrator && dashboardCompanyType == CompanyType.Developer)
+        if (dashboardRole == UserRole.DeveloperAdministrator || dashboardRole == UserRole.DeveloperEmployee || dashboardRole == UserRole.ReadOnly && dashboardCompanyType == CompanyType.Developer)
             countable = countable.Where(project => project.OwnerCompanyId == dashboardCompanyId);
-        else if (dashboardRole == UserRole.Broker || dashboardRole == UserRole.BrokerageEmployee || dashboardRole == UserRole.CompanyAdministrator && dashboardCompanyType == CompanyType.Brokerage)
+        else if (dashboardRole == UserRole.BrokerageAdministrator || dashboardRole == UserRole.Agent || dashboardRole == UserRole.ReadOnly && dashboardCompanyType == CompanyType.Brokerage)
             countable = countable.Where(project =>
                 project.OwnerCompanyId == dashboardCompanyId ||
                 project.IsVisibleToAllBrokerages ||
@@ -100,7 +100,7 @@ public partial class MainWindow : Window
         // the cached buckets belong to.
         _dashboardDataScope = dashboardScope;
         _dashboardInventory = DashboardInventory.FromVisibleProjects(projects, blockedProjectIds);
-        ActiveProjectsCountText.Text = projects.Count(project => project.Status != ProjectStatus.Rejected && project.Status != ProjectStatus.Archived).ToString();
+        ActiveProjectsCountText.Text = projects.Count(project => project.Status != ProjectStatus.Cancelled).ToString();
         var projectsUnderConstruction = projects.Count(project => project.Status == ProjectStatus.UnderConstruction);
         ProjectsUnderConstructionText.Text = $"{projectsUnderConstruction} {(projectsUnderConstruction == 1 ? "Projekt" : "Projekte")} im Bau";
         var units = projects.SelectMany(project => project.PropertyUnits).ToList();
@@ -119,7 +119,7 @@ public partial class MainWindow : Window
 
         // Customer requests are counted only for brokers and brokerage employees; every other role
         // shows zero without querying.
-        var unreadRequests = dashboardRole == UserRole.Broker || dashboardRole == UserRole.BrokerageEmployee
+        var unreadRequests = dashboardRole == UserRole.BrokerageAdministrator || dashboardRole == UserRole.Agent
             ? await _database.CustomerProfiles.AsNoTracking().CountAsync(customer => customer.CompanyId == dashboardCompanyId && customer.IsActive)
             : 0;
         if (dashboardVersion != _dashboardLoadVersion || dashboardScope != DashboardScope)
@@ -130,10 +130,10 @@ public partial class MainWindow : Window
         // A reservation counts as open only while unexpired and either active or awaiting manual
         // approval.
         var reservationsQuery = _database.PropertyReservations.AsNoTracking()
-            .Where(reservation => reservation.ExpiresAtUtc > DateTime.UtcNow && (reservation.Status == ReservationStatus.Active || reservation.Status == ReservationStatus.PendingManualApproval));
-        if (dashboardRole == UserRole.Broker || dashboardRole == UserRole.BrokerageEmployee || dashboardRole == UserRole.CompanyAdministrator && dashboardCompanyType == CompanyType.Brokerage)
+            .Where(reservation => reservation.ExpiresAtUtc > DateTime.UtcNow && (reservation.Status == ReservationStatus.Confirmed || reservation.Status == ReservationStatus.Requested));
+        if (dashboardRole == UserRole.BrokerageAdministrator || dashboardRole == UserRole.Agent || dashboardRole == UserRole.ReadOnly && dashboardCompanyType == CompanyType.Brokerage)
             reservationsQuery = reservationsQuery.Where(reservation => reservation.BrokerageCompanyId == dashboardCompanyId);
-        else if (dashboardRole == UserRole.Developer || dashboardRole == UserRole.SalesEmployee || dashboardRole == UserRole.CompanyAdministrator && dashboardCompanyType == CompanyType.Developer)
+        else if (dashboardRole == UserRole.DeveloperAdministrator || dashboardRole == UserRole.DeveloperEmployee || dashboardRole == UserRole.ReadOnly && dashboardCompanyType == CompanyType.Developer)
             reservationsQuery = reservationsQuery.Where(reservation => reservation.PropertyUnit != null && reservation.PropertyUnit.RealEstateProject != null && reservation.PropertyUnit.RealEstateProject.OwnerCompanyId == dashboardCompanyId);
         var reservationCount = await reservationsQuery.CountAsync();
         if (dashboardVersion != _dashboardLoadVersion || dashboardScope != DashboardScope)

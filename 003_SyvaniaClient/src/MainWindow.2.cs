@@ -99,13 +99,18 @@ public partial class MainWindow : Window
 
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
+        // Kept out of the build: these lines use types, elements and texts of another version of this
+        // window that nothing here declares (see README, "Left out of the build").
+#if false
         VersionText.Text = WorkspaceText.Get("version", _languageCode).Replace("{version}", AppVersion.Current);
         _languageCode = ClientLocalizationCatalog.Normalize(CurrentLanguageCode);
         VisibilityText.Text = PlatformWorkspacePolicy.IsGate(AppSession.Role) ? WorkspaceText.Get("gateVisibility", _languageCode)
             : PlatformWorkspacePolicy.IsSupport(AppSession.Role) ? WorkspaceText.Get("supportVisibility", _languageCode)
             : WorkspaceText.Get("companyVisibility", _languageCode);
+#endif
         _currentCompanyId = AppSession.CompanyId;
         _currentRole = AppSession.Role;
+#if false
         _updateState = AutomaticWindowsUpdateChecksEnabled
             ? await _updateService.LoadStateAsync(CancellationToken.None)
             : WindowsUpdateState.Empty with { LastCheckedUtc = DateTimeOffset.UtcNow };
@@ -124,9 +129,10 @@ public partial class MainWindow : Window
         _catalogChangesBaseline = PrivateInventory.Convert(initialComparison);
 
         UpdateWindowsUpdatePresentation();
+#endif
         RefreshWidgets();
         UpdateCatalogSynchronizationPresentation();
-        ApplyLocalization();
+        ApplyLanguage(CurrentLanguageCode, CurrentLanguageCode is "ar" or "ar-EG", persistPreference: false);
         // Setting this to now makes the first session refresh also load the company branding,
         // instead of waiting five minutes.
         _nextBrandingRefresh = DateTimeOffset.UtcNow;
@@ -270,7 +276,7 @@ public partial class MainWindow : Window
         // For Desk and AreaAdmin, a catalog entity counts as a catalog change only when it belongs
         // to the private inventory. Their other catalog edits are recorded as local-only business
         // changes instead.
-        if (_currentRole is UserRole.Desk or UserRole.AreaAdmin)
+        if (_currentRole is UserRole.BrokerageAdministrator or UserRole.Agent)
         {
             foreach (var entity in changedEntries.Where(IsCatalogSynchronizationEntity))
             {

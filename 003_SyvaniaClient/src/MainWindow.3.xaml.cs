@@ -131,13 +131,13 @@ public partial class MainWindow
                 return false;
             }
             _synchronizationProgress.CatalogLoaded(result.DownloadedProjects, result.DownloadedUnits, _synchronizationProgressClock.Elapsed);
-            ReportSynchronizationStage(SynchronizationStage.Media);
+            ReportSynchronizationStage(SynchronizationStage.CatalogMediaUpload);
             await using var mediaDatabase = new ImmobilienDbContext(_synchronizationDatabaseOptions);
             var mediaSynchronizationService = new CatalogMediaSynchronizationService(
                 mediaDatabase, _serverClient) { Progress = _synchronizationProgressSink };
             var mediaSynchronization = await mediaSynchronizationService.UploadAsync(
                 AppSession.CompanyId,
-                AppSession.Role is UserRole.RootAdmin or UserRole.TestUser ? CompanyType.Developer : _currentCompanyType,
+                AppSession.Role is UserRole.PlatformAdministrator or UserRole.SuperAdministrator ? CompanyType.Developer : _currentCompanyType,
                 AppSession.Role);
             // Empty summaries stand in for stages that are skipped. This assumes a zero summary
             // with a null error reports success, so a skipped stage never marks the run as
@@ -152,12 +152,12 @@ public partial class MainWindow
                 && await _database.Companies.AsNoTracking()
                     .AnyAsync(c => c.Id == AppSession.CompanyId && !c.IsDemoEnvironment))
             {
-                ReportSynchronizationStage(SynchronizationStage.PrivateInventory);
+                ReportSynchronizationStage(SynchronizationStage.PrivateDownload);
                 privateInventoryResult = await CreatePrivateInventoryService(_synchronizationProgressSink)
                     .SynchronizeAsync();
             }
             if (_includesCustomerManagement
-                && AppSession.Role is UserRole.Admin or UserRole.Sales)
+                && AppSession.Role is UserRole.BrokerageAdministrator or UserRole.Agent)
             {
                 ReportSynchronizationStage(SynchronizationStage.Customers);
                 customerResult = await new CustomerSynchronizationService(
@@ -173,7 +173,7 @@ public partial class MainWindow
             await using var reservationDatabase = new ImmobilienDbContext(_synchronizationDatabaseOptions);
             var reservationSynchronizationService = new ReservationSynchronizationService(reservationDatabase, _serverClient);
             var reservationResult = await reservationSynchronizationService.SynchronizeAsync(AppSession.CompanyId);
-            ReportSynchronizationStage(SynchronizationStage.Ownerships);
+            ReportSynchronizationStage(SynchronizationStage.Ownership);
             await using var ownershipDatabase = new ImmobilienDbContext(_synchronizationDatabaseOptions);
             var ownershipSynchronization = await OwnershipConflictSynchronizationService.SynchronizeAsync(
                 ownershipDatabase, _serverClient);
@@ -222,19 +222,19 @@ public partial class MainWindow
                 ? DateTimeOffset.UtcNow + FailedSynchronizationRetryInterval : null;
             // Only confirmed uploads may clear the local media queue. Never
             // clear the queue or hide its warning when a media item failed.
-            if (_currentCompanyType is CompanyType.Developer or CompanyType.Agency && mediaSynchronization.IsSuccessful)
+            if (_currentCompanyType is CompanyType.Developer or CompanyType.Brokerage && mediaSynchronization.IsSuccessful)
                 _catalogHasPendingLocalChanges = false;
             // Precedence again: this reads as Role is (Admin or Sales) and private stock
             // succeeded. Either branch alone can clear the pending flag, so an Admin or Sales user
             // in a developer company with failed media still gets the flag cleared here if private
             // stock succeeded.
-            if (_currentRole is UserRole.Admin or UserRole.Sales && privateInventoryResult.IsSuccessful)
+            if (_currentRole is UserRole.BrokerageAdministrator or UserRole.Agent && privateInventoryResult.IsSuccessful)
                 _catalogHasPendingLocalChanges = false;
             // Synchronization wrote through separate contexts. Clearing the tracker stops the
             // dashboard reload from showing stale tracked entities.
             _database.ChangeTracker.Clear();
-            ReportSynchronizationStage(SynchronizationStage.Refresh);
-            await LoadDashboardAsync();
+            ReportSynchronizationStage(SynchronizationStage.Dashboard);
+            await RefreshDashboardAsync();
             ReportSynchronizationStage(SynchronizationStage.Notifications);
             await ShowReservationDecisionNotificationsAsync();
             // Rejected offline reservations are shown even when showResult is false, because the

@@ -640,7 +640,7 @@ public partial class MainWindow : Window
                     this, _database, _currentCompanyId, _currentRole, _licenseAllowsChanges, entityId);
                 // The dashboard is reloaded after the record window closes, since it may have
                 // changed data.
-                await LoadDashboardAsync();
+                await RefreshDashboardAsync();
                 return;
             }
 
@@ -648,7 +648,7 @@ public partial class MainWindow : Window
             {
                 await ProjectOverviewWindow.OpenAsync(
                     this, _database, _currentCompanyId, _currentRole, _licenseAllowsChanges, entityId, false);
-                await LoadDashboardAsync();
+                await RefreshDashboardAsync();
                 return;
             }
         }

@@ -57,12 +57,12 @@ public partial class MainWindow : Window
 
         // The dashboard is reloaded after the dialog closes because the dialog may have changed
         // the data it summarizes.
-        await LoadDashboardAsync();
+        await RefreshDashboardAsync();
     }
 
     private async void OpenEmployees_Click(object sender, RoutedEventArgs e)
     {
-        if (_currentCompanyType != CompanyType.Brokerage || _currentRole != UserRole.CompanyAdministrator)
+        if (_currentCompanyType != CompanyType.Brokerage || _currentRole != UserRole.BrokerageAdministrator)
         {
             MessageBox.Show(UiTranslator.Text("Die Mitarbeiterverwaltung steht nur Maklerbüro-Administratoren zur Verfügung."), UiTranslator.Text("Keine Berechtigung"), MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
@@ -73,14 +73,14 @@ public partial class MainWindow : Window
             Owner = this
         }.ShowDialog();
 
-        await LoadDashboardAsync();
+        await RefreshDashboardAsync();
     }
 
     private void OpenAuditLog_Click(object sender, RoutedEventArgs e)
     {
         // Every administrator role, including company administrators, may open the audit log. The
         // window receives the company and role so it can limit what it shows.
-        if (_currentRole is not UserRole.PlatformAdministrator and not UserRole.SuperAdministrator and not UserRole.DeveloperAdministrator and not UserRole.CompanyAdministrator)
+        if (_currentRole is not UserRole.PlatformAdministrator and not UserRole.SuperAdministrator and not UserRole.DeveloperAdministrator and not UserRole.BrokerageAdministrator)
         {
             MessageBox.Show(UiTranslator.Text("Für das Änderungsprotokoll ist eine Administratorrolle erforderlich."), UiTranslator.Text("Keine Berechtigung"), MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
@@ -127,7 +127,7 @@ public partial class MainWindow : Window
             return;
 
         new TrialAccessesWindow(_database) { Owner = this }.ShowDialog();
-        await LoadDashboardAsync();
+        await RefreshDashboardAsync();
     }
 
     private void OpenLicenses_Click(object sender, RoutedEventArgs e)
@@ -145,8 +145,8 @@ public partial class MainWindow : Window
 
         // null as the project argument creates a new project. The dashboard reloads only when the
         // dialog returns true.
-        if (new ProjectEditWindow(_database, _currentCompanyId, null, _currentRole == UserRole.CompanyAdministrator) { Owner = this }.ShowDialog() == true)
-            await LoadDashboardAsync();
+        if (new ProjectEditWindow(_database, _currentCompanyId, null, _currentRole == UserRole.BrokerageAdministrator) { Owner = this }.ShowDialog() == true)
+            await RefreshDashboardAsync();
     }
 
     private async void OpenProperties_Click(object sender, RoutedEventArgs e)
@@ -162,14 +162,14 @@ public partial class MainWindow : Window
         new PropertiesWindow(_database, _currentCompanyId, _currentRole, _licenseAllowsChanges, _includesForeignCurrencyPrices,
             _includesAdvancedSearch, _serverClient)
         { Owner = this }.ShowDialog();
-        await LoadDashboardAsync();
+        await RefreshDashboardAsync();
     }
 
     private void OpenResaleOffers_Click(object sender, RoutedEventArgs e)
     {
         // Resale offers need both a brokerage company and a brokerage role. A developer company
         // fails this check even when viewed by an administrator.
-        if (_currentCompanyType != CompanyType.Brokerage || _currentRole is not (UserRole.CompanyAdministrator or UserRole.Agent))
+        if (_currentCompanyType != CompanyType.Brokerage || _currentRole is not (UserRole.BrokerageAdministrator or UserRole.Agent))
         {
             MessageBox.Show(UiTranslator.Text("Weiterverkäufe stehen nur Maklerbüros zur Verfügung."), UiTranslator.Text("Keine Berechtigung"), MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
@@ -202,7 +202,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        if (_currentRole is not (UserRole.CompanyAdministrator or UserRole.Agent))
+        if (_currentRole is not (UserRole.BrokerageAdministrator or UserRole.Agent))
         {
             MessageBox.Show("Die Kundenverwaltung steht ausschließlich Maklerbüros zur Verfügung.", "Keine Berechtigung", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
@@ -214,8 +214,8 @@ public partial class MainWindow : Window
         new CustomersWindow(_database, _currentCompanyId, _currentRole, _serverClient, owner => new TaskCenterWindow(_synchronizationDatabaseOptions, _currentCompanyId, _currentRole, _currentCompanyType, _serverClient) { Owner = owner }.ShowDialog(), owner => new ReservationsWindow(_database, _currentCompanyId, _currentRole, _serverClient, _licenseAllowsChanges, _currentCompanyType) { Owner = owner }.ShowDialog()) { Owner = this }.ShowDialog();
         // A catalog synchronization runs after the customers window closes and before the
         // dashboard reloads, so the counts include synchronized data.
-        await TryAutomaticCatalogSynchronizationAsync(showCompletedStatus: true);
-        await LoadDashboardAsync();
+        await TryAutomaticCatalogSynchronizationAsync(force: true);
+        await RefreshDashboardAsync();
     }
 
     private async void OpenReservations_Click(object sender, RoutedEventArgs e)
@@ -225,7 +225,7 @@ public partial class MainWindow : Window
         if (_currentRole is UserRole.PlatformAdministrator or UserRole.SuperAdministrator)
         {
             new OwnershipConflictsWindow(_database, _serverClient) { Owner = this }.ShowDialog();
-            await LoadDashboardAsync();
+            await RefreshDashboardAsync();
             return;
         }
 
@@ -233,13 +233,13 @@ public partial class MainWindow : Window
         {
             Owner = this
         }.ShowDialog();
-        await LoadDashboardAsync();
+        await RefreshDashboardAsync();
     }
 
     private async void OpenTasks_Click(object sender, RoutedEventArgs e)
     {
         new TaskCenterWindow(_synchronizationDatabaseOptions, _currentCompanyId, _currentRole, _currentCompanyType, _serverClient) { Owner = this }.ShowDialog();
-        await LoadDashboardAsync();
+        await RefreshDashboardAsync();
     }
 
     /// <summary>
@@ -254,7 +254,7 @@ public partial class MainWindow : Window
             return;
 
         if (new PropertyEditWindow(_database, _currentCompanyId, null, false, _serverClient) { Owner = this }.ShowDialog() == true)
-            await LoadDashboardAsync();
+            await RefreshDashboardAsync();
     }
 
     private async void ImportPdf_Click(object sender, RoutedEventArgs e)
@@ -272,7 +272,7 @@ public partial class MainWindow : Window
             ShowLicenseReadOnlyMessage();
             return;
         }
-        var importWindow = new PdfImportWindow(_database, _currentCompanyId, _currentRole, _currentRole == UserRole.CompanyAdministrator)
+        var importWindow = new PdfImportWindow(_database, _currentCompanyId, _currentRole, _currentRole == UserRole.BrokerageAdministrator)
         {
             Owner = this
         };
@@ -282,7 +282,7 @@ public partial class MainWindow : Window
         if (result == true)
         {
             await importWindow.ShowImportedProjectAsync(this, _currentCompanyId, _licenseAllowsChanges);
-            await LoadDashboardAsync();
+            await RefreshDashboardAsync();
         }
     }
 
@@ -291,7 +291,7 @@ public partial class MainWindow : Window
     /// online checks as a single term. Project and property creation, and PDF import, are refused
     /// when the licence is read-only or the company is opened online.
     /// </summary>
-    private bool CanManageProjects => _licenseAllowsChanges && !CanOpenCompanyOnline && _currentRole is UserRole.SuperAdministrator or UserRole.PlatformAdministrator or UserRole.DeveloperAdministrator or UserRole.DeveloperEmployee or UserRole.CompanyAdministrator;
+    private bool CanManageProjects => _licenseAllowsChanges && !CanOpenCompanyOnline && _currentRole is UserRole.SuperAdministrator or UserRole.PlatformAdministrator or UserRole.DeveloperAdministrator or UserRole.DeveloperEmployee or UserRole.BrokerageAdministrator;
 
     private async void ViewModeComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
@@ -311,7 +311,7 @@ public partial class MainWindow : Window
         _testRoleInitialized = true;
         _testCompanyInitialized = true;
         await ApplyViewModeAsync(option);
-        await LoadDashboardAsync();
+        await RefreshDashboardAsync();
     }
 
     private async void TestModeToggleButton_Click(object sender, RoutedEventArgs e)
@@ -338,7 +338,7 @@ public partial class MainWindow : Window
         }
 
         await ApplyViewModeAsync(option);
-        await LoadDashboardAsync();
+        await RefreshDashboardAsync();
     }
 
     private async Task ConfigureTestCompaniesAsync(ViewModeOption option)
@@ -346,7 +346,7 @@ public partial class MainWindow : Window
         var previousCompanyId = (TestCompanyComboBox.SelectedItem as Company)?.Id;
         var companies = await _database.Companies
             .AsNoTracking()
-            .Where(company => (company.Type == option.CompanyType || (company.Type == CompanyType.DeveloperAndBrokerage && option.CompanyType != CompanyType.Platform)) &&
+            .Where(company => (company.Type == option.CompanyType || (company.Type == CompanyType.DeveloperAndBrokerage && option.CompanyType != CompanyType.PlatformOperator)) &&
                 company.IsActive && (AppSession.Role == UserRole.SuperAdministrator || AppSession.Role == UserRole.PlatformAdministrator || company.Id == AppSession.CompanyId))
             .OrderBy(company => company.Name)
             .ToListAsync();
@@ -362,7 +362,7 @@ public partial class MainWindow : Window
             return;
 
         await ApplyViewModeAsync(option);
-        await LoadDashboardAsync();
+        await RefreshDashboardAsync();
     }
 
     private void ConfigureTestRoles(ViewModeOption option)
@@ -379,7 +379,7 @@ public partial class MainWindow : Window
         var previousRole = (TestRoleComboBox.SelectedItem as TestRoleOption)?.Role;
         var availableRoles = option.CompanyType switch
         {
-            CompanyType.Platform => (AppSession.Role == UserRole.SuperAdministrator
+            CompanyType.PlatformOperator => (AppSession.Role == UserRole.SuperAdministrator
                 ? new[] { new TestRoleOption(UserRole.SuperAdministrator, RoleLabel(UserRole.SuperAdministrator)) }
                 : Array.Empty<TestRoleOption>())
                 .Concat(new[] { new TestRoleOption(UserRole.PlatformAdministrator, RoleLabel(UserRole.PlatformAdministrator)) })
@@ -392,7 +392,7 @@ public partial class MainWindow : Window
             },
             CompanyType.Brokerage => new[]
             {
-                new TestRoleOption(UserRole.CompanyAdministrator, RoleLabel(UserRole.CompanyAdministrator)),
+                new TestRoleOption(UserRole.BrokerageAdministrator, RoleLabel(UserRole.BrokerageAdministrator)),
                 new TestRoleOption(UserRole.Agent, RoleLabel(UserRole.Agent)),
                 new TestRoleOption(UserRole.ReadOnly, RoleLabel(UserRole.ReadOnly))
             },
@@ -424,7 +424,7 @@ public partial class MainWindow : Window
             UserRole.PlatformAdministrator => "Platform administrator",
             UserRole.DeveloperAdministrator => "Developer administrator",
             UserRole.DeveloperEmployee => "Developer employee",
-            UserRole.CompanyAdministrator => "Brokerage administrator",
+            UserRole.BrokerageAdministrator => "Brokerage administrator",
             UserRole.Agent => "Agent",
             UserRole.ReadOnly => "Read only",
             _ => role.ToString()
@@ -435,7 +435,7 @@ public partial class MainWindow : Window
             UserRole.PlatformAdministrator => "Administrador de la plataforma",
             UserRole.DeveloperAdministrator => "Administrador del promotor",
             UserRole.DeveloperEmployee => "Empleado del promotor",
-            UserRole.CompanyAdministrator => "Administrador de la agencia",
+            UserRole.BrokerageAdministrator => "Administrador de la agencia",
             UserRole.Agent => "Agente",
             UserRole.ReadOnly => "Solo lectura",
             _ => role.ToString()
@@ -446,7 +446,7 @@ public partial class MainWindow : Window
             UserRole.PlatformAdministrator => "Администратор платформы",
             UserRole.DeveloperAdministrator => "Администратор застройщика",
             UserRole.DeveloperEmployee => "Сотрудник застройщика",
-            UserRole.CompanyAdministrator => "Администратор агентства",
+            UserRole.BrokerageAdministrator => "Администратор агентства",
             UserRole.Agent => "Агент",
             UserRole.ReadOnly => "Только чтение",
             _ => role.ToString()
@@ -457,7 +457,7 @@ public partial class MainWindow : Window
             UserRole.PlatformAdministrator => "مسؤول المنصة",
             UserRole.DeveloperAdministrator => "مسؤول المطور",
             UserRole.DeveloperEmployee => "موظف المطور",
-            UserRole.CompanyAdministrator => "مسؤول الوساطة",
+            UserRole.BrokerageAdministrator => "مسؤول الوساطة",
             UserRole.Agent => "وكيل",
             UserRole.ReadOnly => "قراءة فقط",
             _ => role.ToString()
@@ -468,7 +468,7 @@ public partial class MainWindow : Window
             UserRole.PlatformAdministrator => "Plattform-Administrator",
             UserRole.DeveloperAdministrator => "Bauträger-Administrator",
             UserRole.DeveloperEmployee => "Bauträger-Mitarbeiter",
-            UserRole.CompanyAdministrator => "Maklerbüro-Administrator",
+            UserRole.BrokerageAdministrator => "Maklerbüro-Administrator",
             UserRole.Agent => "Agent",
             UserRole.ReadOnly => "Nur Lesen",
             _ => role.ToString()

@@ -67,16 +67,16 @@ public partial class MainWindow : Window
         }
         // Vendor roles never get project or property creation buttons, even when CanManageProjects
         // is true.
-        var manage = CanManageProjects && _currentRole is not (UserRole.SystemAdmin or UserRole.PlatformOwner);
+        var manage = CanManageProjects && _currentRole is not (UserRole.PlatformAdministrator or UserRole.SuperAdministrator);
         CreateProjectQuickButton.Visibility = manage ? Visibility.Visible : Visibility.Collapsed;
         NewPropertyButton.Visibility = manage ? Visibility.Visible : Visibility.Collapsed;
         // These buttons follow the selected area (option.CompanyType). The CRM button on the next
         // lines follows the effective type derived from company and role.
-        var customers = option.CompanyType == CompanyType.ServiceProvider ? Visibility.Visible : Visibility.Collapsed;
+        var customers = option.CompanyType == CompanyType.Brokerage ? Visibility.Visible : Visibility.Collapsed;
         CustomersNavigationButton.Visibility = customers;
-        CrmHeaderButton.Visibility = _includesCustomerManagement && _currentCompanyType == CompanyType.ServiceProvider && _currentRole is UserRole.Admin or UserRole.SalesManager ? Visibility.Visible : Visibility.Collapsed;
+        CrmHeaderButton.Visibility = _includesCustomerManagement && _currentCompanyType == CompanyType.Brokerage && _currentRole is UserRole.BrokerageAdministrator or UserRole.Agent ? Visibility.Visible : Visibility.Collapsed;
         CreateCustomerQuickButton.Visibility = customers;
-        ReservationsNavigationButton.Visibility = option.CompanyType == CompanyType.RealEstateOwner ? Visibility.Collapsed : Visibility.Visible;
+        ReservationsNavigationButton.Visibility = option.CompanyType == CompanyType.PlatformOperator ? Visibility.Collapsed : Visibility.Visible;
         TasksNavigationButton.Visibility = Visibility.Visible;
         TasksHeaderButton.Visibility = Visibility.Visible;
         // The customer-management licence overrides the area-based visibility set above.
@@ -85,25 +85,25 @@ public partial class MainWindow : Window
             CustomersNavigationButton.Visibility = Visibility.Collapsed;
             CreateCustomerQuickButton.Visibility = Visibility.Collapsed;
         }
-        var vendorRole = _currentRole is UserRole.SystemAdmin or UserRole.PlatformOwner;
+        var vendorRole = _currentRole is UserRole.PlatformAdministrator or UserRole.SuperAdministrator;
         ProjectsNavigationButton.Visibility = Visibility.Visible;
         PropertiesNavigationButton.Visibility = vendorRole ? Visibility.Collapsed : Visibility.Visible;
-        ResaleOffersNavigationButton.Visibility = option.CompanyType == CompanyType.ServiceProvider && _currentRole is UserRole.Admin or UserRole.SalesManager ? Visibility.Visible : Visibility.Collapsed;
+        ResaleOffersNavigationButton.Visibility = option.CompanyType == CompanyType.Brokerage && _currentRole is UserRole.BrokerageAdministrator or UserRole.Agent ? Visibility.Visible : Visibility.Collapsed;
         SearchQuickButton.Visibility = vendorRole || !_includesAdvancedSearch ? Visibility.Collapsed : Visibility.Visible;
         ImportNavigationButton.Visibility = vendorRole || !CanManageProjects || !_includesPdfImport ? Visibility.Collapsed : Visibility.Visible;
         // The quick import button always mirrors the navigation import button.
         ImportQuickButton.Visibility = ImportNavigationButton.Visibility;
         AdminDashboardPanel.Visibility = vendorRole ? Visibility.Visible : Visibility.Collapsed;
-        var syvaniaVendor = _currentRole is UserRole.SystemAdmin or UserRole.PlatformOwner;
+        var syvaniaVendor = _currentRole is UserRole.PlatformAdministrator or UserRole.SuperAdministrator;
         CompaniesNavigationButton.Visibility = syvaniaVendor ? Visibility.Visible : Visibility.Collapsed;
         DownloadCodesNavigationButton.Visibility = Visibility.Collapsed;
         ManageDownloadCodesButton.Visibility = Visibility.Collapsed;
         OnboardingNavigationButton.Visibility = syvaniaVendor ? Visibility.Visible : Visibility.Collapsed;
-        UsersNavigationButton.Visibility = _currentRole is UserRole.SystemAdmin or UserRole.PropertyManager or UserRole.Admin or UserRole.PlatformOwner ? Visibility.Visible : Visibility.Collapsed;
-        AuditLogNavigationButton.Visibility = _currentRole is UserRole.SystemAdmin or UserRole.PropertyManager or UserRole.Admin or UserRole.PlatformOwner ? Visibility.Visible : Visibility.Collapsed;
+        UsersNavigationButton.Visibility = _currentRole is UserRole.PlatformAdministrator or UserRole.DeveloperAdministrator or UserRole.BrokerageAdministrator or UserRole.SuperAdministrator ? Visibility.Visible : Visibility.Collapsed;
+        AuditLogNavigationButton.Visibility = _currentRole is UserRole.PlatformAdministrator or UserRole.DeveloperAdministrator or UserRole.BrokerageAdministrator or UserRole.SuperAdministrator ? Visibility.Visible : Visibility.Collapsed;
         BackupNavigationButton.Visibility = syvaniaVendor ? Visibility.Visible : Visibility.Collapsed;
-        ContractTemplatesNavigationButton.Visibility = _currentRole is UserRole.SystemAdmin or UserRole.PropertyManager or UserRole.PlatformOwner ? Visibility.Visible : Visibility.Collapsed;
-        EmployeesNavigationButton.Visibility = option.CompanyType == CompanyType.ServiceProvider && _currentRole == UserRole.Admin
+        ContractTemplatesNavigationButton.Visibility = _currentRole is UserRole.PlatformAdministrator or UserRole.DeveloperAdministrator or UserRole.SuperAdministrator ? Visibility.Visible : Visibility.Collapsed;
+        EmployeesNavigationButton.Visibility = option.CompanyType == CompanyType.Brokerage && _currentRole == UserRole.BrokerageAdministrator
             ? Visibility.Visible
             : Visibility.Collapsed;
         ApplyRoleSpecificDashboard();

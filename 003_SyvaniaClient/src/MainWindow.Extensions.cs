@@ -129,9 +129,9 @@ public partial class MainWindow
             return;
         }
 
-        ApplyLanguage(selectedLanguage.Code, selectedLanguage.IsRightToLeft, persist: true);
+        ApplyLanguage(selectedLanguage.Code, selectedLanguage.IsRightToLeft, persistPreference: true);
         UpdateViewModeLabels();
-        await LoadDashboardAsync();
+        await RefreshDashboardAsync();
     }
 
     private async void ThemeComboBox_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
@@ -474,14 +474,14 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Sales and Operations are included, so these roles can also enforce a company-wide theme.
+    /// The brokerage and developer administrators are included, so they can also enforce a company-wide theme.
     /// </summary>
     private bool CanManageCompanyTheme()
     {
         return _currentRole is UserRole.PlatformAdministrator
-            or UserRole.CompanyAdministrator
-            or UserRole.Sales
-            or UserRole.Operations;
+            or UserRole.SuperAdministrator
+            or UserRole.BrokerageAdministrator
+            or UserRole.DeveloperAdministrator;
     }
 
     private void UpdateViewModeLabels()
@@ -512,7 +512,7 @@ public partial class MainWindow
                     _ => "Bauträger / Baufirma"
                 },
                 CompanyType.Developer,
-                UserRole.Operations),
+                UserRole.DeveloperAdministrator),
             new ViewModeOption(
                 _languageCode switch
                 {
@@ -522,8 +522,8 @@ public partial class MainWindow
                     "ar" or "ar-EG" => "وسيط / وكيل",
                     _ => "Makler / Agent"
                 },
-                CompanyType.Broker,
-                UserRole.Sales)
+                CompanyType.Brokerage,
+                UserRole.BrokerageAdministrator)
         };
         // Replacing ItemsSource drops the selection, so the index is restored and the test roles
         // are reconfigured for the selected mode.

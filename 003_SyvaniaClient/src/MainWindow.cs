@@ -324,7 +324,7 @@ public partial class MainWindow : Window
 
             _dashboardInventory = DashboardInventory.FromVisibleProjects(projects);
             ActiveProjectsCountText.Text = projects.Count(p =>
-                p.Status is not (ProjectStatus.Completed or ProjectStatus.Delivered)).ToString();
+                p.Status is not ProjectStatus.Completed).ToString();
             AvailablePropertiesCountText.Text = _dashboardInventory.Buckets
                 .Single(b => b.Key == "available").Count.ToString();
             ProjectsUnderConstructionText.Text = UnderConstructionText(projects.Count(p =>
@@ -430,8 +430,8 @@ public partial class MainWindow : Window
             // so local changes are not left behind in the old workspace.
             bool hadCatalogWork = _catalogHasPendingLocalChanges || _catalogSynchronizationWaitingForServer;
             bool catalogSaved = !hadCatalogWork || await RunCatalogSynchronizationAsync(
-                automatic: true,
-                startIfOnline: true);
+                showResult: false,
+                requestAuthentication: true);
             if (!catalogSaved)
             {
                 MessageBox.Show(this, RoleWorkspaceText.Get("pending"), "Syvania");
@@ -576,7 +576,7 @@ public partial class MainWindow : Window
                 {
                     string item = $"{i.Project} · {i.Unit}";
                     string state = !i.IsSuccessful ? S("ownershipPending") :
-                        i.Status is OwnershipConflictStatus.Open or OwnershipConflictStatus.InProgress
+                        i.Status is OwnershipConflictStatus.Open or OwnershipConflictStatus.InReview
                             ? S("review") : S("closed");
                     return new SynchronizationDetailRow(item, state,
                         (i.IsSuccessful ? S("reviewHint") : S("reportHint")) +
@@ -626,7 +626,7 @@ public partial class MainWindow : Window
     {
         new SynchronizationDetailsWindow(CurrentLanguageCode, SynchronizationDetailsSummary,
             SynchronizationRows,
-            async () => await RunCatalogSynchronizationAsync(automatic: false, startIfOnline: true),
+            async () => await RunCatalogSynchronizationAsync(showResult: true, requestAuthentication: true),
             OpenSynchronizationRecord, false,
             () => !_catalogSynchronizationInProgress &&
                 _currentCompanyId == AppSession.CompanyId &&

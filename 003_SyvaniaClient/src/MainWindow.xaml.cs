@@ -257,8 +257,8 @@ public partial class MainWindow : Window
             ProjectsUnderConstructionText.Text = NewPropertiesThisWeekText.Text
                 = CustomerRequestsInfoText.Text = ReservationsInfoText.Text = D("loading");
         }
-        var isManagement = _currentRole == UserRole.Administrator
-            || _currentRole == UserRole.Geschaeftsfuehrung;
+        var isManagement = _currentRole == UserRole.PlatformAdministrator
+            || _currentRole == UserRole.SuperAdministrator;
         InventoryOverviewCard.Visibility = isManagement ? Visibility.Collapsed : Visibility.Visible;
         InsightsGrid.Visibility = InventoryOverviewCard.Visibility;
         InventoryTitleText.Text = D("inventory");
