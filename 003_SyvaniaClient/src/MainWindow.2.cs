@@ -133,6 +133,7 @@ public partial class MainWindow : Window
         RefreshWidgets();
         UpdateCatalogSynchronizationPresentation();
         ApplyLanguage(CurrentLanguageCode, CurrentLanguageCode is "ar" or "ar-EG", persistPreference: false);
+        await InitializeWorkspaceAsync();
         // Setting this to now makes the first session refresh also load the company branding,
         // instead of waiting five minutes.
         _nextBrandingRefresh = DateTimeOffset.UtcNow;
@@ -551,7 +552,6 @@ public partial class MainWindow : Window
                         if (changedSelection)
                         {
                             _selectedNavigation = CommunicationNavigationButton;
-                            ResetListRangePreparation(NavigationWorkflowKind.Communication);
                         }
                         await LoadCommunicationAsync();
                     }

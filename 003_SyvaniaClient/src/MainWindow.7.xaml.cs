@@ -346,13 +346,13 @@ public partial class MainWindow : Window
 
         // These admin buttons are locals, not fields. Once this method returns, nothing outside it
         // can change their content or visibility.
-        var companiesButton = new Button();
+        var companiesButton = new Button { Content = "Unternehmen verwalten" };
         companiesButton.Click += OpenCompanies_Click;
-        var usersButton = new Button();
+        var usersButton = new Button { Content = "Benutzer verwalten" };
         usersButton.Click += OpenUsers_Click;
         ManageTrialAccessesButton.Click += OpenTrialAccesses_Click;
         ManageDownloadCodesButton.Click += OpenDownloadCodes_Click;
-        var licensesButton = new Button();
+        var licensesButton = new Button { Content = "Lizenzen und Tarife" };
         licensesButton.Click += OpenLicenses_Click;
 
         AdminMainCardsGrid.SizeChanged += DashboardCards_SizeChanged;

@@ -157,6 +157,7 @@ public partial class MainWindow : Window
                 timeout.Token);
             if (!IsCommunicationScopeActive(scope)) return;
             _recentMessages = recent;
+            _recentMessagesIsCurrent = scope.CurrentScope;
             _recentMessagesState = null;
             DashboardMessages.ShowMessages(
                 recent,
