@@ -321,8 +321,8 @@ public partial class OnboardingJobEditWindow : Window
             _database,
             company.Id,
             _role,
-            importDirectly: false,
-            targetProjectId: projectId)
+            isBrokeragePrivate: false,
+            preferredProjectId: projectId)
         {
             Owner = this
         };
@@ -345,7 +345,7 @@ public partial class OnboardingJobEditWindow : Window
         await dialog.ShowImportedProjectAsync(
             this,
             AppSession.CompanyId,
-            activate: true);
+            licenseAllowsChanges: true);
 
         if (!updated)
         {

@@ -213,8 +213,8 @@ public partial class OnboardingJobsWindow : Window
                                     _database,
                                     selected.CompanyId,
                                     _role,
-                                    isDemoEnvironment: false,
-                                    initialProjectId: projectId)
+                                    isBrokeragePrivate: false,
+                                    preferredProjectId: projectId)
         {
             Owner = this
         };

@@ -97,11 +97,11 @@ public partial class PdfImportWindow : Window
                 City = CityTextBox.Text.Trim(),
                 Country = "",
                 CurrencyCode = currency,
-                Status = ProjectStatus.Draft,
-                Origin = ProjectOrigin.BrokerImport,
+                Status = ProjectStatus.Planning,
+                Origin = ProjectOrigin.PdfImport,
                 SynchronizationMode = isDemoEnvironment
-                    ? SynchronizationMode.DemoSnapshot
-                    : (_isBrokeragePrivate ? SynchronizationMode.BrokerPrivate : SynchronizationMode.MasterWithReadOnlyBroker),
+                    ? SynchronizationMode.Disabled
+                    : (_isBrokeragePrivate ? SynchronizationMode.CompanyPrivate : SynchronizationMode.Shared),
                 IsPrivate = isDemoEnvironment || _isBrokeragePrivate,
                 SourceDocumentPath = FilePathTextBox.Text,
                 Description = string.Empty
@@ -202,7 +202,7 @@ public partial class PdfImportWindow : Window
                     // below can be told apart afterwards.
                     var existingPaymentPlanIds = existingUnit.PaymentPlans.Select(plan => plan.Id).ToHashSet();
                     var existingFileIds = existingUnit.Files.Select(file => file.Id).ToHashSet();
-                    ApplyImportedValues(project, existingUnit, row.Price, currency, rates, updateExisting: true);
+                    ApplyImportedValues(project, existingUnit, row.Price, currency, rates, preserveExistingDetails: true);
                     ApplyAdditionalImportedPaymentPlans(project, existingUnit, group.Skip(1).Select(item => item.Price), currency, rates);
                     var copiedDocumentPath = AttachPaymentPlanDocument(existingUnit, row.Price, FilePathTextBox.Text);
                     if (copiedDocumentPath is not null)
@@ -267,7 +267,7 @@ public partial class PdfImportWindow : Window
                     Building = row.Price.Building,
                     Status = PropertyStatus.Available
                 };
-                ApplyImportedValues(project, unit, row.Price, currency, rates, updateExisting: false);
+                ApplyImportedValues(project, unit, row.Price, currency, rates, preserveExistingDetails: false);
                 ApplyAdditionalImportedPaymentPlans(project, unit, group.Skip(1).Select(item => item.Price), currency, rates);
                 project.PropertyUnits.Add(unit);
                 var newDocumentPath = AttachPaymentPlanDocument(unit, row.Price, FilePathTextBox.Text);

@@ -436,7 +436,7 @@ public partial class PdfImportWindow : Window
             price.ProjectPhase = fileProjectPhase;
         }
 
-        return new DocumentExtraction(fullText, prices, "Excel");
+        return new DocumentExtraction(fullText, prices, "Excel", DetectProjectName(path, fullText), false);
     }
 
     private static string SpreadsheetValue(object? value) =>

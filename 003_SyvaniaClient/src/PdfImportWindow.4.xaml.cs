@@ -126,7 +126,7 @@ public partial class PdfImportWindow : Window
         // name never overwrite each other.
         var destination = Path.Combine(folder, $"{Guid.NewGuid():N}{source.Extension.ToLowerInvariant()}");
         File.Copy(source.FullName, destination);
-        unit.Files.Add(new PropertyFile { Category = PropertyFileCategory.PaymentPlan, OriginalFileName = source.Name, StoredFilePath = destination, ContentType = source.Extension.Equals(".pdf", StringComparison.OrdinalIgnoreCase) ? "application/pdf" : "application/octet-stream", FileSizeBytes = source.Length });
+        unit.Files.Add(new PropertyFile { Category = PropertyFileCategory.Document, OriginalFileName = source.Name, StoredFilePath = destination, ContentType = source.Extension.Equals(".pdf", StringComparison.OrdinalIgnoreCase) ? "application/pdf" : "application/octet-stream", FileSizeBytes = source.Length });
         // The returned path lets the caller delete the copy with DeleteCopiedFiles if the import
         // is not saved.
         return destination;
@@ -290,7 +290,7 @@ public partial class PdfImportWindow : Window
         if (value.Contains("townhouse")) return PropertyType.Townhouse;
         if (value.Contains("villa")) return PropertyType.Villa;
         if (value.Contains("chalet")) return PropertyType.Chalet;
-        if (value.Contains("commercial")) return PropertyType.Commercial;
+        if (value.Contains("commercial")) return PropertyType.CommercialUnit;
         if (value.Contains("land")) return PropertyType.Land;
         return PropertyType.Apartment;
     }

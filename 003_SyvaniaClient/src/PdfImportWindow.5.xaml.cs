@@ -13,7 +13,9 @@ namespace Syvania.Client;
 
 public partial class PdfImportWindow : Window
 {
+#if false // SpreadsheetColumns is declared in full in PdfImportWindow.4.xaml.cs.
     private sealed partial record SpreadsheetColumns;
+#endif
 
     /// <summary>
     /// Result of reading one PDF or spreadsheet. UnresolvedRows stays null unless a caller supplies

@@ -148,7 +148,7 @@ public partial class PdfImportWindow
             var rows = new System.Collections.Generic.List<string> { BuildUnitPreview(first, currency) };
             // Several rows for one unit are expected payment-plan variants only when every row in
             // the group is a payment plan; any other mix is flagged for checking.
-            if (group.Count() > 1) rows.Add(string.Format(Syvania.Client.Localization.UiTranslator.Text(group.All(p => p.PricingBasis == PricingBasis.PaymentPlan) ? "{0} erkannte Zahlungsvarianten" : "{0} Zeilen für dieselbe Einheit – bitte prüfen"), group.Count()));
+            if (group.Count() > 1) rows.Add(string.Format(Syvania.Client.Localization.UiTranslator.Text(group.All(p => p.IsPaymentPlan) ? "{0} erkannte Zahlungsvarianten" : "{0} Zeilen für dieselbe Einheit – bitte prüfen"), group.Count()));
             ImportPreviewList.Items.Add(new ListBoxItem { Content = new TextBlock { Text = string.Join("\n", rows), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(6, 6, 6, 8) } });
         }
 
@@ -195,6 +195,15 @@ public partial class PdfImportWindow
         // Without warnings a reminder to compare with the original is still shown.
         ImportWarningText.Text = warnings.Count == 0 ? Syvania.Client.Localization.UiTranslator.Text("Die wichtigsten Angaben wurden erkannt. Bitte trotzdem kurz mit dem Original vergleichen.") : Syvania.Client.Localization.UiTranslator.Text("Bitte vor dem Speichern prüfen: ") + string.Join(" · ", warnings);
     }
+
+    /// <summary>
+    /// A row describes the project's inventory rather than one identified unit when its number is
+    /// blank, the project-wide marker, or a number generated from the match order by DetectPrices
+    /// (prefix PDF, OCR, DOC or XLS, e.g. "PDF-001").
+    /// </summary>
+    private static bool IsProjectInventoryDescription(DetectedPrice item)
+        => string.IsNullOrWhiteSpace(item.UnitNumber) || item.IsProjectWidePaymentPlan
+           || System.Text.RegularExpressions.Regex.IsMatch(item.UnitNumber.Trim(), @"^(PDF|OCR|DOC|XLS)-\d{3}$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
     /// <summary>
     /// Flags a garden on an upper floor, or a roof area on a unit whose type does not mention
