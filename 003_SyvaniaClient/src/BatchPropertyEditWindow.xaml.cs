@@ -160,8 +160,8 @@ public partial class BatchPropertyEditWindow : Window
             ? new HashSet<Guid>()
             : (await _database.OwnershipConflicts.AsNoTracking()
                 .Where(conflict => _unitIds.Contains(conflict.PropertyUnitId)
-                    && (conflict.Status == PropertyOwnershipConflictStatus.Open
-                        || conflict.Status == PropertyOwnershipConflictStatus.InProgress))
+                    && (conflict.Status == OwnershipConflictStatus.Open
+                        || conflict.Status == OwnershipConflictStatus.InReview))
                 .Select(conflict => conflict.PropertyUnitId)
                 .Distinct()
                 .ToArrayAsync())

@@ -28,7 +28,7 @@ public partial class CurrencyPricesWindow : Window
         Loaded += InitializeWindow;
     }
 
-    private bool IsBroker => _role is UserRole.BrokerEmployee or UserRole.BrokerAdministrator;
+    private bool IsBroker => _role is UserRole.Agent or UserRole.BrokerageAdministrator;
 
     private async void InitializeWindow(object sender, RoutedEventArgs e)
     {
@@ -37,11 +37,11 @@ public partial class CurrencyPricesWindow : Window
         // its own set; rows are shown in creation order.
         var related = (await EntityFrameworkQueryableExtensions.ToListAsync(_database.PropertyCurrencyPrices
                 .Where(price => price.PropertyUnitId == _unitId && price.CompanyId == _companyId)))
-            .OrderBy(price => price.CreatedAt);
+            .OrderBy(price => price.CreatedAtUtc);
         // If the unit no longer exists, the grid stays empty and the subtitle blank.
         if (unit is not null)
         {
-            SubtitleText.Text = $"{unit.ObjectNumber} – {unit.Name}";
+            SubtitleText.Text = unit.UnitNumber;
             foreach (var price in related)
                 _rows.Add(new CurrencyPriceRow { CurrencyCode = price.CurrencyCode, Amount = price.Amount });
         }

@@ -50,9 +50,9 @@ public partial class DataQualityWindow : Window
             .Include(unit => unit.Files)
             .AsQueryable();
 
-        // Sales, sales manager and general manager users only see units of projects owned by their
-        // own company. All other roles get every unit.
-        if (_role is UserRole.Sales or UserRole.SalesManager or UserRole.GeneralManager)
+        // Company users only see units of projects owned by their own company. The platform roles
+        // get every unit.
+        if (_role is UserRole.DeveloperAdministrator or UserRole.DeveloperEmployee or UserRole.BrokerageAdministrator or UserRole.Agent or UserRole.ReadOnly)
         {
             // This filter dereferences RealEstateProject in the query, while Add tolerates a null
             // project with ?. for the in-memory path.
@@ -96,12 +96,12 @@ public partial class DataQualityWindow : Window
 
     private void AddUnitIssues(PropertyUnit unit, ICollection<DataQualityIssue> issues)
     {
-        // Plots and town houses are exempt from the bathroom and bedroom checks. Every other type,
-        // including Factory and Store, is treated as apartment-like.
-        var isApartmentLike = unit.PropertyType is not (PropertyType.Plot or PropertyType.TownHouse);
-        // Only these types get the floor check. TownHouse is included here although it is excluded
+        // Land and town houses are exempt from the bathroom and bedroom checks. Every other type,
+        // including commercial units, is treated as apartment-like.
+        var isApartmentLike = unit.PropertyType is not (PropertyType.Land or PropertyType.Townhouse);
+        // Only these types get the floor check. Townhouse is included here although it is excluded
         // from the apartment-like checks.
-        var isBuildingType = unit.PropertyType is PropertyType.Studio or PropertyType.Building or PropertyType.Factory or PropertyType.Store or PropertyType.TownHouse;
+        var isBuildingType = unit.PropertyType is PropertyType.Studio or PropertyType.Apartment or PropertyType.CommercialUnit or PropertyType.Townhouse;
 
         if (string.IsNullOrWhiteSpace(unit.UnitNumber))
         {
@@ -118,7 +118,7 @@ public partial class DataQualityWindow : Window
             Add(unit, issues, IssueSeverity.Critical, "Listenpreis", "Der Listenpreis fehlt oder ist null.", "Einen gültigen Grundpreis in EGP eintragen.");
         }
 
-        if (unit.PropertyType != PropertyType.Plot && unit.LivingAreaSquareMeters <= 0)
+        if (unit.PropertyType != PropertyType.Land && unit.LivingAreaSquareMeters <= 0)
         {
             // A missing living area is only a warning when a gross area exists as a fallback. With
             // neither, it is critical.
@@ -163,7 +163,7 @@ public partial class DataQualityWindow : Window
             Add(unit, issues, IssueSeverity.Warning, "Fotos", "Es wurde noch kein Foto hinterlegt.", "Mindestens ein freigegebenes Foto hinzufügen.");
         }
 
-        if (!unit.Files.Any(file => file.Category == PropertyFileCategory.Floorplan))
+        if (!unit.Files.Any(file => file.Category == PropertyFileCategory.FloorPlan))
         {
             Add(unit, issues, IssueSeverity.Warning, "Grundriss", "Es wurde noch kein Grundriss hinterlegt.", "Einen Grundriss oder Bauplan hinzufügen.");
         }
@@ -239,7 +239,7 @@ public partial class DataQualityWindow : Window
 
         // Admins and project developers may edit any unit; everyone else only units whose project
         // belongs to their company. Otherwise the editor opens read-only.
-        var canEdit = _role is UserRole.Admin or UserRole.ProjectDeveloper || issue.OwnerCompanyId == _companyId;
+        var canEdit = _role is UserRole.PlatformAdministrator or UserRole.SuperAdministrator || issue.OwnerCompanyId == _companyId;
         new PropertyEditWindow(_database, _companyId, issue.PropertyUnitId, !canEdit)
         {
             Owner = this

@@ -59,7 +59,7 @@ public partial class FloorPlanAssignmentWindow : Window
 			.AsNoTracking()
 			.Include(unit => unit.RealEstateProject);
 		// Users outside these two roles only see units whose project belongs to their own company.
-		if (_role is not UserRole.SystemAdministration and not UserRole.Developer)
+		if (_role is not UserRole.PlatformAdministrator and not UserRole.SuperAdministrator)
 		{
 			query = query.Where(unit => unit.RealEstateProject!.OwnerCompanyId == _companyId);
 		}

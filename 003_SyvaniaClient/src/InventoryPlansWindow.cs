@@ -13,6 +13,17 @@ internal sealed partial class InventoryPlansWindow : Window
 {
     private sealed partial class PlanDraft
     {
+        /// <summary>
+        /// Starts from an existing plan's values, or blank for a new row when plan is null.
+        /// </summary>
+        public PlanDraft(InventoryPlan? plan)
+        {
+            if (plan is null) return;
+            Down = plan.DownPaymentPercent.ToString(CultureInfo.CurrentCulture);
+            Discount = plan.DiscountPercent?.ToString(CultureInfo.CurrentCulture) ?? "";
+            Months = plan.Months.ToString(CultureInfo.CurrentCulture);
+            Interval = plan.IntervalMonths.ToString(CultureInfo.CurrentCulture);
+        }
         public string Down { get; set; } = "";
         public string Discount { get; set; } = "";
         public string Months { get; set; } = "";

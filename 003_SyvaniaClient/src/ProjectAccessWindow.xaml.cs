@@ -40,10 +40,11 @@ public partial class ProjectAccessWindow : Window
         _isGlobalAccessEnabled = project.IsVisibleToAllBrokerages;
         ProjectNameText.Text = project.Name;
 
-        // Only active companies whose parent is the current company are listed. Access records for
-        // other brokerages are loaded on save but left untouched.
+        // Only active brokerage companies other than the current one are listed (companies carry no
+        // parent link). Access records for other brokerages are loaded on save but left untouched.
         var brokerageCompanies = await _database.Companies
-            .Where(company => company.IsActive && company.ParentCompanyId == _companyId)
+            .Where(company => company.IsActive && company.Id != _companyId &&
+                (company.Type == CompanyType.Brokerage || company.Type == CompanyType.DeveloperAndBrokerage))
             .OrderBy(company => company.Name)
             .ToListAsync();
         Dictionary<Guid, ProjectBrokerAccess> existing = await _database.ProjectBrokerAccesses
@@ -158,7 +159,7 @@ public partial class ProjectAccessWindow : Window
 
             // Global access forces every row active in storage, even when its checkbox is cleared.
             access.IsActive = _isGlobalAccessEnabled || row.IsActive;
-            access.PriceAdjustmentType = AdjustmentType.Fixed;
+            access.PriceAdjustmentType = AdjustmentType.FixedAmount;
             access.PriceAdjustmentValue = adjustments[row.BrokerageCompanyId];
             access.UpdatedAtUtc = DateTime.UtcNow;
             // An audit entry is written for every row and for the global switch on every save,

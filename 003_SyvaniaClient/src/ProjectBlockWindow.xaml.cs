@@ -35,14 +35,14 @@ public partial class ProjectBlockWindow : Window
     /// Only the brokerage role works on the per-brokerage access row; every other role edits the
     /// global block on the project.
     /// </summary>
-    private bool IsBrokerageScope => _role == UserRole.BrokerageCompany;
+    private bool IsBrokerageScope => _role == UserRole.BrokerageAdministrator;
 
     private async void LoadWindow(object sender, RoutedEventArgs e)
     {
         var project = await _database.RealEstateProjects
             .AsNoTracking()
             .SingleAsync(p => p.Id == _projectId);
-        ProjectNameText.Text = LocalizedTextService.DisplayText(project, nameof(RealEstateProject.ProjectName), project.ProjectName);
+        ProjectNameText.Text = project.Name;
 
         if (IsBrokerageScope)
         {
@@ -54,7 +54,7 @@ public partial class ProjectBlockWindow : Window
             _isBlocked = access?.IsBlockedByBrokerage == true;
             ReasonTextBox.Text = access is null
                 ? string.Empty
-                : LocalizedTextService.DisplayText(access, nameof(ProjectBrokerAccess.BrokerageBlockReason), access.BrokerageBlockReason);
+                : access.BrokerageBlockReason;
             // A brokerage block touches only its own access row, while other roles change the
             // project-wide flag below.
             ScopeText.Text = UiTranslator.Text("Diese Sperre betrifft nur Ihr Maklerunternehmen. Das Projekt bleibt für andere Makler und für sämtliche Interessenten unverändert.");
@@ -62,7 +62,7 @@ public partial class ProjectBlockWindow : Window
         else
         {
             _isBlocked = project.IsGloballyBlocked;
-            ReasonTextBox.Text = LocalizedTextService.DisplayText(project, nameof(RealEstateProject.GlobalBlockReason), project.GlobalBlockReason);
+            ReasonTextBox.Text = project.GlobalBlockReason;
             ScopeText.Text = UiTranslator.Text("Diese Sperre wirkt projektweit. Exposés werden nicht gelöscht; Interessenten-Funktionen für dieses neue und ihre bestehenden Projekte bleiben verborgen.");
         }
 

@@ -32,13 +32,13 @@ public partial class ProjectEditWindow : Window
     public ProjectEditWindow(ImmobilienDbContext database, Guid ownerCompanyId, Guid? projectId = null, bool isBrokeragePrivate = false)
     {
         _database = database; _ownerCompanyId = ownerCompanyId; _projectId = projectId; _isBrokeragePrivate = isBrokeragePrivate; InitializeComponent();
-        SourceInitialized += (_, _) => { if (Owner is { } owner) ProjectOverviewWindow.FitToOwner(this, owner); };
+        SourceInitialized += (_, _) => { if (Owner is { } owner) WindowViewport.FitToOwnerMonitor(this, owner); };
 
         StatusComboBox.ItemsSource = new List<StatusOption>
         {
             new(ProjectStatus.Planning, L.Text("Planung")),
             new(ProjectStatus.UnderConstruction, L.Text("Im Bau")),
-            new(ProjectStatus.Active, L.Text("Aktiv")),
+            new(ProjectStatus.Available, L.Text("Aktiv")),
             new(ProjectStatus.Completed, L.Text("Fertiggestellt")),
             new(ProjectStatus.Paused, L.Text("Pausiert")),
             new(ProjectStatus.Cancelled, L.Text("Abgebrochen"))
@@ -75,8 +75,8 @@ public partial class ProjectEditWindow : Window
         // The owner company is required to exist; SingleAsync throws if it does not.
         var owner = await _database.Companies.SingleAsync(entity => entity.Id == _ownerCompanyId);
         _ownerCompanyName = owner.Name;
-        // Demo mode is detected only by the owner company id.
-        _isDemoEnvironment = _ownerCompanyId == DemoTenantDefaults.CompanyId;
+        // Demo mode comes from the owner company.
+        _isDemoEnvironment = owner.IsDemoEnvironment;
 
         if (_projectId.HasValue)
         {
@@ -87,10 +87,10 @@ public partial class ProjectEditWindow : Window
             _loadedPrivateData = _isBrokeragePrivate
                 ? PrivateInventoryRules.Content(PrivateProjectData.From(project) with { Units = [] })
                 : null;
-            // Progress counts as plan-managed only while a construction plan investment is Planned
-            // or Active. In that case the slider is read-only and Save_Click never writes
+            // Progress counts as plan-managed while the project has a construction progress plan.
+            // In that case the slider is read-only and Save_Click never writes
             // progress.
-            _progressIsPlanManaged = project.Investments.Any(investment => investment.InvestmentType == InvestmentType.ConstructionPlan && investment.Status is InvestmentStatus.Planned or InvestmentStatus.Active);
+            _progressIsPlanManaged = await _database.ProjectProgressPlanItems.AnyAsync(item => item.RealEstateProjectId == project.Id);
             HeadingText.Text = L.Text("Projekt bearbeiten");
             NameTextBox.Text = project.Name;
             DeveloperTextBox.Text = project.DeveloperName;
@@ -124,10 +124,7 @@ public partial class ProjectEditWindow : Window
         else
         {
             _progressIsPlanManaged = false;
-            // A new project defaults to the owner company's currency and city. The city is filled
-            // in only when the company has one.
-            CurrencyComboBox.SelectedItem = owner.CurrencyCode;
-            if (!string.IsNullOrWhiteSpace(owner.City)) CityTextBox.Text = owner.City;
+            // A new project keeps the EGP default; the company carries no currency or city.
         }
     }
 
@@ -210,8 +207,8 @@ public partial class ProjectEditWindow : Window
             project = new RealEstateProject
             {
                 OwnerCompanyId = _ownerCompanyId,
-                Origin = _isBrokeragePrivate ? ProjectOrigin.Brokerage : ProjectOrigin.Internal,
-                SynchronizationMode = _isBrokeragePrivate ? SynchronizationMode.Manual : SynchronizationMode.Automatic,
+                Origin = _isBrokeragePrivate ? ProjectOrigin.BrokeragePrivate : ProjectOrigin.DeveloperManaged,
+                SynchronizationMode = _isBrokeragePrivate ? SynchronizationMode.CompanyPrivate : SynchronizationMode.Shared,
                 IsPrivate = _isBrokeragePrivate,
                 CreatedAtUtc = DateTime.UtcNow
             };
@@ -307,7 +304,7 @@ public partial class ProjectEditWindow : Window
         RecurringChargeFrequency.Monthly => "Monatlich",
         RecurringChargeFrequency.Quarterly => "Vierteljährlich",
         RecurringChargeFrequency.Yearly => "Jährlich",
-        RecurringChargeFrequency.Every5Years => "Alle 5 Jahre",
+        RecurringChargeFrequency.EveryFiveYears => "Alle 5 Jahre",
         _ => "Keine / unbekannt"
     });
 

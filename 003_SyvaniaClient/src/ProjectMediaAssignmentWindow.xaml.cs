@@ -55,10 +55,10 @@ public partial class ProjectMediaAssignmentWindow : Window
     public bool ChangePropertyType => ChangePropertyTypeCheckBox.IsChecked == true;
     public bool ChangeUnit => ChangeUnitCheckBox.IsChecked == true;
     /// <summary>
-    /// Falls back to Sonstiges while nothing is selected, including before Window_Loaded has filled
+    /// Falls back to Document while nothing is selected, including before Window_Loaded has filled
     /// the list.
     /// </summary>
-    public ProjectMediaCategory SelectedCategory => (CategoryComboBox.SelectedItem as CategoryOption)?.Value ?? ProjectMediaCategory.Sonstiges;
+    public ProjectMediaCategory SelectedCategory => (CategoryComboBox.SelectedItem as CategoryOption)?.Value ?? ProjectMediaCategory.Document;
     public string SelectedPhase => PhaseTextBox.Text.Trim();
     public string SelectedBuilding => BuildingTextBox.Text.Trim();
     public PropertyType? SelectedPropertyType => (PropertyTypeComboBox.SelectedItem as PropertyTypeOption)?.Value;

@@ -31,7 +31,7 @@ public partial class ProjectMediaLibraryWindow : Window
         SourceInitialized += (_, _) =>
         {
             // Sizing happens once the window handle exists, and only when an owner was set.
-            if (Owner is { } owner) ProjectOverviewWindow.FitToOwner(this, owner);
+            if (Owner is { } owner) WindowViewport.FitToOwnerMonitor(this, owner);
         };
         AddFilesButton.Content = Core.Services.WorkspaceText.Get(
             "files",
@@ -173,8 +173,8 @@ public partial class ProjectMediaLibraryWindow : Window
         if (!string.IsNullOrWhiteSpace(file.PropertyUnit?.UnitNumber)) return file.PropertyUnit.UnitNumber;
         var group = UnitGroupMediaMatcher.DisplayText(file.SourceRelativePath);
         if (group.Length > 0) return $"Einheitengruppe {group}";
-        if (file.PropertyType is null || file.Category is not (ProjectMediaCategory.SampleApartment or
-            ProjectMediaCategory.ProjectFloorPlan)) return string.Empty;
+        if (file.PropertyType is null || file.Category is not (ProjectMediaCategory.ModelUnitPhoto or
+            ProjectMediaCategory.ProjectFloorPlans)) return string.Empty;
         return $"Immobilientyp {PropertyTypeText(file.PropertyType.Value)}";
     }
 
@@ -300,7 +300,7 @@ public partial class ProjectMediaLibraryWindow : Window
         foreach (var file in files)
         {
             file.IsAssignmentConfirmed = true;
-            file.ReviewedAtUtc = DateTime.UtcNow;
+            file.UpdatedAtUtc = DateTime.UtcNow;
         }
         await _database.SaveChangesAsync();
         await LoadAsync();
@@ -391,29 +391,37 @@ public partial class ProjectMediaLibraryWindow : Window
             .Where(file => selectedItems.Select(item => item.Id).Contains(file.Id)).ToListAsync();
         // The currently filtered phase is passed to the dialog, so it can be suggested there.
         var selectedPhase = (PhaseFilter.SelectedItem as StringFilterOption)?.Value;
-        var dialog = new ProjectMediaAssignmentWindow(files)
+        // The first selected file supplies the starting values; the filtered phase is preferred.
+        var first = files.FirstOrDefault();
+        var dialog = new ProjectMediaAssignmentWindow(_database, _projectId, files.Count, first?.Category,
+            selectedPhase ?? first?.Phase ?? string.Empty, first?.Building ?? string.Empty, first?.PropertyType, first?.PropertyUnitId)
         {
-            Owner = this,
-            PhaseText = selectedPhase
+            Owner = this
         };
         if (dialog.ShowDialog() != true) return;
-        var values = dialog.Result;
 
         // ExecuteUpdateAsync writes directly in the database and bypasses the change tracker. The
         // entities loaded above for the dialog are not modified by it. Every selected file
-        // receives the same dialog values, even when they previously differed.
+        // receives the same dialog values for the fields switched on there, even when they
+        // previously differed.
+        var category = dialog.SelectedCategory;
+        var phase = dialog.SelectedPhase;
+        var building = dialog.SelectedBuilding;
+        var propertyType = dialog.SelectedPropertyType;
+        var propertyUnitId = dialog.SelectedPropertyUnitId;
         await _database.ProjectMediaFiles
             .Where(file => selectedItems.Select(item => item.Id).Contains(file.Id))
-            .ExecuteUpdateAsync(setters => setters
-                .SetProperty(value => value.PropertyType, values.PropertyType)
-                .SetProperty(value => value.PropertyUnitId, values.PropertyUnitId)
-                .SetProperty(value => value.GroupAssignment, values.GroupAssignment)
-                .SetProperty(value => value.Phase, values.Phase)
-                .SetProperty(value => value.Building, values.Building)
-                .SetProperty(value => value.PropertyDescription, values.PropertyDescription)
-                .SetProperty(value => value.IsAssignmentConfirmed, values.IsAssignmentConfirmed)
-                .SetProperty(value => value.ReviewedAtUtc, DateTime.UtcNow)
-                .SetProperty(value => value.UpdatedAtUtc, DateTime.UtcNow));
+            .ExecuteUpdateAsync(setters =>
+            {
+                if (dialog.ChangeCategory) setters.SetProperty(value => value.Category, category);
+                if (dialog.ChangePhase) setters.SetProperty(value => value.Phase, phase);
+                if (dialog.ChangeBuilding) setters.SetProperty(value => value.Building, building);
+                if (dialog.ChangePropertyType) setters.SetProperty(value => value.PropertyType, propertyType);
+                if (dialog.ChangeUnit) setters.SetProperty(value => value.PropertyUnitId, propertyUnitId);
+                setters
+                    .SetProperty(value => value.IsAssignmentConfirmed, true)
+                    .SetProperty(value => value.UpdatedAtUtc, DateTime.UtcNow);
+            });
         await LoadAsync();
     }
 
@@ -483,16 +491,16 @@ public partial class ProjectMediaLibraryWindow : Window
     internal static string CategoryText(ProjectMediaCategory category) => category switch
     {
         ProjectMediaCategory.ProjectOverview => Localization.UiTranslator.Text("Projektübersicht"),
-        ProjectMediaCategory.Visualization => Localization.UiTranslator.Text("Visualisierung"),
+        ProjectMediaCategory.MarketingRender => Localization.UiTranslator.Text("Visualisierung"),
         ProjectMediaCategory.ConstructionProgress => Localization.UiTranslator.Text("Baufortschritt"),
-        ProjectMediaCategory.SampleApartment => Localization.UiTranslator.Text("Musterwohnung / Typ"),
+        ProjectMediaCategory.ModelUnitPhoto => Localization.UiTranslator.Text("Musterwohnung / Typ"),
         ProjectMediaCategory.UnitPhoto => Localization.UiTranslator.Text("Foto einer Einheit"),
         ProjectMediaCategory.FloorPlan => Localization.UiTranslator.Text("Grundriss / Bauplan"),
         ProjectMediaCategory.PriceList => Localization.UiTranslator.Text("Preisliste"),
         ProjectMediaCategory.PaymentPlan => Localization.UiTranslator.Text("Zahlungsplan"),
-        ProjectMediaCategory.Specification => Localization.UiTranslator.Text("Exposé"),
-        ProjectMediaCategory.ProjectFloorPlan => Localization.UiTranslator.Text("Projekt-Grundrisse"),
-        ProjectMediaCategory.ContractDocument => Localization.UiTranslator.Text("Vertrag / Rechtsunterlage"),
+        ProjectMediaCategory.Expose => Localization.UiTranslator.Text("Exposé"),
+        ProjectMediaCategory.ProjectFloorPlans => Localization.UiTranslator.Text("Projekt-Grundrisse"),
+        ProjectMediaCategory.LegalDocument => Localization.UiTranslator.Text("Vertrag / Rechtsunterlage"),
         _ => Localization.UiTranslator.Text("Dokument")
     };
 

@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Syvania.Client.Localization;
 using Syvania.Core.Entities;
+using Syvania.Core.Enums;
 using Syvania.Data.Persistence;
 
 namespace Syvania.Client;
@@ -126,7 +127,7 @@ public partial class ProjectProgressEditWindow : Window
             .AsNoTracking()
             .Where(file =>
                 file.RealEstateProjectId == _projectId &&
-                file.Category == ProjectMediaCategory.ProgressPhoto &&
+                file.Category == ProjectMediaCategory.ConstructionProgress &&
                 (file.ProjectProgressReportId == null || file.ProjectProgressReportId == _reportId))
             .OrderByDescending(file => file.CapturedAtUtc)
             .ThenBy(file => file.OriginalFileName)

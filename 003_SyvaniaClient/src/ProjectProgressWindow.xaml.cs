@@ -7,6 +7,7 @@ using System.Windows.Input;
 using Microsoft.EntityFrameworkCore;
 using Syvania.Data.Persistence;
 using Syvania.Core.Services;
+using Syvania.Client.Infrastructure;
 
 namespace Syvania.Client;
 
@@ -34,7 +35,7 @@ public partial class ProjectProgressWindow : Window
         InitializeComponent();
         // Sizing to the owner waits for SourceInitialized because Owner is assigned by the caller
         // after construction.
-        SourceInitialized += (_, _) => { var owner = Owner; if (owner is not null) ProjectOverviewWindow.FitToOwner(this, owner); };
+        SourceInitialized += (_, _) => { var owner = Owner; if (owner is not null) WindowViewport.FitToOwnerMonitor(this, owner); };
         NewButton.Visibility = readOnly ? Visibility.Collapsed : Visibility.Visible;
         EditButton.Visibility = readOnly ? Visibility.Collapsed : Visibility.Visible;
         AccessHint.Text = readOnly ? readOnlyReason ?? WorkspaceText.Get("readOnlyProject", MainWindow.CurrentLanguageCode) : "";

@@ -32,16 +32,16 @@ public partial class ProjectsWindow : Window
         InitializeComponent();
         // Fitting to the owner waits for SourceInitialized because the window handle and owner
         // bounds are needed for the placement.
-        SourceInitialized += (_, _) => { if (Owner is { } owner) ProjectOverviewWindow.FitToOwner(this, owner); };
+        SourceInitialized += (_, _) => { if (Owner is { } owner) WindowViewport.FitToOwnerMonitor(this, owner); };
         CreateProjectButton.Visibility = CanManageProjects ? Visibility.Visible : Visibility.Collapsed;
         EditAccessHint.Text = !_licenseAllowsChanges
             ? WorkspaceText.Get("readOnlyLicense", MainWindow.CurrentLanguageCode)
-            : _role is UserRole.BrokerageStaff or UserRole.Viewer ? WorkspaceText.Get("readOnlyProject", MainWindow.CurrentLanguageCode)
+            : _role is UserRole.Agent or UserRole.ReadOnly ? WorkspaceText.Get("readOnlyProject", MainWindow.CurrentLanguageCode)
             : "";
         EditAccessHint.Visibility = EditAccessHint.Text.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
         // A brokerage admin may create projects but is not given the broker access management
         // button.
-        ManageAccessButton.Visibility = CanManageProjects && _role != UserRole.BrokerageAdmin ? Visibility.Visible : Visibility.Collapsed;
+        ManageAccessButton.Visibility = CanManageProjects && _role != UserRole.BrokerageAdministrator ? Visibility.Visible : Visibility.Collapsed;
         BlockProjectButton.Visibility = CanManageProjectBlocks ? Visibility.Visible : Visibility.Collapsed;
         Loaded += async (_, _) => await LoadProjectsAsync();
     }
@@ -73,9 +73,9 @@ public partial class ProjectsWindow : Window
     }
 
     private bool CanManageProjects => _licenseAllowsChanges &&
-        _role is UserRole.BuilderAdmin or UserRole.BuilderManager or UserRole.BuilderEmployee or UserRole.BrokerageAdmin or UserRole.BuilderDemo;
+        _role is UserRole.SuperAdministrator or UserRole.DeveloperAdministrator or UserRole.DeveloperEmployee or UserRole.BrokerageAdministrator or UserRole.PlatformAdministrator;
     private bool CanManageProjectBlocks => _licenseAllowsChanges &&
-        _role is UserRole.BuilderAdmin or UserRole.BuilderManager or UserRole.BuilderEmployee or UserRole.BrokerageAdmin or UserRole.BuilderDemo;
+        _role is UserRole.SuperAdministrator or UserRole.DeveloperAdministrator or UserRole.DeveloperEmployee or UserRole.BrokerageAdministrator or UserRole.PlatformAdministrator;
 
     private async Task LoadProjectsAsync()
     {
@@ -95,11 +95,11 @@ public partial class ProjectsWindow : Window
         // Builder staff see only their own company's projects; brokerage users also see projects
         // shared with all brokerages or granted through an active access entry. Other roles are
         // not filtered here.
-        if (_role is UserRole.BuilderManager or UserRole.BuilderEmployee)
+        if (_role is UserRole.DeveloperAdministrator or UserRole.DeveloperEmployee)
         {
             projectQuery = projectQuery.Where(project => project.OwnerCompanyId == _companyId);
         }
-        else if (_role is UserRole.BrokerageAdmin or UserRole.BrokerageStaff)
+        else if (_role is UserRole.BrokerageAdministrator or UserRole.Agent)
         {
             projectQuery = projectQuery.Where(project =>
                 project.OwnerCompanyId == _companyId ||
@@ -112,7 +112,7 @@ public partial class ProjectsWindow : Window
         var projects = await projectQuery.OrderBy(project => project.Name).ToListAsync();
         // Brokerage blocks are keyed by project id, which assumes at most one active blocked
         // access per brokerage and project; a duplicate key would make ToDictionaryAsync throw.
-        var brokerageBlocks = _role is UserRole.BrokerageAdmin or UserRole.BrokerageStaff
+        var brokerageBlocks = _role is UserRole.BrokerageAdministrator or UserRole.Agent
             ? await _database.ProjectBrokerAccesses.AsNoTracking()
                 .Where(access => access.BrokerageCompanyId == _companyId && access.IsActive && access.IsBlockedByBrokerage)
                 .ToDictionaryAsync(access => access.RealEstateProjectId)
@@ -215,7 +215,7 @@ public partial class ProjectsWindow : Window
         }
         // Builder managers and employees may only block projects of their own company; for others
         // the block window itself gets the role.
-        if (_role is UserRole.BuilderManager or UserRole.BuilderEmployee && item.OwnerCompanyId != _companyId) return;
+        if (_role is UserRole.DeveloperAdministrator or UserRole.DeveloperEmployee && item.OwnerCompanyId != _companyId) return;
         if (new ProjectBlockWindow(_database, item.Id, _companyId, _role) { Owner = this }.ShowDialog() == true)
             await LoadProjectsAsync();
     }
@@ -224,7 +224,7 @@ public partial class ProjectsWindow : Window
     {
         if (!CanManageProjects) return;
         // The final argument marks a project created by a brokerage admin.
-        if (new ProjectEditWindow(_database, _companyId, null, _role == UserRole.BrokerageAdmin) { Owner = this }.ShowDialog() == true)
+        if (new ProjectEditWindow(_database, _companyId, null, _role == UserRole.BrokerageAdministrator) { Owner = this }.ShowDialog() == true)
             await LoadProjectsAsync();
     }
 
@@ -238,7 +238,7 @@ public partial class ProjectsWindow : Window
         }
         // Only builder admins and demo builders may change access entries for projects owned by
         // other companies.
-        if (_role != UserRole.BuilderAdmin && _role != UserRole.BuilderDemo && item.OwnerCompanyId != _companyId)
+        if (_role != UserRole.SuperAdministrator && _role != UserRole.PlatformAdministrator && item.OwnerCompanyId != _companyId)
         {
             MessageBox.Show("Maklerfreigaben dürfen nur für Projekte der eigenen Firma geändert werden.",
                 "Keine Berechtigung", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -257,8 +257,8 @@ public partial class ProjectsWindow : Window
         // Upload rights are worked out per project: builder admins and demos everywhere, other
         // managing roles only on their own company's projects, and never without a change-allowing
         // licence.
-        var canUpload = _licenseAllowsChanges && (_role is UserRole.BuilderAdmin or UserRole.BuilderDemo ||
-            ((_role is UserRole.BuilderManager or UserRole.BuilderEmployee or UserRole.BrokerageAdmin) && item.OwnerCompanyId == _companyId));
+        var canUpload = _licenseAllowsChanges && (_role is UserRole.SuperAdministrator or UserRole.PlatformAdministrator ||
+            ((_role is UserRole.DeveloperAdministrator or UserRole.DeveloperEmployee or UserRole.BrokerageAdministrator) && item.OwnerCompanyId == _companyId));
         new ProjectMediaLibraryWindow(_database, item.Id, !canUpload) { Owner = this }.ShowDialog();
     }
 
@@ -269,8 +269,8 @@ public partial class ProjectsWindow : Window
             MessageBox.Show(UiTranslator.Text("Bitte zuerst ein Projekt in der Liste auswählen."), UiTranslator.Text("Baufortschritt"), MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
-        var canUpload = _licenseAllowsChanges && (_role is UserRole.BuilderAdmin or UserRole.BuilderDemo ||
-            ((_role is UserRole.BuilderManager or UserRole.BuilderEmployee or UserRole.BrokerageAdmin) && item.OwnerCompanyId == _companyId));
+        var canUpload = _licenseAllowsChanges && (_role is UserRole.SuperAdministrator or UserRole.PlatformAdministrator ||
+            ((_role is UserRole.DeveloperAdministrator or UserRole.DeveloperEmployee or UserRole.BrokerageAdministrator) && item.OwnerCompanyId == _companyId));
         new ProjectProgressWindow(_database, item.Id, !canUpload,
             WorkspaceText.Get(_licenseAllowsChanges ? "readOnlyProject" : "readOnlyLicense", MainWindow.CurrentLanguageCode)) { Owner = this }.ShowDialog();
         await LoadProjectsAsync();
@@ -347,8 +347,8 @@ public partial class ProjectsWindow : Window
         // Unknown status values fall back to the enum name, which then goes through the translator
         // unchanged as a key.
         string key = status switch { ProjectStatus.Planning => "Planung", ProjectStatus.UnderConstruction => "Im Bau",
-            ProjectStatus.Active => "Aktiv", ProjectStatus.Completed => "Fertiggestellt",
-            ProjectStatus.Paused => "Pausiert", ProjectStatus.Abandoned => "Abgebrochen", _ => status.ToString() };
+            ProjectStatus.Available => "Aktiv", ProjectStatus.Completed => "Fertiggestellt",
+            ProjectStatus.Paused => "Pausiert", ProjectStatus.Cancelled => "Abgebrochen", _ => status.ToString() };
         return UiTranslator.Text(key);
     }
 

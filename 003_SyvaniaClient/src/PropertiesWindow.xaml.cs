@@ -39,17 +39,17 @@ public partial class PropertiesWindow : Window
         BatchEditButton.Visibility = CanManageOwn ? Visibility.Visible : Visibility.Collapsed;
         DataQualityButton.Visibility = CanManageOwn ? Visibility.Visible : Visibility.Collapsed;
         CurrencyPricesButton.Visibility = CanManageCurrencyPrices ? Visibility.Visible : Visibility.Collapsed;
-        OwnershipChangeRequestButton.Visibility = _licenseAllowsChanges && (_role == UserRole.Developer || _role == UserRole.Employee)
+        OwnershipChangeRequestButton.Visibility = _licenseAllowsChanges && (_role == UserRole.DeveloperAdministrator || _role == UserRole.DeveloperEmployee)
             ? Visibility.Visible : Visibility.Collapsed;
         SubtitleText.Text = IsBrokerView ? "Freigegebene Einheiten und berechnete Kundenpreise" : "Eigene Einheiten, Preise und Verfügbarkeit verwalten";
         CurrencyPanel.Visibility = Visibility.Visible;
         Loaded += InitializeWindow;
     }
 
-    private bool CanManageOwn => _licenseAllowsChanges && (_role is UserRole.Developer or UserRole.CompanyAdmin or UserRole.Employee or UserRole.Broker or UserRole.GlobalAdmin);
-    private bool IsBrokerView => _role is UserRole.Broker or UserRole.BrokerOffice;
+    private bool CanManageOwn => _licenseAllowsChanges && (_role is UserRole.DeveloperAdministrator or UserRole.PlatformAdministrator or UserRole.DeveloperEmployee or UserRole.BrokerageAdministrator or UserRole.SuperAdministrator);
+    private bool IsBrokerView => _role is UserRole.BrokerageAdministrator or UserRole.Agent;
     private bool CanManageCurrencyPrices => _licenseAllowsChanges && _includesForeignCurrencyPrices
-        && _role is UserRole.Developer or UserRole.CompanyAdmin or UserRole.Broker or UserRole.GlobalAdmin;
+        && _role is UserRole.DeveloperAdministrator or UserRole.PlatformAdministrator or UserRole.BrokerageAdministrator or UserRole.SuperAdministrator;
 
     /// <summary>
     /// Rates must be loaded first, because the property load reads both the selected currency and
@@ -95,7 +95,7 @@ public partial class PropertiesWindow : Window
             .AsNoTracking()
             .Include(unit => unit.RealEstateProject);
         // Developers and employees see only units of projects their own company owns.
-        if (_role is UserRole.Developer or UserRole.Employee)
+        if (_role is UserRole.DeveloperAdministrator or UserRole.DeveloperEmployee)
         {
             query = query.Where(unit => unit.RealEstateProject.OwnerCompanyId == _companyId);
         }
@@ -154,7 +154,7 @@ public partial class PropertiesWindow : Window
         // Only active reservations that have not yet expired count as holds. If a unit has
         // several, the latest expiry is shown.
         var reservations = await _database.PropertyReservations.AsNoTracking()
-            .Where(reservation => unitIds.Contains(reservation.PropertyUnitId) && reservation.Status == ReservationStatus.Active && reservation.ExpiresAtUtc > DateTime.UtcNow)
+            .Where(reservation => unitIds.Contains(reservation.PropertyUnitId) && reservation.Status == ReservationStatus.Held && reservation.ExpiresAtUtc > DateTime.UtcNow)
             .ToListAsync();
         var holdUntilByUnit = reservations
             .GroupBy(reservation => reservation.PropertyUnitId)
@@ -197,7 +197,7 @@ public partial class PropertiesWindow : Window
             // in project currency and is converted with the same rate. For example, 60,000 EUR at
             // 3 percent gives 1,800.
             var brokerCommissionAmount = agreement == null ? 0
-                : agreement.BrokerageCommissionType == AdjustmentType.Percent ? displayedPrice * agreement.BrokerageCommissionValue / 100
+                : agreement.BrokerageCommissionType == AdjustmentType.Percentage ? displayedPrice * agreement.BrokerageCommissionValue / 100
                 : projectRateValue > 0 ? agreement.BrokerageCommissionValue / projectRateValue : 0;
             // Only the agent's share of the brokerage commission is shown. For example, a
             // commission of 1,800 with a 40 percent share gives 720. Without an agreement the
@@ -270,7 +270,7 @@ public partial class PropertiesWindow : Window
                 var askingPrice = ConvertCurrency(offer.AskingPrice, offer.CurrencyCode, targetCurrency);
                 // A fixed resale commission is in the offer's currency and is converted like the
                 // asking price.
-                var commission = offer.BrokerageCommissionType == AdjustmentType.Percent ? askingPrice * offer.BrokerageCommissionValue / 100 : ConvertCurrency(offer.BrokerageCommissionValue, offer.CurrencyCode, targetCurrency);
+                var commission = offer.BrokerageCommissionType == AdjustmentType.Percentage ? askingPrice * offer.BrokerageCommissionValue / 100 : ConvertCurrency(offer.BrokerageCommissionValue, offer.CurrencyCode, targetCurrency);
                 var access = brokerAccesses.FirstOrDefault(item => item.RealEstateProjectId == unit.RealEstateProjectId);
                 var resaleAnyLocked = unit.RealEstateProject.IsGloballyBlocked
                     || (access is { IsBlockedByBrokerage: true });
@@ -280,7 +280,7 @@ public partial class PropertiesWindow : Window
                     Core.Services.PropertyAreaText.Summary(unit.LivingAreaSquareMeters, unit.GrossAreaSquareMeters, MainWindow.CurrentLanguageCode),
                     $"{unit.Bedrooms} SZ / {unit.Bathrooms} Bad", "–", FormatMoney(askingPrice, targetCurrency),
                     Core.Services.PropertyPricePerArea.Summary(askingPrice, unit.LivingAreaSquareMeters, unit.GrossAreaSquareMeters, targetCurrency, MainWindow.CurrentLanguageCode),
-                    _role == UserRole.Broker ? FormatMoney(commission, targetCurrency) : "–",
+                    _role == UserRole.BrokerageAdministrator ? FormatMoney(commission, targetCurrency) : "–",
                     Localization.UiTranslator.Text("Aktiv"), "Available", resaleAnyLocked,
                     resaleAnyLocked
                         ? (unit.RealEstateProject.IsGloballyBlocked
@@ -388,7 +388,7 @@ public partial class PropertiesWindow : Window
     {
         // Global and company admins may edit any listed unit. Other managing roles may edit only
         // units owned by their own company.
-        return CanManageOwn && (_role is UserRole.GlobalAdmin or UserRole.CompanyAdmin || item.OwnerCompanyId == _companyId);
+        return CanManageOwn && (_role is UserRole.SuperAdministrator or UserRole.PlatformAdministrator || item.OwnerCompanyId == _companyId);
     }
 
     private void PropertiesGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -403,7 +403,7 @@ public partial class PropertiesWindow : Window
         if (item.ResaleOfferId.HasValue)
         {
             // Resale files are editable only by a licensed Broker.
-            var offerWindow = new ResaleOfferFilesWindow(_database, item.ResaleOfferId.Value, !_licenseAllowsChanges || _role != UserRole.Broker) { Owner = this };
+            var offerWindow = new ResaleOfferFilesWindow(_database, item.ResaleOfferId.Value, !_licenseAllowsChanges || _role != UserRole.BrokerageAdministrator) { Owner = this };
             offerWindow.ShowDialog();
             return;
         }
@@ -429,7 +429,7 @@ public partial class PropertiesWindow : Window
 
         // The same ownership rule as for editing. It is checked for every selected row before
         // anything is deleted.
-        if (!CanManageOwn || (_role is not UserRole.GlobalAdmin and not UserRole.CompanyAdmin &&
+        if (!CanManageOwn || (_role is not UserRole.SuperAdministrator and not UserRole.PlatformAdministrator &&
             selectedItems.Any(item => item.OwnerCompanyId != _companyId)))
         {
             MessageBox.Show("Mindestens eine ausgewählte Immobilie gehört einer anderen Firma und kann nicht gelöscht werden.",
@@ -471,7 +471,7 @@ public partial class PropertiesWindow : Window
             return;
         }
 
-        if (!CanManageOwn || (_role is not (UserRole.GlobalAdmin or UserRole.CompanyAdmin) && selectedItems.Any(item => item.OwnerCompanyId != _companyId)))
+        if (!CanManageOwn || (_role is not (UserRole.SuperAdministrator or UserRole.PlatformAdministrator) && selectedItems.Any(item => item.OwnerCompanyId != _companyId)))
         {
             MessageBox.Show(Localization.UiTranslator.Text("Mindestens eine ausgewählte Immobilie gehört einer anderen Firma und kann nicht geändert werden."),
                 Localization.UiTranslator.Text("Keine Berechtigung"), MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -562,7 +562,7 @@ public partial class PropertiesWindow : Window
         // A percent adjustment scales the price, so 100,000 with a value of 5 gives 105,000. Any
         // other type adds the value in the price's own currency. A value of 0 returns the price
         // unchanged.
-        return type == AdjustmentType.Percent ? price * (1 + value / 100) : price + value;
+        return type == AdjustmentType.Percentage ? price * (1 + value / 100) : price + value;
     }
 
     private static string FormatMoney(decimal value, string currency)
@@ -600,7 +600,7 @@ public partial class PropertiesWindow : Window
             PropertyType.Townhouse => "Reihenhaus",
             PropertyType.Villa => "Villa",
             PropertyType.Chalet => "Chalet",
-            PropertyType.Commercial => "Gewerbe",
+            PropertyType.CommercialUnit => "Gewerbe",
             PropertyType.Land => "Grundstück",
             _ => type.ToString()
         });

@@ -84,7 +84,7 @@ public partial class PropertyFilesWindow : Window
         // property type must be set before the file queries that use them.
         var unit = await _database.PropertyUnits.AsNoTracking().SingleAsync(value => value.Id == _unitId);
         _projectId = unit.RealEstateProjectId;
-        _projectPhase = unit.Phase;
+        _projectPhase = unit.ProjectPhase;
         _unitNumber = unit.UnitNumber;
         _propertyType = unit.PropertyType;
         await LoadFilesAsync();
@@ -147,7 +147,7 @@ public partial class PropertyFilesWindow : Window
             .AsNoTracking()
             .Where(file => file.RealEstateProjectId == _projectId
                 && file.PropertyUnitId == null
-                && file.Category == ProjectMediaCategory.ExampleMedia
+                && file.Category == ProjectMediaCategory.ModelUnitPhoto
                 && file.PropertyType == _propertyType
                 && (file.Phase == "Projektweit" || (_projectPhase != string.Empty && file.Phase == _projectPhase))
                 && file.IsAssignmentConfirmed)
@@ -175,17 +175,17 @@ public partial class PropertyFilesWindow : Window
             .Where(file => file.RealEstateProjectId == _projectId
                 && file.PropertyUnitId == null
                 && file.IsAssignmentConfirmed
-                && (file.Category == ProjectMediaCategory.ModelUnit
-                    || file.Category == ProjectMediaCategory.UnitGroupLayout
-                    || file.Category == ProjectMediaCategory.Layout))
+                && (file.Category == ProjectMediaCategory.ModelUnitPhoto
+                    || file.Category == ProjectMediaCategory.ProjectFloorPlans
+                    || file.Category == ProjectMediaCategory.FloorPlan))
             .OrderBy(file => file.OriginalFileName)
             .ToListAsync())
             .Where(file => UnitGroupMediaMatcher.MatchesUnit(file.SourceRelativePath, _unitNumber)
-                || (file.Category == ProjectMediaCategory.UnitGroupLayout && file.PropertyType == _propertyType))
+                || (file.Category == ProjectMediaCategory.ProjectFloorPlans && file.PropertyType == _propertyType))
             .Select(file => CreateListItem(
                 file.Id,
                 file.OriginalFileName,
-                ProjectMediaLibraryWindow.CategoryText(ProjectMediaCategory.Layout),
+                ProjectMediaLibraryWindow.CategoryText(ProjectMediaCategory.FloorPlan),
                 LayoutAssignmentText(file),
                 Syvania.Client.Localization.UiTranslator.Text("Freigegebene Projektmedien"),
                 file.FileSizeBytes,
@@ -608,7 +608,7 @@ public partial class PropertyFilesWindow : Window
         {
             PropertyFileCategory.Photo => "Foto",
             PropertyFileCategory.FloorPlan => "Grundriss / Bauplan",
-            PropertyFileCategory.Exposé => "Exposé",
+            PropertyFileCategory.Expose => "Exposé",
             PropertyFileCategory.PriceList => "Preisliste",
             _ => "Dokument"
         });
@@ -643,8 +643,8 @@ public partial class PropertyFilesWindow : Window
     {
         return category switch
         {
-            ProjectMediaCategory.Labelling or ProjectMediaCategory.BuildingSite or ProjectMediaCategory.Interior or ProjectMediaCategory.ExampleMedia => GalleryKind.Photo,
-            ProjectMediaCategory.Layout or ProjectMediaCategory.UnitGroupLayout => GalleryKind.Plan,
+            ProjectMediaCategory.MarketingRender or ProjectMediaCategory.ConstructionProgress or ProjectMediaCategory.UnitPhoto or ProjectMediaCategory.ModelUnitPhoto => GalleryKind.Photo,
+            ProjectMediaCategory.FloorPlan or ProjectMediaCategory.ProjectFloorPlans => GalleryKind.Plan,
             _ => GalleryKind.Document
         };
     }

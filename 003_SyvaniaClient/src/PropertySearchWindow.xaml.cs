@@ -49,7 +49,7 @@ public partial class PropertySearchWindow : Window
         Loaded += InitializeWindow;
     }
 
-    private bool IsBrokerView => _role is UserRole.BrokerStaff or UserRole.BrokerageCompanyOwner;
+    private bool IsBrokerView => _role is UserRole.Agent or UserRole.BrokerageAdministrator;
 
     private async void InitializeWindow(object sender, RoutedEventArgs e)
     {
@@ -293,7 +293,7 @@ public partial class PropertySearchWindow : Window
         // Only active reservations that have not expired count toward "held".
         var reservedUnitIds = (await _database.PropertyReservations.AsNoTracking()
             .Where(reservation => unitIds.Contains(reservation.PropertyUnitId) &&
-                (int)reservation.Status == (int)ReservationStatus.Active && reservation.ExpiresAtUtc > DateTime.UtcNow)
+                (int)reservation.Status == (int)ReservationStatus.Held && reservation.ExpiresAtUtc > DateTime.UtcNow)
             .Select(reservation => reservation.PropertyUnitId)
             .Distinct()
             .ToListAsync()).ToHashSet();
@@ -343,7 +343,7 @@ public partial class PropertySearchWindow : Window
             // A percent commission is taken from the final shown price; a fixed commission is
             // converted like the list price. Either is then cut to the agent share. Example:
             // 42,000 at 3% gives 1,260, and a 40% share gives 504. With no agreement this is 0.
-            var commissionDelivered = (commission is null ? 0m : commission.BrokerageCommissionType == AdjustmentType.Percent ? price * commission.BrokerageCommissionValue / 100m : divisor > 0 ? commission.BrokerageCommissionValue / divisor : commission.BrokerageCommissionValue) * (commission?.AgentSharePercent ?? 0m) / 100m;
+            var commissionDelivered = (commission is null ? 0m : commission.BrokerageCommissionType == AdjustmentType.Percentage ? price * commission.BrokerageCommissionValue / 100m : divisor > 0 ? commission.BrokerageCommissionValue / divisor : commission.BrokerageCommissionValue) * (commission?.AgentSharePercent ?? 0m) / 100m;
             var exclusions = new List<string>();
             var differences = new List<string>();
             decimal? budgetOverPercent = null;
@@ -447,7 +447,7 @@ public partial class PropertySearchWindow : Window
             foreach (var resale in stock == PropertySearchStock.Blocked ? [] : offers.Resales(unit.Id))
             {
                 var resalePrice = ConvertCurrency(resale.AskingPrice, resale.CurrencyCode, targetCurrency);
-                var resaleCommission = resale.BrokerageCommissionType == AdjustmentType.Percent ? resalePrice * resale.BrokerageCommissionValue / 100m : ConvertCurrency(resale.BrokerageCommissionValue, resale.CurrencyCode, targetCurrency);
+                var resaleCommission = resale.BrokerageCommissionType == AdjustmentType.Percentage ? resalePrice * resale.BrokerageCommissionValue / 100m : ConvertCurrency(resale.BrokerageCommissionValue, resale.CurrencyCode, targetCurrency);
                 // Resale rows reuse the unit's exclusions but not its budget result, because the
                 // asking price differs. The unit's budget text is removed and the budget check is
                 // redone against the resale price.
@@ -461,7 +461,7 @@ public partial class PropertySearchWindow : Window
                     unit.UnitNumber, unit.RealEstateProject?.City ?? string.Empty, TypeText(unit.PropertyType),
                     PropertyAreaText.Summary(unit.LivingAreaSquareMeters, unit.GrossAreaSquareMeters, MainWindow.CurrentLanguageCode),
                     RoomsText(unit), FloorText(unit.Floor), DisplayOrDash(unit.ProjectPhase),
-                    FormatMoney(resalePrice, targetCurrency), _role == UserRole.BrokerStaff ? FormatMoney(resaleCommission, targetCurrency) : "–",
+                    FormatMoney(resalePrice, targetCurrency), _role == UserRole.Agent ? FormatMoney(resaleCommission, targetCurrency) : "–",
                     unit.HandoverDate?.ToString("MM/yyyy") ?? "–", 0, Localization.UiTranslator.Text("Aktiv"), "Available")
                     { ResaleOfferId = resale.Id, SourceText = Localization.UiTranslator.Text("Weiterverkauf") });
             }
@@ -670,7 +670,7 @@ public partial class PropertySearchWindow : Window
         if (item.ResaleOfferId is Guid resaleId)
             new ResaleOfferEditWindow(_database, _companyId, _role, resaleId) { Owner = this }.ShowDialog();
         else
-            new PropertyEditWindow(_database, _companyId, item.Id, readOnly: !((_role is UserRole.PlatformAdministrator or UserRole.BrokerageCompanyAdministrator) || ((_role is UserRole.BuilderCompanyOwner or UserRole.BrokerCompanyOwner or UserRole.BrokerStaff) && item.OwnerCompanyId == _companyId))) { Owner = this }.ShowDialog();
+            new PropertyEditWindow(_database, _companyId, item.Id, readOnly: !((_role is UserRole.PlatformAdministrator or UserRole.SuperAdministrator) || ((_role is UserRole.DeveloperAdministrator or UserRole.BrokerageAdministrator or UserRole.Agent) && item.OwnerCompanyId == _companyId))) { Owner = this }.ShowDialog();
     }
 
     private async void SelectForCustomer_Click(object sender, RoutedEventArgs e)
@@ -713,7 +713,7 @@ public partial class PropertySearchWindow : Window
                 BrokerageCompanyId = _companyId,
                 CustomerProfileId = _customer.Id,
                 CreatedByUserAccountId = AppSession.UserId,
-                Status = ResaleInterestStatus.Kept
+                Status = ResaleInterestStatus.Interested
             });
             await _database.SaveChangesAsync();
             MessageBox.Show(string.Format(Localization.UiTranslator.Text("{0} wurde als Interessent für den Weiterverkauf vorgemerkt."), _customer.FullName), Localization.UiTranslator.Text("Interessent vorgemerkt"), MessageBoxButton.OK, MessageBoxImage.Information);
@@ -782,7 +782,7 @@ public partial class PropertySearchWindow : Window
     /// </summary>
     private static decimal AdjustPrice(decimal price, AdjustmentType? type, decimal value)
         => type.HasValue && value != 0m
-            ? type.Value == AdjustmentType.Percent ? price * (1m + value / 100m) : price + value
+            ? type.Value == AdjustmentType.Percentage ? price * (1m + value / 100m) : price + value
             : price;
 
     /// <summary>
@@ -812,7 +812,7 @@ public partial class PropertySearchWindow : Window
     private static string TypeText(PropertyType type) => Localization.UiTranslator.Text(type switch
     {
         PropertyType.Apartment => "Wohnung",
-        PropertyType.Commercial => "Gewerbe",
+        PropertyType.CommercialUnit => "Gewerbe",
         PropertyType.Land => "Grundstück",
         PropertyType.Townhouse => "Reihenhaus",
         _ => type.ToString()

@@ -15,7 +15,7 @@ public static class SearchNavigation
         {
             // A unit that does not exist gives a null project id, which leads to the same "no
             // longer available" message as a hidden project.
-            var projectId = await db.PropertyUnits.AsNoTracking().Where(u => u.Id == unitId).Select(u => u.RealEstateProjectId).SingleOrDefaultAsync();
+            var projectId = await db.PropertyUnits.AsNoTracking().Where(u => u.Id == unitId).Select(u => (Guid?)u.RealEstateProjectId).SingleOrDefaultAsync();
             var project = projectId.HasValue
                 ? await ProjectOverviewWindow.LoadVisibleAsync(db, companyId, role, projectId.Value)
                 : null;
@@ -32,7 +32,7 @@ public static class SearchNavigation
             {
                 Owner = owner
             };
-            ProjectOverviewWindow.FitToOwner(window, owner);
+            WindowViewport.FitToOwnerMonitor(window, owner);
             window.ShowDialog();
         }
         catch (Exception ex)
