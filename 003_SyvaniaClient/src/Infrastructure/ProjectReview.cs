@@ -18,17 +18,17 @@ public static class ProjectReview
 
     public static bool CanEdit(Guid companyId, UserRole role, bool licenseAllowsChanges, RealEstateProject project)
     {
-        // Without the license flag nobody may edit. SuperAdministrator and Auditor may edit
-        // projects of any company. Administrator, Manager and Employee may edit only projects
-        // owned by their own company.
-        return licenseAllowsChanges && (role is UserRole.SuperAdministrator or UserRole.Auditor || (project.OwnerCompanyId == companyId && role is UserRole.Administrator or UserRole.Manager or UserRole.Employee));
+        // Without the license flag nobody may edit. The super and platform administrators may edit
+        // projects of any company. Developer administrators, brokerage administrators and developer
+        // employees may edit only projects owned by their own company.
+        return licenseAllowsChanges && (role is UserRole.SuperAdministrator or UserRole.PlatformAdministrator || (project.OwnerCompanyId == companyId && role is UserRole.DeveloperAdministrator or UserRole.BrokerageAdministrator or UserRole.DeveloperEmployee));
     }
 
     public static bool IsLegacyImportText(RealEstateProject project)
     {
         // Only imported projects are checked. A description counts as raw import text if it has
         // the hash marker, or if it has all of BUA, Unit and Price and spans more than one line.
-        return project.Origin == ProjectOrigin.Import && (project.Description.Contains("Source SHA256", StringComparison.OrdinalIgnoreCase) || (project.Description.Contains("BUA", StringComparison.OrdinalIgnoreCase) && project.Description.Contains("Unit", StringComparison.OrdinalIgnoreCase) && project.Description.Contains("Price", StringComparison.OrdinalIgnoreCase) && project.Description.Contains('\n')));
+        return project.Origin is ProjectOrigin.PdfImport or ProjectOrigin.DocumentImport && (project.Description.Contains("Source SHA256", StringComparison.OrdinalIgnoreCase) || (project.Description.Contains("BUA", StringComparison.OrdinalIgnoreCase) && project.Description.Contains("Unit", StringComparison.OrdinalIgnoreCase) && project.Description.Contains("Price", StringComparison.OrdinalIgnoreCase) && project.Description.Contains('\n')));
     }
 
     public static string BusinessDescription(RealEstateProject project)
