@@ -391,7 +391,7 @@ public partial class ProjectMediaLibraryWindow : Window
             .Where(file => selectedItems.Select(item => item.Id).Contains(file.Id)).ToListAsync();
         // The currently filtered phase is passed to the dialog, so it can be suggested there.
         var selectedPhase = (PhaseFilter.SelectedItem as StringFilterOption)?.Value;
-        // The first selected file supplies the starting values; the filtered phase is preferred.
+        // The first selected file supplies the other starting values.
         var first = files.FirstOrDefault();
         var dialog = new ProjectMediaAssignmentWindow(_database, _projectId, files.Count, first?.Category,
             selectedPhase ?? first?.Phase ?? string.Empty, first?.Building ?? string.Empty, first?.PropertyType, first?.PropertyUnitId)
