@@ -34,7 +34,7 @@ public partial class AuditLogWindow : Window
     /// Both PlatformAdministrator and Administrator count here, so either role skips the company
     /// filter and sees the company column.
     /// </summary>
-    private bool IsPlatformAdministrator => _role is UserRole.PlatformAdministrator or UserRole.Administrator;
+    private bool IsPlatformAdministrator => _role is UserRole.PlatformAdministrator or UserRole.SuperAdministrator;
 
     private async void LoadWindow(object? _, RoutedEventArgs __) => await LoadEntriesAsync();
 

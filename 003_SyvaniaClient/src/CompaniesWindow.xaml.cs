@@ -22,8 +22,8 @@ public partial class CompaniesWindow : Window
         TypeFilterComboBox.ItemsSource = new[]
         {
             new TypeFilterOption(null, UiTranslator.Text("Alle Unternehmen")),
-            new TypeFilterOption(CompanyType.Bautraeger, UiTranslator.Text("Bauträger")),
-            new TypeFilterOption(CompanyType.Maklerbuero, UiTranslator.Text("Maklerbüros"))
+            new TypeFilterOption(CompanyType.Developer, UiTranslator.Text("Bauträger")),
+            new TypeFilterOption(CompanyType.Brokerage, UiTranslator.Text("Maklerbüros"))
         };
         TypeFilterComboBox.SelectedIndex = 0;
 
@@ -39,7 +39,7 @@ public partial class CompaniesWindow : Window
         var selectedType = (TypeFilterComboBox.SelectedItem as TypeFilterOption)?.Type;
         var query = _database.Companies
             .AsNoTracking()
-            .Where(company => company.Type != CompanyType.Administratoren && !company.IsDemoEnvironment);
+            .Where(company => company.Type != CompanyType.PlatformOperator && !company.IsDemoEnvironment);
 
         if (selectedType is not null)
         {
@@ -47,7 +47,7 @@ public partial class CompaniesWindow : Window
             // filter. The nullable cast lets the enum compare with the nullable filter value.
             query = query.Where(company =>
                 (CompanyType?)company.Type == selectedType ||
-                company.Type == CompanyType.BautraegerUndMaklerbuero);
+                company.Type == CompanyType.DeveloperAndBrokerage);
         }
 
         var companies = await query
@@ -55,9 +55,9 @@ public partial class CompaniesWindow : Window
             .Select(company => new CompanyListItem(
                 company.Id,
                 company.Name,
-                company.Type == CompanyType.BautraegerUndMaklerbuero
+                company.Type == CompanyType.DeveloperAndBrokerage
                     ? UiTranslator.Text("Bauträger und Maklerbüro")
-                    : company.Type == CompanyType.Bautraeger
+                    : company.Type == CompanyType.Developer
                         ? UiTranslator.Text("Bauträger")
                         : UiTranslator.Text("Maklerbüro"),
                 company.IsActive ? UiTranslator.Text("Aktiv") : UiTranslator.Text("Gesperrt"),
@@ -158,7 +158,7 @@ public partial class CompaniesWindow : Window
     private void EnsurePlatformAdministrator()
     {
         // Both Administrator and PlatformAdministrator pass this check.
-        if (_currentRole is not (UserRole.Administrator or UserRole.PlatformAdministrator))
+        if (_currentRole is not (UserRole.SuperAdministrator or UserRole.PlatformAdministrator))
         {
             throw new UnauthorizedAccessException("Für die Firmenverwaltung ist eine Plattform-Administratorrolle erforderlich.");
         }

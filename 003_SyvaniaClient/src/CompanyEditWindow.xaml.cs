@@ -21,13 +21,13 @@ public partial class CompanyEditWindow
         TypeComboBox.ItemsSource = new[]
         {
             new CompanyTypeOption(Syvania.Core.Enums.CompanyType.Developer, Syvania.Client.Localization.UiTranslator.Text("Bauträger")),
-            new CompanyTypeOption(Syvania.Core.Enums.CompanyType.Broker, Syvania.Client.Localization.UiTranslator.Text("Maklerbüro")),
-            new CompanyTypeOption(Syvania.Core.Enums.CompanyType.DeveloperBroker, Syvania.Client.Localization.UiTranslator.Text("Bauträger und Maklerbüro"))
+            new CompanyTypeOption(Syvania.Core.Enums.CompanyType.Brokerage, Syvania.Client.Localization.UiTranslator.Text("Maklerbüro")),
+            new CompanyTypeOption(Syvania.Core.Enums.CompanyType.DeveloperAndBrokerage, Syvania.Client.Localization.UiTranslator.Text("Bauträger und Maklerbüro"))
         };
         TypeComboBox.SelectedIndex = 0;
         // A new company has no licence row yet, so it starts capped at StandardOnly with the logo
         // buttons disabled.
-        ConfigureBrandingOptions(Syvania.Core.Enums.CompanyBrandingMode.StandardOnly);
+        ConfigureBrandingOptions(Syvania.Core.Enums.CompanyBrandingMode.Syvania);
         if (_companyId.HasValue)
         {
             // Loading waits for Loaded because it queries the database asynchronously. Without an
@@ -52,7 +52,7 @@ public partial class CompanyEditWindow
         ActiveCheckBox.IsChecked = company.IsActive;
         // Rebuilding the options also resets the selection to index 0 and enables or disables the
         // logo buttons for this licence.
-        ConfigureBrandingOptions(license.BrandingMode);
+        ConfigureBrandingOptions(license.MaximumBrandingMode);
         // This must run after ConfigureBrandingOptions(license) so the list matches the licence.
         // If the stored mode is above the licence, SingleOrDefault yields null and clears the
         // selection, and saving then falls back to StandardOnly.
@@ -101,7 +101,7 @@ public partial class CompanyEditWindow
         company.IsActive = ActiveCheckBox.IsChecked == true;
         // With no selection, StandardOnly is requested.
         var requestedBranding = (BrandingModeComboBox.SelectedItem as BrandingModeOption)?.Mode
-            ?? Syvania.Core.Enums.CompanyBrandingMode.StandardOnly;
+            ?? Syvania.Core.Enums.CompanyBrandingMode.Syvania;
         // Stores the requested mode capped at the licence maximum, using the enum's numeric order
         // as the licence rank. A CoBranded licence with WhiteLabel requested saves CoBranded.
         company.BrandingMode = _maximumBrandingMode < requestedBranding ? _maximumBrandingMode : requestedBranding;
@@ -128,8 +128,8 @@ public partial class CompanyEditWindow
         BrandingModeComboBox.SelectedIndex = 0;
         BrandingLicenseText.Text = BrandingLicenseLabel(maximum);
         // The logo buttons are disabled only when the licence allows nothing above StandardOnly.
-        SelectLogoButton.IsEnabled = maximum != Syvania.Core.Enums.CompanyBrandingMode.StandardOnly;
-        RemoveLogoButton.IsEnabled = maximum != Syvania.Core.Enums.CompanyBrandingMode.StandardOnly;
+        SelectLogoButton.IsEnabled = maximum != Syvania.Core.Enums.CompanyBrandingMode.Syvania;
+        RemoveLogoButton.IsEnabled = maximum != Syvania.Core.Enums.CompanyBrandingMode.Syvania;
     }
 
     private void SelectLogo_Click(object sender, System.Windows.RoutedEventArgs e)
@@ -225,31 +225,31 @@ public partial class CompanyEditWindow
     {
         "en" => mode switch
         {
-            Syvania.Core.Enums.CompanyBrandingMode.CoBranded => "Syvania + customer logo",
+            Syvania.Core.Enums.CompanyBrandingMode.CoBranding => "Syvania + customer logo",
             Syvania.Core.Enums.CompanyBrandingMode.WhiteLabel => "Customer logo · Powered by Syvania",
             _ => "Syvania standard"
         },
         "es" => mode switch
         {
-            Syvania.Core.Enums.CompanyBrandingMode.CoBranded => "Syvania + logotipo del cliente",
+            Syvania.Core.Enums.CompanyBrandingMode.CoBranding => "Syvania + logotipo del cliente",
             Syvania.Core.Enums.CompanyBrandingMode.WhiteLabel => "Logotipo del cliente · Powered by Syvania",
             _ => "Estándar Syvania"
         },
         "ru" => mode switch
         {
-            Syvania.Core.Enums.CompanyBrandingMode.CoBranded => "Syvania + логотип клиента",
+            Syvania.Core.Enums.CompanyBrandingMode.CoBranding => "Syvania + логотип клиента",
             Syvania.Core.Enums.CompanyBrandingMode.WhiteLabel => "Логотип клиента · Powered by Syvania",
             _ => "Стандарт Syvania"
         },
         "ar" or "ar-EG" => mode switch
         {
-            Syvania.Core.Enums.CompanyBrandingMode.CoBranded => "Syvania + شعار العميل",
+            Syvania.Core.Enums.CompanyBrandingMode.CoBranding => "Syvania + شعار العميل",
             Syvania.Core.Enums.CompanyBrandingMode.WhiteLabel => "شعار العميل · Powered by Syvania",
             _ => "Syvania القياسي"
         },
         _ => mode switch
         {
-            Syvania.Core.Enums.CompanyBrandingMode.CoBranded => "Syvania + Kundenlogo",
+            Syvania.Core.Enums.CompanyBrandingMode.CoBranding => "Syvania + Kundenlogo",
             Syvania.Core.Enums.CompanyBrandingMode.WhiteLabel => "Kundenlogo · Powered by Syvania",
             _ => "Syvania-Standard"
         }
@@ -263,31 +263,31 @@ public partial class CompanyEditWindow
         "en" => maximum switch
         {
             Syvania.Core.Enums.CompanyBrandingMode.WhiteLabel => "The license includes co-branding and white-label branding.",
-            Syvania.Core.Enums.CompanyBrandingMode.CoBranded => "The license includes Syvania together with the customer logo.",
+            Syvania.Core.Enums.CompanyBrandingMode.CoBranding => "The license includes Syvania together with the customer logo.",
             _ => "The current license does not include custom company branding."
         },
         "es" => maximum switch
         {
             Syvania.Core.Enums.CompanyBrandingMode.WhiteLabel => "La licencia incluye marca compartida y marca blanca.",
-            Syvania.Core.Enums.CompanyBrandingMode.CoBranded => "La licencia incluye Syvania junto con el logotipo del cliente.",
+            Syvania.Core.Enums.CompanyBrandingMode.CoBranding => "La licencia incluye Syvania junto con el logotipo del cliente.",
             _ => "La licencia actual no incluye marca corporativa propia."
         },
         "ru" => maximum switch
         {
             Syvania.Core.Enums.CompanyBrandingMode.WhiteLabel => "Лицензия включает совместный и white-label брендинг.",
-            Syvania.Core.Enums.CompanyBrandingMode.CoBranded => "Лицензия включает Syvania вместе с логотипом клиента.",
+            Syvania.Core.Enums.CompanyBrandingMode.CoBranding => "Лицензия включает Syvania вместе с логотипом клиента.",
             _ => "Текущая лицензия не включает собственный брендинг компании."
         },
         "ar" or "ar-EG" => maximum switch
         {
             Syvania.Core.Enums.CompanyBrandingMode.WhiteLabel => "يشمل الترخيص العلامة المشتركة والعلامة البيضاء.",
-            Syvania.Core.Enums.CompanyBrandingMode.CoBranded => "يشمل الترخيص Syvania مع شعار العميل.",
+            Syvania.Core.Enums.CompanyBrandingMode.CoBranding => "يشمل الترخيص Syvania مع شعار العميل.",
             _ => "لا يشمل الترخيص الحالي علامة تجارية مخصصة للشركة."
         },
         _ => maximum switch
         {
             Syvania.Core.Enums.CompanyBrandingMode.WhiteLabel => "Die Lizenz erlaubt Co-Branding und White-Label.",
-            Syvania.Core.Enums.CompanyBrandingMode.CoBranded => "Die Lizenz erlaubt Syvania zusammen mit dem Kundenlogo.",
+            Syvania.Core.Enums.CompanyBrandingMode.CoBranding => "Die Lizenz erlaubt Syvania zusammen mit dem Kundenlogo.",
             _ => "Die aktuelle Lizenz enthält kein eigenes Firmenbranding."
         }
     };

@@ -49,7 +49,7 @@ public partial class EmployeesWindow : Window
             // Once the user list is in hand the server is no longer involved; later failures come
             // from the local reservation query, so they are reported as local errors.
             serverMode = false;
-            var employees = users.Where(u => UserDirectory.Visible(u, _brokerageCompanyId, UserRole.Administrator)).OrderByDescending(u => u.Role == UserRole.Administrator).ThenBy(u => u.DisplayName).ToList();
+            var employees = users.Where(u => UserDirectory.Visible(u, _brokerageCompanyId, UserRole.BrokerageAdministrator)).OrderByDescending(u => u.Role == UserRole.BrokerageAdministrator).ThenBy(u => u.DisplayName).ToList();
             // Sales are counted only once a contract is signed; unsigned reservations never appear
             // in any figure. Reservations always come from the local database, even when users
             // come from the server.
@@ -97,13 +97,13 @@ public partial class EmployeesWindow : Window
 
     private void ManageUsers_Click(object sender, RoutedEventArgs e)
     {
-        new UsersWindow(_database, _brokerageCompanyId, UserRole.Administrator, _serverClient) { Owner = this }.ShowDialog();
+        new UsersWindow(_database, _brokerageCompanyId, UserRole.BrokerageAdministrator, _serverClient) { Owner = this }.ShowDialog();
         _ = LoadAsync();
     }
 
     /// <summary>
     /// Unmapped roles fall back to the enum name before translation.
     /// </summary>
-    private static string RoleText(UserRole role) => UiTranslator.Text(role switch { UserRole.Administrator => "Maklerbüro-Administrator", UserRole.Agent => "Agent", UserRole.ReadOnly => "Nur Lesen", _ => role.ToString() });
+    private static string RoleText(UserRole role) => UiTranslator.Text(role switch { UserRole.BrokerageAdministrator => "Maklerbüro-Administrator", UserRole.Agent => "Agent", UserRole.ReadOnly => "Nur Lesen", _ => role.ToString() });
     private sealed record EmployeeListItem(string Name, string Email, string Role, string Status, int Sales, string Earned, string Payable, string Paid);
 }

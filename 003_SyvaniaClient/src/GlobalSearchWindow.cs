@@ -29,13 +29,13 @@ public partial class GlobalSearchWindow : Window
         Loaded += (_, _) => SearchBox.Focus();
     }
 
-    private bool IsPlatform => _role is UserRole.Admin or UserRole.Employee;
+    private bool IsPlatform => _role is UserRole.PlatformAdministrator or UserRole.SuperAdministrator or UserRole.PlatformEmployee;
     /// <summary>
     /// CompanyAdmin is treated as a developer or a brokerage according to the company type, so one
     /// role can land in either group.
     /// </summary>
-    private bool IsDeveloper => _role is UserRole.DeveloperOwner or UserRole.DeveloperEmployee || (_role == UserRole.CompanyAdmin && _companyType == CompanyType.Developer);
-    private bool IsBrokerage => _role is UserRole.BrokerageOwner or UserRole.BrokerageEmployee || (_role == UserRole.CompanyAdmin && _companyType == CompanyType.Brokerage);
+    private bool IsDeveloper => _role is UserRole.DeveloperAdministrator or UserRole.DeveloperEmployee || (_role == UserRole.ReadOnly && _companyType == CompanyType.Developer);
+    private bool IsBrokerage => _role is UserRole.BrokerageAdministrator or UserRole.Agent || (_role == UserRole.ReadOnly && _companyType == CompanyType.Brokerage);
 
     private void ApplyLanguage()
     {

@@ -225,9 +225,9 @@ public partial class LicenseEditWindow : Window
     {
         LicenseStatus.Trial => "Testphase",
         LicenseStatus.Active => "Aktiv",
-        LicenseStatus.Grace => "Übergangsfrist",
+        LicenseStatus.GracePeriod => "Übergangsfrist",
         LicenseStatus.Expired => "Abgelaufen",
-        LicenseStatus.Blocked => "Gesperrt",
+        LicenseStatus.Suspended => "Gesperrt",
         LicenseStatus.Cancelled => "Gekündigt",
         _ => status.ToString()
     });
@@ -255,7 +255,7 @@ public partial class LicenseEditWindow : Window
                 "Для отдельных агентов и небольших агентств: точное число пользователей от 1 до 1 000; все основные функции включены.",
                 "للوسطاء الأفراد والمكاتب الصغيرة: اختر العدد الدقيق من مستخدم واحد إلى ١٠٠٠، مع كل الوظائف الأساسية."),
             MaximumUsers: 1, IncludesPdfImport: true, IncludesCustomerManagement: true, IncludesAdvancedSearch: true,
-            IncludesForeignCurrencyPrices: true, MaximumBrandingMode: CompanyBrandingMode.Standard,
+            IncludesForeignCurrencyPrices: true, MaximumBrandingMode: CompanyBrandingMode.Syvania,
             DefaultStatus: LicenseStatus.Active, DefaultDurationDays: null),
         new(
             "Trial",
@@ -266,7 +266,7 @@ public partial class LicenseEditWindow : Window
                 "30 дней, 5 пользователей и все функции для тестирования.",
                 "30 يومًا و5 مستخدمين وجميع الوظائف للتجربة."),
             MaximumUsers: 5, IncludesPdfImport: true, IncludesCustomerManagement: true, IncludesAdvancedSearch: true,
-            IncludesForeignCurrencyPrices: true, MaximumBrandingMode: CompanyBrandingMode.AgencyUnderSyvania,
+            IncludesForeignCurrencyPrices: true, MaximumBrandingMode: CompanyBrandingMode.WhiteLabel,
             DefaultStatus: LicenseStatus.Trial, DefaultDurationDays: 30),
         new(
             "Pilot90",
@@ -277,7 +277,7 @@ public partial class LicenseEditWindow : Window
                 "Бесплатный сопровождаемый пилот для реальных процессов: 90 дней, 10 пользователей, все функции и Syvania с логотипом клиента. Без автопродления.",
                 "تجربة مجانية بمساعدة فريق Syvania للعمل الفعلي: ٩٠ يومًا و١٠ مستخدمين وكل الوظائف مع شعار العميل. من غير تجديد تلقائي."),
             MaximumUsers: 10, IncludesPdfImport: true, IncludesCustomerManagement: true, IncludesAdvancedSearch: true,
-            IncludesForeignCurrencyPrices: true, MaximumBrandingMode: CompanyBrandingMode.Branded,
+            IncludesForeignCurrencyPrices: true, MaximumBrandingMode: CompanyBrandingMode.CoBranding,
             DefaultStatus: LicenseStatus.Trial, DefaultDurationDays: 90),
         new(
             "Basic",
@@ -288,7 +288,7 @@ public partial class LicenseEditWindow : Window
                 "Для небольших команд: 5 пользователей, импорт документов и клиенты.",
                 "للفرق الصغيرة: 5 مستخدمين واستيراد المستندات وإدارة العملاء."),
             MaximumUsers: 5, IncludesPdfImport: true, IncludesCustomerManagement: true, IncludesAdvancedSearch: false,
-            IncludesForeignCurrencyPrices: false, MaximumBrandingMode: CompanyBrandingMode.Standard,
+            IncludesForeignCurrencyPrices: false, MaximumBrandingMode: CompanyBrandingMode.Syvania,
             DefaultStatus: LicenseStatus.Active, DefaultDurationDays: null),
         new(
             "Professional",
@@ -299,7 +299,7 @@ public partial class LicenseEditWindow : Window
                 "Для агентств и застройщиков: 25 пользователей и все функции.",
                 "لشركات الوساطة والمطورين: 25 مستخدمًا وجميع الوظائف."),
             MaximumUsers: 25, IncludesPdfImport: true, IncludesCustomerManagement: true, IncludesAdvancedSearch: true,
-            IncludesForeignCurrencyPrices: true, MaximumBrandingMode: CompanyBrandingMode.Branded, DefaultStatus: LicenseStatus.Active,
+            IncludesForeignCurrencyPrices: true, MaximumBrandingMode: CompanyBrandingMode.CoBranding, DefaultStatus: LicenseStatus.Active,
             DefaultDurationDays: null),
         new(
             "Enterprise",
@@ -310,7 +310,7 @@ public partial class LicenseEditWindow : Window
                 "Для крупных организаций: 100 пользователей и все функции.",
                 "للمؤسسات الكبيرة: 100 مستخدم وجميع الوظائف."),
             MaximumUsers: 100, IncludesPdfImport: true, IncludesCustomerManagement: true, IncludesAdvancedSearch: true,
-            IncludesForeignCurrencyPrices: true, MaximumBrandingMode: CompanyBrandingMode.AgencyUnderSyvania, DefaultStatus: LicenseStatus.Active,
+            IncludesForeignCurrencyPrices: true, MaximumBrandingMode: CompanyBrandingMode.WhiteLabel, DefaultStatus: LicenseStatus.Active,
             DefaultDurationDays: null)
     ];
 
@@ -353,37 +353,37 @@ public partial class LicenseEditWindow : Window
         {
             "en" => mode switch
             {
-                CompanyBrandingMode.Standard => "Branding: Syvania standard",
-                CompanyBrandingMode.Branded => "Branding: Syvania together with the customer logo",
-                CompanyBrandingMode.AgencyUnderSyvania => "Branding: customer logo, co-branding and white-label",
+                CompanyBrandingMode.Syvania => "Branding: Syvania standard",
+                CompanyBrandingMode.CoBranding => "Branding: Syvania together with the customer logo",
+                CompanyBrandingMode.WhiteLabel => "Branding: customer logo, co-branding and white-label",
                 _ => "Branding: Syvania standard"
             },
             "es" => mode switch
             {
-                CompanyBrandingMode.Standard => "Marca: estándar Syvania",
-                CompanyBrandingMode.Branded => "Marca: Syvania junto con el logotipo del cliente",
-                CompanyBrandingMode.AgencyUnderSyvania => "Marca: logotipo del cliente, marca compartida y marca blanca",
+                CompanyBrandingMode.Syvania => "Marca: estándar Syvania",
+                CompanyBrandingMode.CoBranding => "Marca: Syvania junto con el logotipo del cliente",
+                CompanyBrandingMode.WhiteLabel => "Marca: logotipo del cliente, marca compartida y marca blanca",
                 _ => "Marca: estándar Syvania"
             },
             "ru" => mode switch
             {
-                CompanyBrandingMode.Standard => "Брендинг: стандарт Syvania",
-                CompanyBrandingMode.Branded => "Брендинг: Syvania вместе с логотипом клиента",
-                CompanyBrandingMode.AgencyUnderSyvania => "Брендинг: логотип клиента, совместный и white-label",
+                CompanyBrandingMode.Syvania => "Брендинг: стандарт Syvania",
+                CompanyBrandingMode.CoBranding => "Брендинг: Syvania вместе с логотипом клиента",
+                CompanyBrandingMode.WhiteLabel => "Брендинг: логотип клиента, совместный и white-label",
                 _ => "Брендинг: стандарт Syvania"
             },
             "ar" or "ar-EG" => mode switch
             {
-                CompanyBrandingMode.Standard => "العلامة: Syvania القياسي",
-                CompanyBrandingMode.Branded => "العلامة: Syvania مع شعار العميل",
-                CompanyBrandingMode.AgencyUnderSyvania => "العلامة: شعار العميل والعلامة المشتركة والبيضاء",
+                CompanyBrandingMode.Syvania => "العلامة: Syvania القياسي",
+                CompanyBrandingMode.CoBranding => "العلامة: Syvania مع شعار العميل",
+                CompanyBrandingMode.WhiteLabel => "العلامة: شعار العميل والعلامة المشتركة والبيضاء",
                 _ => "العلامة: Syvania القياسي"
             },
             _ => mode switch
             {
-                CompanyBrandingMode.Standard => "Branding: Syvania-Standard",
-                CompanyBrandingMode.Branded => "Branding: Syvania zusammen mit dem Kundenlogo",
-                CompanyBrandingMode.AgencyUnderSyvania => "Branding: Kundenlogo, Co-Branding und White-Label",
+                CompanyBrandingMode.Syvania => "Branding: Syvania-Standard",
+                CompanyBrandingMode.CoBranding => "Branding: Syvania zusammen mit dem Kundenlogo",
+                CompanyBrandingMode.WhiteLabel => "Branding: Kundenlogo, Co-Branding und White-Label",
                 _ => "Branding: Syvania-Standard"
             }
         };

@@ -32,7 +32,7 @@ public partial class LicensesWindow : Window
     {
         var companies = await _database.Companies
             .AsNoTracking()
-            .Where(company => company.Status == CompanyStatus.Active)
+            .Where(company => company.IsActive)
             .OrderBy(company => company.Name)
             .ToListAsync();
         var companyIds = companies.Select(company => company.Id).ToArray();
@@ -44,7 +44,7 @@ public partial class LicensesWindow : Window
             .ToDictionaryAsync(license => license.CompanyId);
         // Only company ids are fetched, and counting happens in memory. Companies without active
         // users are absent from userCounts, and GetValueOrDefault turns that into 0.
-        var activeUserCompanyIds = await _database.Users
+        var activeUserCompanyIds = await _database.UserAccounts
             .AsNoTracking()
             .Where(user => user.IsActive && companyIds.Contains(user.CompanyId))
             .Select(user => user.CompanyId)
@@ -151,9 +151,9 @@ public partial class LicensesWindow : Window
     {
         LicenseStatus.Trial => "Testphase",
         LicenseStatus.Active => "Aktiv",
-        LicenseStatus.Grace => "Übergangsfrist",
+        LicenseStatus.GracePeriod => "Übergangsfrist",
         LicenseStatus.Expired => "Abgelaufen",
-        LicenseStatus.Locked => "Gesperrt",
+        LicenseStatus.Suspended => "Gesperrt",
         LicenseStatus.Cancelled => "Gekündigt",
         _ => status.ToString()
     });
@@ -163,8 +163,8 @@ public partial class LicensesWindow : Window
     /// </summary>
     private static string CompanyTypeText(CompanyType type) => Syvania.Client.Localization.UiTranslator.Text(type switch
     {
-        CompanyType.RealEstateOffice => "Bauträger und Maklerbüro",
-        CompanyType.ConstructionCompany => "Bauträger",
+        CompanyType.DeveloperAndBrokerage => "Bauträger und Maklerbüro",
+        CompanyType.Developer => "Bauträger",
         _ => "Maklerbüro"
     });
 

@@ -100,7 +100,7 @@ public partial class OnboardingJobEditWindow : Window
                 user.IsActive &&
                 user.CompanyId == platformCompanyId &&
                 (user.Role == UserRole.PlatformAdministrator ||
-                 user.Role == UserRole.NetworkAdministrator))
+                 user.Role == UserRole.SuperAdministrator))
             .OrderBy(user => user.DisplayName)
             .Select(user => new UserOption(user.Id, user.DisplayName))
             .ToListAsync();
@@ -238,8 +238,8 @@ public partial class OnboardingJobEditWindow : Window
         var reviewWindow = new ProjectMediaLibraryWindow(
             _database,
             project.Id.Value,
-            forceAssetsOnly: false,
-            focusUnresolved: true)
+            readOnly: false,
+            showUnresolvedInitially: true)
         { Owner = this };
         reviewWindow.ShowDialog();
 
@@ -321,8 +321,8 @@ public partial class OnboardingJobEditWindow : Window
             _database,
             company.Id,
             _role,
-            importDirectly: false,
-            targetProjectId: projectId)
+            isBrokeragePrivate: false,
+            preferredProjectId: projectId)
         {
             Owner = this
         };
@@ -345,7 +345,7 @@ public partial class OnboardingJobEditWindow : Window
         await dialog.ShowImportedProjectAsync(
             this,
             AppSession.CompanyId,
-            activate: true);
+            licenseAllowsChanges: true);
 
         if (!updated)
         {
@@ -382,14 +382,14 @@ public partial class OnboardingJobEditWindow : Window
             var company = await database.Companies
                 .SingleAsync(item => item.Id == companyId);
             var area = CompanyImportArea.Resolve(company);
-            var isOwnerArea = area == CompanyType.PropertyOwner;
+            var isOwnerArea = area == CompanyType.Brokerage;
             var now = DateTime.UtcNow;
 
             project = new RealEstateProject
             {
                 OwnerCompanyId = company.Id,
                 Name = projectName.Trim(),
-                DeveloperName = area == CompanyType.Tenant
+                DeveloperName = area == CompanyType.Developer
                     ? company.Name
                     : string.Empty,
                 Country = string.Empty,
@@ -397,11 +397,11 @@ public partial class OnboardingJobEditWindow : Window
                 CurrencyCode = "EGP",
                 Status = ProjectStatus.Planning,
                 Origin = isOwnerArea
-                    ? ProjectOrigin.Manual
-                    : ProjectOrigin.CustomerReported,
+                    ? ProjectOrigin.BrokeragePrivate
+                    : ProjectOrigin.DeveloperManaged,
                 SynchronizationMode = company.IsDemoEnvironment
-                    ? SynchronizationMode.ReadOnly
-                    : (isOwnerArea ? SynchronizationMode.FullSync : SynchronizationMode.Manual),
+                    ? SynchronizationMode.Disabled
+                    : (isOwnerArea ? SynchronizationMode.CompanyPrivate : SynchronizationMode.Shared),
                 IsPrivate = company.IsDemoEnvironment || isOwnerArea,
                 Description = Label("Automatisch aus einem Onboarding-Auftrag angelegt.", "Created automatically from an onboarding job."),
                 CreatedAtUtc = now,
@@ -521,8 +521,7 @@ public partial class OnboardingJobEditWindow : Window
             : null;
         // Saving in a review state stamps the review time each time; other states keep the
         // previous stamp.
-        job.LastReviewedAtUtc = status.Value is OnboardingJobStatus.ReadyForReview
-            or OnboardingJobStatus.Approved
+        job.LastReviewedAtUtc = status.Value is OnboardingJobStatus.ReadyForApproval
             or OnboardingJobStatus.Completed
             ? now
             : job.LastReviewedAtUtc;
@@ -639,8 +638,8 @@ public partial class OnboardingJobEditWindow : Window
 
     private void EnsureAuthorized()
     {
-        if (_role is not (UserRole.PlatformAdministrator or UserRole.NetworkAdministrator)
-            || AppSession.Role is not (UserRole.PlatformAdministrator or UserRole.NetworkAdministrator))
+        if (_role is not (UserRole.PlatformAdministrator or UserRole.SuperAdministrator)
+            || AppSession.Role is not (UserRole.PlatformAdministrator or UserRole.SuperAdministrator))
         {
             throw new UnauthorizedAccessException("Platform administrator role required.");
         }

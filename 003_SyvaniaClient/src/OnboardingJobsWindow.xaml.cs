@@ -213,8 +213,8 @@ public partial class OnboardingJobsWindow : Window
                                     _database,
                                     selected.CompanyId,
                                     _role,
-                                    isDemoEnvironment: false,
-                                    initialProjectId: projectId)
+                                    isBrokeragePrivate: false,
+                                    preferredProjectId: projectId)
         {
             Owner = this
         };
@@ -275,21 +275,21 @@ public partial class OnboardingJobsWindow : Window
             // self-owned-units company that is not a demo gets OwnDevelopment, Scheduled sync and
             // IsPrivate = true. A developer company that is not a demo gets Sales, Trial sync,
             // IsPrivate = false and its own name as DeveloperName.
-            var isSelfOwnedCompany = area == Core.Enums.CompanyType.SelfOwnedUnitsCompany;
+            var isSelfOwnedCompany = area == Core.Enums.CompanyType.Brokerage;
             var timestamp = DateTime.UtcNow;
             project = new Core.Entities.RealEstateProject
             {
                 OwnerCompanyId = company.Id,
                 Name = projectName.Trim(),
-                DeveloperName = area == Core.Enums.CompanyType.DeveloperCompany ? company.Name : string.Empty,
+                DeveloperName = area == Core.Enums.CompanyType.Developer ? company.Name : string.Empty,
                 Country = string.Empty,
                 City = string.Empty,
                 CurrencyCode = "EGP",
-                Status = ProjectStatus.Active,
-                Origin = isSelfOwnedCompany ? ProjectOrigin.OwnDevelopment : ProjectOrigin.Sales,
+                Status = ProjectStatus.Available,
+                Origin = isSelfOwnedCompany ? ProjectOrigin.BrokeragePrivate : ProjectOrigin.DeveloperManaged,
                 SynchronizationMode = company.IsDemoEnvironment
-                    ? SynchronizationMode.Demo
-                    : isSelfOwnedCompany ? SynchronizationMode.Scheduled : SynchronizationMode.Trial,
+                    ? SynchronizationMode.Disabled
+                    : isSelfOwnedCompany ? SynchronizationMode.CompanyPrivate : SynchronizationMode.Shared,
                 IsPrivate = company.IsDemoEnvironment || isSelfOwnedCompany,
                 Description = Label(
                     "Automatisch aus einem Onboarding-Auftrag angelegt.",
@@ -437,8 +437,8 @@ public partial class OnboardingJobsWindow : Window
 
     private void EnsureAuthorized()
     {
-        if (_role is not (UserRole.Administrator or UserRole.PlatformAdministrator) ||
-            AppSession.Role is not (UserRole.Administrator or UserRole.PlatformAdministrator))
+        if (_role is not (UserRole.SuperAdministrator or UserRole.PlatformAdministrator) ||
+            AppSession.Role is not (UserRole.SuperAdministrator or UserRole.PlatformAdministrator))
         {
             throw new UnauthorizedAccessException("Platform administrator role required.");
         }

@@ -24,7 +24,7 @@ public partial class TrialAccessWindow
         // Agency is listed first, so index 0 makes it the default environment.
         EnvironmentTypeComboBox.ItemsSource = new[]
         {
-            new EnvironmentTypeOption("Maklerbüro / Agentur", CompanyType.Agency),
+            new EnvironmentTypeOption("Maklerbüro / Agentur", CompanyType.Brokerage),
             new EnvironmentTypeOption("Bauträger / Baufirma", CompanyType.Developer)
         };
         EnvironmentTypeComboBox.SelectedIndex = 0;
@@ -88,7 +88,7 @@ public partial class TrialAccessWindow
             CompanyId = company.Id,
             DisplayName = displayName,
             Email = email,
-            Role = environment.CompanyType == CompanyType.Agency ? UserRole.AgencyAdmin : UserRole.CompanyAdmin,
+            Role = environment.CompanyType == CompanyType.Brokerage ? UserRole.BrokerageAdministrator : UserRole.DeveloperAdministrator,
             IsActive = true,
             MustSetPassword = true,
             EmailConfirmed = false,
@@ -106,7 +106,7 @@ public partial class TrialAccessWindow
             EndsAtUtc = expiresAt,
             MaximumUsers = 5,
             IncludesPdfImport = true,
-            IncludesCustomerManagement = environment.CompanyType == CompanyType.Agency,
+            IncludesCustomerManagement = environment.CompanyType == CompanyType.Brokerage,
             IncludesAdvancedSearch = true,
             IncludesForeignCurrencyPrices = true,
             CreatedAtUtc = now,
@@ -118,7 +118,7 @@ public partial class TrialAccessWindow
 
         // The sample customer's 150000 EUR budget is in a different currency from the EGP-priced
         // sample units.
-        if (environment.CompanyType == CompanyType.Agency)
+        if (environment.CompanyType == CompanyType.Brokerage)
         {
             _database.CustomerProfiles.Add(new CustomerProfile
             {
@@ -163,8 +163,8 @@ public partial class TrialAccessWindow
         return new RealEstateProject
         {
             OwnerCompanyId = company.Id,
-            Origin = companyType == CompanyType.Developer ? ProjectOrigin.Company : ProjectOrigin.Demo,
-            SynchronizationMode = SynchronizationMode.Isolated,
+            Origin = companyType == CompanyType.Developer ? ProjectOrigin.DeveloperManaged : ProjectOrigin.BrokeragePrivate,
+            SynchronizationMode = SynchronizationMode.Disabled,
             IsPrivate = true,
             Name = "Sunrise Bay – Demo",
             DeveloperName = company.Name,
@@ -173,7 +173,7 @@ public partial class TrialAccessWindow
             City = "Hurghada",
             District = "Promenade",
             Description = "Lokales Beispielprojekt dieser Testumgebung. Es wird nicht synchronisiert.",
-            Status = ProjectStatus.Construction,
+            Status = ProjectStatus.UnderConstruction,
             ExpectedCompletionDate = completion,
             ConstructionProgressPercent = 35m,
             CreatedAtUtc = now,

@@ -45,17 +45,17 @@ public partial class TrialAccessesWindow : Window
                     .Select(license => license.EndsAtUtc)
                     .FirstOrDefault(),
                 UserId = _database.UserAccounts
-                    .Where(user => user.CompanyId == company.Id && user.IsDemoUser)
+                    .Where(user => user.CompanyId == company.Id && company.IsDemoEnvironment)
                     .OrderBy(user => user.CreatedAtUtc)
                     .Select(user => (Guid?)user.Id)
                     .FirstOrDefault(),
                 UserName = _database.UserAccounts
-                    .Where(user => user.CompanyId == company.Id && user.IsDemoUser)
+                    .Where(user => user.CompanyId == company.Id && company.IsDemoEnvironment)
                     .OrderBy(user => user.CreatedAtUtc)
                     .Select(user => user.DisplayName)
                     .FirstOrDefault(),
                 Email = _database.UserAccounts
-                    .Where(user => user.CompanyId == company.Id && user.IsDemoUser)
+                    .Where(user => user.CompanyId == company.Id && company.IsDemoEnvironment)
                     .OrderBy(user => user.CreatedAtUtc)
                     .Select(user => user.Email)
                     .FirstOrDefault()
@@ -82,7 +82,7 @@ public partial class TrialAccessesWindow : Window
                     item.Name,
                     item.UserName ?? "–",
                     item.Email ?? "–",
-                    item.Type == CompanyType.Broker ? "Makler-Demo" : "Bauträger-Demo",
+                    item.Type == CompanyType.Brokerage ? "Makler-Demo" : "Bauträger-Demo",
                     item.Type,
                     status,
                     expires?.ToLocalTime().ToString("dd.MM.yyyy") ?? UiTranslator.Text("Unbegrenzt"),
@@ -172,7 +172,7 @@ public partial class TrialAccessesWindow : Window
     private void OpenSelectedTrialData()
     {
         if (!TryGetSelected(out var selected)) return;
-        var roleType = selected.CompanyType == CompanyType.Broker ? UserRole.Broker : UserRole.Developer;
+        var roleType = selected.CompanyType == CompanyType.Brokerage ? UserRole.BrokerageAdministrator : UserRole.DeveloperAdministrator;
         // Data opens editable only when the status text equals the literal "Aktiv" produced in
         // LoadTrialAccessesAsync, so both strings must stay identical.
         new ProjectsWindow(_database, selected.CompanyId, roleType, selected.StatusText == "Aktiv") { Owner = this }.ShowDialog();
@@ -191,7 +191,7 @@ public partial class TrialAccessesWindow : Window
 
     private static void EnsureAuthorized()
     {
-        if (AppSession.Role is not (UserRole.PlatformAdmin or UserRole.SuperAdmin))
+        if (AppSession.Role is not (UserRole.PlatformAdministrator or UserRole.SuperAdministrator))
             throw new UnauthorizedAccessException("Für die Testzugangsverwaltung ist eine Plattform-Administratorrolle erforderlich.");
     }
 

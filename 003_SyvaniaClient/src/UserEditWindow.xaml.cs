@@ -119,7 +119,7 @@ public partial class UserEditWindow : Window
             // Platform administrators start on the first non-platform company. If there is none,
             // nothing is selected and no roles appear.
             var firstCompany = IsPlatformAdministrator
-                ? availableCompanies.FirstOrDefault(company => company.Type != CompanyType.Platform)
+                ? availableCompanies.FirstOrDefault(company => company.Type != CompanyType.PlatformOperator)
                 : availableCompanies.FirstOrDefault(company => company.Id == _currentCompanyId);
             CompanyComboBox.SelectedItem = firstCompany;
             CompanyComboBox.IsEnabled = IsPlatformAdministrator;
@@ -149,27 +149,27 @@ public partial class UserEditWindow : Window
         // to those the editor may assign.
         RoleOption[] roles = company.Type switch
         {
-            CompanyType.Platform =>
+            CompanyType.PlatformOperator =>
             [
                 new(UserRole.PlatformEmployee, UiTranslator.Text("Syvania-Mitarbeiter")),
                 new(UserRole.PlatformAdministrator, UiTranslator.Text("Plattform-Administrator")),
                 new(UserRole.SuperAdministrator, UiTranslator.Text("Super-Administrator"))
             ],
+            CompanyType.DeveloperAndBrokerage => [
+                new(UserRole.DeveloperAdministrator, UiTranslator.Text("Bauträger-Administrator")),
+                new(UserRole.DeveloperEmployee, UiTranslator.Text("Bauträger-Mitarbeiter")),
+                new(UserRole.BrokerageAdministrator, UiTranslator.Text("Maklerbüro-Administrator")),
+                new(UserRole.Agent, UiTranslator.Text("Agent"))
+            ],
             CompanyType.Developer => [
-                new(UserRole.CompanyAdministrator, UiTranslator.Text("Bauträger-Administrator")),
-                new(UserRole.CompanyEmployee, UiTranslator.Text("Bauträger-Mitarbeiter")),
-                new(UserRole.CommercialAdministrator, UiTranslator.Text("Maklerbüro-Administrator")),
-                new(UserRole.CommercialEmployee, UiTranslator.Text("Agent"))
+                new(UserRole.DeveloperAdministrator, UiTranslator.Text("Bauträger-Administrator")),
+                new(UserRole.DeveloperEmployee, UiTranslator.Text("Bauträger-Mitarbeiter")),
+                new(UserRole.ReadOnly, UiTranslator.Text("Nur Lesen"))
             ],
-            CompanyType.NonCommercialSeller => [
-                new(UserRole.CompanyAdministrator, UiTranslator.Text("Bauträger-Administrator")),
-                new(UserRole.CompanyEmployee, UiTranslator.Text("Bauträger-Mitarbeiter")),
-                new(UserRole.ReadOnlyUser, UiTranslator.Text("Nur Lesen"))
-            ],
-            CompanyType.Commercial => [
-                new(UserRole.CommercialAdministrator, UiTranslator.Text("Maklerbüro-Administrator")),
-                new(UserRole.CommercialEmployee, UiTranslator.Text("Agent")),
-                new(UserRole.ReadOnlyUser, UiTranslator.Text("Nur Lesen"))
+            CompanyType.Brokerage => [
+                new(UserRole.BrokerageAdministrator, UiTranslator.Text("Maklerbüro-Administrator")),
+                new(UserRole.Agent, UiTranslator.Text("Agent")),
+                new(UserRole.ReadOnly, UiTranslator.Text("Nur Lesen"))
             ],
             _ => []
         };

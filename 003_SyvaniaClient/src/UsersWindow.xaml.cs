@@ -346,12 +346,12 @@ public partial class UsersWindow
     {
         UserRole.SuperAdministrator => "Super-Administrator",
         UserRole.PlatformAdministrator => "Plattform-Administrator",
-        UserRole.SyvaniaEmployee => "Syvania-Mitarbeiter",
+        UserRole.PlatformEmployee => "Syvania-Mitarbeiter",
         UserRole.DeveloperAdministrator => "Bauträger-Administrator",
         UserRole.DeveloperEmployee => "Bauträger-Mitarbeiter",
-        UserRole.BrokerAdministrator => "Maklerbüro-Administrator",
+        UserRole.BrokerageAdministrator => "Maklerbüro-Administrator",
         UserRole.Agent => "Agent",
-        UserRole.AuditReader => "Nur Lesen",
+        UserRole.ReadOnly => "Nur Lesen",
         _ => role.ToString()
     });
 
