@@ -362,7 +362,7 @@ public partial class LoginWindow : Window
     /// <summary>
     /// Any error code not listed, including a null one, maps to the generic server-failure message.
     /// </summary>
-    private static string ServerLoginErrorText(string errorCode) => errorCode switch
+    internal static string ServerLoginErrorText(string errorCode) => errorCode switch
     {
         "license_missing" or "license_expired" or "license_inactive" or "license_not_started" =>
             MainWindow.CurrentLanguageCode switch
@@ -395,7 +395,7 @@ public partial class LoginWindow : Window
         _ => $"Dieser Testzugang ist am {expiresAt:dd.MM.yyyy} abgelaufen. Bitte wenden Sie sich an den Plattformbetreiber."
     };
 
-    private static string OfflineSignInText() => MainWindow.CurrentLanguageCode switch
+    internal static string OfflineSignInText() => MainWindow.CurrentLanguageCode switch
     {
         "en" => "Sign-in requires a connection to the Syvania server. Please try again when online.",
         "ar" or "ar-EG" => "تسجيل الدخول محتاج اتصال بسيرفر Syvania. حاول تاني لما الاتصال يرجع.",

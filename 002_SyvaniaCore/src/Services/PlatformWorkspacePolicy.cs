@@ -15,6 +15,17 @@ public static class PlatformWorkspacePolicy
         IsAdmin(role) || role == UserRole.PlatformEmployee;
 
     /// <summary>
+    /// The platform administrators decide which companies employees may reach, so they hold the
+    /// gate; the same two roles as IsAdmin.
+    /// </summary>
+    public static bool IsGate(UserRole role) => IsAdmin(role);
+
+    /// <summary>
+    /// Customer service: a platform employee, who works only in the companies assigned to them.
+    /// </summary>
+    public static bool IsSupport(UserRole role) => role == UserRole.PlatformEmployee;
+
+    /// <summary>
     /// Undefined enum values are rejected, and only a SuperAdministrator may preview the
     /// SuperAdministrator role.
     /// </summary>
