@@ -104,6 +104,17 @@ public sealed class SyvaniaServerClient : ICustomerSyncTransport, IPrivateInvent
     /// </summary>
     public void ClearSession() => SetToken(string.Empty);
 
+    /// <summary>
+    /// Ends the session on the server (best effort; an unreachable server is not an error) and
+    /// drops the token locally.
+    /// </summary>
+    public async Task LogoutAsync(CancellationToken ct = default)
+    {
+        if (HasServerSession)
+            await SendAsync(HttpMethod.Post, "api/auth/logout", null, ct);
+        ClearSession();
+    }
+
     private void SetToken(string token)
     {
         lock (_sync)

@@ -52,6 +52,21 @@ public static class AppSession
         lock (Sync) _access = access;
     }
 
+    /// <summary>Nobody is signed in afterwards: identity and grant are gone.</summary>
+    public static void SignOut()
+    {
+        lock (Sync)
+        {
+            _userId = Guid.Empty;
+            _companyId = Guid.Empty;
+            _displayName = string.Empty;
+            _email = string.Empty;
+            _role = default;
+            _isServerAuthenticated = false;
+            _access = null;
+        }
+    }
+
     /// <summary>The server rejected the session; the identity stays, the grant runs out on its own.</summary>
     public static void EndServerAuthentication()
     {
