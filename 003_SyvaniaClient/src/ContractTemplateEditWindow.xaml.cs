@@ -57,7 +57,7 @@ public partial class ContractTemplateEditWindow : Window
         StatusComboBox.ItemsSource = new[]
         {
             new StatusOption(ContractTemplateStatus.Draft, Localization.UiTranslator.Text("Entwurf")),
-            new StatusOption(ContractTemplateStatus.UnderReview, Localization.UiTranslator.Text("In Prüfung")),
+            new StatusOption(ContractTemplateStatus.InReview, Localization.UiTranslator.Text("In Prüfung")),
             new StatusOption(ContractTemplateStatus.Approved, Localization.UiTranslator.Text("Freigegeben")),
             new StatusOption(ContractTemplateStatus.Archived, Localization.UiTranslator.Text("Archiviert"))
         };
@@ -69,7 +69,7 @@ public partial class ContractTemplateEditWindow : Window
         var companies = (await ClientServices.SalesCompaniesAsync(_database)).ToList();
         // Only SuperAdmin and Support may pick another company; all other roles see just their
         // own.
-        if (_role != UserRole.SuperAdmin && _role != UserRole.Support)
+        if (_role != UserRole.SuperAdministrator && _role != UserRole.PlatformAdministrator)
             companies = companies.Where(company => company.Id == _companyId).ToList();
         CompanyComboBox.ItemsSource = companies;
         // Falls back to the first listed company when the given company id is not in the list.
@@ -85,7 +85,7 @@ public partial class ContractTemplateEditWindow : Window
         var template = await _database.ContractTemplates.AsNoTracking().SingleOrDefaultAsync(item => item.Id == templateId);
         // A missing template, or one from another company for a restricted role, closes the dialog
         // without showing anything.
-        if (template is null || (_role != UserRole.SuperAdmin && _role != UserRole.Support && template.CompanyId != _companyId))
+        if (template is null || (_role != UserRole.SuperAdministrator && _role != UserRole.PlatformAdministrator && template.CompanyId != _companyId))
         {
             Close();
             return;

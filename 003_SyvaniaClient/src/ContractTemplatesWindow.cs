@@ -24,7 +24,7 @@ public partial class ContractTemplatesWindow : Window
         _database = database;
         _companyId = companyId;
         _role = role;
-        _canManageAllCompanies = role is UserRole.DeveloperAdmin or UserRole.MelveVik;
+        _canManageAllCompanies = role is UserRole.PlatformAdministrator or UserRole.SuperAdministrator;
         InitializeComponent();
         UiTranslator.Apply(this);
         Loaded += LoadWindow;
@@ -46,7 +46,7 @@ public partial class ContractTemplatesWindow : Window
 
         List<Company> companies = await _database.Companies
             .AsNoTracking()
-            .Where(company => company.Type == CompanyType.Landlord || company.Type == CompanyType.PropertyManagementCompany)
+            .Where(company => company.Type == CompanyType.Developer || company.Type == CompanyType.DeveloperAndBrokerage)
             .OrderBy(company => company.Name)
             .ToListAsync();
         CompanyFilterComboBox.ItemsSource = companies;
@@ -209,7 +209,7 @@ public partial class ContractTemplatesWindow : Window
 
         // Only activation is gated on Released status; an active template of any status can still
         // be deactivated.
-        if (!selected.IsActive && selected.Status != ContractTemplateStatus.Released)
+        if (!selected.IsActive && selected.Status != ContractTemplateStatus.Approved)
         {
             MessageBox.Show(
                 UiTranslator.Text("Nur eine freigegebene Vorlage kann aktiviert werden."),
@@ -273,8 +273,8 @@ public partial class ContractTemplatesWindow : Window
         string key = status switch
         {
             ContractTemplateStatus.Draft => "Entwurf",
-            ContractTemplateStatus.UnderReview => "In Prüfung",
-            ContractTemplateStatus.Released => "Freigegeben",
+            ContractTemplateStatus.InReview => "In Prüfung",
+            ContractTemplateStatus.Approved => "Freigegeben",
             ContractTemplateStatus.Archived => "Archiviert",
             _ => status.ToString()
         };

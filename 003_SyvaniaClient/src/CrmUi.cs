@@ -31,5 +31,5 @@ internal static class CrmUi
  /// no one is responsible. Once a responsible user is set, the creator loses edit rights unless it
  /// is the same user.
  /// </summary>
- public static bool CanEdit(CrmTaskRow task,UserRole role,Guid userId)=>role==UserRole.Admin||task.ResponsibleUserId==userId||(task.ResponsibleUserId is null&&task.CreatedByUserId==userId);
+ public static bool CanEdit(CrmTaskRow task,UserRole role,Guid userId)=>role==UserRole.BrokerageAdministrator||task.ResponsibleUserId==userId||(task.ResponsibleUserId is null&&task.CreatedByUserId==userId);
 }

@@ -66,7 +66,7 @@ HandoverYearComboBox.SelectedIndex = 0;
 private async void LoadData(object sender, RoutedEventArgs e)
 {
 var projects = await _database.RealEstateProjects
-.Where(project => project.CompanyId == _companyId && project.ArchiveStatus == ArchiveStatus.Active)
+.Where(project => project.OwnerCompanyId == _companyId && project.Status != ProjectStatus.Cancelled)
 .OrderBy(project => project.Name)
 .ToListAsync();
 // Only active projects of this company are offered. The leading entry with a null Id stands for no
@@ -239,7 +239,7 @@ private static string TypeText(PropertyType type) => Localization.UiTranslator.T
 {
 PropertyType.Apartment => "Wohnung",
 PropertyType.Townhouse => "Reihenhaus",
-PropertyType.Office => "Gewerbe",
+PropertyType.CommercialUnit => "Gewerbe",
 PropertyType.Land => "Grundstück",
 _ => type.ToString()
 });

@@ -35,7 +35,7 @@ public partial class CustomerFilesWindow : Window
         // LegacyAddress is left out so new files can't be filed under it, while older rows still
         // show its label through CategoryText.
         var categories = Enum.GetValues<CustomerFileCategory>()
-            .Where(value => value != CustomerFileCategory.LegacyAddress)
+            .Where(value => value != CustomerFileCategory.AddressProof)
             .Select(value => new CategoryOption(value, CategoryText(value)))
             .ToList();
         CategoryComboBox.ItemsSource = categories;
@@ -49,8 +49,8 @@ public partial class CustomerFilesWindow : Window
         // window never loads files for a mismatched pair.
         var customer = await _database.CustomerProfiles.AsNoTracking()
             .SingleAsync(profile => profile.Id == _customerId && profile.CompanyId == _companyId);
-        _currentAddress = customer.Address;
-        SubtitleText.Text = $"{customer.DisplayName} · PDF, {UiTranslator.Text("Bild")} oder Office-Datei";
+        _currentAddress = customer.CurrentAddress;
+        SubtitleText.Text = $"{customer.FullName} · PDF, {UiTranslator.Text("Bild")} oder Office-Datei";
         await LoadFilesAsync();
     }
     private async Task LoadFilesAsync()
@@ -67,7 +67,7 @@ public partial class CustomerFilesWindow : Window
             FormatSize(file.FileSizeBytes),
             file.CreatedAtUtc.ToLocalTime().ToString("g"),
             ApplicationPaths.ResolveStoredFilePath(file.StoredFilePath))).ToList();
-        var hasPassport = files.Any(file => file.Category == CustomerFileCategory.Passport);
+        var hasPassport = files.Any(file => file.Category == CustomerFileCategory.PassportCopy);
         // The address status comes from the customer profile loaded at open, not from the files,
         // so adding documents never changes it.
         var hasAddress = !string.IsNullOrWhiteSpace(_currentAddress);
@@ -182,8 +182,8 @@ public partial class CustomerFilesWindow : Window
     private string GetStorageFolder() => Path.Combine(ApplicationPaths.FilesFolder, "Customers", _customerId.ToString("N"));
     private static string CategoryText(CustomerFileCategory category) => UiTranslator.Text(category switch
     {
-        CustomerFileCategory.Passport => "Passkopie",
-        CustomerFileCategory.LegacyAddress => "Adressangabe (älterer Eintrag)",
+        CustomerFileCategory.PassportCopy => "Passkopie",
+        CustomerFileCategory.AddressProof => "Adressangabe (älterer Eintrag)",
         CustomerFileCategory.Contract => "Vertrag",
         _ => "Sonstiges Dokument"
     });

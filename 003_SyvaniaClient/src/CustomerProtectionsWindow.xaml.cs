@@ -40,7 +40,7 @@ public partial class CustomerProtectionsWindow : Window
     }
 
     private bool IsBroker =>
-        _role is UserRole.BrokerageAdministrator or UserRole.BrokerageEmployee;
+        _role is UserRole.BrokerageAdministrator or UserRole.Agent;
 
     private bool IsDeveloper =>
         _role is UserRole.DeveloperAdministrator or UserRole.DeveloperEmployee;
@@ -363,8 +363,8 @@ public partial class CustomerProtectionsWindow : Window
 
     private static string EventText(CustomerProtectionEventType value) => value switch
     {
-        CustomerProtectionEventType.ShownExpose => UiTranslator.Text("Exposé gezeigt"),
-        CustomerProtectionEventType.AppointmentArranged => UiTranslator.Text("Besichtigung vereinbart"),
+        CustomerProtectionEventType.ExposePresented => UiTranslator.Text("Exposé gezeigt"),
+        CustomerProtectionEventType.ViewingScheduled => UiTranslator.Text("Besichtigung vereinbart"),
         CustomerProtectionEventType.OnSiteViewing => UiTranslator.Text("Vor-Ort-Besichtigung"),
         CustomerProtectionEventType.IntroducedToDeveloper => UiTranslator.Text("Beim Bauträger vorgestellt"),
         CustomerProtectionEventType.HoldRequested => UiTranslator.Text("Halten angefragt"),

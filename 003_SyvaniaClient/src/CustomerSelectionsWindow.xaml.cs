@@ -81,7 +81,7 @@ public partial class CustomerSelectionsWindow : Window {
     private static string TypeText(Syvania.Core.Enums.PropertyType type) => Syvania.Client.Localization.UiTranslator.Text(type switch {
         Syvania.Core.Enums.PropertyType.Apartment => "Wohnung",
         Syvania.Core.Enums.PropertyType.Townhouse => "Reihenhaus",
-        Syvania.Core.Enums.PropertyType.Commercial => "Gewerbe",
+        Syvania.Core.Enums.PropertyType.CommercialUnit => "Gewerbe",
         Syvania.Core.Enums.PropertyType.Land => "Grundstück",
         _ => type.ToString()
     });

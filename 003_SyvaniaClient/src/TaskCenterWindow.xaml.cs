@@ -34,7 +34,7 @@ public partial class TaskCenterWindow : Window
         // Duplicate detection is offered only to super admins and platform operators of a platform
         // company. The same condition selects the platform branch in LoadTasksAsync, so the two
         // checks must be kept in step.
-        bool showDuplicates = _companyType == CompanyType.Platform && _role is UserRole.SuperAdmin or UserRole.PlatformOperator;
+        bool showDuplicates = _companyType == CompanyType.PlatformOperator && _role is UserRole.SuperAdministrator or UserRole.PlatformAdministrator;
         DuplicateSummaryCard.Visibility = showDuplicates ? Visibility.Visible : Visibility.Collapsed;
         // A zero-width column hides the card's space as well, so the other three cards share the
         // full row.
@@ -88,7 +88,7 @@ public partial class TaskCenterWindow : Window
         // keep a stale value.
         _catalogDuplicateCount = 0;
 
-        if (_companyType == CompanyType.Platform && _role is UserRole.SuperAdmin or UserRole.PlatformOperator)
+        if (_companyType == CompanyType.PlatformOperator && _role is UserRole.SuperAdministrator or UserRole.PlatformAdministrator)
         {
             await AddPlatformTasksAsync(tasks, now);
         }
@@ -128,7 +128,7 @@ public partial class TaskCenterWindow : Window
         // whenever there is no server session or the server call fails.
         int ownershipConflictCount = await _database.OwnershipConflicts
             .AsNoTracking()
-            .CountAsync(item => item.Status is OwnershipConflictStatus.Reported or OwnershipConflictStatus.InReview);
+            .CountAsync(item => item.Status == OwnershipConflictStatus.Open || item.Status == OwnershipConflictStatus.InReview);
         if (_serverClient?.HasServerSession == true)
         {
             // Der Cloud-Server ist die führende Sicht der Eigentumskonflikte. Erst bei
@@ -317,11 +317,11 @@ public partial class TaskCenterWindow : Window
             // One row lists every missing item, either a passport copy or a current address,
             // rather than one row per item.
             if (reservation.Status == ReservationStatus.Confirmed
-                && (!customer.Files.Any(file => file.Category == CustomerFileCategory.Passport)
+                && (!customer.Files.Any(file => file.Category == CustomerFileCategory.PassportCopy)
                     || string.IsNullOrWhiteSpace(customer.CurrentAddress)))
             {
                 List<string> missing = [];
-                if (!customer.Files.Any(file => file.Category == CustomerFileCategory.Passport))
+                if (!customer.Files.Any(file => file.Category == CustomerFileCategory.PassportCopy))
                 {
                     missing.Add(Localization.UiTranslator.Text("Passkopie"));
                 }
