@@ -125,7 +125,7 @@ public partial class ReservationDetailsWindow
         // Agents never see the office commission. Developers never see the agent commission.
         OfficeCommissionPanel.Visibility = _role == UserRole.Agent ? Visibility.Collapsed : Visibility.Visible;
         AgentCommissionPanel.Visibility = _companyType == CompanyType.Developer ? Visibility.Collapsed : Visibility.Visible;
-        var buyerPaymentAdministrator = _companyType == CompanyType.Developer && _role is UserRole.Administrator or UserRole.Manager;
+        var buyerPaymentAdministrator = _companyType == CompanyType.Developer && _role is UserRole.DeveloperAdministrator or UserRole.DeveloperEmployee;
 
         PurchasePaymentsCard.Visibility = _companyType == CompanyType.Developer ? Visibility.Visible : Visibility.Collapsed;
         GeneratePaymentScheduleButton.Visibility = buyerPaymentAdministrator ? Visibility.Visible : Visibility.Collapsed;
@@ -136,7 +136,7 @@ public partial class ReservationDetailsWindow
         // Recording is enabled only while at least one row still has an amount outstanding.
         RecordPaymentButton.IsEnabled = reservation.Payments.Any(payment => payment.AmountReceivedEgp < payment.AmountDueEgp);
 
-        var isDeveloperAdministrator = _companyType == CompanyType.Developer && _role is UserRole.Administrator or UserRole.Manager;
+        var isDeveloperAdministrator = _companyType == CompanyType.Developer && _role is UserRole.DeveloperAdministrator or UserRole.DeveloperEmployee;
         var canProvideContractDocument = reservation.Status is ReservationStatus.Confirmed or ReservationStatus.Completed;
         GenerateContractButton.Visibility = isDeveloperAdministrator ? Visibility.Visible : Visibility.Collapsed;
         ImportContractButton.Visibility = isDeveloperAdministrator ? Visibility.Visible : Visibility.Collapsed;
@@ -153,7 +153,7 @@ public partial class ReservationDetailsWindow
         // Platform administrators and support staff see every reservation. Brokerage users see
         // only reservations booked by their own brokerage. All other company types see only
         // reservations on projects their company owns.
-        if (_companyType == CompanyType.Platform && _role is UserRole.PlatformAdministrator or UserRole.Support)
+        if (_companyType == CompanyType.PlatformOperator && _role is UserRole.PlatformAdministrator or UserRole.SuperAdministrator)
         {
             return true;
         }
@@ -231,7 +231,7 @@ public partial class ReservationDetailsWindow
 
     private async void GeneratePaymentSchedule_Click(object sender, RoutedEventArgs e)
     {
-        if (_companyType != CompanyType.Developer || _role is not (UserRole.Administrator or UserRole.Manager))
+        if (_companyType != CompanyType.Developer || _role is not (UserRole.DeveloperAdministrator or UserRole.DeveloperEmployee))
         {
             return;
         }
@@ -282,7 +282,7 @@ public partial class ReservationDetailsWindow
 
     private async void RecordPayment_Click(object sender, RoutedEventArgs e)
     {
-        if (_companyType != CompanyType.Developer || _role is not (UserRole.Administrator or UserRole.Manager))
+        if (_companyType != CompanyType.Developer || _role is not (UserRole.DeveloperAdministrator or UserRole.DeveloperEmployee))
         {
             return;
         }
@@ -365,7 +365,7 @@ public partial class ReservationDetailsWindow
         var sequence = 1;
         if (downPayment > 0)
         {
-            payments.Add(CreatePayment(reservation.Id, sequence++, ReservationPaymentType.Down, startDate, downPayment));
+            payments.Add(CreatePayment(reservation.Id, sequence++, ReservationPaymentType.DownPayment, startDate, downPayment));
         }
 
         var remaining = totalAmount - downPayment;
@@ -399,7 +399,7 @@ public partial class ReservationDetailsWindow
             // Without a term, the remainder becomes one payment due at signature. It is typed
             // Final when a down payment exists and Other when it does not. A price of zero, or a
             // 100 % down payment, adds no row here.
-            payments.Add(CreatePayment(reservation.Id, sequence, downPayment > 0 ? ReservationPaymentType.Final : ReservationPaymentType.Other, startDate, remaining));
+            payments.Add(CreatePayment(reservation.Id, sequence, downPayment > 0 ? ReservationPaymentType.FinalPayment : ReservationPaymentType.Other, startDate, remaining));
         }
 
         return payments;
@@ -419,7 +419,7 @@ public partial class ReservationDetailsWindow
         };
     private void ApplyDocumentStatus(CustomerProfile customer, PropertyReservation reservation)
     {
-        var hasPassport = customer.Files.Any(item => item.Category == CustomerFileCategory.Id);
+        var hasPassport = customer.Files.Any(item => item.Category == CustomerFileCategory.PassportCopy);
         var hasAddress = !string.IsNullOrWhiteSpace(customer.CurrentAddress);
         // A signed-contract date counts as a contract being present, even when no contract file
         // has been uploaded.
@@ -701,7 +701,7 @@ public partial class ReservationDetailsWindow
         if (developerCompanyId is null) return null;
         var countryCode = CountryCode(country);
         return await _database.ContractTemplates.AsNoTracking()
-            .Where(template => template.CompanyId == developerCompanyId.Value && template.IsActive && template.Status == ContractTemplateStatus.Active)
+            .Where(template => template.CompanyId == developerCompanyId.Value && template.IsActive && template.Status == ContractTemplateStatus.Approved)
             .OrderByDescending(template => template.CountryCode == countryCode)
             .ThenByDescending(template => template.UpdatedAtUtc)
             .FirstOrDefaultAsync(template => template.CountryCode == countryCode || template.CountryName.ToLower() == country.ToLower());
@@ -840,9 +840,9 @@ public partial class ReservationDetailsWindow
     private static string PaymentTypeLabel(ReservationPaymentType type)
         => UiTranslator.Text(type switch
         {
-            ReservationPaymentType.Down => "Anzahlung",
+            ReservationPaymentType.DownPayment => "Anzahlung",
             ReservationPaymentType.Installment => "Rate",
-            ReservationPaymentType.Final => "Schlusszahlung",
+            ReservationPaymentType.FinalPayment => "Schlusszahlung",
             _ => "Sonstige Zahlung"
         });
 
@@ -856,7 +856,7 @@ public partial class ReservationDetailsWindow
             PropertyType.Townhouse => "Reihenhaus",
             PropertyType.Villa => "Villa",
             PropertyType.Chalet => "Chalet",
-            PropertyType.Commercial => "Gewerbeeinheit",
+            PropertyType.CommercialUnit => "Gewerbeeinheit",
             PropertyType.Land => "Grundstück",
             _ => type.ToString()
         });

@@ -49,19 +49,19 @@ public partial class ReservationEditWindow : Window
         // Both lists are capped at 500 entries. Customers without a full name are shown by email.
         var customers = await _database.CustomerProfiles.AsNoTracking()
             .Where(item => item.CompanyId == _brokerageCompanyId)
-            .OrderBy(item => item.LastName).ThenBy(item => item.FirstName).Take(500)
+            .OrderBy(item => item.FullName).Take(500)
             .Select(item => new CustomerOption(item.Id, string.IsNullOrWhiteSpace(item.FullName) ? item.Email : item.FullName))
             .ToListAsync();
 
         // Only available units are offered, and only those whose project and developer company are
         // not archived.
         var properties = await _database.PropertyUnits.AsNoTracking()
-            .Include(item => item.RealEstateProject).ThenInclude(project => project.Developer).ThenInclude(developer => developer.Company)
+            .Include(item => item.RealEstateProject).ThenInclude(project => project!.OwnerCompany)
             .Include(item => item.PaymentPlans)
-            .Where(item => item.Status == PropertyUnitStatus.Available
-                && item.RealEstateProject.Status != RealEstateProjectStatus.Archived
-                && item.RealEstateProject.Developer.Company.Status != CompanyStatus.Archived)
-            .OrderBy(item => item.RealEstateProject.Name).ThenBy(item => item.BuildingCode).ThenBy(item => item.UnitNumber).Take(500)
+            .Where(item => item.Status == PropertyStatus.Available
+                && item.RealEstateProject!.Status != ProjectStatus.Cancelled
+                && (item.RealEstateProject.OwnerCompany == null || item.RealEstateProject.OwnerCompany.IsActive))
+            .OrderBy(item => item.RealEstateProject.Name).ThenBy(item => item.Building).ThenBy(item => item.UnitNumber).Take(500)
             .ToListAsync();
 
         CustomerComboBox.ItemsSource = customers;
@@ -140,7 +140,7 @@ public partial class ReservationEditWindow : Window
         // A reservation is refused while another Requested or Accepted one for the unit has not
         // yet expired.
         if (!_isHold && await _database.PropertyReservations.AnyAsync(reservation => reservation.PropertyUnitId == property.Id
-                && (reservation.Status == ReservationStatus.Requested || reservation.Status == ReservationStatus.Accepted)
+                && (reservation.Status == ReservationStatus.Requested || reservation.Status == ReservationStatus.Confirmed)
                 && reservation.ExpiresAtUtc > now))
         {
             ErrorText.Text = "Für diese Immobilie besteht bereits eine aktive Reservierungsanfrage.";
@@ -157,7 +157,7 @@ public partial class ReservationEditWindow : Window
         }
         var registrations = await _database.CustomerProtectionRegistrations.AsNoTracking()
             .Include(item => item.CustomerProfile).Include(item => item.BrokerageCompany).Include(item => item.RegisteredByUserAccount)
-            .Where(item => item.RealEstateProjectId == property.ProjectId && item.ProtectedUntilUtc > now && (item.Status == CustomerProtectionStatus.Active || item.Status == CustomerProtectionStatus.Renewed || item.Status == CustomerProtectionStatus.Disputed)).ToListAsync();
+            .Where(item => item.RealEstateProjectId == property.ProjectId && item.ProtectedUntilUtc > now && (item.Status == CustomerProtectionStatus.PendingConfirmation || item.Status == CustomerProtectionStatus.Confirmed || item.Status == CustomerProtectionStatus.Disputed)).ToListAsync();
         // Duplicate detection runs only among live registrations for this project. A customer
         // counts as the same person when the email matches or the phone digits match (see
         // SameCustomer). The first match decides.
@@ -284,8 +284,8 @@ public partial class ReservationEditWindow : Window
                 ReferenceCode = $"CPT-{now:yyyyMMdd}-{Guid.NewGuid():N}"[..20].ToUpperInvariant(),
                 BrokerageCompanyId = _brokerageCompanyId, CustomerProfileId = customer.Id, RealEstateProjectId = property.ProjectId,
                 PropertyUnitId = property.Id, RegisteredByUserAccountId = AppSession.UserId,
-                EventType = _isHold ? CustomerProtectionEventType.PropertyHold : CustomerProtectionEventType.ReservationRequest,
-                Status = CustomerProtectionStatus.Active, ContactOccurredAtUtc = now, ProtectedUntilUtc = now.AddDays(180),
+                EventType = _isHold ? CustomerProtectionEventType.HoldRequested : CustomerProtectionEventType.ReservationRequested,
+                Status = CustomerProtectionStatus.PendingConfirmation, ContactOccurredAtUtc = now, ProtectedUntilUtc = now.AddDays(180),
                 Notes = _isHold ? "Automatisch beim Halten registriert" : "Automatisch bei Reservierungsanfrage registriert",
                 CreatedAtUtc = now, UpdatedAtUtc = now
             });

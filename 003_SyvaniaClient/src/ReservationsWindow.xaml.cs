@@ -39,7 +39,7 @@ public partial class ReservationsWindow : Window
         _licenseAllowsChanges = licenseAllowsChanges;
         // Without an explicit company type, Broker and Agent count as a broker company and every
         // other role, ReadOnly included, as a developer company.
-        _companyType = companyType ?? (role is UserRole.Broker or UserRole.Agent ? CompanyType.Broker : CompanyType.Developer);
+        _companyType = companyType ?? (role is UserRole.BrokerageAdministrator or UserRole.Agent ? CompanyType.Brokerage : CompanyType.Developer);
         InitializeComponent();
 
         var isBroker = IsBroker;
@@ -52,14 +52,14 @@ public partial class ReservationsWindow : Window
         RejectButton.Visibility = isDeveloper && _role != UserRole.ReadOnly ? Visibility.Visible : Visibility.Collapsed;
         // This checks the exact role, so DeveloperStaff and ReadOnly never see the contract
         // button, and ContractSigned_Click checks the same rule again.
-        ContractSignedButton.Visibility = _role == UserRole.Developer ? Visibility.Visible : Visibility.Collapsed;
+        ContractSignedButton.Visibility = _role == UserRole.DeveloperAdministrator ? Visibility.Visible : Visibility.Collapsed;
         // Only the Broker role, not Agent, may record a commission receipt or see the office
         // commission. The same rule is checked again in the handlers.
-        CommissionReceivedButton.Visibility = _role == UserRole.Broker ? Visibility.Visible : Visibility.Collapsed;
-        CommissionOverviewButton.Visibility = _role == UserRole.Broker ? Visibility.Visible : Visibility.Collapsed;
+        CommissionReceivedButton.Visibility = _role == UserRole.BrokerageAdministrator ? Visibility.Visible : Visibility.Collapsed;
+        CommissionOverviewButton.Visibility = _role == UserRole.BrokerageAdministrator ? Visibility.Visible : Visibility.Collapsed;
         CustomerColumn.Visibility = isBroker ? Visibility.Visible : Visibility.Collapsed;
         BrokerageColumn.Visibility = isBroker ? Visibility.Collapsed : Visibility.Visible;
-        OfficeCommissionColumn.Visibility = _role == UserRole.Broker ? Visibility.Visible : Visibility.Collapsed;
+        OfficeCommissionColumn.Visibility = _role == UserRole.BrokerageAdministrator ? Visibility.Visible : Visibility.Collapsed;
         AgentCommissionColumn.Visibility = isBroker ? Visibility.Visible : Visibility.Collapsed;
         PrivacyInfoText.Visibility = isDeveloper ? Visibility.Visible : Visibility.Collapsed;
         PrivacyInfoText.Text = "Nur erforderliche Kunden- und Reservierungsdaten werden angezeigt.";
@@ -82,14 +82,14 @@ public partial class ReservationsWindow : Window
     /// ReadOnly users have no role of their own, so the company type decides which side they see.
     /// This keeps read-only users on the same data scope as their company.
     /// </summary>
-    private bool IsBroker => _role is UserRole.Broker or UserRole.Agent
-        || _role == UserRole.ReadOnly && _companyType == CompanyType.Broker;
+    private bool IsBroker => _role is UserRole.BrokerageAdministrator or UserRole.Agent
+        || _role == UserRole.ReadOnly && _companyType == CompanyType.Brokerage;
 
     /// <summary>
     /// Same rule as IsBroker. For ReadOnly users exactly one of the two is true, because the
     /// company type is either Broker or Developer.
     /// </summary>
-    private bool IsDeveloper => _role is UserRole.Developer or UserRole.DeveloperStaff
+    private bool IsDeveloper => _role is UserRole.DeveloperAdministrator or UserRole.DeveloperEmployee
         || _role == UserRole.ReadOnly && _companyType == CompanyType.Developer;
 
     private async void LoadWindow(object sender, RoutedEventArgs e)
@@ -167,7 +167,7 @@ public partial class ReservationsWindow : Window
                 reservation.Status,
                 StatusText(reservation.Status),
                 StatusHelpText(reservation.Status),
-                reservation.Status == ReservationStatus.OnHold
+                reservation.Status == ReservationStatus.Held
                     ? reservation.ExpiresAtUtc.ToLocalTime().ToString("dd.MM.yyyy HH:mm")
                     : reservation.ExpiresAtUtc.ToLocalTime().ToString("dd.MM.yyyy"),
                 string.Format("{0:N0} EGP", reservation.AgreedPriceEgp),
@@ -202,7 +202,7 @@ public partial class ReservationsWindow : Window
 
         // The active count always covers all loaded items, not just the filtered ones. PendingSync
         // counts as active even though it does not yet block the unit.
-        var activeCount = _allReservationItems.Count(item => item.Status is ReservationStatus.Requested or ReservationStatus.Confirmed or ReservationStatus.OnHold or ReservationStatus.PendingSync);
+        var activeCount = _allReservationItems.Count(item => item.Status is ReservationStatus.Requested or ReservationStatus.Confirmed or ReservationStatus.Held or ReservationStatus.PendingServer);
         // The suffix only appears when the filter hides something. For example, with 12 loaded and
         // 5 shown, the English text is "12 reservations · 3 active · 5 shown".
         var shownSuffix = visible.Count == _allReservationItems.Count
@@ -235,7 +235,7 @@ public partial class ReservationsWindow : Window
             .Where(reservation => reservation.ExpiresAtUtc <= now
                 && (reservation.Status == ReservationStatus.Requested
                     || reservation.Status == ReservationStatus.Confirmed
-                    || reservation.Status == ReservationStatus.OnHold))
+                    || reservation.Status == ReservationStatus.Held))
             .ToListAsync();
         if (reservations.Count == 0)
         {
@@ -297,7 +297,7 @@ public partial class ReservationsWindow : Window
 
     private void OpenCommissionOverview_Click(object sender, RoutedEventArgs e)
     {
-        if (_role != UserRole.Broker)
+        if (_role != UserRole.BrokerageAdministrator)
         {
             return;
         }
@@ -436,15 +436,15 @@ public partial class ReservationsWindow : Window
     private async void Cancel_Click(object sender, RoutedEventArgs e)
     {
         if ((!IsDeveloper && !IsBroker) || !TryGetSelected(out var selected)
-            || (IsBroker && selected.Status != ReservationStatus.Requested && selected.Status != ReservationStatus.OnHold)
+            || (IsBroker && selected.Status != ReservationStatus.Requested && selected.Status != ReservationStatus.Held)
             || (IsDeveloper && selected.Status != ReservationStatus.Requested
                 && selected.Status != ReservationStatus.Confirmed
-                && selected.Status != ReservationStatus.OnHold))
+                && selected.Status != ReservationStatus.Held))
         {
             return;
         }
 
-        await SetInactiveStatusAsync(selected.Id, ReservationStatus.Canceled);
+        await SetInactiveStatusAsync(selected.Id, ReservationStatus.Cancelled);
     }
 
     private async void Extend_Click(object sender, RoutedEventArgs e)
@@ -521,7 +521,7 @@ public partial class ReservationsWindow : Window
 
     private async void ContractSigned_Click(object sender, RoutedEventArgs e)
     {
-        if (_role != UserRole.Developer || !TryGetSelected(out var selected)
+        if (_role != UserRole.DeveloperAdministrator || !TryGetSelected(out var selected)
             || selected.Status != ReservationStatus.Confirmed
             || selected.ContractSignedAtUtc is not null)
         {
@@ -550,8 +550,8 @@ public partial class ReservationsWindow : Window
         var ownershipDecision = await PropertyOwnershipService.RegisterInitialSaleAsync(
             _database,
             reservation,
-            buyerCompanyId: reservation.BrokerageCompanyId,
-            recordedByUserId: AppSession.UserId == Guid.Empty ? null : AppSession.UserId);
+            changedByCompanyId: reservation.BrokerageCompanyId,
+            changedByUserAccountId: AppSession.UserId == Guid.Empty ? null : AppSession.UserId);
         if (!ownershipDecision.IsAccepted)
         {
             // On a conflict, only what the ownership service recorded is saved. The reservation
@@ -589,7 +589,7 @@ public partial class ReservationsWindow : Window
     {
         // A commission receipt needs a completed sale with a signed contract, and it can be
         // recorded only once.
-        if (_role != UserRole.Broker || !TryGetSelected(out var selected)
+        if (_role != UserRole.BrokerageAdministrator || !TryGetSelected(out var selected)
             || selected.Status != ReservationStatus.Completed
             || selected.ContractSignedAtUtc is null
             || selected.BrokerageCommissionReceivedAtUtc is not null)
@@ -631,11 +631,11 @@ public partial class ReservationsWindow : Window
         // need Requested, Confirmed or OnHold. Any other state counts as changed in the meantime.
         if (reservation is null
             || (status == ReservationStatus.Rejected ? reservation.Status != ReservationStatus.Requested
-                : !((IsBroker && reservation.Status == ReservationStatus.OnHold)
+                : !((IsBroker && reservation.Status == ReservationStatus.Held)
                     || (IsDeveloper && reservation.Status
                         is ReservationStatus.Requested
                         or ReservationStatus.Confirmed
-                        or ReservationStatus.OnHold))))
+                        or ReservationStatus.Held))))
         {
             MessageBox.Show(
                 UiTranslator.Text("Die Reservierung wurde zwischenzeitlich geändert. Die Ansicht wurde aktualisiert; bitte prüfen Sie den aktuellen Status und versuchen Sie es erneut."),
@@ -822,8 +822,8 @@ public partial class ReservationsWindow : Window
             var ownershipDecision = await PropertyOwnershipService.RegisterInitialSaleAsync(
                 _database,
                 signedReservation,
-                buyerCompanyId: signedReservation.BrokerageCompanyId,
-                recordedByUserId: AppSession.UserId == Guid.Empty ? null : AppSession.UserId);
+                changedByCompanyId: signedReservation.BrokerageCompanyId,
+                changedByUserAccountId: AppSession.UserId == Guid.Empty ? null : AppSession.UserId);
             // The save runs even when ownership is rejected, so the stored review case is kept
             // before the exception is raised.
             await _database.SaveChangesAsync();
@@ -930,11 +930,11 @@ public partial class ReservationsWindow : Window
             ReservationStatus.Requested => "Angefragt",
             ReservationStatus.Confirmed => "Bestätigt",
             ReservationStatus.Rejected => "Abgelehnt",
-            ReservationStatus.Canceled => "Storniert",
+            ReservationStatus.Cancelled => "Storniert",
             ReservationStatus.Expired => "Abgelaufen",
             ReservationStatus.Completed => "Abgeschlossen",
-            ReservationStatus.OnHold => "Gehalten",
-            ReservationStatus.PendingSync => "Übertragung offen",
+            ReservationStatus.Held => "Gehalten",
+            ReservationStatus.PendingServer => "Übertragung offen",
             _ => status.ToString()
         });
 
@@ -944,13 +944,32 @@ public partial class ReservationsWindow : Window
             ReservationStatus.Requested => "Angefragt: Das Maklerbüro hat die Reservierung angefordert. Der Bauträger muss sie noch bestätigen.",
             ReservationStatus.Confirmed => "Bestätigt: Der Bauträger hat die Reservierung angenommen. Die Einheit ist für andere Verkäufe gesperrt.",
             ReservationStatus.Rejected => "Abgelehnt: Der Bauträger hat die Reservierungsanfrage abgelehnt.",
-            ReservationStatus.Canceled => "Storniert: Die Reservierung wurde vor ihrem Abschluss beendet.",
+            ReservationStatus.Cancelled => "Storniert: Die Reservierung wurde vor ihrem Abschluss beendet.",
             ReservationStatus.Expired => "Abgelaufen: Die Frist ist verstrichen. Der Bauträger kann die Anfrage mit + 7 Tage erneut bestätigen.",
             ReservationStatus.Completed => "Abgeschlossen: Der Verkaufsvorgang wurde abgeschlossen.",
-            ReservationStatus.OnHold => "Gehalten: Es besteht konkretes Interesse, die Einheit ist aber weiterhin für andere Makler verkaufbar.",
-            ReservationStatus.PendingSync => "Übertragung offen: Die Anfrage ist lokal gesichert, wurde aber vom Server noch nicht angenommen und blockiert die Immobilie noch nicht.",
+            ReservationStatus.Held => "Gehalten: Es besteht konkretes Interesse, die Einheit ist aber weiterhin für andere Makler verkaufbar.",
+            ReservationStatus.PendingServer => "Übertragung offen: Die Anfrage ist lokal gesichert, wurde aber vom Server noch nicht angenommen und blockiert die Immobilie noch nicht.",
             _ => status.ToString()
         });
+
+    /// <summary>
+    /// "Alle Status" comes first because the constructor selects index 0. "Aktiv" groups the same
+    /// statuses the summary counts as active; then one entry per status in lifecycle order, labelled
+    /// like StatusText.
+    /// </summary>
+    private static IReadOnlyList<ReservationFilterOption> CreateStatusFilters() =>
+    [
+        new("Alle Status", null),
+        new("Aktiv", [ReservationStatus.Requested, ReservationStatus.Confirmed, ReservationStatus.Held, ReservationStatus.PendingServer]),
+        new("Übertragung offen", [ReservationStatus.PendingServer]),
+        new("Gehalten", [ReservationStatus.Held]),
+        new("Angefragt", [ReservationStatus.Requested]),
+        new("Bestätigt", [ReservationStatus.Confirmed]),
+        new("Abgeschlossen", [ReservationStatus.Completed]),
+        new("Abgelehnt", [ReservationStatus.Rejected]),
+        new("Storniert", [ReservationStatus.Cancelled]),
+        new("Abgelaufen", [ReservationStatus.Expired]),
+    ];
 
     private sealed record ReservationListItem(
         Guid Id,
