@@ -27,7 +27,7 @@ public partial class ResaleOfferEditWindow : Window
     /// <summary>
     /// Only brokerage agents can save. Every other role gets the read-only view.
     /// </summary>
-    private bool CanEdit => _role == UserRole.BrokerageAgent;
+    private bool CanEdit => _role == UserRole.Agent;
 
     public ResaleOfferEditWindow(
         ImmobilienDbContext database,
@@ -52,7 +52,7 @@ public partial class ResaleOfferEditWindow : Window
         CommissionTypeComboBox.ItemsSource = new[]
         {
             new CommissionTypeOption(UiTranslator.Text("Prozent vom Verkaufspreis"), AdjustmentType.Percentage),
-            new CommissionTypeOption(UiTranslator.Text("Fester Betrag"), AdjustmentType.Amount)
+            new CommissionTypeOption(UiTranslator.Text("Fester Betrag"), AdjustmentType.FixedAmount)
         };
         CommissionTypeComboBox.SelectedIndex = 0;
         await LoadPropertiesAsync();
@@ -243,10 +243,10 @@ public partial class ResaleOfferEditWindow : Window
     {
         // Only the newest unresolved conflict raised from this resale offer is restored.
         var conflict = await _database.OwnershipConflicts.AsNoTracking()
-            .Where(item => item.SourceType == OwnershipConflictSourceType.PropertyResaleOffer
+            .Where(item => item.SourceType == OwnershipSourceType.Resale
                 && item.SourceEntityId == offerId
                 && (item.Status == OwnershipConflictStatus.Open
-                    || item.Status == OwnershipConflictStatus.WaitingForOwner))
+                    || item.Status == OwnershipConflictStatus.InReview))
             .OrderByDescending(item => item.DetectedAtUtc)
             .FirstOrDefaultAsync();
         if (conflict is null)
@@ -318,7 +318,7 @@ public partial class ResaleOfferEditWindow : Window
         var demandReceived = _offerId.HasValue
             && await _database.ResaleOfferInterests.AnyAsync(item =>
                 item.PropertyResaleOfferId == _offerId.Value &&
-                item.Status == ResaleOfferInterestStatus.DemandReceived);
+                item.Status == ResaleInterestStatus.Interested);
         var ownershipNeedsReview = false;
         if (!demandReceived)
         {

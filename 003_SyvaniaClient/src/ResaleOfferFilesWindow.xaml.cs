@@ -58,10 +58,11 @@ public partial class ResaleOfferFilesWindow
         // SingleAsync throws if no offer with this id exists.
         var offer = await _database.PropertyResaleOffers
             .AsNoTracking()
+            .Include(item => item.PropertyUnit)
             .SingleAsync(item => item.Id == _offerId);
 
-        Title = UiTranslator.Text("Unterlagen verkaufte Immobilie") + " - " + offer.Name;
-        SubtitleText.Text = UiTranslator.Text("Unterlagen für {0}", offer.Name);
+        Title = UiTranslator.Text("Unterlagen verkaufte Immobilie") + " - " + offer.PropertyUnit?.UnitNumber;
+        SubtitleText.Text = UiTranslator.Text("Unterlagen für {0}", offer.PropertyUnit?.UnitNumber ?? string.Empty);
         await LoadFilesAsync();
     }
 
@@ -98,7 +99,7 @@ public partial class ResaleOfferFilesWindow
         var dialog = new OpenFileDialog
         {
             Title = UiTranslator.Text("Fotos, Pläne oder Dokumente auswählen"),
-            Filter = category.Value == PropertyFileCategory.OwnershipDocument
+            Filter = category.Value == PropertyFileCategory.OwnershipProof
                 ? "Eigentumsnachweis (PDF oder Bild)|*.pdf;*.jpg;*.jpeg;*.png;*.webp"
                 : "Unterstützte Dateien|*.jpg;*.jpeg;*.png;*.webp;*.bmp;*.pdf;*.doc;*.docx;*.xls;*.xlsx|Alle Dateien|*.*",
             Multiselect = true
@@ -117,7 +118,7 @@ public partial class ResaleOfferFilesWindow
             // Ownership documents are capped at 15 MiB (15 × 1024 × 1024 = 15,728,640 bytes). An
             // oversized file is skipped with a warning, and the remaining selected files are still
             // added.
-            if (category.Value == PropertyFileCategory.OwnershipDocument && sourceInfo.Length > 15 * 1024 * 1024)
+            if (category.Value == PropertyFileCategory.OwnershipProof && sourceInfo.Length > 15 * 1024 * 1024)
             {
                 MessageBox.Show(UiTranslator.Text("Ein Eigentumsnachweis darf höchstens 15 MB groß sein."),
                     UiTranslator.Text("Datei zu groß"),
@@ -260,9 +261,9 @@ public partial class ResaleOfferFilesWindow
     {
         PropertyFileCategory.Photo => UiTranslator.Text("Foto"),
         PropertyFileCategory.FloorPlan => UiTranslator.Text("Grundriss / Bauplan"),
-        PropertyFileCategory.ExposePdf => UiTranslator.Text("Exposé"),
+        PropertyFileCategory.Expose => UiTranslator.Text("Exposé"),
         PropertyFileCategory.PriceList => UiTranslator.Text("Preisliste"),
-        PropertyFileCategory.OwnershipDocument => UiTranslator.Text("Eigentumsnachweis"),
+        PropertyFileCategory.OwnershipProof => UiTranslator.Text("Eigentumsnachweis"),
         _ => UiTranslator.Text("Dokument")
     };
 

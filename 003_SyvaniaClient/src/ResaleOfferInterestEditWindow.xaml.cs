@@ -49,18 +49,18 @@ public partial class ResaleOfferInterestEditWindow : Window
 
         // Contacted is preselected before the query runs, and it is also the fallback when the
         // stored status has no matching option.
-        var option = StatusComboBox.Items.OfType<StatusOption>().First(item => item.Value == ResaleInterestStatus.Contacted);
+        var option = StatusComboBox.Items.OfType<StatusOption>().First(item => item.Value == ResaleInterestStatus.Interested);
         StatusComboBox.SelectedItem = option;
 
         var interest = await _database.ResaleOfferInterests
             .Include(item => item.CustomerProfile)
-            .Include(item => item.PropertyResaleOffer)
+            .Include(item => item.PropertyResaleOffer).ThenInclude(offer => offer!.PropertyUnit)
             .SingleOrDefaultAsync(item => item.Id == _interestId && item.BrokerageCompanyId == _companyId);
         if (interest is null) return;
 
-        _currencyCode = WindowsMarketProfileLookupService.NormalizeCode(interest.CurrencyCode);
+        _currencyCode = WindowsMarketProfileLookupService.NormalizeCode(interest.PropertyResaleOffer?.CurrencyCode);
         _askingPrice = interest.PropertyResaleOffer?.AskingPrice ?? 0m;
-        CustomerText.Text = $"{UiTranslator.Text("Angebot:")} {interest.PropertyResaleOffer?.Title ?? "-"} · {UiTranslator.Text("Kunde:")} {interest.CustomerProfile?.FullName ?? "-"}";
+        CustomerText.Text = $"{UiTranslator.Text("Angebot:")} {interest.PropertyResaleOffer?.PropertyUnit?.UnitNumber ?? "-"} · {UiTranslator.Text("Kunde:")} {interest.CustomerProfile?.FullName ?? "-"}";
         var selected = StatusComboBox.Items.OfType<StatusOption>().FirstOrDefault(item => item.Value == interest.Status) ?? option;
         StatusComboBox.SelectedItem = selected;
         FollowUpDatePicker.SelectedDate = interest.NextFollowUpAtUtc?.ToLocalTime();
@@ -90,7 +90,7 @@ public partial class ResaleOfferInterestEditWindow : Window
     {
         // Only owners and administrators can save; for any other role the click does nothing and
         // shows no message.
-        if (_role is not UserRole.BrokerageOwner and not UserRole.BrokerageAdministrator)
+        if (_role is not UserRole.BrokerageAdministrator and not UserRole.BrokerageAdministrator)
             return;
         if (StatusComboBox.SelectedItem is not StatusOption status)
             return;
@@ -149,7 +149,7 @@ public partial class ResaleOfferInterestEditWindow : Window
                 {
                     if (!_serverClient.HasServerSession)
                         throw new InvalidOperationException();
-                    if (_role == UserRole.BrokerageOwner)
+                    if (_role == UserRole.BrokerageAdministrator)
                         await _serverClient.WithdrawSharedResaleAsync(interest.PropertyResaleOfferId);
                 }
             }

@@ -44,10 +44,11 @@ public partial class ResaleOfferInterestsWindow : Window
         // nothing matches, the window falls back to the generic title and info text.
         var offer = await _database.PropertyResaleOffers
             .AsNoTracking()
+            .Include(item => item.PropertyUnit)
             .FirstOrDefaultAsync(item => item.Id == _offerId && item.BrokerageCompanyId == _companyId);
-        Title = offer is null ? UiTranslator.Text("Interessenten") : $"{offer.Title} – {UiTranslator.Text("Interessenten")}";
-        OfferInfoText.Text = offer?.PropertyNumber is { Length: > 0 }
-            ? string.Format(UiTranslator.Text("Immobilienexposé {0}"), offer.PropertyNumber)
+        Title = offer is null ? UiTranslator.Text("Interessenten") : $"{offer.PropertyUnit?.UnitNumber} – {UiTranslator.Text("Interessenten")}";
+        OfferInfoText.Text = offer?.PropertyUnit?.UnitNumber is { Length: > 0 }
+            ? string.Format(UiTranslator.Text("Immobilienexposé {0}"), offer.PropertyUnit.UnitNumber)
             : UiTranslator.Text("Alle über das SyvaNia-Adressbuch zugelassenen Makler");
         await LoadAsync();
     }
@@ -97,8 +98,8 @@ public partial class ResaleOfferInterestsWindow : Window
     /// </summary>
     private static string StatusText(ResaleInterestStatus status) => UiTranslator.Text(status switch
     {
-        ResaleInterestStatus.New => "Interessiert",
-        ResaleInterestStatus.ViewingScheduled => "Besichtigung geplant",
+        ResaleInterestStatus.Interested => "Interessiert",
+        ResaleInterestStatus.ViewingPlanned => "Besichtigung geplant",
         ResaleInterestStatus.OfferSubmitted => "Kaufangebot abgegeben",
         ResaleInterestStatus.Negotiation => "Verhandlung",
         ResaleInterestStatus.Completed => "Abgeschlossen",

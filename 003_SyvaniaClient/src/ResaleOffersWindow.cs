@@ -24,7 +24,7 @@ public partial class ResaleOffersWindow : Window
     /// <summary>
     /// Only the brokerage agent role may share offers or switch them on and off here.
     /// </summary>
-    private bool CanEdit => _role == UserRole.BrokerageAgent;
+    private bool CanEdit => _role == UserRole.Agent;
 
     public ResaleOffersWindow(
         ImmobilienDbContext database,
@@ -72,15 +72,15 @@ public partial class ResaleOffersWindow : Window
         // ids go into a set, so repeated interests do not matter.
         var soldOfferIds = (await _database.ResaleOfferInterests.AsNoTracking()
             .Where(item => item.BrokerageCompanyId == _companyId
-                && item.Status == BroadcastInterestStatus.Completed)
+                && item.Status == ResaleInterestStatus.Completed)
             .Select(item => item.PropertyResaleOfferId)
             .Distinct().ToListAsync().ConfigureAwait(true)).ToHashSet();
         // Only reviews still required or accepted mark an offer as under ownership review; other
         // conflict states leave the normal status.
         var ownershipReviewOfferIds = (await _database.OwnershipConflicts.AsNoTracking()
-            .Where(item => item.SourceType == OwnershipConflictSourceType.ResaleOffer
-                && (item.Status == OwnershipConflictStatus.AdministratorReviewRequired
-                    || item.Status == OwnershipConflictStatus.AdministratorReviewAccepted))
+            .Where(item => item.SourceType == OwnershipSourceType.Resale
+                && (item.Status == OwnershipConflictStatus.Open
+                    || item.Status == OwnershipConflictStatus.InReview))
             .Select(item => item.SourceEntityId).Distinct().ToListAsync().ConfigureAwait(true)).ToHashSet();
         OffersGrid.ItemsSource = offers.Select(item => new OfferListItem(
             item.Id,
@@ -124,8 +124,8 @@ public partial class ResaleOffersWindow : Window
             // they get the same generic sharing error as a server or database failure.
             if (offer is not { IsActive: true }
                 || await _database.OwnershipConflicts.AnyAsync(x => x.SourceEntityId == offer.Id
-                    && (x.Status == OwnershipConflictStatus.AdministratorReviewRequired
-                        || x.Status == OwnershipConflictStatus.AdministratorReviewAccepted)))
+                    && (x.Status == OwnershipConflictStatus.Open
+                        || x.Status == OwnershipConflictStatus.InReview)))
                 throw new InvalidOperationException();
             // The offer above was loaded without tracking, so a tracked copy is fetched here to
             // set the sharing flag; changing the untracked instance would not be saved. The flag
@@ -151,7 +151,7 @@ public partial class ResaleOffersWindow : Window
                     unit.Bathrooms,
                     offer.AskingPrice,
                     offer.CurrencyCode),
-                ResaleAudience.AllPartnerBrokerages,
+                ResaleAudience.AllBrokerages,
                 Array.Empty<Guid>(),
                 true,
                 offer.UpdatedAtUtc);

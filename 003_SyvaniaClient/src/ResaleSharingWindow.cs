@@ -73,13 +73,13 @@ public sealed class ResaleSharingWindow : Window
             content.Children.Add(Label($"{T("property")}: {item.Project} · {item.Unit}", 17));
             content.Children.Add(Label($"{T("price")}: {item.AskingPrice:N0} {item.Currency}"));
             content.Children.Add(Label($"{T("owner")}: {current.Company}"));
-            content.Children.Add(Label($"{T("audience")}: {T(current.Audience.ToString())}"));
-            if (current.Audience == ResaleAudience.Custom) content.Children.Add(Label($"{T("partners")}: {string.Join(", ", current.Partners)}", 13));
-            // The order here must match ResaleAudience: index 0 is Certified and index 1 is
-            // Custom, because Save casts SelectedIndex straight to the enum.
-            audience.ItemsSource = new[] { T(ResaleAudience.Certified.ToString()), T(ResaleAudience.Custom.ToString()) };
-            audience.SelectedIndex = current.Audience == ResaleAudience.Custom ? 1 : 0;
-            // The partner list is visible only while Custom is selected.
+            content.Children.Add(Label($"{T("audience")}: {T(AudienceKey(current.Audience))}"));
+            if (current.Audience == ResaleAudience.SelectedBrokerages) content.Children.Add(Label($"{T("partners")}: {string.Join(", ", current.Brokerages)}", 13));
+            // Index 0 is AllBrokerages and index 1 is SelectedBrokerages; Save maps SelectedIndex
+            // back to the enum.
+            audience.ItemsSource = new[] { T(AudienceKey(ResaleAudience.AllBrokerages)), T(AudienceKey(ResaleAudience.SelectedBrokerages)) };
+            audience.SelectedIndex = current.Audience == ResaleAudience.SelectedBrokerages ? 1 : 0;
+            // The partner list is visible only while SelectedBrokerages is selected.
             audience.SelectionChanged += (_, _) => partners.Visibility = audience.SelectedIndex == 1 ? Visibility.Visible : Visibility.Collapsed;
             content.Children.Add(audience);
             // Sets the initial visibility, because setting SelectedIndex above ran before the
@@ -107,7 +107,7 @@ public sealed class ResaleSharingWindow : Window
             }
             else
             {
-                if (current.Partners.Length == 0) partners.Children.Add(Label(T("no_matching_partner"), 13));
+                if (current.Brokerages.Length == 0) partners.Children.Add(Label(T("no_matching_partner"), 13));
                 else
                 {
                     // When the server already lists partners for a non-local offer, the audience
@@ -115,11 +115,11 @@ public sealed class ResaleSharingWindow : Window
                     audience.SelectedIndex = 0;
                     audience.IsEnabled = false;
                 }
-                foreach (var partner in current.Partners)
+                foreach (var partner in current.Brokerages)
                 {
-                    var box = new CheckBox { Content = partner, IsChecked = current.Audience == ResaleAudience.Certified || current.Partners.Contains(partner), Margin = new(0, 5, 0, 5) };
+                    var box = new CheckBox { Content = partner, IsChecked = current.Audience == ResaleAudience.AllBrokerages || current.Brokerages.Contains(partner), Margin = new(0, 5, 0, 5) };
                     // These entries carry names only, so Guid.Empty stands in for the id. Save
-                    // sends these ids only when Custom is selected.
+                    // sends these ids only when SelectedBrokerages is selected.
                     choices.Add((Guid.Empty, box));
                     partners.Children.Add(box);
                 }
@@ -132,11 +132,18 @@ public sealed class ResaleSharingWindow : Window
         }
     }
 
+    private static string AudienceKey(ResaleAudience value) => value switch
+    {
+        ResaleAudience.SelectedBrokerages => "selected",
+        ResaleAudience.AllBrokerages => "all",
+        _ => "private"
+    };
+
     private TextBlock Label(string value, double size = 14) => new() { Text = value, TextWrapping = TextWrapping.Wrap, FontSize = size, Margin = new(0, 0, 0, 12) };
 
     /// <summary>
-    /// Does nothing when no offer is loaded or the user lacks manage rights. Custom needs at least
-    /// one ticked partner, while Certified always sends an empty id list.
+    /// Does nothing when no offer is loaded or the user lacks manage rights. SelectedBrokerages needs at least
+    /// one ticked partner, while AllBrokerages always sends an empty id list.
     /// </summary>
     private async void Save(object sender, RoutedEventArgs e)
     {
@@ -149,7 +156,7 @@ public sealed class ResaleSharingWindow : Window
         {
             // Unit, price and currency come from the local source when present, otherwise from the
             // loaded offer. Id and revision always come from the loaded offer.
-            await server.ShareResaleAsync(new(selected.Id, (source?.Property ?? selected.Property).PropertyUnitId, selected.Revision, (source?.Property ?? selected.Property).AskingPrice, (source?.Property ?? selected.Property).Currency, (ResaleAudience)audience.SelectedIndex, ids, seller));
+            await server.ShareResaleAsync(new(selected.Id, (source?.Property ?? selected.Property).PropertyUnitId, selected.Revision, (source?.Property ?? selected.Property).AskingPrice, (source?.Property ?? selected.Property).Currency, audience.SelectedIndex == 1 ? ResaleAudience.SelectedBrokerages : ResaleAudience.AllBrokerages, ids, seller));
             // Setting DialogResult closes the dialog, so the finally block only matters when the
             // share fails.
             DialogResult = true;

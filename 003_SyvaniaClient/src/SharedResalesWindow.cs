@@ -77,7 +77,7 @@ public sealed class SharedResalesWindow : Window
         {
             if (reset) { offset = null; rows.Clear(); }
             var page = await server.ListSharedResalesAsync(offset);
-            rows.AddRange(page.Data.Select(x => new Row(x, $"{x.Property.Project} · {x.Property.Unit} · {x.Property.AskingPrice:N0} {x.Property.Currency} · {x.Company}")));
+            rows.AddRange(page.Items.Select(x => new Row(x, $"{x.Property.Project} · {x.Property.Unit} · {x.Property.AskingPrice:N0} {x.Property.Currency} · {x.Company}")));
             offset = page.NextOffset;
             // The rows list raises no change notifications, so the source is cleared and set again
             // to make the ListBox redraw.
