@@ -59,9 +59,9 @@ public partial class OwnershipChangeRequestWindow : Window
     /// </summary>
     private async void InitializeWindow(object sender, RoutedEventArgs e)
     {
-        PropertyUnit? propertyUnit = await _database.PropertyUnits.FirstOrDefaultAsync((PropertyUnit item) => item.Id == _propertyUnitId && !item.IsDeleted);
-        _currentOwnership = await _database.PropertyOwnerships.Where((PropertyOwnership item) => item.PropertyUnitId == _propertyUnitId && item.IsCurrent && !item.IsDeleted).OrderByDescending((PropertyOwnership item) => item.AcquiredAtUtc).FirstOrDefaultAsync();
-        _existingConflict = await _database.OwnershipConflicts.Include((OwnershipConflict item) => item.PropertyUnit).ThenInclude((PropertyUnit item) => item.Project).Where((OwnershipConflict item) => item.PropertyUnitId == _propertyUnitId && (item.Status == OwnershipConflictStatus.Open || item.Status == OwnershipConflictStatus.Clarifying)).OrderByDescending((OwnershipConflict item) => item.DetectedAtUtc).FirstOrDefaultAsync();
+        PropertyUnit? propertyUnit = await _database.PropertyUnits.FirstOrDefaultAsync((PropertyUnit item) => item.Id == _propertyUnitId);
+        _currentOwnership = await _database.PropertyOwnerships.Where((PropertyOwnership item) => item.PropertyUnitId == _propertyUnitId).OrderByDescending((PropertyOwnership item) => item.AcquiredAtUtc).FirstOrDefaultAsync();
+        _existingConflict = await _database.OwnershipConflicts.Include((OwnershipConflict item) => item.PropertyUnit).ThenInclude((PropertyUnit item) => item.RealEstateProject).Where((OwnershipConflict item) => item.PropertyUnitId == _propertyUnitId && (item.Status == OwnershipConflictStatus.Open || item.Status == OwnershipConflictStatus.InReview)).OrderByDescending((OwnershipConflict item) => item.DetectedAtUtc).FirstOrDefaultAsync();
         // A missing or deleted unit disables submitting. The other lookups may still have run but
         // are not shown.
         if (propertyUnit == null)
@@ -71,7 +71,7 @@ public partial class OwnershipChangeRequestWindow : Window
             SubmitButton.IsEnabled = false;
             return;
         }
-        SubtitleText.Text = (propertyUnit.Project?.Name ?? "–") + " · " + propertyUnit.UnitNumber;
+        SubtitleText.Text = (propertyUnit.RealEstateProject?.Name ?? "–") + " · " + propertyUnit.UnitNumber;
         CurrentOwnerText.Text = _currentOwnership?.OwnerName ?? "Kein Eigentümer im lokalen Bestand registriert.";
         NewOwnerNameTextBox.Text = _existingConflict?.ClaimedOwnerName ?? string.Empty;
         NewOwnerEmailTextBox.Text = _existingConflict?.ClaimedOwnerEmail ?? string.Empty;
@@ -126,7 +126,7 @@ public partial class OwnershipChangeRequestWindow : Window
         }
         // Blocks a second open case for the unit. The conflict pre-filled at load is left out, so
         // the same case can be resubmitted.
-        if (await _database.OwnershipConflicts.AnyAsync((OwnershipConflict item) => item.PropertyUnitId == _propertyUnitId && (_existingConflict == null || item.Id != _existingConflict.Id) && (item.Status == OwnershipConflictStatus.Open || item.Status == OwnershipConflictStatus.Clarifying)))
+        if (await _database.OwnershipConflicts.AnyAsync((OwnershipConflict item) => item.PropertyUnitId == _propertyUnitId && (_existingConflict == null || item.Id != _existingConflict.Id) && (item.Status == OwnershipConflictStatus.Open || item.Status == OwnershipConflictStatus.InReview)))
         {
             MessageBox.Show("Für diese Immobilie ist bereits eine Eigentumsprüfung bei der Plattformverwaltung offen. Sie müssen keinen zweiten Fall anlegen und können Ihre übrige Arbeit fortsetzen.", "Eigentumsprüfung bereits offen", MessageBoxButton.OK, MessageBoxImage.Exclamation);
             return;
@@ -137,7 +137,7 @@ public partial class OwnershipChangeRequestWindow : Window
             // Reusing the existing conflict's source id ties a resubmission to the same source. A
             // new id is made only for a first report. An empty session user is sent as null rather
             // than as Guid.Empty.
-            OwnershipDecision decision = await PropertyOwnershipService.ReportClaimedConflictAsync(database: _database, propertyUnitId: _propertyUnitId, sourceType: OwnershipSourceType.Manual, sourceEntityId: _existingConflict?.SourceEntityId ?? Guid.NewGuid(), claimedOwnerName: ownerName, claimedOwnerEmail: ownerEmail, reportingCompanyId: _companyId, reportedByUserId: AppSession.UserId == Guid.Empty ? new Guid?() : AppSession.UserId, reason: reason);
+            OwnershipDecision decision = await PropertyOwnershipService.ReportClaimedConflictAsync(database: _database, propertyUnitId: _propertyUnitId, sourceType: OwnershipSourceType.ManualCorrection, sourceEntityId: _existingConflict?.SourceEntityId ?? Guid.NewGuid(), claimedOwnerName: ownerName, claimedOwnerEmail: ownerEmail, reportedByCompanyId: _companyId, reportedByUserAccountId: AppSession.UserId == Guid.Empty ? new Guid?() : AppSession.UserId, reason: reason);
             if (!decision.ConflictId.HasValue)
             {
                 throw new InvalidOperationException("Der Eigentumsfall konnte nicht angelegt werden.");

@@ -41,18 +41,20 @@ public partial class OwnershipConflictsWindow : Window
     private async Task LoadConflictsAsync()
     {
         var audit = await _serverClient.GetOwnershipIntegrityAuditAsync();
-        if (audit.IsSuccessful && audit.Payload is not null)
+        // The audit carries only counters; the open cases themselves come from the conflict list.
+        var conflictList = audit.IsSuccessful ? await _serverClient.GetOwnershipConflictsAsync() : null;
+        if (audit.IsSuccessful && audit.Payload is not null && conflictList is { IsSuccessful: true, Payload: not null })
         {
             // Server conflicts are matched to local ownership rows by unit id so a unit whose
             // owner is missing on the server can still show the local owner name.
             // ToDictionaryAsync throws if two ownership rows share a unit id, so this load assumes
             // at most one local ownership per unit.
-            var unitIds = audit.Payload.Conflicts.Select(item => item.PropertyUnitId).ToArray();
+            var unitIds = conflictList.Payload.Conflicts.Select(item => item.PropertyUnitId).ToArray();
             var localOwnerNames = await _database.PropertyOwnerships
                 .Where(item => unitIds.Contains(item.PropertyUnitId))
                 .ToDictionaryAsync(item => item.PropertyUnitId, item => item.OwnerName);
 
-            var serverItems = audit.Payload.Conflicts
+            var serverItems = conflictList.Payload.Conflicts
                 .Select(item =>
                 {
                     var localOwner = localOwnerNames.GetValueOrDefault(item.PropertyUnitId);
@@ -93,7 +95,7 @@ public partial class OwnershipConflictsWindow : Window
         SetItems(fallbackConflicts);
         // The fallback path leaves the summary from SetItems in place and appends the server
         // error, so the user sees both the local count and why the audit is missing.
-        SummaryText.Text += " " + UiTranslator.Text("Serveraudit konnte nicht geladen werden: ") + audit.Detail;
+        SummaryText.Text += " " + UiTranslator.Text("Serveraudit konnte nicht geladen werden: ") + (audit.IsSuccessful ? conflictList?.Detail : audit.Detail);
     }
 
     /// <summary>
@@ -264,9 +266,6 @@ public partial class OwnershipConflictsWindow : Window
     {
         var unit = await _database.PropertyUnits
             .Include(item => item.RealEstateProject)
-            .ThenInclude(item => item!.DefaultNewBuildReportingCompany)
-            .Include(item => item.AccountingResponsibleCompany)
-            .Include(item => item.FinancingInstitution)
             .SingleAsync(item => item.Id == selected.PropertyUnitId);
 
         // If a unit has more than one ownership row, the most recently updated one is treated as
@@ -290,7 +289,7 @@ public partial class OwnershipConflictsWindow : Window
         // and are flagged as server-side so the details window can tell the two apart. Resale
         // offer files are always added from the local database in either case.
         var proofDocuments = documents.IsSuccessful && documents.Payload is not null
-            ? documents.Payload.ProofDocuments.Select(item => new OwnershipProofDetails(
+            ? documents.Payload.Documents.Select(item => new OwnershipProofDetails(
                 item.DocumentId,
                 item.OriginalFileName,
                 FormatFileSize(item.FileSizeBytes),
@@ -311,8 +310,8 @@ public partial class OwnershipConflictsWindow : Window
                 .ToList();
 
         var resaleFiles = await _database.ResaleOfferFiles
-            .Include(item => item.ResaleOfferCheck)
-            .Where(item => item.ResaleOfferCheck!.PropertyUnitId == selected.PropertyUnitId)
+            .Include(item => item.PropertyResaleOffer)
+            .Where(item => item.PropertyResaleOffer!.PropertyUnitId == selected.PropertyUnitId)
             .OrderByDescending(item => item.CreatedAtUtc)
             .Take(50)
             .ToListAsync();
@@ -349,74 +348,48 @@ public partial class OwnershipConflictsWindow : Window
         var localConflict = await _database.OwnershipConflicts
             .SingleOrDefaultAsync(item => item.Id == selected.Id);
 
+        // The list row carries the server's view of the case; the local ownership row is the
+        // comparison record, and the local conflict row, where one exists, supplies the contact
+        // details the server list does not carry.
+        var rawLocalOwnerName = localConflict?.CurrentOwnerName ?? currentOwner?.OwnerName ?? string.Empty;
         return new OwnershipConflictDetails(
-            PropertyUnitId: unit.Id,
-            ProjectName: unit.RealEstateProject?.Name ?? string.Empty,
-            NewBuildReportingCompanyName: unit.RealEstateProject?.DefaultNewBuildReportingCompany?.Name ?? string.Empty,
-            AccountingResponsibleCompanyName: unit.AccountingResponsibleCompany?.Name ?? string.Empty,
-            FinancingInstitutionName: unit.FinancingInstitution?.Name ?? string.Empty,
-            InitialSaleCompanyName: unit.InitialSaleCompany?.Name ?? string.Empty,
-            InitialSaleLawyerName: unit.InitialSaleCompanyLawyer?.Name ?? string.Empty,
-            VisibleReportingCompanyName: string.IsNullOrWhiteSpace(unit.InitialSaleCompany?.Name)
-                ? unit.RealEstateProject?.DefaultNewBuildReportingCompany?.Name ?? string.Empty
-                : unit.InitialSaleCompany.Name,
-            UnitNumber: unit.UnitNumber,
-            UnitType: unit.UnitType.ToString(),
-            UnitStatus: PropertyStatusText(unit.Status),
-            CurrentOwnerName: currentOwner?.OwnerName ?? string.Empty,
-            CurrentOwnerEmail: currentOwner?.OwnerEmail ?? string.Empty,
-            CurrentOwnerPhone: currentOwner?.OwnerPhone ?? string.Empty,
-            CurrentOwnerAddress: currentOwner?.OwnerAddress ?? string.Empty,
-            OwnershipSinceUtc: currentOwner?.OwnershipSinceUtc is { } since
-                ? since.ToLocalTime().ToString("g")
-                : "–",
-            CurrentSourceType: currentOwner is null
-                ? "Kein aktueller Eigentümer"
-                : SourceTypeText(currentOwner.SourceType),
-            CurrentBuyerEmail: currentOwner?.BuyerEmail ?? string.Empty,
-            CurrentBuyerPhone: currentOwner?.BuyerPhone ?? string.Empty,
-            CurrentBuyerAddress: currentOwner?.BuyerAddress ?? string.Empty,
-            ClaimedOwnerName: selected.ClaimedOwnerName,
-            ClaimedOwnerEmail: localConflict?.ClaimedOwnerEmail ?? string.Empty,
-            ClaimedOwnerPhone: localConflict?.ClaimedOwnerPhone ?? string.Empty,
-            ClaimedOwnerAddress: localConflict?.ClaimedOwnerAddress ?? string.Empty,
-            RawCurrentOwnerName: currentOwner?.OwnerName ?? string.Empty,
-            RawCurrentOwnerEmail: currentOwner?.OwnerEmail ?? string.Empty,
-            RawCurrentOwnerPhone: currentOwner?.OwnerPhone ?? string.Empty,
-            RawCurrentOwnerAddress: currentOwner?.OwnerAddress ?? string.Empty,
-            RawClaimedOwnerName: localConflict?.ClaimedOwnerName ?? selected.ClaimedOwnerName,
-            RawClaimedOwnerEmail: localConflict?.ClaimedOwnerEmail ?? string.Empty,
-            RawClaimedOwnerPhone: localConflict?.ClaimedOwnerPhone ?? string.Empty,
-            RawClaimedOwnerAddress: localConflict?.ClaimedOwnerAddress ?? string.Empty,
-            RawLocalOwnerName: localConflict?.LocalOwnerName ?? currentOwner?.OwnerName ?? string.Empty,
-            RawLocalOwnerEmail: localConflict?.LocalOwnerEmail ?? currentOwner?.OwnerEmail ?? string.Empty,
-            RawLocalOwnerPhone: localConflict?.LocalOwnerPhone ?? currentOwner?.OwnerPhone ?? string.Empty,
-            RawLocalOwnerAddress: localConflict?.LocalOwnerAddress ?? currentOwner?.OwnerAddress ?? string.Empty,
-            RawServerOwnerName: localConflict?.ServerOwnerName ?? currentOwner?.OwnerName ?? string.Empty,
-            RawServerOwnerEmail: localConflict?.ServerOwnerEmail ?? currentOwner?.OwnerEmail ?? string.Empty,
-            RawServerOwnerPhone: localConflict?.ServerOwnerPhone ?? currentOwner?.OwnerPhone ?? string.Empty,
-            RawServerOwnerAddress: localConflict?.ServerOwnerAddress ?? currentOwner?.OwnerAddress ?? string.Empty,
-            LocalOwnershipSinceUtc: currentOwner?.OwnershipSinceUtc,
-            ServerOwnershipSinceUtc: localConflict?.ServerOwnershipSinceUtc ?? currentOwner?.OwnershipSinceUtc,
-            LocalAcquiredAtUtc:
-                localConflict?.LocalAcquiredAtUtc
-                ?? (localConflict?.LocalSourceType == OwnershipSourceType.Resale
-                    ? currentOwner?.ResaleOccurredAtUtc
-                    : currentOwner?.InitialSaleOccurredAtUtc),
-            ServerAcquiredAtUtc:
-                localConflict?.ServerAcquiredAtUtc
-                ?? (localConflict?.LocalSourceType == OwnershipSourceType.Resale
-                    ? currentOwner?.ResaleOccurredAtUtc
-                    : currentOwner?.InitialSaleOccurredAtUtc),
-            LocalSourceType: localConflict?.LocalSourceType,
-            ServerSourceType: localConflict?.ServerSourceType,
-            LocalSourceEntityId: localConflict?.LocalSourceEntityId,
-            ServerSourceEntityId: localConflict?.ServerSourceEntityId,
-            Reason: selected.Reason,
-            ReportingCompanyName: selected.ReportingCompanyName,
             DetectedAt: selected.DetectedAt,
-            ProofDocuments: proofDocuments,
-            OwnershipHistory: history.Select(item =>
+            Status: selected.StatusText,
+            ProjectName: unit.RealEstateProject?.Name ?? selected.ProjectName,
+            UnitNumber: unit.UnitNumber,
+            PropertyStatus: PropertyStatusText(unit.Status),
+            ServerOwnerDisplay: selected.CurrentOwnerName,
+            RawServerOwnerName: selected.RawCurrentOwnerName,
+            ServerOwnerEmail: EmptyAsDash(localConflict?.CurrentOwnerEmail ?? string.Empty),
+            ClaimedOwnerName: selected.ClaimedOwnerName,
+            ClaimedOwnerEmail: EmptyAsDash(localConflict?.ClaimedOwnerEmail ?? string.Empty),
+            ReportingCompany: EmptyAsDash(selected.ReportingCompanyName),
+            Source: SourceTypeText(selected.SourceType),
+            SourceEntityId: selected.SourceEntityId == Guid.Empty ? "–" : selected.SourceEntityId.ToString(),
+            Reason: EmptyAsDash(selected.Reason),
+            ResolutionNotes: EmptyAsDash(selected.ResolutionNotes),
+            LocalOwnerName: currentOwner is null ? "Kein Eigentümer im lokalen Bestand registriert." : EmptyAsDash(currentOwner.OwnerName),
+            LocalOwnerEmail: EmptyAsDash(currentOwner?.OwnerEmail ?? string.Empty),
+            LocalOwnerPhone: EmptyAsDash(currentOwner?.OwnerPhone ?? string.Empty),
+            LocalOwnerAddress: EmptyAsDash(currentOwner?.OwnerAddress ?? string.Empty),
+            LocalAcquiredAt: currentOwner?.AcquiredAtUtc.ToLocalTime().ToString("g") ?? "–",
+            LocalRevision: currentOwner?.Revision.ToString() ?? "–",
+            LocalSource: currentOwner is null ? "Kein aktueller Eigentümer" : SourceTypeText(currentOwner.SourceType),
+            LocalComparison: currentOwner is null
+                ? "Im lokalen Bestand ist kein Eigentümer registriert."
+                : Data.Ownership.PropertyOwnershipService.OwnerNamesMatch(currentOwner.OwnerName, selected.RawCurrentOwnerName)
+                    ? "Der lokale Eigentümer stimmt mit dem Server überein."
+                    : "Der lokale Eigentümer weicht vom Server ab.",
+            RawLocalOwnerName: rawLocalOwnerName,
+            RawLocalOwnerEmail: localConflict?.CurrentOwnerEmail ?? currentOwner?.OwnerEmail ?? string.Empty,
+            RawLocalOwnerPhone: currentOwner?.OwnerPhone ?? string.Empty,
+            RawLocalOwnerAddress: currentOwner?.OwnerAddress ?? string.Empty,
+            LocalAcquiredAtUtc: currentOwner?.AcquiredAtUtc,
+            LocalSourceType: localConflict?.SourceType,
+            LocalSourceEntityId: localConflict?.SourceEntityId,
+            ServerConflictId: selected.IsServerRecord ? selected.Id : Guid.Empty,
+            Proofs: proofDocuments,
+            History: history.Select(item =>
             {
                 var companyName = item.ChangedByCompanyId.HasValue && companies.TryGetValue(item.ChangedByCompanyId.Value, out var name)
                     ? name
@@ -558,7 +531,7 @@ public partial class OwnershipConflictsWindow : Window
 
         // Confirming the local owner needs an owner to confirm; with both the local and the server
         // name blank, the request is stopped before the dialog opens.
-        if (action == OwnershipConflictResolutionAction.ConfirmLocal
+        if (action == OwnershipConflictResolutionAction.ConfirmRegisteredOwner
             && string.IsNullOrWhiteSpace(details.RawLocalOwnerName)
             && string.IsNullOrWhiteSpace(details.RawServerOwnerName))
         {
@@ -590,20 +563,20 @@ public partial class OwnershipConflictsWindow : Window
 
         var request = new OwnershipConflictOwnerResolutionRequest(
             action,
-            ResaleOfferCheckId: claimedResalePlaceholderId,
-            ConfirmedOwnerName: input.OwnerName,
-            ConfirmedOwnerEmail: input.OwnerEmail,
-            ConfirmedOwnerPhone: input.OwnerPhone,
-            ConfirmedOwnerAddress: input.OwnerAddress,
-            ConfirmedAcquiredAtUtc: input.AcquiredAtUtc,
+            ResolutionOperationId: claimedResalePlaceholderId,
+            OwnerName: input.OwnerName,
+            OwnerEmail: input.OwnerEmail,
+            OwnerPhone: input.OwnerPhone,
+            OwnerAddress: input.OwnerAddress,
+            AcquiredAtUtc: input.AcquiredAtUtc,
             ConfirmedSourceType: fallbackSourceType,
             ConfirmedSourceEntityId: fallbackSourceId,
             ResolutionNotes: input.ResolutionNotes,
-            ExpectedLocalOwnerName: details.RawLocalOwnerName,
-            ExpectedLocalOwnerEmail: details.RawLocalOwnerEmail,
-            ExpectedLocalOwnerPhone: details.RawLocalOwnerPhone,
-            ExpectedLocalOwnerAddress: details.RawLocalOwnerAddress,
-            ExpectedLocalAcquiredAtUtc: details.LocalAcquiredAtUtc);
+            PriorOwnerName: details.RawLocalOwnerName,
+            PriorOwnerEmail: details.RawLocalOwnerEmail,
+            PriorOwnerPhone: details.RawLocalOwnerPhone,
+            PriorOwnerAddress: details.RawLocalOwnerAddress,
+            PriorAcquiredAtUtc: details.LocalAcquiredAtUtc);
 
         var result = await _serverClient.ResolveOwnershipConflictOwnerAsync(selected.Id, request);
         if (!result.IsSuccessful || result.Payload is null)
@@ -654,18 +627,8 @@ public partial class OwnershipConflictsWindow : Window
             ownership.OwnerEmail = response.OwnerEmail;
             ownership.OwnerPhone = response.OwnerPhone;
             ownership.OwnerAddress = response.OwnerAddress;
-            ownership.OwnershipSinceUtc = response.OwnershipSinceUtc;
-            ownership.SourceType = response.ConfirmedSourceType;
-            // Only the sale date matching the confirmed source type is overwritten; the other date
-            // keeps its old value.
-            if (response.ConfirmedSourceType == OwnershipSourceType.Resale)
-            {
-                ownership.ResaleOccurredAtUtc = response.OwnershipSinceUtc;
-            }
-            else
-            {
-                ownership.InitialSaleOccurredAtUtc = response.OwnershipSinceUtc;
-            }
+            ownership.AcquiredAtUtc = response.AcquiredAtUtc;
+            ownership.SourceType = response.SourceType;
             ownership.UpdatedAtUtc = DateTime.UtcNow;
         }
 
@@ -674,7 +637,7 @@ public partial class OwnershipConflictsWindow : Window
         var relatedLocalCases = await _database.OwnershipConflicts
             .Where(item => item.PropertyUnitId == response.PropertyUnitId)
             .Where(item => item.Id != selected.Id)
-            .Where(item => item.Id != response.ConfirmedSourceEntityId)
+            .Where(item => item.Id != response.SourceEntityId)
             .Where(item => item.Status == OwnershipConflictStatus.Open || item.Status == OwnershipConflictStatus.InReview)
             .ToListAsync();
 
@@ -682,10 +645,9 @@ public partial class OwnershipConflictsWindow : Window
         {
             relatedCase.Status = OwnershipConflictStatus.Resolved;
             relatedCase.ResolvedAtUtc = response.ResolvedAtUtc;
-            relatedCase.ResolutionNotes = string.IsNullOrWhiteSpace(response.ResolutionNotes)
+            relatedCase.ResolutionNotes = string.IsNullOrWhiteSpace(response.Message)
                 ? "Durch eine verbindlich vereinheitlichte Eigentümerentscheidung auf dem Server geschlossen."
-                : response.ResolutionNotes;
-            relatedCase.SyncCheckedAtUtc = response.ResolvedAtUtc;
+                : response.Message;
             relatedCase.UpdatedAtUtc = now;
         }
 
@@ -720,7 +682,7 @@ public partial class OwnershipConflictsWindow : Window
         // This reads as Resolved, or FalsePositive with a blank note, because "and" binds tighter
         // than "or" in patterns: a Resolved status with no note still passes this check. The
         // InReview button never reaches this branch.
-        if (status is OwnershipConflictStatus.Resolved or OwnershipConflictStatus.FalsePositive && string.IsNullOrWhiteSpace(notes))
+        if (status is OwnershipConflictStatus.Resolved or OwnershipConflictStatus.Dismissed && string.IsNullOrWhiteSpace(notes))
         {
             MessageBox.Show(UiTranslator.Text("Bitte das Prüfergebnis kurz dokumentieren."), UiTranslator.Text("Eigentumsprüfung"), MessageBoxButton.OK, MessageBoxImage.Information);
             ResolutionNotesTextBox.Focus();
@@ -758,7 +720,7 @@ public partial class OwnershipConflictsWindow : Window
             conflict.ResolutionNotes = notes;
             conflict.UpdatedAtUtc = now;
 
-            if (status is OwnershipConflictStatus.Resolved or OwnershipConflictStatus.FalsePositive)
+            if (status is OwnershipConflictStatus.Resolved or OwnershipConflictStatus.Dismissed)
             {
                 conflict.ResolvedAtUtc = now;
                 // An empty session user id is stored as no resolver instead of as an all-zero id.
@@ -798,7 +760,7 @@ public partial class OwnershipConflictsWindow : Window
         {
             OwnershipConflictStatus.InReview => "In Prüfung",
             OwnershipConflictStatus.Resolved => "Geklärt",
-            OwnershipConflictStatus.FalsePositive => "Fehlalarm",
+            OwnershipConflictStatus.Dismissed => "Fehlalarm",
             _ => "Offen"
         });
     }

@@ -46,7 +46,7 @@ public partial class OwnershipOwnerResolutionWindow : Window
 
         switch (action)
         {
-            case OwnershipConflictResolutionAction.KeepRegisteredOwner:
+            case OwnershipConflictResolutionAction.ConfirmRegisteredOwner:
                 HeadingText.Text = "Registrierten Eigentümer bestätigen";
                 ExplanationText.Text = "Die vorhandene Eigentümerakte wird verbindlich bestätigt. Die abweichende Meldung wird als unbegründet geschlossen; der Eigentumsverlauf bleibt erhalten.";
                 // A blank local name falls back to the server's name so the read-only field is
@@ -60,7 +60,7 @@ public partial class OwnershipOwnerResolutionWindow : Window
                 acquiredAtUtc = details.LocalAcquiredAtUtc ?? DateTime.UtcNow;
                 SetOwnerFieldsReadOnly();
                 break;
-            case OwnershipConflictResolutionAction.ApplyReportedTransfer:
+            case OwnershipConflictResolutionAction.AcceptClaimedOwner:
                 HeadingText.Text = "Abweichende Meldung übernehmen";
                 ExplanationText.Text = "Der gemeldete Name wird neuer verbindlicher Eigentümer. Die bisherige Eigentümerakte wird nicht gelöscht, sondern als vorheriger Stand im Verlauf erhalten.";
                 ownerName = details.ClaimedOwnerName;
@@ -121,7 +121,7 @@ public partial class OwnershipOwnerResolutionWindow : Window
 
         // Keeping the registered owner reuses the stored timestamp, so a date-only round trip
         // through the picker cannot shift it.
-        DateTime acquiredAtUtc = _action == OwnershipConflictResolutionAction.KeepRegisteredOwner
+        DateTime acquiredAtUtc = _action == OwnershipConflictResolutionAction.ConfirmRegisteredOwner
             ? _originalAcquiredAtUtc
             : DateTime.SpecifyKind(AcquiredDatePicker.SelectedDate ?? DateTime.Today, DateTimeKind.Local).ToUniversalTime();
 
