@@ -408,7 +408,7 @@ public partial class CustomersWindow : Window
         }
 
         // The last argument is true only for the Viewer role.
-        new CustomerFilesWindow(_database, _companyId, selected.Id, _role == UserRole.Viewer) { Owner = this }.ShowDialog();
+        new CustomerFilesWindow(_database, _companyId, selected.Id, _role == UserRole.ReadOnly) { Owner = this }.ShowDialog();
     }
 
     private void OpenCustomerProtection_Click(object sender, RoutedEventArgs e)
@@ -436,7 +436,7 @@ public partial class CustomersWindow : Window
     /// Builds the wishes column in a fixed order. For example, 3 bedrooms, 85.5 m² and a maximum
     /// floor of 4 give "ab 3 SZ, ab 85.5 m², Stockwerk offen–4".
     /// </summary>
-    private static string CriteriaText(CustomerProfile customer)
+    internal static string CriteriaText(CustomerProfile customer)
     {
         var items = new List<string>();
         if (customer.MinimumBedrooms is not null)
@@ -507,10 +507,10 @@ public partial class CustomersWindow : Window
     /// <summary>
     /// Types without their own entry fall back to translating the enum name itself.
     /// </summary>
-    private static string TypeText(PropertyType type) => type switch
+    internal static string TypeText(PropertyType type) => type switch
     {
         PropertyType.Apartment => Localization.UiTranslator.Text("Wohnung"),
-        PropertyType.Commercial => Localization.UiTranslator.Text("Gewerbe"),
+        PropertyType.CommercialUnit => Localization.UiTranslator.Text("Gewerbe"),
         PropertyType.Land => Localization.UiTranslator.Text("Grundstück"),
         PropertyType.Townhouse => Localization.UiTranslator.Text("Reihenhaus"),
         _ => Localization.UiTranslator.Text(type.ToString())
