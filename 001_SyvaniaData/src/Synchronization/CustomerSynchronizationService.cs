@@ -148,6 +148,108 @@ public sealed class CustomerSynchronizationService(
         await tx.CommitAsync(ct);
     }
 
+    /// <summary>
+    /// One run: pulls every server page and merges each customer, marks confirmed customers the
+    /// server no longer returns as missing, then pushes every local customer that differs from its
+    /// confirmed baseline and has no open conflict, in batches of at most 500. A sync failure is
+    /// returned as the summary's error code instead of being thrown; cancellation still propagates.
+    /// A second run or a resolve for the same company running at that moment returns busy.
+    /// </summary>
+    public async Task<CustomerSyncSummary> SynchronizeAsync(CancellationToken ct = default)
+    {
+        Authorize();
+        var gate = Gates.GetOrAdd(companyId, _ => new SemaphoreSlim(1, 1));
+        if (!await gate.WaitAsync(0, ct))
+            return new CustomerSyncSummary(0, 0, 0, 0, "customer_sync_busy");
+        var downloaded = 0;
+        var uploaded = 0;
+        string? error = null;
+        try
+        {
+            var seen = new HashSet<Guid>();
+            var offset = 0;
+            do
+            {
+                Progress?.Report(new(SynchronizationStage.Customers, downloaded, null, SynchronizationProgressUnit.Customers));
+                Authorize();
+                var page = await transport.DownloadCustomersAsync(offset, ct);
+                // The next offset must move forward, so a server repeating a page cannot loop.
+                if (page?.Customers is null || page.NextOffset is int next && next <= offset)
+                    throw new CustomerSyncException("customer_sync_invalid");
+                foreach (var remote in page.Customers)
+                {
+                    ValidateRemote(remote);
+                    if (!seen.Add(remote.Id))
+                        throw new CustomerSyncException("customer_sync_duplicate");
+                    await MergeRemote(remote, ct);
+                    downloaded++;
+                }
+                offset = page.NextOffset ?? 0;
+            } while (offset > 0);
+
+            List<CustomerChange> changes;
+            await using (ImmobilienDbContext db = databaseFactory())
+            {
+                // Only states confirmed at least once say anything by their absence from the pull.
+                var states = await db.CustomerSyncStates
+                    .Where(x => x.CompanyId == companyId)
+                    .ToDictionaryAsync(x => x.CustomerProfileId, ct);
+                foreach (var missing in states.Values.Where(x => x.Revision != "" && !seen.Contains(x.CustomerProfileId)))
+                    missing.ErrorCode = "customer_sync_missing";
+                Authorize();
+                await db.SaveChangesAsync(ct);
+
+                var customers = await db.CustomerProfiles.AsNoTracking()
+                    .Where(x => x.CompanyId == companyId)
+                    .ToArrayAsync(ct);
+                changes = customers
+                    .Select(x => (Customer: x, State: states.GetValueOrDefault(x.Id), Data: CustomerData.From(x)))
+                    .Where(x => x.State?.ConflictJson is null
+                        && x.State?.ErrorCode != "customer_sync_missing"
+                        && x.State?.BaselineJson != x.Data.Json())
+                    .Select(x => new CustomerChange(x.Customer.Id, x.State?.Revision ?? "", x.Data))
+                    .ToList();
+            }
+
+            foreach (var batch in changes.Chunk(500))
+            {
+                Progress?.Report(new(SynchronizationStage.Customers, uploaded, changes.Count, SynchronizationProgressUnit.Customers));
+                Authorize();
+                var response = await transport.UploadCustomersAsync(new CustomerPushRequest(batch), ct);
+                // Every sent change must be answered exactly once, and a success must carry the
+                // server copy.
+                if (response?.Results is null || response.Results.Count != batch.Length
+                    || response.Results.Select(x => x.Id).Distinct().Count() != batch.Length
+                    || batch.Any(sent => response.Results.All(x => x.Id != sent.Id)))
+                    throw new CustomerSyncException("customer_sync_invalid");
+                foreach (var sent in batch)
+                {
+                    var result = response.Results.Single(x => x.Id == sent.Id);
+                    if (result.Error is null && result.Customer is null)
+                        throw new CustomerSyncException("customer_sync_invalid");
+                    if (result.Customer is not null)
+                        ValidateRemote(result.Customer, sent.Id);
+                    await ApplyAcknowledgement(sent, result, ct);
+                    if (result.Error is null)
+                        uploaded++;
+                }
+            }
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
+        catch (CustomerSyncException exception) { error = exception.Message; }
+        catch (Exception) { error = "customer_sync_retry"; }
+        finally { gate.Release(); }
+
+        // The counts come from what is stored after the run, even after a failure.
+        var entries = await EntriesAsync(ct);
+        return new CustomerSyncSummary(
+            uploaded,
+            downloaded,
+            entries.Count(x => x.Status is not ("customer_sync_confirmed" or "customer_sync_conflict")),
+            entries.Count(x => x.Status == "customer_sync_conflict"),
+            error);
+    }
+
     public async Task<IReadOnlyList<CustomerSyncEntry>> EntriesAsync(CancellationToken ct = default)
     {
         Authorize();
