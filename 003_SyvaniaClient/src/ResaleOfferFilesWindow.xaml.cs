@@ -62,7 +62,7 @@ public partial class ResaleOfferFilesWindow
             .SingleAsync(item => item.Id == _offerId);
 
         Title = UiTranslator.Text("Unterlagen verkaufte Immobilie") + " - " + offer.PropertyUnit?.UnitNumber;
-        SubtitleText.Text = UiTranslator.Text("Unterlagen für {0}", offer.PropertyUnit?.UnitNumber ?? string.Empty);
+        SubtitleText.Text = string.Format(UiTranslator.Text("Unterlagen für {0}"), offer.PropertyUnit?.UnitNumber);
         await LoadFilesAsync();
     }
 
