@@ -73,11 +73,11 @@ public sealed class ResaleSharingWindow : Window
             content.Children.Add(Label($"{T("property")}: {item.Project} · {item.Unit}", 17));
             content.Children.Add(Label($"{T("price")}: {item.AskingPrice:N0} {item.Currency}"));
             content.Children.Add(Label($"{T("owner")}: {current.Company}"));
-            content.Children.Add(Label($"{T("audience")}: {T(current.Audience.ToString())}"));
-            if (current.Audience == ResaleAudience.SelectedBrokerages) content.Children.Add(Label($"{T("partners")}: {string.Join(", ", current.Partners)}", 13));
-            // Index 0 is AllBrokerages and index 1 is SelectedBrokerages; Save maps the index back
-            // to the enum.
-            audience.ItemsSource = new[] { T(ResaleAudience.AllBrokerages.ToString()), T(ResaleAudience.SelectedBrokerages.ToString()) };
+            content.Children.Add(Label($"{T("audience")}: {T(AudienceKey(current.Audience))}"));
+            if (current.Audience == ResaleAudience.SelectedBrokerages) content.Children.Add(Label($"{T("partners")}: {string.Join(", ", current.Brokerages)}", 13));
+            // Index 0 is AllBrokerages and index 1 is SelectedBrokerages; Save maps SelectedIndex
+            // back to the enum.
+            audience.ItemsSource = new[] { T(AudienceKey(ResaleAudience.AllBrokerages)), T(AudienceKey(ResaleAudience.SelectedBrokerages)) };
             audience.SelectedIndex = current.Audience == ResaleAudience.SelectedBrokerages ? 1 : 0;
             // The partner list is visible only while SelectedBrokerages is selected.
             audience.SelectionChanged += (_, _) => partners.Visibility = audience.SelectedIndex == 1 ? Visibility.Visible : Visibility.Collapsed;
@@ -107,7 +107,7 @@ public sealed class ResaleSharingWindow : Window
             }
             else
             {
-                if (current.Partners.Length == 0) partners.Children.Add(Label(T("no_matching_partner"), 13));
+                if (current.Brokerages.Length == 0) partners.Children.Add(Label(T("no_matching_partner"), 13));
                 else
                 {
                     // When the server already lists partners for a non-local offer, the audience
@@ -115,9 +115,9 @@ public sealed class ResaleSharingWindow : Window
                     audience.SelectedIndex = 0;
                     audience.IsEnabled = false;
                 }
-                foreach (var partner in current.Partners)
+                foreach (var partner in current.Brokerages)
                 {
-                    var box = new CheckBox { Content = partner, IsChecked = current.Audience == ResaleAudience.AllBrokerages || current.Partners.Contains(partner), Margin = new(0, 5, 0, 5) };
+                    var box = new CheckBox { Content = partner, IsChecked = current.Audience == ResaleAudience.AllBrokerages || current.Brokerages.Contains(partner), Margin = new(0, 5, 0, 5) };
                     // These entries carry names only, so Guid.Empty stands in for the id. Save
                     // sends these ids only when SelectedBrokerages is selected.
                     choices.Add((Guid.Empty, box));
@@ -132,11 +132,18 @@ public sealed class ResaleSharingWindow : Window
         }
     }
 
+    private static string AudienceKey(ResaleAudience value) => value switch
+    {
+        ResaleAudience.SelectedBrokerages => "selected",
+        ResaleAudience.AllBrokerages => "all",
+        _ => "private"
+    };
+
     private TextBlock Label(string value, double size = 14) => new() { Text = value, TextWrapping = TextWrapping.Wrap, FontSize = size, Margin = new(0, 0, 0, 12) };
 
     /// <summary>
-    /// Does nothing when no offer is loaded or the user lacks manage rights. SelectedBrokerages
-    /// needs at least one ticked partner, while AllBrokerages always sends an empty id list.
+    /// Does nothing when no offer is loaded or the user lacks manage rights. SelectedBrokerages needs at least
+    /// one ticked partner, while AllBrokerages always sends an empty id list.
     /// </summary>
     private async void Save(object sender, RoutedEventArgs e)
     {
