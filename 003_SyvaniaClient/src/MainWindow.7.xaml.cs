@@ -236,6 +236,9 @@ public partial class MainWindow : Window
             ImportNavigationButton,
             SettingsNavigationButton,
             SessionsNavigationButton);
+        // NavigationClicked highlights only buttons that carry the navigation style.
+        foreach (var button in MainMenuPanel.Children.OfType<Button>())
+            button.SetResourceReference(StyleProperty, "NavigationButtonStyle");
         // The menu sits in the star row inside its own ScrollViewer, so a long menu scrolls while
         // the brand row above and the account footer below, both Auto, stay in view.
         Place(navigation, new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = MainMenuPanel }, 1, 0);
