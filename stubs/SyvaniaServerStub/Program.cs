@@ -178,7 +178,7 @@ public static partial class Program
 
         app.MapPost("/api/auth/login", async (HttpContext ctx) =>
         {
-            var body = await Body<LoginRequest>(ctx, "invalid_credentials");
+            var body = await Body<LoginRequest>(ctx, "invalid_request");
             lock (S.Gate) return Ok(S.SignIn(body));
         });
 
