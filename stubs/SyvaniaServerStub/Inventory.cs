@@ -465,6 +465,9 @@ public static partial class Program
                     }
                     var old = S.Customers.GetValueOrDefault(change.Id);
                     if (old is not null && old.CompanyId != caller.Company.Id) { results.Add(new CustomerPushResult(change.Id, null, "customer_sync_denied")); continue; }
+                    // An update of a record the server does not hold is answered as missing, not as a
+                    // conflict without a server copy that the client could never resolve.
+                    if (old is null && !string.IsNullOrEmpty(change.ExpectedRevision)) { results.Add(new CustomerPushResult(change.Id, null, "customer_sync_missing")); continue; }
                     if ((old?.Revision ?? "") != (change.ExpectedRevision ?? "")) { results.Add(new CustomerPushResult(change.Id, old, "customer_sync_conflict")); continue; }
                     var updated = Now;
                     // Same recipe as CustomerSnapshot.From.

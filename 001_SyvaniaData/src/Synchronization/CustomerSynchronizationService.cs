@@ -59,6 +59,114 @@ public sealed class CustomerSynchronizationService(
         state.ErrorCode = null;
     }
 
+    /// <summary>
+    /// One round: pull every server page and merge it, mark confirmed records the server no longer
+    /// returns, then push local changes in batches and checkpoint what the server accepted. Shares
+    /// the per-company gate with ResolveAsync; a second round answers busy at once.
+    /// </summary>
+    public async Task<CustomerSyncSummary> SynchronizeAsync(CancellationToken ct = default)
+    {
+        Authorize();
+        SemaphoreSlim gate = Gates.GetOrAdd(companyId, _ => new SemaphoreSlim(1, 1));
+        if (!await gate.WaitAsync(0, ct))
+            return new(0, 0, 0, 0, "customer_sync_busy");
+
+        int downloaded = 0, uploaded = 0;
+        string? error = null;
+        try
+        {
+            var seen = new HashSet<Guid>();
+            int offset = 0;
+            while (true)
+            {
+                Progress?.Report(new(SynchronizationStage.Customers, downloaded, null, SynchronizationProgressUnit.Customers));
+                Authorize();
+                CustomerSyncPage page = await transport.DownloadCustomersAsync(offset, ct);
+                // A further page must start exactly where this one ends, so pages neither overlap
+                // nor skip records, and an empty page cannot promise more. The cap stops a server
+                // that never ends the walk.
+                if (page?.Customers is null || page.NextOffset is int next &&
+                    (page.Customers.Count == 0 || next != offset + page.Customers.Count || next > 1_000_000))
+                    throw new CustomerSyncException("customer_sync_invalid");
+                foreach (CustomerSnapshot remote in page.Customers)
+                {
+                    ValidateRemote(remote);
+                    // A customer returned twice in one pull makes the whole pull untrustworthy.
+                    if (!seen.Add(remote.Id))
+                        throw new CustomerSyncException("customer_sync_invalid");
+                    await MergeRemote(remote, ct);
+                    downloaded++;
+                    Progress?.Report(new(SynchronizationStage.Customers, downloaded, null, SynchronizationProgressUnit.Customers));
+                }
+                if (page.NextOffset is not int following)
+                    break;
+                offset = following;
+            }
+
+            CustomerChange[] changes;
+            await using (ImmobilienDbContext db = databaseFactory())
+            {
+                // Only a complete pull says anything about absence: a state confirmed at least once
+                // whose customer the server no longer returned is marked missing and not pushed.
+                foreach (CustomerSyncState missing in await db.CustomerSyncStates
+                    .Where(x => x.CompanyId == companyId && x.Revision != "").ToArrayAsync(ct))
+                    if (!seen.Contains(missing.CustomerProfileId))
+                        missing.ErrorCode = "customer_sync_missing";
+                Authorize();
+                await db.SaveChangesAsync(ct);
+
+                var states = await db.CustomerSyncStates.AsNoTracking()
+                    .Where(x => x.CompanyId == companyId)
+                    .ToDictionaryAsync(x => x.CustomerProfileId, ct);
+                // A change is sent when the local copy left its baseline and neither an open
+                // conflict nor a missing mark waits for the user; a first upload expects "".
+                changes = (await db.CustomerProfiles.AsNoTracking()
+                        .Where(x => x.CompanyId == companyId).OrderBy(x => x.Id).ToArrayAsync(ct))
+                    .Select(x => (Customer: x, State: states.GetValueOrDefault(x.Id), Data: CustomerData.From(x)))
+                    .Where(x => x.State?.ConflictJson is null && x.State?.ErrorCode != "customer_sync_missing" &&
+                        x.State?.BaselineJson != x.Data.Json())
+                    .Select(x => new CustomerChange(x.Customer.Id, x.State?.Revision ?? "", x.Data))
+                    .ToArray();
+            }
+
+            for (int start = 0; start < changes.Length; start += 100)
+            {
+                Progress?.Report(new(SynchronizationStage.Customers, start, changes.Length, SynchronizationProgressUnit.Customers));
+                CustomerChange[] batch = changes[start..Math.Min(changes.Length, start + 100)];
+                Authorize();
+                CustomerPushResponse response = await transport.UploadCustomersAsync(new(batch), ct);
+                Authorize();
+                // Every sent customer must be answered exactly once, and an answer needs an error
+                // or the server's copy; a copy must be a valid snapshot of that customer.
+                if (response?.Results is null || response.Results.Count != batch.Length ||
+                    response.Results.Select(x => x?.Id).Distinct().Count() != batch.Length ||
+                    response.Results.Any(x => x is null || batch.All(c => c.Id != x.Id) || x.Error is null && x.Customer is null))
+                    throw new CustomerSyncException("customer_sync_invalid");
+                foreach (CustomerPushResult result in response.Results)
+                {
+                    if (result.Customer is not null)
+                        ValidateRemote(result.Customer, result.Id);
+                    await ApplyAcknowledgement(batch.Single(x => x.Id == result.Id), result, ct);
+                    if (result.Error is null)
+                        uploaded++;
+                }
+            }
+            Progress?.Report(new(SynchronizationStage.Customers, changes.Length, changes.Length, SynchronizationProgressUnit.Customers));
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
+        catch (CustomerSyncException ex) { error = ex.Message; }
+        catch (Exception) { error = "customer_sync_retry"; }
+        finally { gate.Release(); }
+
+        // Counts come from what is stored, so a failed round still reports the state it left.
+        IReadOnlyList<CustomerSyncEntry> entries;
+        try { entries = await EntriesAsync(ct); }
+        catch (CustomerSyncException ex) { return new(uploaded, downloaded, 0, 0, error ?? ex.Message); }
+        return new(uploaded, downloaded,
+            entries.Count(x => x.Status is not ("customer_sync_confirmed" or "customer_sync_conflict")),
+            entries.Count(x => x.Status == "customer_sync_conflict"), error);
+    }
+
     async Task MergeRemote(CustomerSnapshot remote, CancellationToken ct)
     {
         await using ImmobilienDbContext db = databaseFactory();
@@ -100,6 +208,10 @@ public sealed class CustomerSynchronizationService(
                 state.ConflictJson = System.Text.Json.JsonSerializer.Serialize(remote);
                 state.ErrorCode = "customer_sync_conflict";
             }
+            // The server returns the record again at the agreed revision, so it is no longer missing
+            // and local edits may be pushed against it.
+            else if (state.ErrorCode == "customer_sync_missing")
+                state.ErrorCode = null;
         }
 
         await db.SaveChangesAsync(ct);
