@@ -298,6 +298,29 @@ public sealed class SyvaniaServerClient : ICustomerSyncTransport, IPrivateInvent
     public Task<ServerCatalogResult<string>> DownloadCatalogMediaAsync(Guid mediaId, string fileName, CancellationToken ct = default) =>
         DownloadFileAsync($"api/catalog/media/{mediaId:D}/content", "catalog-media", mediaId, fileName, ct);
 
+    /// <summary>
+    /// Multipart metadata and file (≤ 40 MB). A file the server already holds (same client media
+    /// id, or same content for the same unit) comes back with IsExisting instead of a second copy.
+    /// </summary>
+    public async Task<ServerCatalogResult<CatalogMediaUploadResponse>> UploadCatalogMediaAsync(
+        Guid projectId,
+        CatalogMediaUploadMetadata metadata,
+        string? localPath,
+        string originalFileName,
+        CancellationToken ct = default)
+    {
+        if (string.IsNullOrWhiteSpace(localPath) || !File.Exists(localPath))
+            return ServerCatalogResult<CatalogMediaUploadResponse>.Failed(false, "The local media file was not found.", "media_missing");
+        await using var file = new FileStream(localPath, FileMode.Open, FileAccess.Read, FileShare.Read, 81920, FileOptions.Asynchronous | FileOptions.SequentialScan);
+        using var form = new MultipartFormDataContent
+        {
+            { JsonContent.Create(metadata, options: Json), "metadata" },
+            { new StreamContent(file), "file", SafeFileName(originalFileName, metadata.ClientMediaId ?? projectId) }
+        };
+        return await ExchangeAsync(HttpMethod.Post, $"api/catalog/projects/{projectId:D}/media", form,
+            ReadJsonAsync<CatalogMediaUploadResponse>, TransferTimeout, false, ct);
+    }
+
     public Task<ServerCatalogResult<CompanyLicenseSyncResponse>> PushCompanyLicensesAsync(CompanyLicenseSyncRequest request, CancellationToken ct = default) =>
         SendJsonAsync<CompanyLicenseSyncResponse>(HttpMethod.Post, "api/licenses/sync", request, ct);
 
