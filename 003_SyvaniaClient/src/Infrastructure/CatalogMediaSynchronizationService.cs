@@ -5,6 +5,7 @@ using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Syvania.Core.Entities;
 using Syvania.Core.Enums;
+using Syvania.Core.Services;
 using Syvania.Core.Synchronization;
 using Syvania.Data.Persistence;
 
@@ -22,6 +23,168 @@ internal sealed class CatalogMediaSynchronizationService(
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { WriteIndented = true };
 
     private const long MaximumUploadBytes = 40L * 1024 * 1024;
+
+    /// <summary>
+    /// Sends the confirmed media files of the shared projects this company owns that the server
+    /// does not list yet. One failed file does not stop the others; an unreachable server ends the
+    /// run, and every file not yet handled then counts as failed.
+    /// </summary>
+    public async Task<CatalogMediaSynchronizationResult> UploadAsync(
+        Guid companyId,
+        CompanyType companyType,
+        UserRole role,
+        CancellationToken cancellationToken = default)
+    {
+        // Only the owner of record uploads, under the rule of the catalog push: a developer scope
+        // and never a platform administrator. Read-only accounts send nothing either. For anyone
+        // else there is nothing to send, which is not a failure.
+        if (companyId == Guid.Empty
+            || role is UserRole.PlatformAdministrator or UserRole.ReadOnly
+            || !CompanyRolePolicy.IsValidRole(companyType, role)
+            || !CompanyRolePolicy.IsDeveloper(CompanyRolePolicy.EffectiveType(companyType, role)))
+            return CatalogMediaSynchronizationResult.Succeeded(0, 0);
+
+        // Only shared projects: private inventory media have their own synchronization and never
+        // reach the catalog. Unconfirmed assignments are only suggestions and stay local.
+        var files = await _database.ProjectMediaFiles
+            .AsNoTracking()
+            .Where(file => file.IsAssignmentConfirmed
+                && file.RealEstateProject.OwnerCompanyId == companyId
+                && file.RealEstateProject.SynchronizationMode == SynchronizationMode.Shared)
+            .OrderBy(file => file.RealEstateProjectId)
+            .ThenBy(file => file.OriginalFileName)
+            .ToListAsync(cancellationToken);
+
+        // Signature of a confirmed upload -> the server's media id. It recognises a file the server
+        // stored under another id, for example because it already held the same content.
+        var state = new Dictionary<string, string>(LoadState(), StringComparer.OrdinalIgnoreCase);
+        int uploaded = 0, skipped = 0, failed = 0, processed = 0;
+        string? firstError = null;
+
+        CatalogMediaSynchronizationResult Finish(string? stopDetail = null)
+        {
+            SaveState(state);
+            if (stopDetail is not null)
+                return CatalogMediaSynchronizationResult.Failed(uploaded, skipped, files.Count - uploaded - skipped, stopDetail);
+            return failed == 0
+                ? CatalogMediaSynchronizationResult.Succeeded(uploaded, skipped)
+                : CatalogMediaSynchronizationResult.Failed(uploaded, skipped, failed,
+                    failed == 1 ? firstError! : $"{failed} Dateien konnten nicht übertragen werden. {firstError}");
+        }
+
+        void Fail(ProjectMediaFile file, string error)
+        {
+            failed++;
+            firstError ??= $"{file.OriginalFileName}: {error}";
+        }
+
+        foreach (var project in files.GroupBy(file => file.RealEstateProjectId))
+        {
+            Progress?.Report(new SynchronizationProgress(SynchronizationStage.CatalogMediaCheck, processed, files.Count, SynchronizationProgressUnit.Files));
+            var listed = await _serverClient.GetCatalogMediaAsync(project.Key, null, cancellationToken);
+            if (!listed.ServerReached)
+                return Finish(listed.Detail);
+            if (!listed.IsSuccessful || listed.Payload is null)
+            {
+                // Without the server's list nothing of this project can be compared, so all its
+                // files stay pending.
+                foreach (var file in project)
+                    Fail(file, listed.Detail);
+                processed += project.Count();
+                continue;
+            }
+
+            var serverIds = listed.Payload.Items.Select(item => item.Id).ToHashSet();
+            foreach (var file in project)
+            {
+                Progress?.Report(new SynchronizationProgress(SynchronizationStage.CatalogMediaCheck, processed++, files.Count, SynchronizationProgressUnit.Files));
+                // The local id is sent as the client media id, so a server entry with that id is
+                // this file.
+                if (serverIds.Contains(file.Id) || !IsSupportedCatalogFile(file.OriginalFileName))
+                {
+                    skipped++;
+                    continue;
+                }
+
+                var path = ApplicationPaths.ResolveStoredFilePath(file.StoredFilePath) ?? string.Empty;
+                if (!TryValidateLocalFile(path, out _, out var error))
+                {
+                    Fail(file, error);
+                    continue;
+                }
+
+                string hash;
+                try
+                {
+                    hash = await ContentHashAsync(path, cancellationToken);
+                }
+                catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+                {
+                    Fail(file, exception.Message);
+                    continue;
+                }
+
+                // A stored file that no longer matches the hash recorded at import is not sent, so
+                // the catalog never receives content nobody confirmed.
+                if (file.ContentHash.Length > 0 && !file.ContentHash.Equals(hash, StringComparison.OrdinalIgnoreCase))
+                {
+                    Fail(file, "Die lokale Datei wurde nach der Erfassung verändert.");
+                    continue;
+                }
+
+                var sourcePath = SafeExistingSourcePath(file.SourceRelativePath)
+                    ?? SafeSourcePath(IsImageFile(file.OriginalFileName) ? "image" : "document", file.Id, Path.GetExtension(file.OriginalFileName));
+                var signature = Signature(hash, file.PropertyUnitId, file.Category, file.IsCoverImage,
+                    file.OriginalFileName, sourcePath, file.CapturedAtUtc);
+                if (state.TryGetValue(signature, out var knownId) && Guid.TryParse(knownId, out var knownMediaId) && serverIds.Contains(knownMediaId))
+                {
+                    skipped++;
+                    continue;
+                }
+
+                Progress?.Report(new SynchronizationProgress(SynchronizationStage.CatalogMediaUpload, processed - 1, files.Count, SynchronizationProgressUnit.Files));
+                var metadata = new CatalogMediaUploadMetadata(
+                    file.Id,
+                    file.PropertyUnitId,
+                    file.Category,
+                    null,
+                    file.IsCoverImage,
+                    file.CapturedAtUtc,
+                    sourcePath,
+                    hash,
+                    string.IsNullOrWhiteSpace(file.RecognitionSummary) ? null : file.RecognitionSummary,
+                    string.IsNullOrWhiteSpace(file.RecognizedDataJson) ? null : file.RecognizedDataJson);
+                var result = await _serverClient.UploadCatalogMediaAsync(project.Key, metadata, path, file.OriginalFileName, cancellationToken);
+                if (!result.ServerReached)
+                    return Finish(result.Detail);
+                if (!result.IsSuccessful || result.Payload is null)
+                {
+                    Fail(file, result.Detail);
+                    continue;
+                }
+
+                // Only an answer about this very content, project and unit confirms the upload.
+                var response = result.Payload;
+                if (response.MediaId == Guid.Empty || response.ProjectId != project.Key
+                    || response.PropertyUnitId != file.PropertyUnitId
+                    || !string.Equals(response.ContentHash, hash, StringComparison.OrdinalIgnoreCase))
+                {
+                    Fail(file, "Die Serverantwort passt nicht zur hochgeladenen Datei.");
+                    continue;
+                }
+
+                state[signature] = response.MediaId.ToString("D");
+                serverIds.Add(response.MediaId);
+                uploaded++;
+            }
+        }
+
+        Progress?.Report(new SynchronizationProgress(SynchronizationStage.CatalogMediaCheck, processed, files.Count, SynchronizationProgressUnit.Files));
+        return Finish();
+    }
+
+    private static bool IsImageFile(string path) =>
+        Path.GetExtension(path).ToLowerInvariant() is ".jpg" or ".jpeg" or ".png" or ".gif" or ".bmp" or ".webp";
 
     private static bool TryValidateLocalFile(string path, out FileInfo info, out string error)
     {
