@@ -50,9 +50,10 @@ public static class PrivateInventoryStore
         {
             if (!units.TryGetValue(incoming.Id, out var unit))
             {
-                // New units are attached to this project directly; the collision check above
+                // New units are added as new rows and attached to this project; the collision check above
                 // ensures the id is not already used by another project.
                 unit = new PropertyUnit { Id = incoming.Id, RealEstateProjectId = target.Id };
+                db.PropertyUnits.Add(unit);
                 target.PropertyUnits.Add(unit);
             }
             incoming.Apply(unit);
@@ -65,7 +66,7 @@ public static class PrivateInventoryStore
                 // SingleOrDefault throws if the unit's loaded plans hold the same id twice; a plan
                 // is matched only within its own unit.
                 var plan = unit.PaymentPlans.SingleOrDefault(p => p.Id == item.Id);
-                if (plan is null) { plan = new PropertyPaymentPlan { Id = item.Id, PropertyUnitId = unit.Id }; unit.PaymentPlans.Add(plan); }
+                if (plan is null) { plan = new PropertyPaymentPlan { Id = item.Id, PropertyUnitId = unit.Id }; db.PropertyPaymentPlans.Add(plan); unit.PaymentPlans.Add(plan); }
                 item.Apply(plan);
             }
         }

@@ -80,7 +80,7 @@ static bool Scalars(object o)
 }
 public static string Json<T>(T data)
 {
- using JsonDocument d=JsonDocument.Parse(JsonSerializer.Serialize(data));using MemoryStream s=new();using Utf8JsonWriter w=new(s);Write(d.RootElement,w);return Encoding.UTF8.GetString(s.ToArray());
+ using JsonDocument d=JsonDocument.Parse(JsonSerializer.Serialize(data));using MemoryStream s=new();using Utf8JsonWriter w=new(s);Write(d.RootElement,w);w.Flush();return Encoding.UTF8.GetString(s.ToArray());
 }
 /// <summary>
 /// Rewrites any JSON tree with object properties in ordinal name order and numbers re-emitted as
