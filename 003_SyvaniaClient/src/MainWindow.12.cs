@@ -8,6 +8,8 @@ using Syvania.Core.Appearance;
 using Syvania.Core.Entities;
 using Syvania.Core.Enums;
 using Syvania.Core.Services;
+using Syvania.Core.Synchronization;
+using Syvania.Data.Synchronization;
 
 namespace Syvania.Client;
 
@@ -400,4 +402,52 @@ public partial class MainWindow
     /// <summary>A communication result still belongs to this window only while its session and token are current.</summary>
     private bool IsCommunicationScopeActive(ServerCommunicationSession scope) =>
         CanShowCommunication && !_communicationBadgeCancellation.IsCancellationRequested && scope.CurrentScope();
+
+    private WindowsUpdateState _updateState = WindowsUpdateState.Empty;
+    private CatalogSynchronizationPresentationState? _catalogSynchronizationPresentation;
+    private IReadOnlySet<Guid> _catalogChangesBaseline = new HashSet<Guid>();
+
+    /// <summary>A role workspace runs on a borrowed session, so only the real account checks for updates by itself.</summary>
+    private static bool AutomaticWindowsUpdateChecksEnabled => !((App)Application.Current).IsRoleWorkspace;
+
+    private enum CatalogSynchronizationUrgency
+    {
+        Current,
+        Checking,
+        Action,
+    }
+
+    /// <summary>What the catalogue badge shows: whether all is in step, how urgent it is, its label and text key.</summary>
+    private sealed record CatalogSynchronizationPresentationState(bool IsCurrent, CatalogSynchronizationUrgency Urgency, string Label, string Key);
+
+    /// <summary>Pairs local private-inventory entries with the projects the server last reported.</summary>
+    private static class PrivateInventory
+    {
+        /// <summary>The server's projects that the local side does not hold at the same revision.</summary>
+        public static IReadOnlyList<PrivateInventorySnapshot> Compare(IReadOnlyList<PrivateInventoryEntry> local, IReadOnlyList<PrivateInventorySnapshot>? remote) =>
+            (remote ?? []).Where(snapshot => !local.Any(entry => entry.Id == snapshot.Id && entry.Remote?.Revision == snapshot.Revision)).ToArray();
+
+        public static IReadOnlySet<Guid> Convert(IReadOnlyList<PrivateInventorySnapshot> comparison) =>
+            comparison.Select(snapshot => snapshot.Id).ToHashSet();
+    }
+
+    private CatalogSynchronizationPresentationState ClassifyCatalogSynchronization(IReadOnlyList<PrivateInventorySnapshot> comparison) =>
+        comparison.Count == 0
+            ? new(true, CatalogSynchronizationUrgency.Current, WorkspaceText.Get("synchronized", _languageCode), "current")
+            : new(false, CatalogSynchronizationUrgency.Action, WorkspaceText.Get("synchronize", _languageCode), "pending");
+
+    /// <summary>
+    /// The update button tells when updates were last looked for and which version waits; a check
+    /// more than a day old is run again in the background, prompting at most once.
+    /// </summary>
+    private void UpdateWindowsUpdatePresentation()
+    {
+        UpdateButton.ToolTip = _updateState.AvailableVersion is { } version
+            ? string.Format(UiTranslator.Text("Version {0} ist verfügbar."), version)
+            : _updateState.LastCheckedUtc is { } checkedAt
+                ? UiTranslator.Text("Zuletzt geprüft") + ": " + checkedAt.ToLocalTime().ToString("g", UiTranslator.Culture)
+                : null;
+        if (AutomaticWindowsUpdateChecksEnabled && (_updateState.LastCheckedUtc is not { } last || DateTimeOffset.UtcNow - last > TimeSpan.FromDays(1)))
+            _ = CheckForWindowsUpdateAsync(showCurrentVersion: false);
+    }
 }

@@ -99,18 +99,13 @@ public partial class MainWindow : Window
 
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
-        // Kept out of the build: these lines use types, elements and texts of another version of this
-        // window that nothing here declares (see README, "Left out of the build").
-#if false
-        VersionText.Text = WorkspaceText.Get("version", _languageCode).Replace("{version}", AppVersion.Current);
+        VersionText.Text = WorkspaceText.Get("version", _languageCode).Replace("{version}", ProductVersion.Current);
         _languageCode = ClientLocalizationCatalog.Normalize(CurrentLanguageCode);
         VisibilityText.Text = PlatformWorkspacePolicy.IsGate(AppSession.Role) ? WorkspaceText.Get("gateVisibility", _languageCode)
             : PlatformWorkspacePolicy.IsSupport(AppSession.Role) ? WorkspaceText.Get("supportVisibility", _languageCode)
             : WorkspaceText.Get("companyVisibility", _languageCode);
-#endif
         _currentCompanyId = AppSession.CompanyId;
         _currentRole = AppSession.Role;
-#if false
         _updateState = AutomaticWindowsUpdateChecksEnabled
             ? await _updateService.LoadStateAsync(CancellationToken.None)
             : WindowsUpdateState.Empty with { LastCheckedUtc = DateTimeOffset.UtcNow };
@@ -121,15 +116,14 @@ public partial class MainWindow : Window
         // With no inventory status yet, administrators and developers see a synchronize action,
         // while every other role sees a checking state with the "unknown" key.
         _catalogSynchronizationPresentation = inventory is null
-            ? new CatalogSynchronizationPresentationState(false, AppSession.Role is UserRole.Administrator or UserRole.Developer
+            ? new CatalogSynchronizationPresentationState(false, AppSession.Role is UserRole.BrokerageAdministrator or UserRole.DeveloperAdministrator
                 ? CatalogSynchronizationUrgency.Action : CatalogSynchronizationUrgency.Checking,
-                AppSession.Role is UserRole.Administrator or UserRole.Developer ? WorkspaceText.Get("synchronize", _languageCode)
+                AppSession.Role is UserRole.BrokerageAdministrator or UserRole.DeveloperAdministrator ? WorkspaceText.Get("synchronize", _languageCode)
                 : WorkspaceText.Get("checking", _languageCode), "unknown")
             : ClassifyCatalogSynchronization(initialComparison);
         _catalogChangesBaseline = PrivateInventory.Convert(initialComparison);
 
         UpdateWindowsUpdatePresentation();
-#endif
         RefreshWidgets();
         UpdateCatalogSynchronizationPresentation();
         ApplyLanguage(CurrentLanguageCode, CurrentLanguageCode is "ar" or "ar-EG", persistPreference: false);

@@ -62,6 +62,7 @@ public partial class MainWindow : Window
     private Border DashboardHeader = new() { Padding = new Thickness(16) };
     private TextBlock PageTitleText = new();
     private TextBlock PageSubtitleText = new();
+    private TextBlock VisibilityText = new() { TextWrapping = TextWrapping.Wrap };
     private Expander ViewSettingsExpander = new();
     private TextBlock ViewSettingsSummary = new();
     private WrapPanel ViewSettingsPanel = new();
@@ -327,7 +328,7 @@ public partial class MainWindow : Window
 
         // The title and subtitle come first, then the collapsible view settings, then the action
         // buttons, all stacked vertically.
-        DashboardHeader.Child = Stack(PageTitleText, PageSubtitleText, ViewSettingsExpander, HeaderActionsPanel);
+        DashboardHeader.Child = Stack(PageTitleText, PageSubtitleText, VisibilityText, ViewSettingsExpander, HeaderActionsPanel);
         return DashboardHeader;
     }
 

@@ -30,6 +30,6 @@ public static class UiLanguagePreferences
         File.WriteAllText(ApplicationPaths.LanguagePreferencePath, known);
     }
 
-    private static string? Known(string code) =>
+    internal static string? Known(string? code) =>
         Codes.FirstOrDefault(item => string.Equals(item, code, StringComparison.OrdinalIgnoreCase));
 }
