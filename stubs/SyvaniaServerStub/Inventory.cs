@@ -46,6 +46,15 @@ public static partial class Program
     internal static bool HasUnresolvedConflict(Guid unitId) =>
         S.Conflicts.Values.Any(c => c.Item.PropertyUnitId == unitId && OwnershipConflictStatusPolicy.IsUnresolved(c.Item.Status));
 
+    /// <summary>A pushed unit keeps what the server knows: Blocked while an ownership conflict is open
+    /// (OwnershipConflictStatusPolicy.Protect), Reserved while a reservation on it is active.</summary>
+    static PropertyStatus ServerStatus(PropertyUnitSyncItem u)
+    {
+        var reserved = u.Status != PropertyStatus.Sold && S.Reservations.Values.Any(r => r.PropertyUnitId == u.Id
+            && r.Status is ReservationStatus.Requested or ReservationStatus.Held or ReservationStatus.Confirmed && r.ExpiresAtUtc > Now);
+        return OwnershipConflictStatusPolicy.Protect(reserved ? PropertyStatus.Reserved : u.Status, HasUnresolvedConflict(u.Id));
+    }
+
     internal static string UnitRevision(object unit) => Sha256Hex(JsonSerializer.Serialize(unit, unit.GetType(), Web));
 
     internal sealed record Upload(IFormCollection Form, string? MetadataJson, string FileName, string ContentType, byte[] Bytes);
@@ -104,7 +113,7 @@ public static partial class Program
                 {
                     // Last writer wins by UpdatedAtUtc; a unit with an unresolved ownership conflict stays blocked.
                     if (S.Projects.TryGetValue(p.Id, out var old) && old.UpdatedAtUtc > p.UpdatedAtUtc) continue;
-                    var guarded = p with { Units = p.Units.Select(u => u with { Status = OwnershipConflictStatusPolicy.Protect(u.Status, HasUnresolvedConflict(u.Id)) }).ToArray() };
+                    var guarded = p with { Units = p.Units.Select(u => u with { Status = ServerStatus(u) }).ToArray() };
                     S.Projects[p.Id] = guarded;
                     projects++;
                     units += p.Units.Count;
