@@ -19,6 +19,22 @@ public static partial class Program
     static Guid? UnitOwnerCompany(Guid unitId) => FindUnit(unitId)?.Project.OwnerCompanyId
         ?? S.PrivateProjects.Values.FirstOrDefault(p => p.Data.Units.Any(u => u.Id == unitId))?.CompanyId;
 
+    /// <summary>Active reservations past their expiry become Expired and free their unit.</summary>
+    internal static void ExpireReservations()
+    {
+        var now = Now;
+        foreach (var r in S.Reservations.Values.Where(r => IsActiveReservation(r.Status) && r.ExpiresAtUtc <= now).ToArray())
+        {
+            S.Reservations[r.Id] = r with
+            {
+                Status = ReservationStatus.Expired, PropertyStatus = PropertyStatus.Available, UpdatedAtUtc = now,
+                History = r.History.Append(new ReservationHistorySyncItem(Guid.NewGuid(), null, "expired", now, $"{r.Status} -> Expired", now, now)).ToArray()
+            };
+            if (!S.Reservations.Values.Any(x => x.PropertyUnitId == r.PropertyUnitId && IsActiveReservation(x.Status)) && FindUnit(r.PropertyUnitId) is { Unit.Status: PropertyStatus.Reserved })
+                SetUnitStatus(r.PropertyUnitId, PropertyStatus.Available);
+        }
+    }
+
     static bool SeesReservation(Caller c, ReservationSyncItem r) =>
         c.IsPlatformMember || r.BrokerageCompany.Id == c.Company.Id || r.RequestedByCompany.Id == c.Company.Id || UnitOwnerCompany(r.PropertyUnitId) == c.Company.Id;
 
@@ -84,6 +100,7 @@ public static partial class Program
             lock (S.Gate)
             {
                 var caller = C(ctx);
+                ExpireReservations();
                 return Ok(new ReservationDownloadResponse(DateTimeOffset.UtcNow,
                     S.Reservations.Values.Where(r => SeesReservation(caller, r)).OrderBy(r => r.CreatedAtUtc).ToArray()));
             }
@@ -95,6 +112,7 @@ public static partial class Program
             lock (S.Gate)
             {
                 var caller = C(ctx);
+                ExpireReservations();
                 if (r.ReservationId == Guid.Empty || r.PropertyUnitId == Guid.Empty || r.Customer is null || r.Customer.Id == Guid.Empty
                     || string.IsNullOrWhiteSpace(r.ReferenceCode) || r.ReferenceCode.Length > 64 || Utc(r.ExpiresAtUtc) <= Utc(r.StartsAtUtc)
                     || r.AgreedPriceEgp <= 0 || r.BrokerageCommissionEgp < 0 || r.AgentCommissionEgp < 0)
@@ -137,6 +155,7 @@ public static partial class Program
             lock (S.Gate)
             {
                 var caller = C(ctx);
+                ExpireReservations();
                 var r = S.Reservations.GetValueOrDefault(id);
                 if (r is null || !SeesReservation(caller, r)) throw Err(404, "reservation_not_found");
                 if (!Enum.IsDefined(body.TargetStatus) || body.ExtendByDays is < 0 or > 90 || (body.Reason?.Length ?? 0) > 1000) throw Err(422, "reservation_invalid");
@@ -195,6 +214,7 @@ public static partial class Program
             lock (S.Gate)
             {
                 var caller = C(ctx);
+                ExpireReservations();
                 var r = S.Reservations.GetValueOrDefault(id);
                 if (r is null || !SeesReservation(caller, r)) throw Err(404, "reservation_not_found", "The server has no such reservation.");
                 var payments = body.Payments ?? [];

@@ -89,6 +89,7 @@ public static partial class Program
             lock (S.Gate)
             {
                 var caller = C(ctx);
+                ExpireReservations();
                 var projects = S.Projects.Values.Where(p => Visible(caller, p)).OrderBy(p => p.Id).ToArray();
                 return Ok(new CatalogSyncResponse(DateTimeOffset.UtcNow, projects, S.Companies.Values.Select(CompanyItem).ToArray(), Array.Empty<CompanyDataTransferSyncItem>()));
             }
