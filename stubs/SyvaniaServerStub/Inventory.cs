@@ -156,14 +156,15 @@ public static partial class Program
                     var item = new CatalogMediaItem(id, projectId, meta.PropertyUnitId, category, upload.FileName, contentType, upload.Bytes.LongLength,
                         meta.IsCoverImage, meta.CapturedAtUtc, $"api/catalog/media/{id:D}/content", meta.RecognitionSummary ?? "");
                     S.CatalogMedia[id] = existing = new StoredFile<CatalogMediaItem>(item, upload.Bytes, hash);
-                    return Ok(Response(existing, false));
+                    return Ok(Response(existing, false, meta.ContentHash));
                 }
-                return Ok(Response(existing, true));
+                return Ok(Response(existing, true, meta.ContentHash));
             }
 
-            static CatalogMediaUploadResponse Response(StoredFile<CatalogMediaItem> f, bool isExisting) =>
+            // The hash is echoed as the client wrote it (it matched, ignoring case).
+            static CatalogMediaUploadResponse Response(StoredFile<CatalogMediaItem> f, bool isExisting, string? clientHash) =>
                 new(f.Item.Id, f.Item.ProjectId, f.Item.PropertyUnitId, f.Item.Category, f.Item.FileName, f.Item.ContentType, f.Item.FileSizeBytes,
-                    f.Sha256, f.Item.IsCoverImage, isExisting, f.Item.DownloadPath);
+                    string.IsNullOrEmpty(clientHash) ? f.Sha256 : clientHash, f.Item.IsCoverImage, isExisting, f.Item.DownloadPath);
         });
 
         app.MapGet("/api/catalog/media", (HttpContext ctx, Guid projectId, Guid? unitId) =>
@@ -553,7 +554,7 @@ public static partial class Program
                     return Ok(existing.Item);
                 }
                 if (S.PrivateMedia.Where(p => p.Key != projectId).Any(p => p.Value.Any(f => f.Item.Metadata.Id == meta.Id))) throw Err(409, "private_media_conflict", "The media id is used by another project.");
-                var item = new PrivateMediaItem(projectId, meta with { ContentHash = hash }, PrivateMediaRules.ContentType(meta.OriginalFileName)!);
+                var item = new PrivateMediaItem(projectId, meta, PrivateMediaRules.ContentType(meta.OriginalFileName)!);
                 files.Add(new StoredFile<PrivateMediaItem>(item, upload.Bytes, hash));
                 return Ok(item);
             }
