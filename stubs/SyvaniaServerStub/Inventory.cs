@@ -511,11 +511,11 @@ public static partial class Program
                     return Ok(new PrivateInventoryResult(change.Id, null!, "private_inventory_invalid"));
                 var old = S.PrivateProjects.GetValueOrDefault(change.Id);
                 if (old is not null && old.CompanyId != caller.Company.Id || S.Projects.ContainsKey(change.Id))
-                    return Ok(new PrivateInventoryResult(change.Id, null!, "private_inventory_denied"));
+                    return Ok(new PrivateInventoryResult(change.Id, null!, old is null ? "private_inventory_duplicate" : "private_inventory_denied"));
                 if ((old?.Revision ?? "") != (change.ExpectedRevision ?? ""))
                     return Ok(new PrivateInventoryResult(change.Id, old!, "private_inventory_conflict"));
                 if (old?.IsGloballyBlocked == true)
-                    return Ok(new PrivateInventoryResult(change.Id, old, "private_inventory_denied"));
+                    return Ok(new PrivateInventoryResult(change.Id, old, "private_inventory_protected"));
                 var snapshot = PrivateSnapshot(change.Id, caller.Company.Id, change.Data, old);
                 if (old is null) S.PrivateProjectOrder.Add(change.Id);
                 S.PrivateProjects[change.Id] = snapshot;
@@ -536,24 +536,24 @@ public static partial class Program
 
         app.MapPost("/api/private-inventory/{projectId:guid}/media", async (HttpContext ctx, Guid projectId) =>
         {
-            var upload = await ReadUpload(ctx, "private_media_invalid", PrivateMediaRules.MaximumBytes);
-            var meta = Metadata<PrivateMediaMetadata>(upload, "private_media_invalid");
+            var upload = await ReadUpload(ctx, "private_inventory_invalid", PrivateMediaRules.MaximumBytes);
+            var meta = Metadata<PrivateMediaMetadata>(upload, "private_inventory_invalid");
             lock (S.Gate)
             {
                 var project = OwnPrivateProject(C(ctx), projectId);
-                if (!PrivateMediaRules.ValidMetadata(meta)) throw Err(400, "private_media_invalid", "The media metadata is not valid.");
-                if (meta.PropertyUnitId is { } unit && project.Data.Units.All(u => u.Id != unit)) throw Err(400, "private_media_invalid", "The unit is not part of the project.");
+                if (!PrivateMediaRules.ValidMetadata(meta)) throw Err(400, "private_inventory_invalid", "The media metadata is not valid.");
+                if (meta.PropertyUnitId is { } unit && project.Data.Units.All(u => u.Id != unit)) throw Err(400, "private_inventory_invalid", "The unit is not part of the project.");
                 var hash = Sha256Hex(upload.Bytes);
                 if (upload.Bytes.LongLength != meta.FileSizeBytes || !string.Equals(hash, meta.ContentHash, StringComparison.OrdinalIgnoreCase))
-                    throw Err(400, "private_media_invalid", "Size or hash of the file do not match the metadata.");
-                if (!PrivateMediaRules.Signature(meta.OriginalFileName, upload.Bytes)) throw Err(400, "private_media_invalid", "The file content does not match its extension.");
+                    throw Err(400, "private_inventory_invalid", "Size or hash of the file do not match the metadata.");
+                if (!PrivateMediaRules.Signature(meta.OriginalFileName, upload.Bytes)) throw Err(400, "private_inventory_invalid", "The file content does not match its extension.");
                 var files = S.PrivateMedia.TryGetValue(projectId, out var list) ? list : S.PrivateMedia[projectId] = new();
                 if (files.FirstOrDefault(f => f.Item.Metadata.Id == meta.Id) is { } existing)
                 {
-                    if (!string.Equals(existing.Sha256, hash, StringComparison.OrdinalIgnoreCase)) throw Err(409, "private_media_conflict", "Another file was stored under this id.");
+                    if (!string.Equals(existing.Sha256, hash, StringComparison.OrdinalIgnoreCase)) throw Err(409, "private_inventory_duplicate", "Another file was stored under this id.");
                     return Ok(existing.Item);
                 }
-                if (S.PrivateMedia.Where(p => p.Key != projectId).Any(p => p.Value.Any(f => f.Item.Metadata.Id == meta.Id))) throw Err(409, "private_media_conflict", "The media id is used by another project.");
+                if (S.PrivateMedia.Where(p => p.Key != projectId).Any(p => p.Value.Any(f => f.Item.Metadata.Id == meta.Id))) throw Err(409, "private_inventory_duplicate", "The media id is used by another project.");
                 var item = new PrivateMediaItem(projectId, meta, PrivateMediaRules.ContentType(meta.OriginalFileName)!);
                 files.Add(new StoredFile<PrivateMediaItem>(item, upload.Bytes, hash));
                 return Ok(item);
@@ -565,7 +565,7 @@ public static partial class Program
             lock (S.Gate)
             {
                 OwnPrivateProject(C(ctx), projectId);
-                var file = S.PrivateMedia.GetValueOrDefault(projectId)?.FirstOrDefault(f => f.Item.Metadata.Id == mediaId) ?? throw Err(404, "private_media_not_found");
+                var file = S.PrivateMedia.GetValueOrDefault(projectId)?.FirstOrDefault(f => f.Item.Metadata.Id == mediaId) ?? throw Err(404, "private_inventory_missing", "No such file for this project.");
                 return Results.File(file.Bytes, file.Item.ContentType, file.Item.Metadata.OriginalFileName);
             }
         });
@@ -574,7 +574,7 @@ public static partial class Program
     static PrivateInventorySnapshot OwnPrivateProject(Caller caller, Guid projectId)
     {
         var project = S.PrivateProjects.GetValueOrDefault(projectId);
-        if (project is null || project.CompanyId != caller.Company.Id) throw Err(404, "private_inventory_not_found", "No private project with this id for the company.");
+        if (project is null || project.CompanyId != caller.Company.Id) throw Err(404, "private_inventory_denied", "No private project with this id for the company.");
         return project;
     }
 }

@@ -17,6 +17,7 @@ using Syvania.Core.Entities;
 using Syvania.Core.Enums;
 using Syvania.Core.Services;
 using Syvania.Core.Synchronization;
+using Syvania.Shared.Updates;
 
 namespace Syvania.ServerStub;
 
@@ -78,6 +79,7 @@ public static partial class Program
         MapInventory(app);
         MapDeals(app);
         MapCommunication(app);
+        MapCrm(app);
         app.MapFallback((HttpContext ctx) => Fail(404, "not_found", $"{ctx.Request.Method} {ctx.Request.Path} is not served by the stand-in."));
 
         Console.WriteLine($"Syvania server stand-in (not the real server) on http://127.0.0.1:{port}/ — accounts: {accountsPath}");
@@ -302,7 +304,7 @@ public static partial class Program
                 if (S.TooManyAttempts("reset:" + user.Id)) throw Err(429, "too_many_attempts");
                 S.NoteAttempt("reset:" + user.Id);
                 var expires = S.IssuePasswordCode(user, "password reset by " + caller.User.Email);
-                S.Audit(caller, "UserAccount", user.DisplayName, "PasswordReset", "", null, null, user.CompanyId);
+                S.Audit(caller, "UserAccount", user.DisplayName, "PasswordReset", "Password", null, "reset code issued", user.CompanyId);
                 return Ok(new { expiresAtUtc = expires });
             }
         });
@@ -357,7 +359,7 @@ public static partial class Program
                     MaximumDownloads = body.MaximumDownloads, AccessCode = RandomCode(12)
                 };
                 S.DownloadCodes[code.Id] = code;
-                S.Audit(caller, "DownloadAccessCode", name, "Created", "", null, email);
+                S.Audit(caller, "DownloadAccessCode", name, "Created", "RecipientEmail", null, email);
                 return Ok(new { code.Id, code.RecipientName, code.RecipientEmail, code.ExpiresAtUtc, code.MaximumDownloads, code.AccessCode });
             }
         });
@@ -382,6 +384,21 @@ public static partial class Program
         app.MapGet("/api/updates/windows/latest", () =>
         {
             lock (S.Gate) return S.LatestRelease() is { } release ? Ok(release.Manifest) : Fail(404, "update_not_found", "No installer in the stand-in's releases folder.");
+        });
+
+        // Internal release notes, newest first, from the .txt files beside the installers.
+        app.MapGet("/api/updates/windows/notes", (HttpContext ctx, string? channel, int? page, int? pageSize) =>
+        {
+            lock (S.Gate)
+            {
+                var caller = C(ctx);
+                if (!ReleaseNotesAccessPolicy.CanReadInternal(caller.Company.Type, caller.User.Role, isTestView: false)) throw Err(403, "release_notes_forbidden");
+                if (!string.Equals(channel ?? "stable", "stable", StringComparison.OrdinalIgnoreCase)) return Ok(new InternalReleaseNotesPage([], 0));
+                var size = Math.Clamp(pageSize ?? InternalReleaseNotesPage.MaximumPageSize, 1, InternalReleaseNotesPage.MaximumPageSize);
+                var number = Math.Max(1, page ?? 1);
+                var all = S.ReleaseNotes();
+                return Ok(new InternalReleaseNotesPage(all.Skip((number - 1) * size).Take(size).ToArray(), all.Count));
+            }
         });
 
         app.MapGet("/downloads/windows/{file}", (string file) =>
