@@ -73,6 +73,11 @@ public static partial class Program
             }
             catch (ApiException e) { await WriteError(ctx, e.Status, e.Code, e.Detail); }
             catch (BadHttpRequestException e) { await WriteError(ctx, e.StatusCode, "invalid_request", e.Message); }
+            catch (Exception e) when (!ctx.RequestAborted.IsCancellationRequested)
+            {
+                Console.Error.WriteLine($"{ctx.Request.Method} {ctx.Request.Path}: {e}");
+                await WriteError(ctx, 500, "server_error", e.GetType().Name + ": " + e.Message);
+            }
         });
 
         MapAccounts(app);
