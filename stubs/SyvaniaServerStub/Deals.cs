@@ -193,7 +193,7 @@ public static partial class Program
                     ExpiresAtUtc = extend ? r.ExpiresAtUtc.AddDays(body.ExtendByDays) : r.ExpiresAtUtc,
                     ContractSignedAtUtc = target == ReservationStatus.Completed ? now : r.ContractSignedAtUtc,
                     UpdatedAtUtc = now,
-                    History = r.History.Append(new ReservationHistorySyncItem(Guid.NewGuid(), caller.User.Id, extend ? "extended" : "status_changed", now,
+                    History = r.History.Append(new ReservationHistorySyncItem(Guid.NewGuid(), caller.User.Id, extend ? "extended" : target.ToString(), now,
                         (extend ? $"+{body.ExtendByDays} days" : $"{r.Status} -> {target}") + (string.IsNullOrWhiteSpace(body.Reason) ? "" : ": " + body.Reason.Trim()), now, now)).ToArray()
                 };
                 S.Reservations[id] = updated;
@@ -258,9 +258,13 @@ public static partial class Program
                 if (r.PropertyUnitId == Guid.Empty || !Enum.IsDefined(r.SourceType) || string.IsNullOrWhiteSpace(r.ClaimedOwnerName)
                     || r.ClaimedOwnerName.Length > 120 || (r.Reason?.Length ?? 0) > 2000)
                     throw Err(422, "ownership_conflict_invalid", "Unit, source type and the claimed owner's name are required.");
-                var open = S.Conflicts.Values.FirstOrDefault(c => c.Item.PropertyUnitId == r.PropertyUnitId && c.Item.SourceType == r.SourceType
-                    && c.Item.SourceEntityId == r.SourceEntityId && OwnershipConflictStatusPolicy.IsUnresolved(c.Item.Status));
-                if (open is not null) return Ok(new OwnershipConflictReportResponse(open.Item.Id, open.Item.Status, false, "The conflict was already reported."));
+                var same = S.Conflicts.Values.Where(c => c.Item.PropertyUnitId == r.PropertyUnitId && c.Item.SourceType == r.SourceType
+                    && c.Item.SourceEntityId == r.SourceEntityId).OrderByDescending(c => c.Item.DetectedAtUtc).ToArray();
+                // The report is idempotent: an open conflict for the same source, or a decided one for the same claim,
+                // is answered with its id and status, so the reporting client learns a decision instead of reopening it.
+                var known = same.FirstOrDefault(c => OwnershipConflictStatusPolicy.IsUnresolved(c.Item.Status))
+                    ?? same.FirstOrDefault(c => string.Equals(c.Item.ClaimedOwnerName, r.ClaimedOwnerName.Trim(), StringComparison.OrdinalIgnoreCase));
+                if (known is not null) return Ok(new OwnershipConflictReportResponse(known.Item.Id, known.Item.Status, false, "The conflict was already reported."));
                 var (project, unit) = UnitNames(r.PropertyUnitId);
                 var current = S.Ownerships.GetValueOrDefault(r.PropertyUnitId)?.OwnerName ?? r.ReportedCurrentOwnerName ?? "";
                 var state = new ConflictState
