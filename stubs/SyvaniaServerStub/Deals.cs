@@ -19,6 +19,22 @@ public static partial class Program
     static Guid? UnitOwnerCompany(Guid unitId) => FindUnit(unitId)?.Project.OwnerCompanyId
         ?? S.PrivateProjects.Values.FirstOrDefault(p => p.Data.Units.Any(u => u.Id == unitId))?.CompanyId;
 
+    /// <summary>Active reservations past their expiry become Expired and free their unit.</summary>
+    internal static void ExpireReservations()
+    {
+        var now = Now;
+        foreach (var r in S.Reservations.Values.Where(r => IsActiveReservation(r.Status) && r.ExpiresAtUtc <= now).ToArray())
+        {
+            S.Reservations[r.Id] = r with
+            {
+                Status = ReservationStatus.Expired, PropertyStatus = PropertyStatus.Available, UpdatedAtUtc = now,
+                History = r.History.Append(new ReservationHistorySyncItem(Guid.NewGuid(), null, "expired", now, $"{r.Status} -> Expired", now, now)).ToArray()
+            };
+            if (!S.Reservations.Values.Any(x => x.PropertyUnitId == r.PropertyUnitId && IsActiveReservation(x.Status)) && FindUnit(r.PropertyUnitId) is { Unit.Status: PropertyStatus.Reserved })
+                SetUnitStatus(r.PropertyUnitId, PropertyStatus.Available);
+        }
+    }
+
     static bool SeesReservation(Caller c, ReservationSyncItem r) =>
         c.IsPlatformMember || r.BrokerageCompany.Id == c.Company.Id || r.RequestedByCompany.Id == c.Company.Id || UnitOwnerCompany(r.PropertyUnitId) == c.Company.Id;
 
@@ -84,6 +100,7 @@ public static partial class Program
             lock (S.Gate)
             {
                 var caller = C(ctx);
+                ExpireReservations();
                 return Ok(new ReservationDownloadResponse(DateTimeOffset.UtcNow,
                     S.Reservations.Values.Where(r => SeesReservation(caller, r)).OrderBy(r => r.CreatedAtUtc).ToArray()));
             }
@@ -95,6 +112,7 @@ public static partial class Program
             lock (S.Gate)
             {
                 var caller = C(ctx);
+                ExpireReservations();
                 if (r.ReservationId == Guid.Empty || r.PropertyUnitId == Guid.Empty || r.Customer is null || r.Customer.Id == Guid.Empty
                     || string.IsNullOrWhiteSpace(r.ReferenceCode) || r.ReferenceCode.Length > 64 || Utc(r.ExpiresAtUtc) <= Utc(r.StartsAtUtc)
                     || r.AgreedPriceEgp <= 0 || r.BrokerageCommissionEgp < 0 || r.AgentCommissionEgp < 0)
@@ -137,6 +155,7 @@ public static partial class Program
             lock (S.Gate)
             {
                 var caller = C(ctx);
+                ExpireReservations();
                 var r = S.Reservations.GetValueOrDefault(id);
                 if (r is null || !SeesReservation(caller, r)) throw Err(404, "reservation_not_found");
                 if (!Enum.IsDefined(body.TargetStatus) || body.ExtendByDays is < 0 or > 90 || (body.Reason?.Length ?? 0) > 1000) throw Err(422, "reservation_invalid");
@@ -174,7 +193,7 @@ public static partial class Program
                     ExpiresAtUtc = extend ? r.ExpiresAtUtc.AddDays(body.ExtendByDays) : r.ExpiresAtUtc,
                     ContractSignedAtUtc = target == ReservationStatus.Completed ? now : r.ContractSignedAtUtc,
                     UpdatedAtUtc = now,
-                    History = r.History.Append(new ReservationHistorySyncItem(Guid.NewGuid(), caller.User.Id, extend ? "extended" : "status_changed", now,
+                    History = r.History.Append(new ReservationHistorySyncItem(Guid.NewGuid(), caller.User.Id, extend ? "extended" : target.ToString(), now,
                         (extend ? $"+{body.ExtendByDays} days" : $"{r.Status} -> {target}") + (string.IsNullOrWhiteSpace(body.Reason) ? "" : ": " + body.Reason.Trim()), now, now)).ToArray()
                 };
                 S.Reservations[id] = updated;
@@ -195,6 +214,7 @@ public static partial class Program
             lock (S.Gate)
             {
                 var caller = C(ctx);
+                ExpireReservations();
                 var r = S.Reservations.GetValueOrDefault(id);
                 if (r is null || !SeesReservation(caller, r)) throw Err(404, "reservation_not_found", "The server has no such reservation.");
                 var payments = body.Payments ?? [];
@@ -238,9 +258,13 @@ public static partial class Program
                 if (r.PropertyUnitId == Guid.Empty || !Enum.IsDefined(r.SourceType) || string.IsNullOrWhiteSpace(r.ClaimedOwnerName)
                     || r.ClaimedOwnerName.Length > 120 || (r.Reason?.Length ?? 0) > 2000)
                     throw Err(422, "ownership_conflict_invalid", "Unit, source type and the claimed owner's name are required.");
-                var open = S.Conflicts.Values.FirstOrDefault(c => c.Item.PropertyUnitId == r.PropertyUnitId && c.Item.SourceType == r.SourceType
-                    && c.Item.SourceEntityId == r.SourceEntityId && OwnershipConflictStatusPolicy.IsUnresolved(c.Item.Status));
-                if (open is not null) return Ok(new OwnershipConflictReportResponse(open.Item.Id, open.Item.Status, false, "The conflict was already reported."));
+                var same = S.Conflicts.Values.Where(c => c.Item.PropertyUnitId == r.PropertyUnitId && c.Item.SourceType == r.SourceType
+                    && c.Item.SourceEntityId == r.SourceEntityId).OrderByDescending(c => c.Item.DetectedAtUtc).ToArray();
+                // The report is idempotent: an open conflict for the same source, or a decided one for the same claim,
+                // is answered with its id and status, so the reporting client learns a decision instead of reopening it.
+                var known = same.FirstOrDefault(c => OwnershipConflictStatusPolicy.IsUnresolved(c.Item.Status))
+                    ?? same.FirstOrDefault(c => string.Equals(c.Item.ClaimedOwnerName, r.ClaimedOwnerName.Trim(), StringComparison.OrdinalIgnoreCase));
+                if (known is not null) return Ok(new OwnershipConflictReportResponse(known.Item.Id, known.Item.Status, false, "The conflict was already reported."));
                 var (project, unit) = UnitNames(r.PropertyUnitId);
                 var current = S.Ownerships.GetValueOrDefault(r.PropertyUnitId)?.OwnerName ?? r.ReportedCurrentOwnerName ?? "";
                 var state = new ConflictState

@@ -46,6 +46,15 @@ public static partial class Program
     internal static bool HasUnresolvedConflict(Guid unitId) =>
         S.Conflicts.Values.Any(c => c.Item.PropertyUnitId == unitId && OwnershipConflictStatusPolicy.IsUnresolved(c.Item.Status));
 
+    /// <summary>A pushed unit keeps what the server knows: Blocked while an ownership conflict is open
+    /// (OwnershipConflictStatusPolicy.Protect), Reserved while a reservation on it is active.</summary>
+    static PropertyStatus ServerStatus(PropertyUnitSyncItem u)
+    {
+        var reserved = u.Status != PropertyStatus.Sold && S.Reservations.Values.Any(r => r.PropertyUnitId == u.Id
+            && r.Status is ReservationStatus.Requested or ReservationStatus.Held or ReservationStatus.Confirmed && r.ExpiresAtUtc > Now);
+        return OwnershipConflictStatusPolicy.Protect(reserved ? PropertyStatus.Reserved : u.Status, HasUnresolvedConflict(u.Id));
+    }
+
     internal static string UnitRevision(object unit) => Sha256Hex(JsonSerializer.Serialize(unit, unit.GetType(), Web));
 
     internal sealed record Upload(IFormCollection Form, string? MetadataJson, string FileName, string ContentType, byte[] Bytes);
@@ -80,6 +89,7 @@ public static partial class Program
             lock (S.Gate)
             {
                 var caller = C(ctx);
+                ExpireReservations();
                 var projects = S.Projects.Values.Where(p => Visible(caller, p)).OrderBy(p => p.Id).ToArray();
                 return Ok(new CatalogSyncResponse(DateTimeOffset.UtcNow, projects, S.Companies.Values.Select(CompanyItem).ToArray(), Array.Empty<CompanyDataTransferSyncItem>()));
             }
@@ -104,7 +114,7 @@ public static partial class Program
                 {
                     // Last writer wins by UpdatedAtUtc; a unit with an unresolved ownership conflict stays blocked.
                     if (S.Projects.TryGetValue(p.Id, out var old) && old.UpdatedAtUtc > p.UpdatedAtUtc) continue;
-                    var guarded = p with { Units = p.Units.Select(u => u with { Status = OwnershipConflictStatusPolicy.Protect(u.Status, HasUnresolvedConflict(u.Id)) }).ToArray() };
+                    var guarded = p with { Units = p.Units.Select(u => u with { Status = ServerStatus(u) }).ToArray() };
                     S.Projects[p.Id] = guarded;
                     projects++;
                     units += p.Units.Count;
@@ -146,14 +156,15 @@ public static partial class Program
                     var item = new CatalogMediaItem(id, projectId, meta.PropertyUnitId, category, upload.FileName, contentType, upload.Bytes.LongLength,
                         meta.IsCoverImage, meta.CapturedAtUtc, $"api/catalog/media/{id:D}/content", meta.RecognitionSummary ?? "");
                     S.CatalogMedia[id] = existing = new StoredFile<CatalogMediaItem>(item, upload.Bytes, hash);
-                    return Ok(Response(existing, false));
+                    return Ok(Response(existing, false, meta.ContentHash));
                 }
-                return Ok(Response(existing, true));
+                return Ok(Response(existing, true, meta.ContentHash));
             }
 
-            static CatalogMediaUploadResponse Response(StoredFile<CatalogMediaItem> f, bool isExisting) =>
+            // The hash is echoed as the client wrote it (it matched, ignoring case).
+            static CatalogMediaUploadResponse Response(StoredFile<CatalogMediaItem> f, bool isExisting, string? clientHash) =>
                 new(f.Item.Id, f.Item.ProjectId, f.Item.PropertyUnitId, f.Item.Category, f.Item.FileName, f.Item.ContentType, f.Item.FileSizeBytes,
-                    f.Sha256, f.Item.IsCoverImage, isExisting, f.Item.DownloadPath);
+                    string.IsNullOrEmpty(clientHash) ? f.Sha256 : clientHash, f.Item.IsCoverImage, isExisting, f.Item.DownloadPath);
         });
 
         app.MapGet("/api/catalog/media", (HttpContext ctx, Guid projectId, Guid? unitId) =>
@@ -503,11 +514,11 @@ public static partial class Program
                     return Ok(new PrivateInventoryResult(change.Id, null!, "private_inventory_invalid"));
                 var old = S.PrivateProjects.GetValueOrDefault(change.Id);
                 if (old is not null && old.CompanyId != caller.Company.Id || S.Projects.ContainsKey(change.Id))
-                    return Ok(new PrivateInventoryResult(change.Id, null!, "private_inventory_denied"));
+                    return Ok(new PrivateInventoryResult(change.Id, null!, old is null ? "private_inventory_duplicate" : "private_inventory_denied"));
                 if ((old?.Revision ?? "") != (change.ExpectedRevision ?? ""))
                     return Ok(new PrivateInventoryResult(change.Id, old!, "private_inventory_conflict"));
                 if (old?.IsGloballyBlocked == true)
-                    return Ok(new PrivateInventoryResult(change.Id, old, "private_inventory_denied"));
+                    return Ok(new PrivateInventoryResult(change.Id, old, "private_inventory_protected"));
                 var snapshot = PrivateSnapshot(change.Id, caller.Company.Id, change.Data, old);
                 if (old is null) S.PrivateProjectOrder.Add(change.Id);
                 S.PrivateProjects[change.Id] = snapshot;
@@ -528,25 +539,25 @@ public static partial class Program
 
         app.MapPost("/api/private-inventory/{projectId:guid}/media", async (HttpContext ctx, Guid projectId) =>
         {
-            var upload = await ReadUpload(ctx, "private_media_invalid", PrivateMediaRules.MaximumBytes);
-            var meta = Metadata<PrivateMediaMetadata>(upload, "private_media_invalid");
+            var upload = await ReadUpload(ctx, "private_inventory_invalid", PrivateMediaRules.MaximumBytes);
+            var meta = Metadata<PrivateMediaMetadata>(upload, "private_inventory_invalid");
             lock (S.Gate)
             {
                 var project = OwnPrivateProject(C(ctx), projectId);
-                if (!PrivateMediaRules.ValidMetadata(meta)) throw Err(400, "private_media_invalid", "The media metadata is not valid.");
-                if (meta.PropertyUnitId is { } unit && project.Data.Units.All(u => u.Id != unit)) throw Err(400, "private_media_invalid", "The unit is not part of the project.");
+                if (!PrivateMediaRules.ValidMetadata(meta)) throw Err(400, "private_inventory_invalid", "The media metadata is not valid.");
+                if (meta.PropertyUnitId is { } unit && project.Data.Units.All(u => u.Id != unit)) throw Err(400, "private_inventory_invalid", "The unit is not part of the project.");
                 var hash = Sha256Hex(upload.Bytes);
                 if (upload.Bytes.LongLength != meta.FileSizeBytes || !string.Equals(hash, meta.ContentHash, StringComparison.OrdinalIgnoreCase))
-                    throw Err(400, "private_media_invalid", "Size or hash of the file do not match the metadata.");
-                if (!PrivateMediaRules.Signature(meta.OriginalFileName, upload.Bytes)) throw Err(400, "private_media_invalid", "The file content does not match its extension.");
+                    throw Err(400, "private_inventory_invalid", "Size or hash of the file do not match the metadata.");
+                if (!PrivateMediaRules.Signature(meta.OriginalFileName, upload.Bytes)) throw Err(400, "private_inventory_invalid", "The file content does not match its extension.");
                 var files = S.PrivateMedia.TryGetValue(projectId, out var list) ? list : S.PrivateMedia[projectId] = new();
                 if (files.FirstOrDefault(f => f.Item.Metadata.Id == meta.Id) is { } existing)
                 {
-                    if (!string.Equals(existing.Sha256, hash, StringComparison.OrdinalIgnoreCase)) throw Err(409, "private_media_conflict", "Another file was stored under this id.");
+                    if (!string.Equals(existing.Sha256, hash, StringComparison.OrdinalIgnoreCase)) throw Err(409, "private_inventory_duplicate", "Another file was stored under this id.");
                     return Ok(existing.Item);
                 }
-                if (S.PrivateMedia.Where(p => p.Key != projectId).Any(p => p.Value.Any(f => f.Item.Metadata.Id == meta.Id))) throw Err(409, "private_media_conflict", "The media id is used by another project.");
-                var item = new PrivateMediaItem(projectId, meta with { ContentHash = hash }, PrivateMediaRules.ContentType(meta.OriginalFileName)!);
+                if (S.PrivateMedia.Where(p => p.Key != projectId).Any(p => p.Value.Any(f => f.Item.Metadata.Id == meta.Id))) throw Err(409, "private_inventory_duplicate", "The media id is used by another project.");
+                var item = new PrivateMediaItem(projectId, meta, PrivateMediaRules.ContentType(meta.OriginalFileName)!);
                 files.Add(new StoredFile<PrivateMediaItem>(item, upload.Bytes, hash));
                 return Ok(item);
             }
@@ -557,7 +568,7 @@ public static partial class Program
             lock (S.Gate)
             {
                 OwnPrivateProject(C(ctx), projectId);
-                var file = S.PrivateMedia.GetValueOrDefault(projectId)?.FirstOrDefault(f => f.Item.Metadata.Id == mediaId) ?? throw Err(404, "private_media_not_found");
+                var file = S.PrivateMedia.GetValueOrDefault(projectId)?.FirstOrDefault(f => f.Item.Metadata.Id == mediaId) ?? throw Err(404, "private_inventory_missing", "No such file for this project.");
                 return Results.File(file.Bytes, file.Item.ContentType, file.Item.Metadata.OriginalFileName);
             }
         });
@@ -566,7 +577,7 @@ public static partial class Program
     static PrivateInventorySnapshot OwnPrivateProject(Caller caller, Guid projectId)
     {
         var project = S.PrivateProjects.GetValueOrDefault(projectId);
-        if (project is null || project.CompanyId != caller.Company.Id) throw Err(404, "private_inventory_not_found", "No private project with this id for the company.");
+        if (project is null || project.CompanyId != caller.Company.Id) throw Err(404, "private_inventory_denied", "No private project with this id for the company.");
         return project;
     }
 }
