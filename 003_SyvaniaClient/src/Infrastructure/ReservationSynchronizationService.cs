@@ -319,6 +319,7 @@ public sealed class ReservationSynchronizationService
     {
         // Eine Datenbanktransaktion verhindert sichtbare Zwischenzustände.
         await using var transaction = await _database.Database.BeginTransactionAsync(cancellationToken);
+        var rolledBack = false;
         try
         {
             var companyIds = incoming
@@ -358,6 +359,9 @@ public sealed class ReservationSynchronizationService
                 existingNotifications.Select(item => NotificationKey(item.RecipientUserAccountId, item.SourceHistoryEntryId)),
                 StringComparer.Ordinal);
             var incomingHistoryIds = incoming.SelectMany(item => item.History).Select(item => item.Id).ToArray();
+            var changedByIds = incoming.SelectMany(item => item.History).Select(item => item.ChangedByUserAccountId).OfType<Guid>().Distinct().ToArray();
+            var knownUserIds = (await _database.UserAccounts.Where(item => changedByIds.Contains(item.Id)).Select(item => item.Id).ToListAsync(cancellationToken))
+                .Concat(userIds).ToHashSet();
             var knownIncomingKeys = incomingHistoryIds.Length == 0
                 ? new HashSet<string>(StringComparer.Ordinal)
                 : new HashSet<string>((await _database.ReservationDecisionNotifications
@@ -404,6 +408,7 @@ public sealed class ReservationSynchronizationService
                             Id = paymentItem.Id,
                             PropertyReservationId = reservation.Id
                         };
+                        _database.ReservationPayments.Add(payment);
                         reservation.Payments.Add(payment);
                     }
 
@@ -419,17 +424,21 @@ public sealed class ReservationSynchronizationService
                         continue;
                     }
 
-                    reservation.History.Add(new ReservationHistoryEntry
+                    var entry = new ReservationHistoryEntry
                     {
                         Id = historyItem.Id,
                         PropertyReservationId = reservation.Id,
-                        ChangedByUserAccountId = historyItem.ChangedByUserAccountId,
+                        // A user of another company is not stored on this device; the entry then
+                        // names no local user.
+                        ChangedByUserAccountId = historyItem.ChangedByUserAccountId is { } changedBy && knownUserIds.Contains(changedBy) ? changedBy : null,
                         EventCode = historyItem.EventCode,
                         OccurredAtUtc = historyItem.OccurredAtUtc,
                         Details = historyItem.Details,
                         CreatedAtUtc = historyItem.CreatedAtUtc,
                         UpdatedAtUtc = historyItem.UpdatedAtUtc
-                    });
+                    };
+                    _database.ReservationHistoryEntries.Add(entry);
+                    reservation.History.Add(entry);
 
                     EnsureDecisionNotification(source, historyItem, knownNotificationKeys);
                 }
@@ -446,6 +455,7 @@ public sealed class ReservationSynchronizationService
                     // The transaction is rolled back and the tracker cleared before the single
                     // retry, so the retry reloads fresh values in a new transaction.
                     await transaction.RollbackAsync(CancellationToken.None);
+                    rolledBack = true;
                     _database.ChangeTracker.Clear();
                     return await ApplyDownloadAsync(incoming, cancellationToken, false);
                 }
@@ -455,7 +465,8 @@ public sealed class ReservationSynchronizationService
         }
         catch
         {
-            await transaction.RollbackAsync(CancellationToken.None);
+            // After the retry the transaction is already rolled back; its error is the one to keep.
+            if (!rolledBack) await transaction.RollbackAsync(CancellationToken.None);
             throw;
         }
 
@@ -635,7 +646,7 @@ public sealed class ReservationSynchronizationService
         target.BrokerageCommissionReceivedAtUtc = source.BrokerageCommissionReceivedAtUtc ?? target.BrokerageCommissionReceivedAtUtc;
         target.AgentCommissionPaidAtUtc = source.AgentCommissionPaidAtUtc ?? target.AgentCommissionPaidAtUtc;
         target.ContractReference = PreferLocal(target.ContractReference, source.ContractReference);
-        target.Notes = source.Notes;
+        target.Notes = source.Notes ?? string.Empty;
         target.CreatedAtUtc = source.CreatedAtUtc;
         target.UpdatedAtUtc = source.UpdatedAtUtc;
     }
@@ -665,7 +676,7 @@ public sealed class ReservationSynchronizationService
     /// null-forgiving operator.
     /// </summary>
     private static string PreferLocal(string? local, string? server) =>
-        string.IsNullOrWhiteSpace(local) ? server! : local;
+        string.IsNullOrWhiteSpace(local) ? server ?? string.Empty : local;
 
     private static ReservationCreateRequest CreateRequest(
         PropertyReservation reservation,

@@ -206,7 +206,7 @@ public class ServerTests(StandInServer server)
     // Fails on client bugs in ReservationSynchronizationService.ApplyDownloadAsync: server history entries added to a tracked
     // reservation (line 422) are saved as Modified, so the update hits no row; a history entry by the developer's user (line 426)
     // breaks the UserAccounts foreign key; a null ContractReference (line 637) is written to a NOT NULL column.
-    [Fact(Skip = "Client bugs in ReservationSynchronizationService.ApplyDownloadAsync, lines 422, 426 and 637")]
+    [Fact]
     public async Task The_brokerage_synchronization_brings_back_the_developers_confirmation_with_a_decision_notice()
     {
         await using var db = await TestDatabase.CreateAsync();
@@ -290,7 +290,7 @@ public class ServerTests(StandInServer server)
 
     // Fails on a Core bug: PrivateInventoryRules.Json (PrivateInventorySynchronization.cs line 83) reads the MemoryStream before the
     // Utf8JsonWriter is flushed and returns "", so Content() is "" for every project and no edit after the first upload is ever sent.
-    [Fact(Skip = "Core bug: PrivateInventoryRules.Json returns an empty string (PrivateInventorySynchronization.cs line 83)")]
+    [Fact]
     public async Task A_private_project_edited_on_the_second_device_reaches_the_first()
     {
         await using var first = await TestDatabase.CreateAsync();
