@@ -190,6 +190,12 @@ public static partial class Program
             return Results.NoContent();
         });
 
+        app.MapPost("/api/auth/role-session", async (HttpContext ctx) =>
+        {
+            var body = await Body<RoleSessionRequest>(ctx, "role_session_invalid");
+            lock (S.Gate) return Ok(S.StartRoleSession(C(ctx), body));
+        });
+
         app.MapGet("/api/auth/sessions", (HttpContext ctx) =>
         {
             lock (S.Gate)
@@ -408,6 +414,7 @@ public static partial class Program
 }
 
 public sealed record LoginRequest(string Email, string Password, string? Platform = null, string? ClientVersion = null, string? DeviceId = null);
+public sealed record RoleSessionRequest(Guid CompanyId, UserRole Role);
 public sealed record PasswordCodeRequest(string Email);
 public sealed record PasswordCompleteRequest(string Email, string Code, string NewPassword);
 public sealed record ThemePreferenceRequest(string? PreferredThemeId, bool UseCompanyTheme, Guid CompanyId, UserRole ActiveRole);
