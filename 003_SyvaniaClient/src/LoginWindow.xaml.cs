@@ -304,15 +304,27 @@ public partial class LoginWindow : Window
 
     private async Task SynchronizeServerIdentityAsync(ServerIdentity identity, string password)
     {
+        var account = await SaveServerIdentityAsync(_database, identity);
+        // Theme selection is applied only after the save has succeeded, using the server's ids.
+        ThemePreferences.ApplyServerSelection(identity.UserId, identity.CompanyId, identity.PreferredThemeId, identity.CompanyThemeId);
+        _account = account;
+    }
+
+    /// <summary>
+    /// Writes the server's company and account rows into the local database; App uses it for the
+    /// database of a company role too.
+    /// </summary>
+    internal static async Task<UserAccount> SaveServerIdentityAsync(ImmobilienDbContext database, ServerIdentity identity)
+    {
         // This is an upsert keyed by the server's ids. An existing local row is updated in place,
         // and a missing one is created with that same id.
-        var company = await _database.Companies.FirstOrDefaultAsync(item => item.Id == identity.CompanyId);
+        var company = await database.Companies.FirstOrDefaultAsync(item => item.Id == identity.CompanyId);
         if (company is null)
         {
             // The company is added before the account, so the account's CompanyId refers to a row
             // that is tracked in the same save.
             company = new Company { Id = identity.CompanyId };
-            _database.Companies.Add(company);
+            database.Companies.Add(company);
         }
 
         company.Name = identity.CompanyName;
@@ -325,11 +337,11 @@ public partial class LoginWindow : Window
         company.EnforcedThemeId = identity.CompanyThemeId;
         company.UpdatedAtUtc = DateTime.UtcNow;
 
-        var account = await _database.UserAccounts.FirstOrDefaultAsync(item => item.Id == identity.UserId);
+        var account = await database.UserAccounts.FirstOrDefaultAsync(item => item.Id == identity.UserId);
         if (account is null)
         {
             account = new UserAccount { Id = identity.UserId };
-            _database.UserAccounts.Add(account);
+            database.UserAccounts.Add(account);
         }
 
         account.CompanyId = identity.CompanyId;
@@ -344,10 +356,8 @@ public partial class LoginWindow : Window
         account.EmailConfirmed = true;
         account.UpdatedAtUtc = DateTime.UtcNow;
         // Company and account are saved together in one SaveChanges call.
-        await _database.SaveChangesAsync();
-        // Theme selection is applied only after the save has succeeded, using the server's ids.
-        ThemePreferences.ApplyServerSelection(identity.UserId, identity.CompanyId, identity.PreferredThemeId, identity.CompanyThemeId);
-        _account = account;
+        await database.SaveChangesAsync();
+        return account;
     }
 
     private void FinishLogin()

@@ -174,6 +174,26 @@ public sealed class SyvaniaServerClient : ICustomerSyncTransport, IPrivateInvent
         return ServerAuthenticationResult.Authenticated(login.Identity);
     }
 
+    /// <summary>
+    /// Asks the server, with this client's session, for a role session in the company and role (a
+    /// platform administrator's "work in company role"). On success roleClient, a role-workspace
+    /// client of the same server, holds the new session and the identity is the role's; this
+    /// client keeps its own session.
+    /// </summary>
+    public async Task<ServerAuthenticationResult> StartRoleSessionAsync(Guid companyId, UserRole role, SyvaniaServerClient roleClient, CancellationToken ct = default)
+    {
+        ArgumentNullException.ThrowIfNull(roleClient);
+        if (!roleClient.IsRoleWorkspace || roleClient == this || roleClient.ServerAddress != ServerAddress)
+            throw new ArgumentException("The role session needs a separate role-workspace client of the same server.", nameof(roleClient));
+        var result = await SendJsonAsync<LoginResponse>(HttpMethod.Post, "api/auth/role-session", new RoleSessionRequest(companyId, role), ct);
+        if (!result.ServerReached) return ServerAuthenticationResult.Unavailable(result.Detail);
+        if (!result.IsSuccessful) return ServerAuthenticationResult.Rejected(result.ErrorCode, Describe(result));
+        if (result.Payload is not { Identity: not null } session || string.IsNullOrWhiteSpace(session.Token))
+            return ServerAuthenticationResult.Rejected(InvalidResponseCode, "The server returned no session.");
+        roleClient.SetToken(session.Token);
+        return ServerAuthenticationResult.Authenticated(session.Identity);
+    }
+
     public async Task<ServerSessionValidationResult> ValidateSessionAsync(CancellationToken ct = default)
     {
         var result = await SendJsonAsync<ServerIdentity>(HttpMethod.Get, "api/auth/me", null, ct);
@@ -799,6 +819,7 @@ public sealed class SyvaniaServerClient : ICustomerSyncTransport, IPrivateInvent
     private sealed record HealthResponse(string? ApiVersion, string? DatabaseState);
     private sealed record LoginRequest(string Email, string Password, string Platform, string ClientVersion);
     private sealed record LoginResponse(string Token, ServerIdentity Identity);
+    private sealed record RoleSessionRequest(Guid CompanyId, UserRole Role);
     private sealed record RevokedSessions(int RevokedCount);
     private sealed record PasswordCodeRequest(string Email);
     private sealed record PasswordCodeResponse(bool EmailDeliveryAvailable, bool? ActiveAccountFound, DateTimeOffset? ExpiresAtUtc);
