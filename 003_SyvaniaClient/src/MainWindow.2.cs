@@ -180,6 +180,13 @@ public partial class MainWindow : Window
         // that the server has only just become ready.
         var wasReady = IsServerReadyForSynchronization;
         await CheckServerConnectionAsync(true);
+        // A role whose session the server ended (expired, refused or without licence) is left for
+        // the own account; while that is refused, the next refresh tries again.
+        if (_serverClient.IsRoleWorkspace && _serverSessionRequiresSignIn)
+        {
+            await ReturnFromExpiredRoleAsync();
+            return;
+        }
 
         // The preview license is reapplied only in test view, only when due, and never while a
         // theme or branding change is running, because those paths would otherwise race on the

@@ -426,6 +426,13 @@ public partial class MainWindow : Window
         _serverSessionRequiresSignIn = true;
         UpdateServerStatusPresentation();
 
+        // A role session is not signed in again with a password: the session refresh returns from
+        // the lapsed role to the own account instead.
+        if (_serverClient.IsRoleWorkspace)
+        {
+            return false;
+        }
+
         _serverReauthenticationInProgress = true;
         try
         {
