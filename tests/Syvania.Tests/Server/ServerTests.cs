@@ -128,6 +128,25 @@ public class ServerTests(StandInServer server)
     }
 
     [Fact]
+    public async Task A_platform_administrator_works_in_a_licensed_company_role_under_his_own_account()
+    {
+        using var fresh = await StandInServer.StartAsync();
+        var admin = await fresh.AdminAsync();
+        var refused = await admin.StartRoleSessionAsync(Account.Developer.CompanyId, UserRole.DeveloperEmployee, new SyvaniaServerClient(fresh.Address, isRoleWorkspace: true));
+        Assert.Equal("license_missing", refused.ErrorCode);
+        await fresh.LicenseAsync(Account.Developer.CompanyId);
+
+        var roleClient = new SyvaniaServerClient(fresh.Address, isRoleWorkspace: true);
+        var role = await admin.StartRoleSessionAsync(Account.Developer.CompanyId, UserRole.DeveloperEmployee, roleClient);
+
+        Assert.True(role.IsAuthenticated, role.Detail);
+        var session = await roleClient.ValidateSessionAsync();
+        var me = (await admin.ValidateSessionAsync()).Identity!;
+        Assert.Equal((Account.Developer.CompanyId, UserRole.DeveloperEmployee, me.UserId), (session.Identity!.CompanyId, session.Identity.Role, session.Identity.UserId));
+        Assert.Equal(Account.Developer.CompanyId, session.Identity.Access!.License!.CompanyId);
+    }
+
+    [Fact]
     public async Task A_saved_user_is_listed_with_its_company_role_and_pending_password()
     {
         await server.LicenseAsync(Account.Agent.CompanyId);
