@@ -1,0 +1,75 @@
+using Microsoft.EntityFrameworkCore;
+using Syvania.Client.Infrastructure;
+using Syvania.Core.Entities;
+using Syvania.Core.Enums;
+using Syvania.Core.Synchronization;
+using Syvania.Data.Ownership;
+using Xunit;
+
+namespace Syvania.Tests.Jobs;
+
+public class ResaleJobsTests(StandInServer server) : IClassFixture<StandInServer>
+{
+    static ResaleDraftChange Draft(ResaleDraftData? data = null, string key = "sheet-1.row_4") => new(
+        Guid.NewGuid(), StandInServer.Brokerage, key, 0,
+        data ?? new ResaleDraftData { Title = "Villa Marina A1", Location = "El Gouna", AskingPrice = 4_500_000m, ReportedAreaSquareMeters = 180, AreaBasis = ResaleAreaBasis.Living });
+
+    [Fact]
+    public async Task Resale_offer_seller_must_be_the_registered_owner_otherwise_an_ownership_case_opens()
+    {
+        await using var db = await TestDatabase.CreateAsync();
+        var project = new RealEstateProject { Name = "Marina Bay" };
+        var unit = new PropertyUnit { RealEstateProjectId = project.Id, UnitNumber = "A1", Status = PropertyStatus.Reserved };
+        var buyer = new CustomerProfile { FullName = "Müller, Jörg" };
+        await db.SeedAsync(project, unit, buyer);
+        Guid offer = Guid.NewGuid(), company = Guid.NewGuid();
+        await using var context = db.Open();
+        await PropertyOwnershipService.RegisterInitialSaleAsync(context,
+            new PropertyReservation { PropertyUnitId = unit.Id, CustomerProfileId = buyer.Id, ContractSignedAtUtc = DateTime.UtcNow }, null, null);
+        await context.SaveChangesAsync();
+
+        Assert.True((await PropertyOwnershipService.ValidateResaleSellerAsync(context, unit.Id, offer, "MULLER jörg", company, null)).IsAccepted);
+        var other = await PropertyOwnershipService.ValidateResaleSellerAsync(context, unit.Id, offer, "Ali Hassan", company, null, "deed copy");
+        await context.SaveChangesAsync();
+
+        Assert.True(other.IsConflict);
+        var conflict = await db.ReadAsync(c => c.OwnershipConflicts.SingleAsync());
+        Assert.Equal((other.ConflictId, OwnershipSourceType.Resale, offer, OwnershipConflictStatus.Open, "Ali Hassan"),
+            ((Guid?)conflict.Id, conflict.SourceType, conflict.SourceEntityId, conflict.Status, conflict.ClaimedOwnerName));
+    }
+
+    [Fact]
+    public async Task Resale_draft_that_passes_the_rules_is_saved_on_the_server_and_listed_for_the_company()
+    {
+        var client = await server.SignInAsync();
+        var change = Draft();
+        Assert.True(ResaleDraftRules.Valid(change));
+
+        await client.SaveResaleDraftAsync(change, CancellationToken.None);
+
+        var page = await client.GetResaleDraftsAsync(StandInServer.Brokerage, 0, CancellationToken.None);
+        var saved = Assert.Single(page.Items, d => d.Id == change.Id);
+        Assert.Equal((1L, "Villa Marina A1"), (saved.Revision, saved.Data.Title));
+        Assert.True(page.CanEdit);
+    }
+
+    [Fact]
+    public void Resale_draft_is_refused_without_a_title_in_an_unknown_currency_with_a_basis_but_no_area_or_a_bad_source_key()
+    {
+        var data = Draft().Data;
+        Assert.False(ResaleDraftRules.Valid(Draft(data with { Title = " " })));
+        Assert.False(ResaleDraftRules.Valid(Draft(data with { CurrencyCode = "JPY" })));
+        Assert.False(ResaleDraftRules.Valid(Draft(data with { ReportedAreaSquareMeters = null })));
+        Assert.False(ResaleDraftRules.Valid(Draft(data with { AskingPrice = 0 })));
+        Assert.False(ResaleDraftRules.Valid(Draft(data with { CommissionPercent = 2.555m })));
+        Assert.False(ResaleDraftRules.Valid(Draft(key: "sheet 1/row 4")));
+    }
+
+    [Fact]
+    public void Interest_currency_is_a_three_letter_code_or_the_home_currency()
+    {
+        Assert.Equal("USD", WindowsMarketProfileLookupService.NormalizeCode(" usd "));
+        Assert.Equal("EGP", WindowsMarketProfileLookupService.NormalizeCode("EURO"));
+        Assert.Equal("EGP", WindowsMarketProfileLookupService.NormalizeCode(null));
+    }
+}
