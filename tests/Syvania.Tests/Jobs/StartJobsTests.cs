@@ -1,0 +1,62 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Reflection;
+using Syvania.Client.Infrastructure;
+using Syvania.Client.Security;
+using Syvania.Core.Communication;
+using Syvania.Core.Enums;
+using Xunit;
+
+namespace Syvania.Tests.Jobs;
+
+/// <summary>
+/// What lies under the start (issue 8): the access grant behind MainWindow's licence flags, and sign-out.
+/// </summary>
+[Collection("AppSession")]
+public class StartJobsTests(StandIn server) : IClassFixture<StandIn>
+{
+    [Fact]
+    public async Task A_company_user_gets_a_current_grant_of_the_licence_the_administrator_pushed_and_none_before()
+    {
+        AppSession.SignOut();
+        Assert.False(AppSession.HasCurrentAccess);
+        var developer = server.NewClient();
+        Assert.Equal("license_missing", (await developer.AuthenticateAsync(Login.Developer.Email, Login.Developer.Password)).ErrorCode);
+        Assert.False(developer.HasServerSession);
+
+        var pushed = await server.LicenseAsync(Login.DeveloperId, pdfImport: false);
+        var identity = (await developer.AuthenticateAsync(Login.Developer.Email, Login.Developer.Password)).Identity!;
+        AppSession.SignIn(identity.UserId, identity.CompanyId, identity.DisplayName, identity.Email, identity.Role, true);
+        Assert.False(AppSession.HasCurrentAccess);
+        AppSession.ConfirmAccess(identity.Access);
+
+        Assert.True(AppSession.HasCurrentAccess);
+        var license = AppSession.Access!.License!;
+        Assert.Equal((pushed.Id, Login.DeveloperId, LicenseStatus.Active), (license.Id, license.CompanyId, license.Status));
+        Assert.Equal((false, true, true, true), (license.IncludesPdfImport, license.IncludesCustomerManagement, license.IncludesAdvancedSearch, license.IncludesForeignCurrencyPrices));
+        Assert.InRange(AppSession.Access.RefreshAtUtc, DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddMinutes(15));
+        AppSession.SignOut();
+    }
+
+    [Fact]
+    public async Task Signing_out_ends_the_server_session_clears_the_app_session_and_stops_open_transports()
+    {
+        var client = await server.SignInAsync(Login.Admin);
+        var identity = (await client.ValidateSessionAsync()).Identity!;
+        AppSession.SignIn(identity.UserId, identity.CompanyId, identity.DisplayName, identity.Email, identity.Role, true);
+        AppSession.ConfirmAccess(identity.Access);
+        var token = (string)typeof(SyvaniaServerClient).GetField("_token", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(client)!;
+        var transport = client.CreateCommunicationTransport();
+
+        await client.LogoutAsync();
+        AppSession.SignOut();
+
+        Assert.False(client.HasServerSession);
+        Assert.Equal((Guid.Empty, false, false), (AppSession.UserId, AppSession.IsServerAuthenticated, AppSession.HasCurrentAccess));
+        Assert.Null(AppSession.Access);
+        using var http = new HttpClient { BaseAddress = server.Address };
+        using var me = new HttpRequestMessage(HttpMethod.Get, "api/auth/me") { Headers = { Authorization = new AuthenticationHeaderValue("Bearer", token) } };
+        Assert.Equal(HttpStatusCode.Unauthorized, (await http.SendAsync(me)).StatusCode);
+        Assert.Equal("denied", (await Assert.ThrowsAsync<CommunicationException>(() => transport.GetCommunicationOverviewAsync())).Message);
+    }
+}
