@@ -53,9 +53,9 @@ public sealed class DiagnosticAttachmentWindow : System.Windows.Window
             // swapped.
             if (_attempted) return;
             _original = (_reports.SelectedItem as Item)?.Report;
-            // The copy gets a fresh ReportId, so the sent report is distinct from the stored
-            // original it came from.
-            _toSend = _original is null ? null : _original with { ReportId = Guid.NewGuid() };
+            // The report is sent under its own ReportId; the session refuses a copy whose identity
+            // differs from the stored original.
+            _toSend = _original;
             _preview.Text = _toSend is null ? "" : DiagnosticPreviewText.Format(_toSend, MainWindow.CurrentLanguageCode);
             _send.IsEnabled = _toSend is not null && _session.IsCurrent;
         };
