@@ -1,6 +1,7 @@
 using Syvania.Client.Infrastructure;
 using Syvania.Core.Entities;
 using Syvania.Core.Enums;
+using Syvania.Tests.Server;
 using Xunit;
 
 namespace Syvania.Tests.Jobs;
@@ -9,7 +10,8 @@ namespace Syvania.Tests.Jobs;
 /// Password set-up, password reset, session revoke, the user list, download codes and the audit log,
 /// through the calls their windows make on the real SyvaniaServerClient against the stand-in.
 /// </summary>
-public class AccountJobsTests(StandIn server) : IClassFixture<StandIn>
+[Collection("Server")]
+public class AccountJobsTests(StandInServer server)
 {
     // UserDirectory is internal and the client has no InternalsVisibleTo.
     static readonly Type Directory = typeof(SyvaniaServerClient).Assembly.GetType("Syvania.Client.Infrastructure.UserDirectory", true)!;
@@ -21,9 +23,9 @@ public class AccountJobsTests(StandIn server) : IClassFixture<StandIn>
     [Fact]
     public async Task A_new_account_requests_a_code_sets_its_first_password_and_signs_in()
     {
-        await server.EnsureLicensedAsync(Login.BrokerageId);
+        await server.LicenseAsync(Account.Agent.CompanyId);
         var (id, email) = (Guid.NewGuid(), $"invited-{Guid.NewGuid():N}@example.test");
-        Assert.True((await (await server.SignInAsync(Login.Admin)).SaveUserAsync(id, Login.BrokerageId, "Invited Agent", email, UserRole.Agent, true)).IsSuccessful);
+        Assert.True((await (await server.AdminAsync()).SaveUserAsync(id, Account.Agent.CompanyId, "Invited Agent", email, UserRole.Agent, true)).IsSuccessful);
         var client = server.NewClient();
         Assert.Equal("password_setup_required", (await client.AuthenticateAsync(email, "Chosen-Password-2026")).ErrorCode);
 
@@ -40,8 +42,8 @@ public class AccountJobsTests(StandIn server) : IClassFixture<StandIn>
     [Fact]
     public async Task An_administrator_resets_a_password_and_the_user_signs_in_with_the_new_one_only()
     {
-        var account = await server.NewAccountAsync(Login.BrokerageId, UserRole.Agent);
-        var reset = await (await server.SignInAsync(Login.Admin)).ResetUserPasswordAsync(account.Id);
+        var account = await server.NewAccountAsync(Account.Agent.CompanyId, UserRole.Agent);
+        var reset = await (await server.AdminAsync()).ResetUserPasswordAsync(account.Id);
         Assert.True(reset.IsSuccessful, reset.Detail);
         Assert.True(reset.ExpiresAtUtc > DateTimeOffset.UtcNow);
 
@@ -54,9 +56,9 @@ public class AccountJobsTests(StandIn server) : IClassFixture<StandIn>
     [Fact]
     public async Task Revoking_a_users_sessions_signs_that_user_out_but_not_the_administrator()
     {
-        var account = await server.NewAccountAsync(Login.BrokerageId, UserRole.Agent);
-        var user = await server.SignInAsync(account);
-        var admin = await server.SignInAsync(Login.Admin);
+        var account = await server.NewAccountAsync(Account.Agent.CompanyId, UserRole.Agent);
+        var user = await server.ClientAsync(account);
+        var admin = await server.AdminAsync();
 
         var revoked = await admin.RevokeSessionsAsync(account.Id);
         Assert.True(revoked.IsSuccessful, revoked.Detail);
@@ -68,21 +70,21 @@ public class AccountJobsTests(StandIn server) : IClassFixture<StandIn>
     [Fact]
     public async Task The_user_list_shows_a_previewed_developer_administrator_only_the_developer_staff()
     {
-        var employee = await server.NewAccountAsync(Login.DeveloperId, UserRole.DeveloperEmployee);
-        var agent = await server.NewAccountAsync(Login.BrokerageId, UserRole.Agent);
-        var directory = (await (await server.SignInAsync(Login.Admin)).ReadCompanyUsersAsync()).Select(Detached).ToList();
-        Assert.All(directory, user => Assert.True(Visible(user, Login.DeveloperId, UserRole.PlatformAdministrator)));
+        var employee = await server.NewAccountAsync(Account.Developer.CompanyId, UserRole.DeveloperEmployee);
+        var agent = await server.NewAccountAsync(Account.Agent.CompanyId, UserRole.Agent);
+        var directory = (await (await server.AdminAsync()).ReadCompanyUsersAsync()).Select(Detached).ToList();
+        Assert.All(directory, user => Assert.True(Visible(user, Account.Developer.CompanyId, UserRole.PlatformAdministrator)));
 
-        var shown = directory.Where(user => Visible(user, Login.DeveloperId, UserRole.DeveloperAdministrator)).ToList();
+        var shown = directory.Where(user => Visible(user, Account.Developer.CompanyId, UserRole.DeveloperAdministrator)).ToList();
         Assert.Contains(shown, user => user.Id == employee.Id && !user.MustSetPassword);
-        Assert.DoesNotContain(shown, user => user.Id == agent.Id || user.CompanyId != Login.DeveloperId);
+        Assert.DoesNotContain(shown, user => user.Id == agent.Id || user.CompanyId != Account.Developer.CompanyId);
     }
 
     [Fact]
     public async Task A_user_list_refused_for_the_role_or_the_session_is_reported_as_such()
     {
-        var agent = await server.NewAccountAsync(Login.BrokerageId, UserRole.Agent);
-        var forbidden = await Assert.ThrowsAsync<HttpRequestException>(async () => await (await server.SignInAsync(agent)).ReadCompanyUsersAsync());
+        var agent = await server.NewAccountAsync(Account.Agent.CompanyId, UserRole.Agent);
+        var forbidden = await Assert.ThrowsAsync<HttpRequestException>(async () => await (await server.ClientAsync(agent)).ReadCompanyUsersAsync());
         Assert.Equal("permission-error", ReportFailure(forbidden, true));
 
         var signedOut = await Assert.ThrowsAsync<HttpRequestException>(async () => await server.NewClient().ReadCompanyUsersAsync());
@@ -92,7 +94,7 @@ public class AccountJobsTests(StandIn server) : IClassFixture<StandIn>
     [Fact]
     public async Task A_download_code_is_created_listed_as_usable_and_revoked()
     {
-        var admin = await server.SignInAsync(Login.Admin);
+        var admin = await server.AdminAsync();
         var created = await admin.CreateDownloadAccessCodeAsync("Tester One", "tester@example.test", 14, 3);
         Assert.True(created.IsSuccessful, created.Detail);
         Assert.Equal(12, created.Payload!.AccessCode.Length);
@@ -107,10 +109,10 @@ public class AccountJobsTests(StandIn server) : IClassFixture<StandIn>
     [Fact]
     public async Task The_audit_log_lists_who_created_a_user_in_which_company()
     {
-        await server.EnsureLicensedAsync(Login.BrokerageId);
-        var admin = await server.SignInAsync(Login.Admin);
+        await server.LicenseAsync(Account.Agent.CompanyId);
+        var admin = await server.AdminAsync();
         var name = $"Audited Agent {Guid.NewGuid():N}";
-        Assert.True((await admin.SaveUserAsync(Guid.NewGuid(), Login.BrokerageId, name, $"{Guid.NewGuid():N}@example.test", UserRole.Agent, true)).IsSuccessful);
+        Assert.True((await admin.SaveUserAsync(Guid.NewGuid(), Account.Agent.CompanyId, name, $"{Guid.NewGuid():N}@example.test", UserRole.Agent, true)).IsSuccessful);
 
         var created = Assert.Single(await admin.ReadAuditAsync(), entry => entry.EntityName == name);
         Assert.Equal(("UserAccount", "Created", "Agent"), (created.EntityType, created.Action, created.NewValue));

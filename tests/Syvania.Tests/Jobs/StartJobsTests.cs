@@ -5,6 +5,7 @@ using Syvania.Client.Infrastructure;
 using Syvania.Client.Security;
 using Syvania.Core.Communication;
 using Syvania.Core.Enums;
+using Syvania.Tests.Server;
 using Xunit;
 
 namespace Syvania.Tests.Jobs;
@@ -12,27 +13,29 @@ namespace Syvania.Tests.Jobs;
 /// <summary>
 /// What lies under the start (issue 8): the access grant behind MainWindow's licence flags, and sign-out.
 /// </summary>
-[Collection("AppSession")]
-public class StartJobsTests(StandIn server) : IClassFixture<StandIn>
+[Collection("Server")]
+public class StartJobsTests(StandInServer server)
 {
     [Fact]
     public async Task A_company_user_gets_a_current_grant_of_the_licence_the_administrator_pushed_and_none_before()
     {
+        // Its own stand-in: the shared one has licences from other tests.
+        using var fresh = await StandInServer.StartAsync();
         AppSession.SignOut();
         Assert.False(AppSession.HasCurrentAccess);
-        var developer = server.NewClient();
-        Assert.Equal("license_missing", (await developer.AuthenticateAsync(Login.Developer.Email, Login.Developer.Password)).ErrorCode);
+        var developer = fresh.NewClient();
+        Assert.Equal("license_missing", (await developer.AuthenticateAsync(Account.Developer.Email, Account.Developer.Password)).ErrorCode);
         Assert.False(developer.HasServerSession);
 
-        var pushed = await server.LicenseAsync(Login.DeveloperId, pdfImport: false);
-        var identity = (await developer.AuthenticateAsync(Login.Developer.Email, Login.Developer.Password)).Identity!;
+        var pushed = await fresh.LicenseAsync(Account.Developer.CompanyId, pdfImport: false);
+        var identity = (await developer.AuthenticateAsync(Account.Developer.Email, Account.Developer.Password)).Identity!;
         AppSession.SignIn(identity.UserId, identity.CompanyId, identity.DisplayName, identity.Email, identity.Role, true);
         Assert.False(AppSession.HasCurrentAccess);
         AppSession.ConfirmAccess(identity.Access);
 
         Assert.True(AppSession.HasCurrentAccess);
         var license = AppSession.Access!.License!;
-        Assert.Equal((pushed.Id, Login.DeveloperId, LicenseStatus.Active), (license.Id, license.CompanyId, license.Status));
+        Assert.Equal((pushed.Id, Account.Developer.CompanyId, LicenseStatus.Active), (license.Id, license.CompanyId, license.Status));
         Assert.Equal((false, true, true, true), (license.IncludesPdfImport, license.IncludesCustomerManagement, license.IncludesAdvancedSearch, license.IncludesForeignCurrencyPrices));
         Assert.InRange(AppSession.Access.RefreshAtUtc, DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddMinutes(15));
         AppSession.SignOut();
@@ -41,7 +44,7 @@ public class StartJobsTests(StandIn server) : IClassFixture<StandIn>
     [Fact]
     public async Task Signing_out_ends_the_server_session_clears_the_app_session_and_stops_open_transports()
     {
-        var client = await server.SignInAsync(Login.Admin);
+        var client = await server.AdminAsync();
         var identity = (await client.ValidateSessionAsync()).Identity!;
         AppSession.SignIn(identity.UserId, identity.CompanyId, identity.DisplayName, identity.Email, identity.Role, true);
         AppSession.ConfirmAccess(identity.Access);

@@ -1,11 +1,13 @@
 using System.Security.Cryptography;
 using Syvania.Client.Infrastructure;
+using Syvania.Tests.Server;
 using Xunit;
 
 namespace Syvania.Tests.Jobs;
 
 /// <summary>The update check and installer download (WindowsUpdateService) against the stand-in's releases folder.</summary>
-public class UpdateJobsTests(StandIn server) : IClassFixture<StandIn>
+[Collection("Server")]
+public class UpdateJobsTests(StandInServer server)
 {
     [Fact]
     public async Task A_newer_release_on_the_server_is_offered_and_its_installer_downloaded_intact()
@@ -20,7 +22,7 @@ public class UpdateJobsTests(StandIn server) : IClassFixture<StandIn>
         Assert.Equal("99.1.0", (await updates.LoadStateAsync()).AvailableVersion);
 
         var installer = await updates.DownloadAsync(check.Release);
-        Assert.Equal(Path.Combine(folder, StandIn.InstallerName), installer);
+        Assert.Equal(Path.Combine(folder, StandInServer.InstallerName), installer);
         Assert.Equal(server.Installer, await File.ReadAllBytesAsync(installer));
     }
 

@@ -5,19 +5,20 @@ using Syvania.Core.Diagnostics;
 using Syvania.Core.Entities;
 using Syvania.Core.Enums;
 using Syvania.Core.Synchronization;
+using Syvania.Tests.Server;
 using Xunit;
 
 namespace Syvania.Tests.Jobs;
 
 /// <summary>Support tickets, diagnostics and the platform workspace against the stand-in (the catalog push reads AppSession.Role).</summary>
-[Collection("AppSession")]
-public class WorkspaceJobsTests(StandIn server) : IClassFixture<StandIn>
+[Collection("Server")]
+public class WorkspaceJobsTests(StandInServer server)
 {
     async Task<(ICommunicationTransport Agent, ICommunicationTransport Support, Guid Ticket)> OpenTicketAsync()
     {
-        var agent = (await server.SignInAsync(await server.NewAccountAsync(Login.BrokerageId, UserRole.Agent))).CreateCommunicationTransport();
+        var agent = (await server.ClientAsync(await server.NewAccountAsync(Account.Agent.CompanyId, UserRole.Agent))).CreateCommunicationTransport();
         var ticket = await agent.CreateSupportTicketAsync(new SupportTicketCommand(Guid.NewGuid(), "Exposé stays empty", "The printout has no pictures."));
-        return (agent, (await server.SignInAsync(Login.Admin)).CreateCommunicationTransport(), ticket.Id);
+        return (agent, (await server.AdminAsync()).CreateCommunicationTransport(), ticket.Id);
     }
 
     [Fact]
@@ -56,11 +57,11 @@ public class WorkspaceJobsTests(StandIn server) : IClassFixture<StandIn>
     [Fact]
     public async Task A_captured_diagnostic_report_attached_to_a_ticket_reaches_support_and_leaves_the_queue()
     {
-        var account = await server.NewAccountAsync(Login.BrokerageId, UserRole.Agent);
-        var client = await server.SignInAsync(account);
+        var account = await server.NewAccountAsync(Account.Agent.CompanyId, UserRole.Agent);
+        var client = await server.ClientAsync(account);
         var ticket = (await client.CreateCommunicationTransport().CreateSupportTicketAsync(new SupportTicketCommand(Guid.NewGuid(), "Crash", "See the report."))).Id;
         var store = new DiagnosticQueueStore(Path.Combine(ApplicationPaths.DataFolder, "JobsDiagnostics", Guid.NewGuid().ToString("N")));
-        var scope = new DiagnosticScope(account.Id, Login.BrokerageId, server.Address.AbsoluteUri);
+        var scope = new DiagnosticScope(account.Id, Account.Agent.CompanyId, server.Address.AbsoluteUri);
         try { throw new InvalidOperationException("Thread list failed."); }
         catch (InvalidOperationException e) { store.Capture(scope, e, DiagnosticPlatform.Windows, "1.0.0", "10.0", DiagnosticSeverity.Error, DiagnosticComponent.Communication); }
         var report = Assert.Single(store.Snapshot(scope));
@@ -68,7 +69,7 @@ public class WorkspaceJobsTests(StandIn server) : IClassFixture<StandIn>
 
         await new WindowsDiagnosticSession(store, scope, diagnostics.Transport, diagnostics.IsCurrent).SendManuallyAsync(report, report, ticket, default);
         Assert.Empty(store.Snapshot(scope));
-        var support = await server.SignInAsync(Login.Admin);
+        var support = await server.AdminAsync();
         var attached = (await support.CreateCommunicationTransport().GetCommunicationMessagesAsync(ticket)).Items[^1];
         Assert.True(attached.HasDiagnostic);
         Assert.Equal(report.ReportId, (await support.CreateDiagnosticSession().Transport.GetSupportDiagnosticAsync(attached.Id)).ReportId);
@@ -77,7 +78,7 @@ public class WorkspaceJobsTests(StandIn server) : IClassFixture<StandIn>
     [Fact]
     public async Task An_onboarding_draft_is_saved_listed_and_edited()
     {
-        var admin = await server.SignInAsync(Login.Admin);
+        var admin = await server.AdminAsync();
         Assert.Contains(await admin.WorkspaceGetAsync<WorkspaceCompany[]>("companies"), company => company is { Name: "Nile Heights Developments", CanEdit: true });
         var draft = new WorkspaceDraft(Guid.NewGuid(), Guid.Empty, "Cairo Homes", CompanyType.Developer, "Ola Nabil", "ola@example.test", null, "Draft", 0);
         await admin.WorkspacePutAsync("drafts", draft);
@@ -91,29 +92,31 @@ public class WorkspaceJobsTests(StandIn server) : IClassFixture<StandIn>
     [Fact]
     public async Task The_administrator_previews_a_developers_pushed_inventory_and_changes_a_unit_price_with_a_reason()
     {
+        // Its own stand-in: the stub keeps the edit's null Notes, which breaks the developer catalog download of later tests.
+        using var fresh = await StandInServer.StartAsync();
         var (projectId, unitId) = (Guid.NewGuid(), Guid.NewGuid());
-        await server.EnsureLicensedAsync(Login.DeveloperId);
+        await fresh.LicenseAsync(Account.Developer.CompanyId);
         await using (var db = await TestDatabase.CreateAsync())
         {
-            await db.SeedAsync(new Company { Id = Login.DeveloperId, Name = "Nile Heights Developments", Type = CompanyType.Developer }, new RealEstateProject
+            await db.SeedAsync(new Company { Id = Account.Developer.CompanyId, Name = "Nile Heights Developments", Type = CompanyType.Developer }, new RealEstateProject
             {
-                Id = projectId, Name = "Marina " + projectId.ToString("N")[..6], OwnerCompanyId = Login.DeveloperId, IsVisibleToAllBrokerages = true,
+                Id = projectId, Name = "Marina " + projectId.ToString("N")[..6], OwnerCompanyId = Account.Developer.CompanyId, IsVisibleToAllBrokerages = true,
                 Status = ProjectStatus.UnderConstruction, Country = "Egypt", City = "Hurghada",
                 PropertyUnits = [new PropertyUnit { Id = unitId, UnitNumber = "A-101", PropertyType = PropertyType.Apartment, Status = PropertyStatus.Available, LivingAreaSquareMeters = 85, Price = 2_400_000m }]
             });
             await using var context = db.Open();
-            AppSession.SignIn(Guid.NewGuid(), Login.DeveloperId, "Developer Administrator", Login.Developer.Email, Login.Developer.Role, true);
-            Assert.True((await new CatalogSynchronizationService(context, await server.SignInAsync(Login.Developer)).SynchronizeAsync(Login.DeveloperId)).IsSuccessful);
+            AppSession.SignIn(Guid.NewGuid(), Account.Developer.CompanyId, "Developer Administrator", Account.Developer.Email, Account.Developer.Role, true);
+            Assert.True((await new CatalogSynchronizationService(context, await fresh.ClientAsync(Account.Developer)).SynchronizeAsync(Account.Developer.CompanyId)).IsSuccessful);
             AppSession.SignOut();
         }
 
-        var admin = await server.SignInAsync(Login.Admin);
-        var project = Assert.Single((await admin.GetCompanyInventoryPreviewAsync(Login.DeveloperId, 0)).Projects, p => p.Id == projectId);
+        var admin = await fresh.AdminAsync();
+        var project = Assert.Single((await admin.GetCompanyInventoryPreviewAsync(Account.Developer.CompanyId, 0)).Projects, p => p.Id == projectId);
         Assert.True(project.CanEdit);
-        await admin.WorkspacePutAsync($"companies/{Login.DeveloperId:D}/units",
+        await admin.WorkspacePutAsync($"companies/{Account.Developer.CompanyId:D}/units",
             new WorkspaceUnitEdit(unitId, project.UnitRevisions[unitId], 2_550_000m, "EGP", 85m, 97m, "Sea view", null, "Price list 2026"));
 
-        var edited = Assert.Single((await admin.GetCompanyInventoryPreviewAsync(Login.DeveloperId, 0)).Projects, p => p.Id == projectId);
+        var edited = Assert.Single((await admin.GetCompanyInventoryPreviewAsync(Account.Developer.CompanyId, 0)).Projects, p => p.Id == projectId);
         Assert.Equal((2_550_000m, 97m), (edited.Data.Units[0].Price, edited.Data.Units[0].GrossAreaSquareMeters));
         Assert.NotEqual(project.UnitRevisions[unitId], edited.UnitRevisions[unitId]);
     }

@@ -10,8 +10,8 @@ using Xunit;
 
 namespace Syvania.Tests.Server;
 
-/// <summary>A test account of stubs/SyvaniaServerStub/accounts.json (passwords from README.md).</summary>
-public sealed record Account(string Email, string Password, Guid CompanyId, UserRole Role)
+/// <summary>A test account of stubs/SyvaniaServerStub/accounts.json (passwords from README.md); Id is the user id of a new account.</summary>
+public sealed record Account(string Email, string Password, Guid CompanyId, UserRole Role, Guid Id = default)
 {
     public static readonly Account Admin = new("admin@platform.test", "Platform-Admin-2026", Guid.Parse("b248d75b-5af8-4f48-aaa6-c01a935d5565"), UserRole.PlatformAdministrator);
     public static readonly Account Developer = new("admin@developer.test", "Developer-Admin-2026", Guid.Parse("eacea4bc-61f9-4452-a0a8-e93153ec36f1"), UserRole.DeveloperAdministrator);
@@ -24,15 +24,19 @@ public sealed class ServerCollection : ICollectionFixture<StandInServer>;
 
 /// <summary>
 /// The server stand-in as a child process on a free 127.0.0.1 port (dotnet SyvaniaServerStub.dll
-/// --port N, built through the test project's reference); killed on dispose.
+/// --port N --releases DIR, built through the test project's reference), serving one installer; killed on dispose.
 /// </summary>
 public sealed class StandInServer : IAsyncLifetime, IDisposable
 {
+    public const string InstallerName = "Syvania-99.1.0-setup.exe";
     readonly List<string> console = new();
-    readonly HashSet<Guid> licensed = new();
+    readonly Dictionary<Guid, CompanyLicense> licenses = new();
+    readonly string releases = Directory.CreateTempSubdirectory("syvania-releases-").FullName;
     Process? process;
 
     public Uri Address { get; private set; } = null!;
+
+    public byte[] Installer { get; } = Enumerable.Range(0, 70_000).Select(i => (byte)(i * 7)).ToArray();
 
     public static async Task<StandInServer> StartAsync()
     {
@@ -43,13 +47,14 @@ public sealed class StandInServer : IAsyncLifetime, IDisposable
 
     public async Task InitializeAsync()
     {
+        File.WriteAllBytes(Path.Combine(releases, InstallerName), Installer);
         var port = FreePort();
         Address = new Uri($"http://127.0.0.1:{port}/");
         var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
         {
             RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(StubPath())!
         };
-        foreach (var argument in new[] { StubPath(), "--port", port.ToString() }) start.ArgumentList.Add(argument);
+        foreach (var argument in new[] { StubPath(), "--port", port.ToString(), "--releases", releases }) start.ArgumentList.Add(argument);
         process = Process.Start(start)!;
         process.OutputDataReceived += (_, e) => { if (e.Data is not null) lock (console) console.Add(e.Data); };
         process.ErrorDataReceived += (_, e) => { if (e.Data is not null) lock (console) console.Add(e.Data); };
@@ -94,12 +99,12 @@ public sealed class StandInServer : IAsyncLifetime, IDisposable
 
     string Output() { lock (console) return string.Join('\n', console); }
 
-    /// <summary>The set-password code the stand-in prints instead of mailing it.</summary>
-    public async Task<string> MailedCodeAsync(string email)
+    /// <summary>The number-th set-password code the stand-in printed for the address instead of mailing it.</summary>
+    public async Task<string> MailedCodeAsync(string email, int number = 1)
     {
-        var pattern = new Regex(@"code (\d{6}) for " + Regex.Escape(email));
+        var pattern = new Regex(@"code (\d{6}) for " + Regex.Escape(email) + ",");
         for (var waited = Stopwatch.StartNew(); waited.Elapsed < TimeSpan.FromSeconds(10); await Task.Delay(50))
-            if (pattern.Match(Output()) is { Success: true } match) return match.Groups[1].Value;
+            if (pattern.Matches(Output()).ElementAtOrDefault(number - 1) is { } match) return match.Groups[1].Value;
         throw new InvalidOperationException("No code was printed for " + email);
     }
 
@@ -119,30 +124,38 @@ public sealed class StandInServer : IAsyncLifetime, IDisposable
         return (client, identity);
     }
 
-    public async Task<SyvaniaServerClient> AdminAsync()
+    public Task<SyvaniaServerClient> AdminAsync() => ClientAsync(Account.Admin);
+
+    /// <summary>A client signed in as the account; AppSession is left alone.</summary>
+    public async Task<SyvaniaServerClient> ClientAsync(Account account)
     {
-        var admin = NewClient();
-        Assert.True((await admin.AuthenticateAsync(Account.Admin.Email, Account.Admin.Password)).IsAuthenticated);
-        return admin;
+        var client = NewClient();
+        var result = await client.AuthenticateAsync(account.Email, account.Password);
+        Assert.True(result.IsAuthenticated, result.Detail);
+        return client;
     }
 
-    public async Task LicenseAsync(Guid companyId)
+    /// <summary>The licence the platform administrator pushed for the company, as LicenseEditWindow does; pushed once per
+    /// stand-in, so pdfImport only counts for the first push.</summary>
+    public async Task<CompanyLicense> LicenseAsync(Guid companyId, bool pdfImport = true)
     {
-        if (!licensed.Add(companyId)) return;
+        if (licenses.TryGetValue(companyId, out var known)) return known;
         var license = new CompanyLicense
         {
-            CompanyId = companyId, PlanName = "Test", Status = LicenseStatus.Active, StartsAtUtc = DateTime.UtcNow.AddDays(-1), MaximumUsers = 20
+            CompanyId = companyId, PlanName = "Test", Status = LicenseStatus.Active, StartsAtUtc = DateTime.UtcNow.AddDays(-1), MaximumUsers = 20,
+            IncludesPdfImport = pdfImport
         };
         var pushed = await CompanyLicenseSynchronizationService.SaveAsync(await AdminAsync(), license);
         Assert.True(pushed.IsSuccessful, pushed.Detail);
+        return licenses[companyId] = license;
     }
 
     /// <summary>A new account, saved by the platform administrator, whose password is set with the printed invitation code.</summary>
     public async Task<Account> NewAccountAsync(Guid companyId, UserRole role)
     {
         await LicenseAsync(companyId);
-        var account = new Account($"{role}-{Guid.NewGuid():N}@example.test".ToLowerInvariant(), "Test-Password-2026", companyId, role);
-        var saved = await (await AdminAsync()).SaveUserAsync(Guid.NewGuid(), companyId, "Test " + role, account.Email, role, true);
+        var account = new Account($"{role}-{Guid.NewGuid():N}@example.test".ToLowerInvariant(), "Test-Password-2026", companyId, role, Guid.NewGuid());
+        var saved = await (await AdminAsync()).SaveUserAsync(account.Id, companyId, "Test " + role, account.Email, role, true);
         Assert.True(saved.IsSuccessful, saved.Detail);
         var set = await NewClient().CompletePasswordRecoveryAsync(account.Email, await MailedCodeAsync(account.Email), account.Password);
         Assert.True(set.IsSuccessful, set.Detail);
@@ -157,10 +170,13 @@ public sealed class StandInServer : IAsyncLifetime, IDisposable
 
     public void Dispose()
     {
-        if (process is null) return;
-        try { if (!process.HasExited) process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
-        process.WaitForExit(5000);
-        process.Dispose();
-        process = null;
+        if (process is not null)
+        {
+            try { if (!process.HasExited) process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
+            process.WaitForExit(5000);
+            process.Dispose();
+            process = null;
+        }
+        if (Directory.Exists(releases)) Directory.Delete(releases, true);
     }
 }
