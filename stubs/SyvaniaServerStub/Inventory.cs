@@ -391,7 +391,7 @@ public static partial class Program
                     var unit = found.Unit with
                     {
                         Price = edit.Price, CurrencyCode = edit.CurrencyCode, LivingAreaSquareMeters = edit.LivingAreaSquareMeters,
-                        GrossAreaSquareMeters = edit.GrossAreaSquareMeters, ViewDescription = edit.ViewDescription, Notes = edit.Notes, UpdatedAtUtc = Now
+                        GrossAreaSquareMeters = edit.GrossAreaSquareMeters, ViewDescription = edit.ViewDescription ?? "", Notes = edit.Notes ?? "", UpdatedAtUtc = Now
                     };
                     S.Projects[found.Project.Id] = found.Project with { Units = found.Project.Units.Select(u => u.Id == unit.Id ? unit : u).ToArray(), UpdatedAtUtc = Now };
                     S.Audit(caller, "PropertyUnit", $"{found.Project.Name} {unit.UnitNumber}", "Updated", "Price", found.Unit.Price.ToString(), unit.Price.ToString(), companyId);

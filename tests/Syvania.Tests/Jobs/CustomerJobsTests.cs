@@ -9,7 +9,6 @@ using static Syvania.Core.Enums.UserRole;
 
 namespace Syvania.Tests.Jobs;
 
-[Collection("AppSession")]
 public class CustomerJobsTests : IDisposable
 {
     static readonly Guid Company = Guid.NewGuid();

@@ -10,7 +10,6 @@ using static Syvania.Core.Enums.UserRole;
 
 namespace Syvania.Tests.Jobs;
 
-[Collection("AppSession")]
 public class ProjectJobsTests : IAsyncLifetime
 {
     static readonly Guid Own = Guid.NewGuid(), Other = Guid.NewGuid();

@@ -102,7 +102,7 @@ public sealed class StandInServer : IAsyncLifetime, IDisposable
     /// <summary>The number-th set-password code the stand-in printed for the address instead of mailing it.</summary>
     public async Task<string> MailedCodeAsync(string email, int number = 1)
     {
-        var pattern = new Regex(@"code (\d{6}) for " + Regex.Escape(email) + ",");
+        var pattern = new Regex(@"code (\d{8}) for " + Regex.Escape(email) + ",");
         for (var waited = Stopwatch.StartNew(); waited.Elapsed < TimeSpan.FromSeconds(10); await Task.Delay(50))
             if (pattern.Matches(Output()).ElementAtOrDefault(number - 1) is { } match) return match.Groups[1].Value;
         throw new InvalidOperationException("No code was printed for " + email);
