@@ -198,7 +198,7 @@ public sealed class ProjectOverviewWindow : Window
                 PropertyAreaText.Summary(unit.LivingAreaSquareMeters, unit.GrossAreaSquareMeters, language),
                 unit.Bedrooms > 0 ? unit.Bedrooms.ToString(CultureInfo.CurrentCulture) : "–",
                 unit.Price > 0 ? $"{unit.Price.ToString("N0", CultureInfo.CurrentCulture)} {unit.CurrencyCode}" : "–",
-                PropertyStatusText(unit.Status)))
+                PropertyEditWindow.StatusText(unit.Status)))
             .ToList();
         _unitsGrid.ItemsSource = rows;
         _unitSummary.Text = string.Format(CultureInfo.CurrentCulture, "{0} {1} · {2} {3}",
@@ -265,16 +265,6 @@ public sealed class ProjectOverviewWindow : Window
         ProjectStatus.Completed => "Fertiggestellt",
         ProjectStatus.Paused => "Pausiert",
         ProjectStatus.Cancelled => "Abgebrochen",
-        _ => status.ToString()
-    });
-
-    private static string PropertyStatusText(PropertyStatus status) => UiTranslator.Text(status switch
-    {
-        PropertyStatus.Available => "Verfügbar",
-        PropertyStatus.Reserved => "Reserviert",
-        PropertyStatus.Sold => "Verkauft",
-        PropertyStatus.Blocked => "Gesperrt",
-        PropertyStatus.Unavailable => "Nicht verfügbar",
         _ => status.ToString()
     });
 

@@ -501,7 +501,7 @@ public sealed class PropertyEditWindow : Window
 
     private static string Number(decimal? value) => value?.ToString("0.##", CultureInfo.CurrentCulture) ?? string.Empty;
 
-    private static string StatusText(PropertyStatus status) => UiTranslator.Text(status switch
+    internal static string StatusText(PropertyStatus status) => UiTranslator.Text(status switch
     {
         PropertyStatus.Available => "Verfügbar",
         PropertyStatus.Reserved => "Reserviert",

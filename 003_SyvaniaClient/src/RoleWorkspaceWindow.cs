@@ -72,7 +72,7 @@ public sealed class RoleWorkspaceWindow : Window
             ? Enum.GetValues<UserRole>()
                 .Where(role => CompanyRolePolicy.IsValidRole(company.Type, role)
                     && PlatformWorkspacePolicy.MayPreviewRole(AppSession.Role, role))
-                .Select(role => new RoleOption(role, RoleLabel(role)))
+                .Select(role => new RoleOption(role, UsersWindow.RoleText(role)))
                 .ToArray()
             : Array.Empty<RoleOption>();
         _roles.SelectedIndex = _roles.Items.Count > 0 ? 0 : -1;
@@ -86,20 +86,4 @@ public sealed class RoleWorkspaceWindow : Window
         SelectedRole = role.Role;
         DialogResult = true;
     }
-
-    /// <summary>
-    /// The German role names, passed through the translator like the user lists do.
-    /// </summary>
-    private static string RoleLabel(UserRole role) => UiTranslator.Text(role switch
-    {
-        UserRole.SuperAdministrator => "Super-Administrator",
-        UserRole.PlatformAdministrator => "Plattform-Administrator",
-        UserRole.PlatformEmployee => "Syvania-Mitarbeiter",
-        UserRole.DeveloperAdministrator => "Bauträger-Administrator",
-        UserRole.DeveloperEmployee => "Bauträger-Mitarbeiter",
-        UserRole.BrokerageAdministrator => "Maklerbüro-Administrator",
-        UserRole.Agent => "Agent",
-        UserRole.ReadOnly => "Nur Lesen",
-        _ => role.ToString()
-    });
 }

@@ -342,7 +342,7 @@ public partial class UsersWindow
     /// <summary>
     /// Any role missing from this list is shown by its enum name, passed through the translator.
     /// </summary>
-    private static string RoleText(UserRole role) => Localization.UiTranslator.Text(role switch
+    internal static string RoleText(UserRole role) => Localization.UiTranslator.Text(role switch
     {
         UserRole.SuperAdministrator => "Super-Administrator",
         UserRole.PlatformAdministrator => "Plattform-Administrator",
