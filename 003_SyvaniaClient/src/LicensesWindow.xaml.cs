@@ -147,7 +147,7 @@ public partial class LicensesWindow : Window
     /// <summary>
     /// Any status not listed falls back to its enum name before translation.
     /// </summary>
-    private static string StatusText(LicenseStatus status) => Syvania.Client.Localization.UiTranslator.Text(status switch
+    internal static string StatusText(LicenseStatus status) => Syvania.Client.Localization.UiTranslator.Text(status switch
     {
         LicenseStatus.Trial => "Testphase",
         LicenseStatus.Active => "Aktiv",

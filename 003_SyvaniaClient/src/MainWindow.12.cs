@@ -189,16 +189,8 @@ public partial class MainWindow
         return Task.CompletedTask;
     }
 
-    private string LicenseStatusLabel(LicenseStatus? status) => UiTranslator.Text(status switch
-    {
-        LicenseStatus.Trial => "Testphase",
-        LicenseStatus.Active => "Aktiv",
-        LicenseStatus.GracePeriod => "Übergangsfrist",
-        LicenseStatus.Expired => "Abgelaufen",
-        LicenseStatus.Suspended => "Gesperrt",
-        LicenseStatus.Cancelled => "Gekündigt",
-        _ => "Keine Lizenz"
-    });
+    private string LicenseStatusLabel(LicenseStatus? status) =>
+        status is { } known ? LicensesWindow.StatusText(known) : UiTranslator.Text("Keine Lizenz");
 
     private void ShowFeatureNotLicensedMessage(string feature) =>
         MessageBox.Show(this,
