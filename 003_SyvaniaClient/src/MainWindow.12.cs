@@ -253,7 +253,12 @@ public partial class MainWindow
                 .ToDictionary(group => group.Key, group => group.First().Key);
             TranslateTree(this, text => source.TryGetValue(text, out var key) && target.TryGetValue(key, out var value) ? value : null);
         }
-        SearchQuickButton.Content = DashboardTranslations.GetValueOrDefault(code, DashboardTranslations["de"])["Immobilie suchen"];
+        // The quick actions have no text of their own to trace back, so they are set by key.
+        var quick = DashboardTranslations.GetValueOrDefault(code, DashboardTranslations["de"]);
+        SearchQuickButton.Content = quick["Immobilie suchen"];
+        CreateProjectQuickButton.Content = quick["Projekt anlegen"];
+        CreateCustomerQuickButton.Content = quick["Kundenanfrage erfassen"];
+        ImportQuickButton.Content = quick["Bestandsdaten importieren"];
     }
 
     private static void TranslateTree(DependencyObject element, Func<string, string?> translate)
