@@ -5,7 +5,7 @@
 // (codes that a real server would mail are written to its console).
 //
 // Start: dotnet run --project stubs/SyvaniaServerStub -- --port 5080
-// Paths and shapes follow /work/shared/notes/server.md §3/§4, CommunicationTransport.cs and
+// Paths and shapes follow the client's SyvaniaServerClient, CommunicationTransport.cs and
 // WindowsUpdateService.cs; JSON uses the ASP.NET web defaults (camelCase, enums as numbers).
 
 using System.Net;
