@@ -78,7 +78,7 @@ public static partial class Program
         return ownership;
     }
 
-    // Tolerant readers for bodies whose Core records drift from what the client sends (server.md D6).
+    // Tolerant readers for bodies whose Core records drift from what the client sends.
     static JsonNode? Prop(JsonObject o, params string[] names)
     {
         foreach (var name in names)
@@ -285,7 +285,7 @@ public static partial class Program
             lock (S.Gate)
             {
                 var docs = VisibleConflict(C(ctx), id).Documents.Select(d => d.Item).ToArray();
-                // Both names: the Core record says "documents", the client reads "proofDocuments" (server.md D2).
+                // Both names: the Core record says "documents", the client reads "proofDocuments".
                 return Ok(new { documents = docs, proofDocuments = docs });
             }
         });
@@ -343,7 +343,7 @@ public static partial class Program
 
         app.MapPost("/api/ownership/conflicts/{id:guid}/owner-resolution", async (HttpContext ctx, Guid id) =>
         {
-            // Read as JSON so both the Core names (OwnerName...) and the client's (ConfirmedOwnerName...) are understood (server.md D6).
+            // Read as JSON so both the Core names (OwnerName...) and the client's (ConfirmedOwnerName...) are understood.
             var o = await Body<JsonObject>(ctx, "ownership_conflict_invalid");
             lock (S.Gate)
             {
@@ -377,7 +377,7 @@ public static partial class Program
                 var response = Node(new OwnershipConflictOwnerResolutionResponse(id, OwnershipConflictStatus.Resolved, ownership.Id, ownership.PropertyUnitId,
                     ownership.OwnerName, ownership.OwnerEmail, ownership.OwnerPhone, ownership.OwnerAddress, ownership.AcquiredAtUtc, ownership.SourceType,
                     ownership.SourceEntityId, ownership.Revision, resolvedAt, "The owner was confirmed."));
-                // Members the client reads but the Core record lacks (server.md D6).
+                // Members the client reads but the Core record lacks.
                 response["ownershipSinceUtc"] = ownership.AcquiredAtUtc;
                 response["confirmedSourceType"] = (int)ownership.SourceType;
                 response["confirmedSourceEntityId"] = ownership.SourceEntityId;
@@ -402,7 +402,7 @@ public static partial class Program
                 var response = Node(new OwnershipIntegrityAuditResponse(Now, soldWithout.Length == 0 && sourcesWithout.Length == 0,
                     S.Ownerships.Count, S.OwnershipEvents.Count, conflicts.Length, open, 0, 0, soldWithout.Length, 0, 0, 0, 0, sourcesWithout.Length,
                     details.Select(d => $"{d.ProjectName} {d.UnitNumber}: {d.Description}").ToArray(), details));
-                // The client also reads the conflict list from this answer (server.md D1).
+                // The client also reads the conflict list from this answer.
                 response["conflicts"] = JsonSerializer.SerializeToNode(conflicts, Web);
                 return Ok(response);
             }
@@ -452,7 +452,7 @@ public static partial class Program
         var mine = o.CompanyId == c.Company.Id;
         var node = Node(new ResaleSharedOffer(o.Change.OfferId, o.CompanyId, S.CompanyName(o.CompanyId), o.Revision, property, o.Change.Audience,
             mine ? o.Change.Brokerages : [], mine, o.UpdatedAtUtc));
-        // Partner names, which the client reads (server.md D4).
+        // Partner names, which the client reads.
         node["partners"] = JsonSerializer.SerializeToNode(mine ? o.Change.Brokerages.Select(b => S.CompanyName(b)).ToArray() : Array.Empty<string>(), Web);
         return node;
     }
@@ -472,7 +472,7 @@ public static partial class Program
                 var all = S.SharedOffers.Values.Where(o => SeesOffer(caller, o)).OrderByDescending(o => o.UpdatedAtUtc).ThenBy(o => o.Change.OfferId).ToArray();
                 var start = Math.Max(0, offset ?? 0);
                 var items = new JsonArray(all.Skip(start).Take(50).Select(o => (JsonNode)OfferView(caller, o)).ToArray());
-                // "items" is the Core name, "data" the one the client reads (server.md D3).
+                // "items" is the Core name, "data" the one the client reads.
                 return Ok(new JsonObject { ["items"] = items, ["data"] = items.DeepClone(), ["nextOffset"] = Next(start, 50, all.Length) });
             }
         });

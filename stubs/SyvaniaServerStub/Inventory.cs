@@ -14,7 +14,7 @@ namespace Syvania.ServerStub;
 public static partial class Program
 {
     /// <summary>Only the project list of a catalog push is read, so the second member (companies or
-    /// developer company ids, see server.md D5) does not matter here.</summary>
+    /// developer company ids) does not matter here.</summary>
     public sealed record CatalogPush(List<ProjectSyncItem> Projects);
 
     internal static bool Visible(Caller c, ProjectSyncItem p) =>

@@ -443,7 +443,7 @@ public sealed record ThemePreferenceRequest(string? PreferredThemeId, bool UseCo
 public sealed record UserSaveRequest(Guid CompanyId, string DisplayName, string Email, UserRole Role, bool IsActive);
 public sealed record DownloadCodeRequest(string RecipientName, string RecipientEmail, int ValidDays, int MaximumDownloads);
 
-/// <summary>The identity shape of server.md §4.A (ServerIdentity in the client).</summary>
+/// <summary>The identity shape the client reads (ServerIdentity).</summary>
 public sealed record IdentityView(
     Guid UserId, Guid CompanyId, string DisplayName, string Email, UserRole Role, string CompanyName, CompanyType CompanyType,
     bool IsDemoEnvironment, DateTime? DemoExpiresAtUtc, string? PreferredThemeId, string? CompanyThemeId, string? EffectiveThemeId,
