@@ -94,6 +94,7 @@ public partial class ReservationsWindow : Window
 
     private async void LoadWindow(object sender, RoutedEventArgs e)
     {
+        await ExpireReservationsAsync();
         await LoadReservationsAsync();
     }
 
@@ -249,9 +250,10 @@ public partial class ReservationsWindow : Window
             bool wasConfirmed = reservation.Status == ReservationStatus.Confirmed;
             reservation.Status = ReservationStatus.Expired;
             reservation.UpdatedAtUtc = now;
-            // Automatic expiry records no user. With useCurrentUser false, AddHistory leaves the
-            // user id null.
-            AddHistory(
+            // Automatic expiry records no user. With useCurrentUser false, AddReservationHistory
+            // leaves the user id null.
+            ClientServices.AddReservationHistory(
+                _database,
                 reservation,
                 "Expired",
                 "Die Frist ist automatisch abgelaufen.",
@@ -502,7 +504,8 @@ public partial class ReservationsWindow : Window
         var baseline = reservation.ExpiresAtUtc > DateTime.UtcNow ? reservation.ExpiresAtUtc : DateTime.UtcNow;
         reservation.ExpiresAtUtc = baseline.AddDays(7);
         reservation.UpdatedAtUtc = DateTime.UtcNow;
-        AddHistory(
+        ClientServices.AddReservationHistory(
+            _database,
             reservation,
             reopened ? "Reopened" : "Extended",
             reopened
@@ -569,7 +572,8 @@ public partial class ReservationsWindow : Window
         // Contract signature is the fixed trigger for Maklerbüro-Provision.
         reservation.Status = ReservationStatus.Completed;
         reservation.UpdatedAtUtc = now;
-        AddHistory(
+        ClientServices.AddReservationHistory(
+            _database,
             reservation,
             "ContractSigned",
             "Der Kaufvertrag wurde unterschrieben; die Immobilie gilt als verkauft.",
@@ -610,7 +614,7 @@ public partial class ReservationsWindow : Window
         var reservation = await LoadReservationForUpdateAsync(selected.Id);
         reservation.BrokerageCommissionReceivedAtUtc = DateTime.UtcNow;
         reservation.UpdatedAtUtc = DateTime.UtcNow;
-        AddHistory(reservation, "CommissionReceived", "Die Maklerbüro-Provision ist eingegangen; die Agentenprovision ist auszahlbar.");
+        ClientServices.AddReservationHistory(_database, reservation, "CommissionReceived", "Die Maklerbüro-Provision ist eingegangen; die Agentenprovision ist auszahlbar.");
         await _database.SaveChangesAsync();
         await LoadReservationsAsync();
     }
@@ -865,33 +869,6 @@ public partial class ReservationsWindow : Window
         // The reload is not awaited. It runs after the modal dialog closes and picks up any change
         // made in the details window.
         _ = LoadReservationsAsync();
-    }
-
-    /// <summary>
-    /// With useCurrentUser, an explicit user id wins over the session user, and an empty session id
-    /// becomes null. Without it, only the explicit id is recorded.
-    /// </summary>
-    private static void AddHistory(
-        PropertyReservation reservation,
-        string eventCode,
-        string details,
-        DateTime? occurredAtUtc = null,
-        Guid? changedByUserAccountId = null,
-        bool useCurrentUser = true)
-    {
-        // One timestamp is used for the event, creation and update, so all three always match.
-        var occurred = occurredAtUtc ?? DateTime.UtcNow;
-        reservation.History.Add(new ReservationHistoryEntry
-        {
-            ChangedByUserAccountId = useCurrentUser
-                ? changedByUserAccountId ?? (AppSession.UserId == Guid.Empty ? null : AppSession.UserId)
-                : changedByUserAccountId,
-            EventCode = eventCode,
-            OccurredAtUtc = occurred,
-            Details = details,
-            CreatedAtUtc = occurred,
-            UpdatedAtUtc = occurred
-        });
     }
 
     /// <summary>

@@ -26,8 +26,8 @@ public class ReservationJobsTests(StandInServer server) : IAsyncLifetime
         Directory.Delete(folder, true);
     }
 
-    [Fact]
-    public async Task Pending_request_waits_without_a_session_and_a_server_refusal_cancels_it_with_a_notice()
+    /// <summary>A brokerage agent's reservation for a customer on a developer's unit, in the local database.</summary>
+    async Task<(Company Brokerage, UserAccount Agent, PropertyReservation Reservation)> SeedReservationAsync(ReservationStatus status)
     {
         var developer = new Company { Name = "Nile Heights", Type = CompanyType.Developer };
         var brokerage = new Company { Id = Account.Agent.CompanyId, Name = "Red Sea Brokerage", Type = CompanyType.Brokerage };
@@ -35,12 +35,19 @@ public class ReservationJobsTests(StandInServer server) : IAsyncLifetime
         var project = new RealEstateProject { Name = "Marina Bay", OwnerCompanyId = developer.Id };
         var unit = new PropertyUnit { RealEstateProjectId = project.Id, UnitNumber = "A1" };
         var customer = new CustomerProfile { CompanyId = brokerage.Id, FullName = "Sara Adel" };
-        var request = new PropertyReservation
+        var reservation = new PropertyReservation
         {
-            BrokerageCompanyId = brokerage.Id, CustomerProfileId = customer.Id, PropertyUnitId = unit.Id,
+            BrokerageCompanyId = brokerage.Id, CustomerProfileId = customer.Id, PropertyUnitId = unit.Id, Status = status,
             RequestedByUserAccountId = agent.Id, ReferenceCode = "RSV-1", AgreedPriceEgp = 3_000_000
         };
-        await db.SeedAsync(developer, brokerage, agent, project, unit, customer, request);
+        await db.SeedAsync(developer, brokerage, agent, project, unit, customer, reservation);
+        return (brokerage, agent, reservation);
+    }
+
+    [Fact]
+    public async Task Pending_request_waits_without_a_session_and_a_server_refusal_cancels_it_with_a_notice()
+    {
+        var (brokerage, agent, _) = await SeedReservationAsync(ReservationStatus.Requested);
         AppSession.SignIn(agent.Id, brokerage.Id, agent.DisplayName, agent.Email, UserRole.Agent, true);
 
         await using (var context = db.Open())
@@ -59,6 +66,25 @@ public class ReservationJobsTests(StandInServer server) : IAsyncLifetime
         Assert.Contains("catalog", history.Details);
         var notice = await db.ReadAsync(c => c.ReservationDecisionNotifications.SingleAsync());
         Assert.Equal((agent.Id, history.Id, ReservationStatus.Cancelled), (notice.RecipientUserAccountId, notice.SourceHistoryEntryId, notice.DecisionStatus));
+    }
+
+    [Fact]
+    public async Task Reopening_an_expired_request_without_a_session_confirms_it_and_saves_its_history_row()
+    {
+        var (_, _, seeded) = await SeedReservationAsync(ReservationStatus.Expired);
+
+        // ReservationsWindow.Extend_Click's local path on the reservation loaded for update.
+        await using (var context = db.Open())
+        {
+            var reservation = await context.PropertyReservations.Include(r => r.CustomerProfile).Include(r => r.PropertyUnit).SingleAsync();
+            reservation.Status = ReservationStatus.Confirmed;
+            ClientServices.AddReservationHistory(context, reservation, "Reopened", "Die abgelaufene Reservierungsanfrage wurde erneut bestätigt.");
+            await context.SaveChangesAsync();
+        }
+
+        var stored = await db.ReadAsync(c => c.PropertyReservations.Include(r => r.History).SingleAsync(r => r.Id == seeded.Id));
+        Assert.Equal(ReservationStatus.Confirmed, stored.Status);
+        Assert.Equal("Reopened", Assert.Single(stored.History).EventCode);
     }
 
     [Fact]
