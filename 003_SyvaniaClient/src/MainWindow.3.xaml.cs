@@ -157,7 +157,7 @@ public partial class MainWindow
                     .SynchronizeAsync();
             }
             if (_includesCustomerManagement
-                && AppSession.Role is UserRole.BrokerageAdministrator or UserRole.Agent)
+                && CustomerImportAccess.CanImport(_currentCompanyId, _currentRole))
             {
                 ReportSynchronizationStage(SynchronizationStage.Customers);
                 customerResult = await new CustomerSynchronizationService(

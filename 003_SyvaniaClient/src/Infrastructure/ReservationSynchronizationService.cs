@@ -233,12 +233,13 @@ public sealed class ReservationSynchronizationService
             return new ReservationSynchronizationSummary(0, 0, 0, 0, 0, default, true, string.Empty);
         }
 
-        // Only Requested reservations of this brokerage are sent, oldest first.
+        // Requested reservations of this brokerage and those ReservationEditWindow stored as
+        // PendingServer (made without the server) are sent, oldest first.
         var pendingReservations = await _database.PropertyReservations
             .Include(reservation => reservation.CustomerProfile)
             .Include(reservation => reservation.History)
             .Where(reservation => reservation.BrokerageCompanyId == companyId
-                && reservation.Status == ReservationStatus.Requested)
+                && (reservation.Status == ReservationStatus.Requested || reservation.Status == ReservationStatus.PendingServer))
             .OrderBy(reservation => reservation.CreatedAtUtc)
             .ToListAsync(cancellationToken);
 
@@ -276,7 +277,7 @@ public sealed class ReservationSynchronizationService
                 continue;
             }
 
-            // When the server was not reached, the remaining requests stay Requested for the next
+            // When the server was not reached, the remaining requests keep their status for the next
             // run; results so far are still saved below.
             if (!response.ServerReached)
             {

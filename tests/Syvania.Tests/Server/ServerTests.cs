@@ -185,7 +185,8 @@ public class ServerTests(StandInServer server)
         Assert.Equal((unitId, "A-101", 2_400_000m), (unit.Id, unit.UnitNumber, unit.Price));
     }
 
-    /// <summary>A requested reservation of the brokerage for a newly published unit, with its customer, in the brokerage's database.</summary>
+    /// <summary>A reservation request of the brokerage for a newly published unit, with its customer, in the brokerage's database,
+    /// stored as PendingServer as ReservationEditWindow stores a request made without the server.</summary>
     async Task<(SyvaniaServerClient Developer, SyvaniaServerClient Agent, ServerIdentity Me, PropertyReservation Reservation)> RequestReservationAsync(TestDatabase db)
     {
         var (projectId, unitId) = (Guid.NewGuid(), Guid.NewGuid());
@@ -195,7 +196,7 @@ public class ServerTests(StandInServer server)
         var reservation = new PropertyReservation
         {
             BrokerageCompanyId = me.CompanyId, CustomerProfileId = customer.Id, PropertyUnitId = unitId, RequestedByUserAccountId = me.UserId,
-            ReferenceCode = "RSV-" + Guid.NewGuid().ToString("N")[..8], AgreedPriceEgp = 2_400_000m, BrokerageCommissionEgp = 60_000m, AgentCommissionEgp = 12_000m
+            Status = ReservationStatus.PendingServer, ReferenceCode = "RSV-" + Guid.NewGuid().ToString("N")[..8], AgreedPriceEgp = 2_400_000m, BrokerageCommissionEgp = 60_000m, AgentCommissionEgp = 12_000m
         };
         // The brokerage's catalog synchronization brings every unit it sees, as it runs before reservations in the client.
         await using (var context = db.Open())
@@ -205,13 +206,16 @@ public class ServerTests(StandInServer server)
     }
 
     [Fact]
-    public async Task A_reservation_request_sent_by_the_brokerage_is_recorded_and_the_developer_can_confirm_it()
+    public async Task An_agents_round_skips_the_customer_stage_and_sends_the_offline_request_the_developer_can_confirm()
     {
         await using var db = await TestDatabase.CreateAsync();
         var (developer, agent, me, reservation) = await RequestReservationAsync(db);
+        // MainWindow's round runs the customer stage only where CustomerImportAccess allows it, then the reservations.
+        Assert.False(CustomerImportAccess.CanImport(me.CompanyId, me.Role));
         await using (var context = db.Open())
         {
-            var sent = await new ReservationSynchronizationService(context, agent).SynchronizePendingAsync(me.CompanyId);
+            var sent = await new ReservationSynchronizationService(context, agent).SynchronizeAsync(me.CompanyId);
+            Assert.True(sent.IsSuccessful, sent.Detail);
             Assert.Equal((1, 1, 0), (sent.PendingCount, sent.AcceptedCount, sent.RejectedCount));
         }
         await using (var check = db.Open())
