@@ -139,6 +139,20 @@ public static partial class Program
             }
         });
 
+        // Customers whose follow-up is due by the end of today; CrmRow gives no due date to those who may not be contacted.
+        app.MapGet("/api/crm/due-follow-ups", (HttpContext ctx, int? offset) =>
+        {
+            lock (S.Gate)
+            {
+                var c = CrmCaller(ctx);
+                var end = Now.Date.AddDays(1);
+                var rows = S.CustomerOrder.Select(id => S.Customers[id]).Where(x => x.CompanyId == c.Company.Id).Select(CrmRow)
+                    .Where(r => r.FollowUpDueAtUtc < end).OrderBy(r => r.FollowUpDueAtUtc).ThenBy(r => r.Id).ToArray();
+                var start = Math.Max(0, offset ?? 0);
+                return Ok(new CrmPage<CrmCustomerRow>(rows.Skip(start).Take(50).ToArray(), Next(start, 50, rows.Length)));
+            }
+        });
+
         app.MapGet("/api/crm/customers/{id:guid}", (HttpContext ctx, Guid id) =>
         {
             lock (S.Gate) return Ok(CrmRow(CrmCustomer(CrmCaller(ctx), id)));

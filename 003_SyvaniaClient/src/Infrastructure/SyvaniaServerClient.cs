@@ -565,6 +565,9 @@ public sealed class SyvaniaServerClient : ICustomerSyncTransport, IPrivateInvent
     public async Task<CrmPage<CrmCustomerRow>> GetCrmCustomersAsync(int offset, CancellationToken ct = default) =>
         UnwrapCrm(await SendJsonAsync<CrmPage<CrmCustomerRow>>(HttpMethod.Get, $"api/crm/customers?offset={offset}", null, ct));
 
+    public async Task<CrmPage<CrmCustomerRow>> GetCrmDueFollowUpsAsync(int offset, CancellationToken ct = default) =>
+        UnwrapCrm(await SendJsonAsync<CrmPage<CrmCustomerRow>>(HttpMethod.Get, $"api/crm/due-follow-ups?offset={offset}", null, ct));
+
     public async Task<CrmCustomerRow> GetCrmCustomerAsync(Guid id, CancellationToken ct = default) =>
         UnwrapCrm(await SendJsonAsync<CrmCustomerRow>(HttpMethod.Get, $"api/crm/customers/{id:D}", null, ct));
 

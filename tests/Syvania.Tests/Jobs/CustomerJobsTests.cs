@@ -1,15 +1,18 @@
 using Syvania.Client.Infrastructure;
 using Syvania.Client.Security;
+using Syvania.Core.Crm;
 using Syvania.Core.Entities;
 using Syvania.Core.Enums;
 using Syvania.Core.Services;
 using Syvania.Core.Synchronization;
+using Syvania.Tests.Server;
 using Xunit;
 using static Syvania.Core.Enums.UserRole;
 
 namespace Syvania.Tests.Jobs;
 
-public class CustomerJobsTests : IDisposable
+[Collection("Server")]
+public class CustomerJobsTests(StandInServer server) : IDisposable
 {
     static readonly Guid Company = Guid.NewGuid();
     readonly CustomerProfile customer = new()
@@ -65,5 +68,21 @@ public class CustomerJobsTests : IDisposable
         Assert.False(CustomerImportAccess.CanImport(Company, BrokerageAdministrator));
         Session(BrokerageAdministrator, licence with { StartsAtUtc = now.AddDays(1) });
         Assert.False(CustomerImportAccess.CanImport(Company, BrokerageAdministrator));
+    }
+
+    [Fact]
+    public async Task Due_contacts_are_the_customers_whose_follow_up_falls_due_today_and_who_may_be_contacted()
+    {
+        var (client, _) = await server.SignInAsync(await server.NewAccountAsync(Account.Agent.CompanyId, BrokerageAdministrator));
+        Guid[] ids = [Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid()];
+        await client.UploadCustomersAsync(new CustomerPushRequest(ids.Select(id => new CustomerChange(id, "", CustomerData.From(customer))).ToList()), default);
+        // The first has a contact agreed for now, the second too but wants no contact, the third falls due in a month.
+        foreach (var (id, blocked) in new[] { (ids[0], false), (ids[1], true) })
+            await client.SaveCrmCommandAsync(new CrmCommand(Guid.NewGuid(), CrmCommandKind.SetContactPreferences, id)
+                { ExpectedRevision = 1, DoNotContact = blocked, NextContactAtUtc = DateTime.UtcNow });
+
+        // The CRM work window reads its due tab through the transport.
+        var due = await ((ICrmWorkTransport)client).GetCrmDueFollowUpsAsync(0);
+        Assert.Equal([ids[0]], due.Items.Select(row => row.Id).Intersect(ids));
     }
 }
