@@ -14,16 +14,17 @@ public static partial class Program
 {
     static ReservationCompanySyncItem ReservationCompany(Company c) => new(c.Id, c.Name, c.Type, c.IsActive, c.CreatedAtUtc, c.UpdatedAtUtc);
 
-    static bool IsActiveReservation(ReservationStatus s) => s is ReservationStatus.Requested or ReservationStatus.Held or ReservationStatus.Confirmed;
+    /// <summary>A hold blocks no sale (ReservationEditWindow): it is not active and does not reserve its unit.</summary>
+    static bool IsActiveReservation(ReservationStatus s) => s is ReservationStatus.Requested or ReservationStatus.Confirmed;
 
     static Guid? UnitOwnerCompany(Guid unitId) => FindUnit(unitId)?.Project.OwnerCompanyId
         ?? S.PrivateProjects.Values.FirstOrDefault(p => p.Data.Units.Any(u => u.Id == unitId))?.CompanyId;
 
-    /// <summary>Active reservations past their expiry become Expired and free their unit.</summary>
+    /// <summary>Active reservations and holds past their expiry become Expired and free their unit.</summary>
     internal static void ExpireReservations()
     {
         var now = Now;
-        foreach (var r in S.Reservations.Values.Where(r => IsActiveReservation(r.Status) && r.ExpiresAtUtc <= now).ToArray())
+        foreach (var r in S.Reservations.Values.Where(r => (IsActiveReservation(r.Status) || r.Status == ReservationStatus.Held) && r.ExpiresAtUtc <= now).ToArray())
         {
             S.Reservations[r.Id] = r with
             {
@@ -136,14 +137,14 @@ public static partial class Program
                     new ReservationCustomerSnapshot(r.Customer.Id, brokerage.Id, r.Customer.FullName ?? customer?.FullName ?? "", r.Customer.Email ?? customer?.Email ?? "",
                         r.Customer.Phone ?? customer?.Phone ?? "", r.Customer.CurrentAddress ?? customer?.CurrentAddress ?? "",
                         r.Customer.CurrencyCode ?? customer?.CurrencyCode ?? "EGP", r.Customer.PreferredLanguageCode ?? customer?.PreferredLanguageCode ?? "en", now, now),
-                    r.PropertyUnitId, PropertyStatus.Reserved, ReservationCompany(caller.Company),
+                    r.PropertyUnitId, r.IsHold ? PropertyStatus.Available : PropertyStatus.Reserved, ReservationCompany(caller.Company),
                     new ReservationUserSyncItem(caller.User.Id, caller.Company.Id, caller.User.DisplayName, caller.User.Email, caller.User.Role, caller.User.IsActive, caller.User.CreatedAtUtc, caller.User.UpdatedAtUtc),
                     status, Utc(r.StartsAtUtc), Utc(r.ExpiresAtUtc), r.AgreedPriceEgp, r.BrokerageCommissionEgp, r.AgentCommissionEgp,
                     r.DownPaymentPercent, r.InstallmentPeriodMonths, r.InstallmentIntervalMonths, r.CashDiscountPercent,
                     null, null, null, null, r.Notes, now, now,
                     [new ReservationHistorySyncItem(Guid.NewGuid(), caller.User.Id, "created", now, status.ToString(), now, now)], []);
                 S.Reservations[item.Id] = item;
-                SetUnitStatus(r.PropertyUnitId, PropertyStatus.Reserved);
+                if (!r.IsHold) SetUnitStatus(r.PropertyUnitId, PropertyStatus.Reserved);
                 S.Audit(caller, "PropertyReservation", item.ReferenceCode, "Created", "Status", null, status.ToString());
                 return Ok(new ReservationCommandResponse(item.Id, item.ReferenceCode, item.Status, item.StartsAtUtc, item.ExpiresAtUtc, "The reservation was recorded."));
             }
@@ -163,7 +164,10 @@ public static partial class Program
                 var isBrokerage = caller.IsPlatformMember || r.BrokerageCompany.Id == caller.Company.Id;
                 var target = body.TargetStatus;
                 var extend = target == r.Status && body.ExtendByDays > 0;
-                var allowed = extend && IsActiveReservation(r.Status) || (r.Status, target) switch
+                // The developer reopens an expired request by extending it, confirmed again (ReservationsWindow.Extend_Click).
+                var reopen = extend && r.Status == ReservationStatus.Expired && isOwner;
+                if (reopen) target = ReservationStatus.Confirmed;
+                var allowed = extend && (IsActiveReservation(r.Status) || reopen) || (r.Status, target) switch
                 {
                     (ReservationStatus.Held, ReservationStatus.Requested) => isBrokerage,
                     (ReservationStatus.Requested or ReservationStatus.Held, ReservationStatus.Confirmed or ReservationStatus.Rejected) => isOwner,
@@ -190,7 +194,7 @@ public static partial class Program
                 {
                     Status = target,
                     PropertyStatus = unitStatus,
-                    ExpiresAtUtc = extend ? r.ExpiresAtUtc.AddDays(body.ExtendByDays) : r.ExpiresAtUtc,
+                    ExpiresAtUtc = extend ? (r.ExpiresAtUtc > now ? r.ExpiresAtUtc : now).AddDays(body.ExtendByDays) : r.ExpiresAtUtc,
                     ContractSignedAtUtc = target == ReservationStatus.Completed ? now : r.ContractSignedAtUtc,
                     UpdatedAtUtc = now,
                     History = r.History.Append(new ReservationHistorySyncItem(Guid.NewGuid(), caller.User.Id, extend ? "extended" : target.ToString(), now,
