@@ -176,10 +176,12 @@ public partial class OwnershipConflictsWindow : Window
             : Visibility.Collapsed;
         AuditDetailsText.Visibility = Visibility.Collapsed;
         AuditDetailsText.Text = string.Empty;
+        // The summary counts open and in-review cases only; closed ones stay listed.
+        var openCount = conflicts.Count(item => item.Status is OwnershipConflictStatus.Open or OwnershipConflictStatus.InReview);
 
         // The all-clear text is shown only when the server audit reports consistency and no
-        // conflicts are listed; without an audit the generic local summary below is used instead.
-        if (audit is not null && audit.IsConsistent && conflicts.Count == 0)
+        // open conflict is listed; without an audit the generic local summary below is used instead.
+        if (audit is not null && audit.IsConsistent && openCount == 0)
         {
             SummaryText.Text = UiTranslator.Text("Server-Vollprüfung erfolgreich: Eigentümerakten und Historie sind konsistent. Keine ungeklärten Eigentumskonflikte.");
             return;
@@ -198,9 +200,9 @@ public partial class OwnershipConflictsWindow : Window
                 + audit.RevisionMismatches
                 + audit.CurrentSourcesWithoutHistory;
 
-            SummaryText.Text = conflicts.Count == 1
+            SummaryText.Text = openCount == 1
                 ? "1 offener Eigentumsfall."
-                : $"{conflicts.Count} offene Eigentumsfälle.";
+                : $"{openCount} offene Eigentumsfälle.";
 
             if (technicalCount > 0)
             {
@@ -216,9 +218,9 @@ public partial class OwnershipConflictsWindow : Window
             return;
         }
 
-        SummaryText.Text = conflicts.Count == 0
+        SummaryText.Text = openCount == 0
             ? UiTranslator.Text("Keine ungeklärten Eigentumskonflikte")
-            : $"{conflicts.Count} {UiTranslator.Text("ungeklärte Eigentumskonflikte – betroffene Immobilien bleiben gesperrt")}";
+            : $"{openCount} {UiTranslator.Text("ungeklärte Eigentumskonflikte – betroffene Immobilien bleiben gesperrt")}";
     }
 
     private async void ConflictsGrid_MouseDoubleClick(object sender, MouseButtonEventArgs e)
@@ -344,9 +346,10 @@ public partial class OwnershipConflictsWindow : Window
 
         // The local conflict row exists only for cases known locally; for server-only cases it is
         // null and the claimed, local and server owner fields fall back to the current owner or to
-        // empty strings.
+        // empty strings. It is found by unit and source, which the server record shares with it.
         var localConflict = await _database.OwnershipConflicts
-            .SingleOrDefaultAsync(item => item.Id == selected.Id);
+            .FirstOrDefaultAsync(item => item.PropertyUnitId == selected.PropertyUnitId
+                && item.SourceType == selected.SourceType && item.SourceEntityId == selected.SourceEntityId);
 
         // The list row carries the server's view of the case; the local ownership row is the
         // comparison record, and the local conflict row, where one exists, supplies the contact
@@ -645,9 +648,9 @@ public partial class OwnershipConflictsWindow : Window
         {
             relatedCase.Status = OwnershipConflictStatus.Resolved;
             relatedCase.ResolvedAtUtc = response.ResolvedAtUtc;
-            relatedCase.ResolutionNotes = string.IsNullOrWhiteSpace(response.Message)
+            relatedCase.ResolutionNotes = string.IsNullOrWhiteSpace(response.ResolutionNotes)
                 ? "Durch eine verbindlich vereinheitlichte Eigentümerentscheidung auf dem Server geschlossen."
-                : response.Message;
+                : response.ResolutionNotes;
             relatedCase.UpdatedAtUtc = now;
         }
 
@@ -668,7 +671,7 @@ public partial class OwnershipConflictsWindow : Window
 
     /// <summary>
     /// Changes the status of the selected case. Server records go through the API only; local
-    /// records are edited in the database. Resolved and FalsePositive require a note.
+    /// records are edited in the database. Resolved and Dismissed require a note.
     /// </summary>
     private async Task UpdateSelectedAsync(OwnershipConflictStatus status)
     {
@@ -679,9 +682,8 @@ public partial class OwnershipConflictsWindow : Window
         }
 
         var notes = ResolutionNotesTextBox.Text.Trim();
-        // This reads as Resolved, or FalsePositive with a blank note, because "and" binds tighter
-        // than "or" in patterns: a Resolved status with no note still passes this check. The
-        // InReview button never reaches this branch.
+        // Resolved or Dismissed with a blank note is stopped here. The InReview button never
+        // reaches this branch.
         if (status is OwnershipConflictStatus.Resolved or OwnershipConflictStatus.Dismissed && string.IsNullOrWhiteSpace(notes))
         {
             MessageBox.Show(UiTranslator.Text("Bitte das Prüfergebnis kurz dokumentieren."), UiTranslator.Text("Eigentumsprüfung"), MessageBoxButton.OK, MessageBoxImage.Information);

@@ -365,7 +365,7 @@ public partial class PropertiesWindow : Window
         }
         if (item.ResaleOfferId.HasValue)
         {
-            var offerWindow = new ResaleOfferEditWindow(_database, _companyId, _role, item.ResaleOfferId.Value) { Owner = this };
+            var offerWindow = new ResaleOfferEditWindow(_database, _companyId, _role, item.ResaleOfferId.Value, _serverClient) { Owner = this };
             if (offerWindow.ShowDialog() == true)
             {
                 await LoadPropertiesAsync();

@@ -668,7 +668,7 @@ public partial class PropertySearchWindow : Window
         if (_searchRunning || ResultsGrid.SelectedItem is not SearchResultItem item)
             return;
         if (item.ResaleOfferId is Guid resaleId)
-            new ResaleOfferEditWindow(_database, _companyId, _role, resaleId) { Owner = this }.ShowDialog();
+            new ResaleOfferEditWindow(_database, _companyId, _role, resaleId, ((App)Application.Current).ServerClient) { Owner = this }.ShowDialog();
         else
             new PropertyEditWindow(_database, _companyId, item.Id, readOnly: !((_role is UserRole.PlatformAdministrator or UserRole.SuperAdministrator) || ((_role is UserRole.DeveloperAdministrator or UserRole.BrokerageAdministrator or UserRole.Agent) && item.OwnerCompanyId == _companyId))) { Owner = this }.ShowDialog();
     }

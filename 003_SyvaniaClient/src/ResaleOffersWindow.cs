@@ -127,6 +127,11 @@ public partial class ResaleOffersWindow : Window
                     && (x.Status == OwnershipConflictStatus.Open
                         || x.Status == OwnershipConflictStatus.InReview)))
                 throw new InvalidOperationException();
+            // The share carries the revision of the server's current share; an offer not shared yet
+            // starts at 0.
+            long revision = 0;
+            try { revision = (await _serverClient.GetSharedResaleAsync(offer.Id)).Revision; }
+            catch (ResaleSharingException exception) when (exception.Code == "resale_sharing_not_found") { }
             // The offer above was loaded without tracking, so a tracked copy is fetched here to
             // set the sharing flag; changing the untracked instance would not be saved. The flag
             // is saved before the sharing dialog opens, so it stays set whatever the dialog
@@ -140,7 +145,7 @@ public partial class ResaleOffersWindow : Window
                 offer.Id,
                 _companyId,
                 company,
-                0,
+                revision,
                 new ResalePublicData(
                     unit.Id,
                     unit.RealEstateProject.Name,

@@ -74,7 +74,7 @@ public sealed class ResaleSharingWindow : Window
             content.Children.Add(Label($"{T("price")}: {item.AskingPrice:N0} {item.Currency}"));
             content.Children.Add(Label($"{T("owner")}: {current.Company}"));
             content.Children.Add(Label($"{T("audience")}: {T(AudienceKey(current.Audience))}"));
-            if (current.Audience == ResaleAudience.SelectedBrokerages) content.Children.Add(Label($"{T("partners")}: {string.Join(", ", current.Brokerages)}", 13));
+            if (current.Audience == ResaleAudience.SelectedBrokerages) content.Children.Add(Label($"{T("partners")}: {string.Join(", ", current.Partners)}", 13));
             // Index 0 is AllBrokerages and index 1 is SelectedBrokerages; Save maps SelectedIndex
             // back to the enum.
             audience.ItemsSource = new[] { T(AudienceKey(ResaleAudience.AllBrokerages)), T(AudienceKey(ResaleAudience.SelectedBrokerages)) };
@@ -107,7 +107,7 @@ public sealed class ResaleSharingWindow : Window
             }
             else
             {
-                if (current.Brokerages.Length == 0) partners.Children.Add(Label(T("no_matching_partner"), 13));
+                if (current.Partners.Length == 0) partners.Children.Add(Label(T("no_matching_partner"), 13));
                 else
                 {
                     // When the server already lists partners for a non-local offer, the audience
@@ -115,9 +115,9 @@ public sealed class ResaleSharingWindow : Window
                     audience.SelectedIndex = 0;
                     audience.IsEnabled = false;
                 }
-                foreach (var partner in current.Brokerages)
+                foreach (var partner in current.Partners)
                 {
-                    var box = new CheckBox { Content = partner, IsChecked = current.Audience == ResaleAudience.AllBrokerages || current.Brokerages.Contains(partner), Margin = new(0, 5, 0, 5) };
+                    var box = new CheckBox { Content = partner, IsChecked = current.Audience == ResaleAudience.AllBrokerages || current.Partners.Contains(partner), Margin = new(0, 5, 0, 5) };
                     // These entries carry names only, so Guid.Empty stands in for the id. Save
                     // sends these ids only when SelectedBrokerages is selected.
                     choices.Add((Guid.Empty, box));

@@ -136,7 +136,7 @@ public partial class TaskCenterWindow : Window
             var serverConflicts = await _serverClient.GetOwnershipConflictsAsync();
             if (serverConflicts.IsSuccessful && serverConflicts.Payload is not null)
             {
-                ownershipConflictCount = serverConflicts.Payload.Conflicts.Count;
+                ownershipConflictCount = serverConflicts.Payload.Conflicts.Count(item => item.Status == OwnershipConflictStatus.Open || item.Status == OwnershipConflictStatus.InReview);
             }
         }
         // All open conflicts collapse into one task row, because the target dialog lists them all

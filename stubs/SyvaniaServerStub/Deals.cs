@@ -285,8 +285,7 @@ public static partial class Program
             lock (S.Gate)
             {
                 var docs = VisibleConflict(C(ctx), id).Documents.Select(d => d.Item).ToArray();
-                // Both names: the Core record says "documents", the client reads "proofDocuments".
-                return Ok(new { documents = docs, proofDocuments = docs });
+                return Ok(new { documents = docs });
             }
         });
 
@@ -343,7 +342,7 @@ public static partial class Program
 
         app.MapPost("/api/ownership/conflicts/{id:guid}/owner-resolution", async (HttpContext ctx, Guid id) =>
         {
-            // Read as JSON so both the Core names (OwnerName...) and the client's (ConfirmedOwnerName...) are understood.
+            // Read as JSON: a member the client leaves empty falls back to the case or the registered owner.
             var o = await Body<JsonObject>(ctx, "ownership_conflict_invalid");
             lock (S.Gate)
             {
@@ -355,20 +354,20 @@ public static partial class Program
                 if (!OwnershipConflictStatusPolicy.IsUnresolved(state.Item.Status)) throw Err(409, "ownership_conflict_closed", "The conflict is already closed.");
                 var action = Int(o, "action") is { } a && Enum.IsDefined((OwnershipConflictResolutionAction)a) ? (OwnershipConflictResolutionAction)a : OwnershipConflictResolutionAction.ConfirmRegisteredOwner;
                 var current = S.Ownerships.GetValueOrDefault(state.Item.PropertyUnitId);
-                var expected = Str(o, "expectedLocalOwnerName");
+                var expected = Str(o, "priorOwnerName");
                 if (expected.Length > 0 && current is not null && !string.Equals(expected.Trim(), current.OwnerName, StringComparison.OrdinalIgnoreCase))
                     throw Err(409, "ownership_changed", "The registered owner changed on the server.");
-                var name = Str(o, "confirmedOwnerName", "ownerName");
+                var name = Str(o, "ownerName");
                 if (name.Length == 0) name = action == OwnershipConflictResolutionAction.AcceptClaimedOwner ? state.Item.ClaimedOwnerName : current?.OwnerName ?? state.Item.CurrentOwnerName;
                 if (string.IsNullOrWhiteSpace(name) || name.Length > 120) throw Err(422, "ownership_conflict_invalid", "The confirmed owner's name is required.");
                 var notes = Str(o, "resolutionNotes");
                 var sourceType = Int(o, "confirmedSourceType") is { } st && Enum.IsDefined((OwnershipSourceType)st) ? (OwnershipSourceType)st : OwnershipSourceType.ManualCorrection;
                 var sourceId = Gid(o, "confirmedSourceEntityId") is var sid && sid != Guid.Empty ? sid : state.Item.SourceEntityId;
-                var acquired = Date(o, "confirmedAcquiredAtUtc", "acquiredAtUtc") ?? current?.AcquiredAtUtc ?? Now;
+                var acquired = Date(o, "acquiredAtUtc") ?? current?.AcquiredAtUtc ?? Now;
                 var ownership = SetOwner(state.Item.PropertyUnitId, name,
-                    Str(o, "confirmedOwnerEmail", "ownerEmail") is { Length: > 0 } e ? e : current?.OwnerEmail ?? "",
-                    Str(o, "confirmedOwnerPhone", "ownerPhone") is { Length: > 0 } p ? p : current?.OwnerPhone ?? "",
-                    Str(o, "confirmedOwnerAddress", "ownerAddress") is { Length: > 0 } ad ? ad : current?.OwnerAddress ?? "",
+                    Str(o, "ownerEmail") is { Length: > 0 } e ? e : current?.OwnerEmail ?? "",
+                    Str(o, "ownerPhone") is { Length: > 0 } p ? p : current?.OwnerPhone ?? "",
+                    Str(o, "ownerAddress") is { Length: > 0 } ad ? ad : current?.OwnerAddress ?? "",
                     acquired, sourceType, sourceId, "conflict_resolution");
                 var resolvedAt = Now;
                 state.Item = state.Item with { Status = OwnershipConflictStatus.Resolved, ResolutionNotes = notes, CurrentOwnerName = ownership.OwnerName };
@@ -376,12 +375,7 @@ public static partial class Program
                 ReleaseUnit(state.Item.PropertyUnitId);
                 var response = Node(new OwnershipConflictOwnerResolutionResponse(id, OwnershipConflictStatus.Resolved, ownership.Id, ownership.PropertyUnitId,
                     ownership.OwnerName, ownership.OwnerEmail, ownership.OwnerPhone, ownership.OwnerAddress, ownership.AcquiredAtUtc, ownership.SourceType,
-                    ownership.SourceEntityId, ownership.Revision, resolvedAt, "The owner was confirmed."));
-                // Members the client reads but the Core record lacks.
-                response["ownershipSinceUtc"] = ownership.AcquiredAtUtc;
-                response["confirmedSourceType"] = (int)ownership.SourceType;
-                response["confirmedSourceEntityId"] = ownership.SourceEntityId;
-                response["resolutionNotes"] = notes;
+                    ownership.SourceEntityId, ownership.Revision, resolvedAt, "The owner was confirmed.", notes));
                 if (operation != Guid.Empty) state.Resolutions[operation] = response;
                 S.Audit(caller, "PropertyOwnership", $"{state.Item.ProjectName} {state.Item.UnitNumber}".Trim(), "ConflictResolved", "OwnerName", current?.OwnerName, ownership.OwnerName);
                 return Ok(response.DeepClone());
@@ -402,8 +396,6 @@ public static partial class Program
                 var response = Node(new OwnershipIntegrityAuditResponse(Now, soldWithout.Length == 0 && sourcesWithout.Length == 0,
                     S.Ownerships.Count, S.OwnershipEvents.Count, conflicts.Length, open, 0, 0, soldWithout.Length, 0, 0, 0, 0, sourcesWithout.Length,
                     details.Select(d => $"{d.ProjectName} {d.UnitNumber}: {d.Description}").ToArray(), details));
-                // The client also reads the conflict list from this answer.
-                response["conflicts"] = JsonSerializer.SerializeToNode(conflicts, Web);
                 return Ok(response);
             }
         });
@@ -472,8 +464,7 @@ public static partial class Program
                 var all = S.SharedOffers.Values.Where(o => SeesOffer(caller, o)).OrderByDescending(o => o.UpdatedAtUtc).ThenBy(o => o.Change.OfferId).ToArray();
                 var start = Math.Max(0, offset ?? 0);
                 var items = new JsonArray(all.Skip(start).Take(50).Select(o => (JsonNode)OfferView(caller, o)).ToArray());
-                // "items" is the Core name, "data" the one the client reads.
-                return Ok(new JsonObject { ["items"] = items, ["data"] = items.DeepClone(), ["nextOffset"] = Next(start, 50, all.Length) });
+                return Ok(new JsonObject { ["items"] = items, ["nextOffset"] = Next(start, 50, all.Length) });
             }
         });
 

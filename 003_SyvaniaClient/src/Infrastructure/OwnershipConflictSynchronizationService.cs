@@ -74,10 +74,23 @@ internal static class OwnershipConflictSynchronizationService
                     {
                         // The status filter makes this a no-op if the row was already resolved
                         // locally while the upload ran, so a server answer never reopens a closed
-                        // dispute.
+                        // dispute. A closed status gets its resolution time, as the window's own close
+                        // gives it, so the catalog synchronization stops holding the unit.
+                        var now = DateTime.UtcNow;
+                        var closed = !Core.Common.OwnershipConflictStatusPolicy.IsUnresolved(status);
                         var updated = await database.OwnershipConflicts
                             .Where(i => i.Id == conflict.Id && (i.Status == OwnershipConflictStatus.Open || i.Status == OwnershipConflictStatus.InReview))
-                            .ExecuteUpdateAsync(update => update.SetProperty(i => i.Status, status), cancellationToken);
+                            .ExecuteUpdateAsync(update => update.SetProperty(i => i.Status, status)
+                                .SetProperty(i => i.ResolvedAtUtc, closed ? now : (DateTime?)null)
+                                .SetProperty(i => i.UpdatedAtUtc, now), cancellationToken);
+                        // As in the window, the unit is set to Sold only when no other open or
+                        // in-review case remains for it and an ownership row exists.
+                        if (updated > 0 && closed
+                            && !await database.OwnershipConflicts.AnyAsync(i => i.PropertyUnitId == conflict.PropertyUnitId
+                                && (i.Status == OwnershipConflictStatus.Open || i.Status == OwnershipConflictStatus.InReview), cancellationToken)
+                            && await database.PropertyOwnerships.AnyAsync(i => i.PropertyUnitId == conflict.PropertyUnitId, cancellationToken))
+                            await database.PropertyUnits.Where(i => i.Id == conflict.PropertyUnitId)
+                                .ExecuteUpdateAsync(update => update.SetProperty(i => i.Status, PropertyStatus.Sold).SetProperty(i => i.UpdatedAtUtc, now), cancellationToken);
                         // ExecuteUpdateAsync bypasses the change tracker; a tracked copy of the
                         // same dispute would otherwise keep the old status and write it back on
                         // the next SaveChanges.

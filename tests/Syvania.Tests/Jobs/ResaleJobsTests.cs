@@ -56,6 +56,22 @@ public class ResaleJobsTests(StandInServer server)
     }
 
     [Fact]
+    public async Task An_offer_is_shared_again_at_the_revision_of_the_servers_current_share()
+    {
+        var (agent, _) = await server.SignInAsync(Account.Agent);
+        Guid offer = Guid.NewGuid(), unit = Guid.NewGuid();
+        ResaleShareChange Share(long revision, decimal price) => new(offer, unit, revision, price, "EGP", ResaleAudience.AllBrokerages, []);
+
+        // ResaleOffersWindow starts at revision 0 when the server has no share of the offer yet.
+        Assert.Equal("resale_sharing_not_found", (await Assert.ThrowsAsync<ResaleSharingException>(() => agent.GetSharedResaleAsync(offer))).Code);
+        await agent.ShareResaleAsync(Share(0, 4_500_000m));
+        await agent.ShareResaleAsync(Share((await agent.GetSharedResaleAsync(offer)).Revision, 4_400_000m));
+
+        var shared = await agent.GetSharedResaleAsync(offer);
+        Assert.Equal((2L, 4_400_000m), (shared.Revision, shared.Property.AskingPrice));
+    }
+
+    [Fact]
     public void Resale_draft_is_refused_without_a_title_in_an_unknown_currency_with_a_basis_but_no_area_or_a_bad_source_key()
     {
         var data = Draft().Data;

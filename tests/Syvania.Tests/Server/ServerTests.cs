@@ -246,19 +246,30 @@ public class ServerTests(StandInServer server)
     }
 
     [Fact]
-    public async Task A_reported_ownership_conflict_resolved_on_the_server_is_resolved_locally_by_the_next_synchronization()
+    public async Task An_ownership_conflict_closed_on_the_server_releases_the_unit_on_the_reporting_device_also_after_its_next_push()
     {
-        var (agent, me) = await server.SignInAsync(Account.Agent);
+        var (developer, me) = await server.SignInAsync(Account.Developer);
         var (projectId, unitId) = (Guid.NewGuid(), Guid.NewGuid());
+        var project = SharedProject(projectId, unitId);
+        project.PropertyUnits.Single().Status = PropertyStatus.Blocked;
         var conflict = new OwnershipConflict
         {
             PropertyUnitId = unitId, SourceType = OwnershipSourceType.Resale, SourceEntityId = Guid.NewGuid(), CurrentOwnerName = "Registered Owner",
             ClaimedOwnerName = "Claimed Owner", ReportedByCompanyId = me.CompanyId, Reason = "The seller shows a newer contract."
         };
         await using var db = await TestDatabase.CreateAsync();
-        await db.SeedAsync(DeveloperCompany(), BrokerageCompany(), SharedProject(projectId, unitId), conflict);
+        await db.SeedAsync(DeveloperCompany(), project, new PropertyOwnership { PropertyUnitId = unitId, OwnerName = "Registered Owner" }, conflict);
+        // The client's synchronization run: the catalog (push, then download) before ownership.
+        async Task<PropertyStatus> CatalogAsync()
+        {
+            await using var context = db.Open();
+            var result = await new CatalogSynchronizationService(context, developer).SynchronizeAsync(me.CompanyId);
+            Assert.True(result.IsSuccessful, result.Detail);
+            return (await context.PropertyUnits.AsNoTracking().SingleAsync(u => u.Id == unitId)).Status;
+        }
 
-        var reported = await SynchronizeOwnershipAsync(db, agent);
+        Assert.Equal(PropertyStatus.Blocked, await CatalogAsync());
+        var reported = await SynchronizeOwnershipAsync(db, developer);
         Assert.True(reported.IsSuccessful, reported.Detail);
         Assert.Equal(OwnershipConflictStatus.Open, reported.Status);
 
@@ -268,10 +279,16 @@ public class ServerTests(StandInServer server)
         Assert.True(resolved.IsSuccessful, resolved.Detail);
         Assert.Equal(("Claimed Owner", OwnershipConflictStatus.Resolved), (resolved.Payload!.OwnerName, resolved.Payload.ConflictStatus));
 
-        var again = await SynchronizeOwnershipAsync(db, agent);
+        Assert.Equal(PropertyStatus.Blocked, await CatalogAsync());
+        var again = await SynchronizeOwnershipAsync(db, developer);
         Assert.Equal((reported.ServerId, OwnershipConflictStatus.Resolved), (again.ServerId, again.Status));
-        await using var check = db.Open();
-        Assert.Equal(OwnershipConflictStatus.Resolved, (await check.OwnershipConflicts.SingleAsync()).Status);
+        await using (var check = db.Open())
+        {
+            Assert.NotNull((await check.OwnershipConflicts.SingleAsync()).ResolvedAtUtc);
+            Assert.Equal(PropertyStatus.Sold, (await check.PropertyUnits.SingleAsync(u => u.Id == unitId)).Status);
+        }
+        // The next push sends the released unit, and the download brings back what the server kept.
+        Assert.Equal(PropertyStatus.Sold, await CatalogAsync());
     }
 
     // ---- private inventory and customers ----
