@@ -305,6 +305,13 @@ public partial class LoginWindow : Window
     private async Task SynchronizeServerIdentityAsync(ServerIdentity identity, string password)
     {
         var account = await SaveServerIdentityAsync(_database, identity);
+        // The local account keeps a hash of the password the server accepted, stored as
+        // ChangePasswordWindow stores one, so the change-password check can verify it.
+        var hash = PasswordSecurity.CreateHash(password);
+        account.PasswordHash = hash.Hash;
+        account.PasswordSalt = hash.Salt;
+        account.PasswordIterations = hash.Iterations;
+        await _database.SaveChangesAsync();
         // Theme selection is applied only after the save has succeeded, using the server's ids.
         ThemePreferences.ApplyServerSelection(identity.UserId, identity.CompanyId, identity.PreferredThemeId, identity.CompanyThemeId);
         _account = account;

@@ -253,12 +253,17 @@ public partial class MainWindow
                 .ToDictionary(group => group.Key, group => group.First().Key);
             TranslateTree(this, text => source.TryGetValue(text, out var key) && target.TryGetValue(key, out var value) ? value : null);
         }
-        // The quick actions have no text of their own to trace back, so they are set by key.
+        // The quick actions and the admin card captions have no text of their own to trace back,
+        // so they are set by key.
         var quick = DashboardTranslations.GetValueOrDefault(code, DashboardTranslations["de"]);
         SearchQuickButton.Content = quick["Immobilie suchen"];
         CreateProjectQuickButton.Content = quick["Projekt anlegen"];
         CreateCustomerQuickButton.Content = quick["Kundenanfrage erfassen"];
         ImportQuickButton.Content = quick["Bestandsdaten importieren"];
+        var admin = AdminDashboardTranslations.GetValueOrDefault(code, AdminDashboardTranslations["de"]);
+        AdminProductiveCompaniesHeaderText.Text = admin["ALLE FIRMEN"];
+        AdminProductiveCompaniesInfoText.Text = admin["Aktive Kundenunternehmen"];
+        AdminProductiveUsersInfoText.Text = admin["Benutzer aller Firmen"];
     }
 
     private static void TranslateTree(DependencyObject element, Func<string, string?> translate)
@@ -439,12 +444,15 @@ public partial class MainWindow
     /// </summary>
     private void UpdateWindowsUpdatePresentation()
     {
+        UpdateWindowsUpdateToolTip();
+        if (AutomaticWindowsUpdateChecksEnabled && (_updateState.LastCheckedUtc is not { } last || DateTimeOffset.UtcNow - last > TimeSpan.FromDays(1)))
+            _ = CheckForWindowsUpdateAsync(showCurrentVersion: false);
+    }
+
+    private void UpdateWindowsUpdateToolTip() =>
         UpdateButton.ToolTip = _updateState.AvailableVersion is { } version
             ? string.Format(UiTranslator.Text("Version {0} ist verfügbar."), version)
             : _updateState.LastCheckedUtc is { } checkedAt
                 ? UiTranslator.Text("Zuletzt geprüft") + ": " + checkedAt.ToLocalTime().ToString("g", UiTranslator.Culture)
                 : null;
-        if (AutomaticWindowsUpdateChecksEnabled && (_updateState.LastCheckedUtc is not { } last || DateTimeOffset.UtcNow - last > TimeSpan.FromDays(1)))
-            _ = CheckForWindowsUpdateAsync(showCurrentVersion: false);
-    }
 }

@@ -41,11 +41,11 @@ public partial class MainWindow : Window
     private readonly DashboardWidgetPreferences _widgetPreferences = new(
         Path.Combine(ApplicationPaths.DataFolder, "dashboard-widgets"));
     private string _languageCode = "en";
-    private bool _licenseAllowsChanges = true;
-    private bool _includesPdfImport = true;
-    private bool _includesCustomerManagement = true;
-    private bool _includesAdvancedSearch = true;
-    private bool _includesForeignCurrencyPrices = true;
+    private bool _licenseAllowsChanges;
+    private bool _includesPdfImport;
+    private bool _includesCustomerManagement;
+    private bool _includesAdvancedSearch;
+    private bool _includesForeignCurrencyPrices;
 
     /// <summary>
     /// Initializes a new instance of <see cref="MainWindow"/> with the specified database, server client, and update service.
@@ -139,10 +139,14 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Periodic server session timer handler invoked on each tick.
+    /// Periodic server session timer handler invoked on each tick; it also uploads queued diagnostic
+    /// reports, whose session keeps its own back-off.
     /// </summary>
     private async void ServerSessionTimer_Tick(object? sender, EventArgs e)
-        => await RefreshServerSessionAsync();
+    {
+        await RefreshServerSessionAsync();
+        await WindowsDiagnosticReporting.FlushAutomaticAsync();
+    }
 
     /// <summary>Common session refresh path used by timer ticks and direct test calls.</summary>
     private async Task RefreshServerSessionAsync()

@@ -110,6 +110,8 @@ namespace Syvania.Client
             SessionsNavigationButton.Content = Localized(
                 "Sign out other devices", "Cerrar sesión en otros dispositivos", "Выйти на других устройствах", "تسجيل الخروج من الأجهزة الأخرى", "Andere Geräte abmelden");
 
+            UserInitialsText.Text = CreateInitials(AppSession.DisplayName);
+            SignedInUserNameText.Text = AppSession.DisplayName;
             SignedInUserRoleText.Text = RoleLabel(AppSession.Role);
 
             LogoutButton.Content = Localized(

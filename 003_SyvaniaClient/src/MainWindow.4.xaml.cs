@@ -445,6 +445,8 @@ public partial class MainWindow : Window
             if (authenticated)
             {
                 _serverSessionRequiresSignIn = false;
+                // The new token makes the diagnostics binding stale, so it is bound to the new session.
+                WindowsDiagnosticReporting.Bind(_serverClient, AppSession.UserId, AppSession.CompanyId);
                 // After a successful sign-in the connection is checked again, so the badges
                 // reflect the new session.
                 _serverConnection = await _serverClient.CheckConnectionAsync();
@@ -560,6 +562,10 @@ public partial class MainWindow : Window
                 }
                 return;
             }
+
+            // The check has stored a new state, so the button's tooltip is read from it again.
+            _updateState = await _updateService.LoadStateAsync();
+            UpdateWindowsUpdateToolTip();
 
             if (!result.IsUpdateAvailable || result.Release is null)
             {

@@ -45,6 +45,7 @@ public partial class PdfImportWindow : Window
         _isBrokeragePrivate = isBrokeragePrivate;
         _preferredProjectId = preferredProjectId;
         InitializeComponent();
+        UiTranslator.Apply(this);
         CurrencyComboBox.ItemsSource = new[] { "EGP", "AED", "EUR", "USD", "GBP", "RUB", "SAR", "QAR" };
         CurrencyComboBox.SelectedItem = "EGP";
         ImportOutcomeTitle.Text = UiTranslator.Text("Noch kein Dokument ausgewählt");
