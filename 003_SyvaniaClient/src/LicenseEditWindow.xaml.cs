@@ -63,6 +63,9 @@ public partial class LicenseEditWindow : Window
             StatusComboBox.SelectedItem = StatusComboBox.Items.Cast<StatusOption>().First(item => item.Status == license.Status);
             StartDatePicker.SelectedDate = license.StartsAtUtc.ToLocalTime().Date;
             EndDatePicker.SelectedDate = license.EndsAtUtc?.ToLocalTime().Date;
+            // The per-user plan's limit is the licence's own, so its stored number replaces the
+            // plan default the selection above showed.
+            if (PlanComboBox.SelectedItem is PlanOption { Id: "PerUser" }) MaximumUsersTextBox.Text = license.MaximumUsers.ToString();
         }
         finally
         {

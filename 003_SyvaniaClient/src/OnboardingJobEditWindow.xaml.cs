@@ -521,7 +521,8 @@ public partial class OnboardingJobEditWindow : Window
             : null;
         // Saving in a review state stamps the review time each time; other states keep the
         // previous stamp.
-        job.LastReviewedAtUtc = status.Value is OnboardingJobStatus.ReadyForApproval
+        job.LastReviewedAtUtc = status.Value is OnboardingJobStatus.InReview
+            or OnboardingJobStatus.ReadyForApproval
             or OnboardingJobStatus.Completed
             ? now
             : job.LastReviewedAtUtc;

@@ -81,7 +81,7 @@ public partial class UserEditWindow : Window
         {
             var user = _serverClient is null
                 ? await _database.UserAccounts.AsNoTracking().SingleOrDefaultAsync(item => item.Id == _userId)
-                : _onlineUser;
+                : _onlineUser = (await _serverClient.ReadCompanyUsersAsync()).Where(IsEditedUser).Select(UserDirectory.Detached).FirstOrDefault();
             // Hidden users are treated like missing ones, so the message does not reveal whether
             // the account exists.
             if (user is null || !UserDirectory.Visible(user, _currentCompanyId, _currentRole))

@@ -208,6 +208,8 @@ public static partial class Program
         app.MapPost("/api/search/match-scores", async (HttpContext ctx) =>
         {
             var body = await Body<PropertyMatchRequest>(ctx, "search_invalid");
+            // Without advanced search in the licence matching is refused; platform staff need none.
+            if (C(ctx) is { IsPlatformMember: false, License: not { IncludesAdvancedSearch: true } }) throw Err(403, "search_license_required", "Matching needs a licence that includes advanced search.");
             if (body.Items is null || body.Items.Count > 10_000) throw Err(400, "search_invalid", "1 to 10000 items are expected.");
             // Stand-in rule: any mismatch excludes; the score drops by the percentage over budget.
             return Ok(body.Items.Select(e =>

@@ -265,9 +265,11 @@ public static partial class Program
             {
                 var caller = C(ctx);
                 if (body.CompanyId != Guid.Empty && body.CompanyId != caller.Company.Id) throw Err(403, "theme_forbidden", "The theme preference belongs to the signed-in company.");
-                if (!body.UseCompanyTheme && body.PreferredThemeId is { } id && !Syvania.Core.Appearance.SyvaniaThemeCatalog.IsKnown(id))
+                if (body.PreferredThemeId is { } id && !Syvania.Core.Appearance.SyvaniaThemeCatalog.IsKnown(id))
                     throw Err(400, "theme_invalid", $"Unknown theme '{id}'.");
                 caller.User.PreferredThemeId = body.UseCompanyTheme ? null : body.PreferredThemeId;
+                // An administrator's company theme is enforced for the company; a null theme lifts it.
+                if (body.UseCompanyTheme && (caller.IsPlatformAdmin || caller.IsCompanyAdmin)) caller.Company.EnforcedThemeId = body.PreferredThemeId;
                 caller.User.UpdatedAtUtc = Now;
                 var identity = S.Identity(caller);
                 return Ok(new { identity.PreferredThemeId, identity.CompanyThemeId, identity.EffectiveThemeId, identity.IsCompanyThemeEnforced });
@@ -360,8 +362,8 @@ public static partial class Program
                 RequirePlatformAdmin(caller, "download_code_forbidden");
                 var name = body.RecipientName?.Trim() ?? "";
                 var email = body.RecipientEmail?.Trim() ?? "";
-                if (name.Length is < 1 or > 200 || email.Length is < 3 or > 320 || !email.Contains('@'))
-                    throw Err(400, "download_code_invalid", "Recipient name and e-mail are required.");
+                if (name.Length is < 1 or > 200 || email.Length > 0 && (email.Length is < 3 or > 320 || !email.Contains('@')))
+                    throw Err(400, "download_code_invalid", "A recipient name is required; an e-mail, if given, must be valid.");
                 if (body.ValidDays is < 1 or > 365 || body.MaximumDownloads is < 1 or > 1000)
                     throw Err(400, "download_code_invalid", "Valid days must be 1..365 and maximum downloads 1..1000.");
                 var code = new DownloadCode

@@ -81,6 +81,21 @@ public class AccountJobsTests(StandInServer server)
     }
 
     [Fact]
+    public async Task An_administrator_edits_the_user_loaded_from_the_list_by_its_id()
+    {
+        var account = await server.NewAccountAsync(Account.Agent.CompanyId, UserRole.Agent);
+        var admin = await server.AdminAsync();
+        // UserEditWindow takes the edited user from the server list by its id, checks it as the list does and saves it under that id.
+        var edited = Detached(Assert.Single(await admin.ReadCompanyUsersAsync(), row => row.Id == account.Id));
+        Assert.True(Visible(edited, Account.Admin.CompanyId, UserRole.PlatformAdministrator));
+        var saved = await admin.SaveUserAsync(edited.Id, edited.CompanyId, "Renamed Agent", edited.Email, edited.Role, false);
+        Assert.True(saved.IsSuccessful, saved.Detail);
+
+        var listed = Assert.Single(await admin.ReadCompanyUsersAsync(), row => row.Id == account.Id);
+        Assert.Equal(("Renamed Agent", UserRole.Agent, false), (listed.DisplayName, listed.Role, listed.IsActive));
+    }
+
+    [Fact]
     public async Task A_user_list_refused_for_the_role_or_the_session_is_reported_as_such()
     {
         var agent = await server.NewAccountAsync(Account.Agent.CompanyId, UserRole.Agent);
