@@ -54,7 +54,8 @@ public partial class ProjectBlockWindow : Window
             _isBlocked = access?.IsBlockedByBrokerage == true;
             ReasonTextBox.Text = access is null
                 ? string.Empty
-                : access.BrokerageBlockReason;
+                : await TranslatedReasonAsync(nameof(ProjectBrokerAccess), access.Id, nameof(ProjectBrokerAccess.BrokerageBlockReason), access.BrokerageBlockReason);
+            _sourceLanguageCode = access?.BrokerageBlockReasonLanguageCode ?? "und";
             // A brokerage block touches only its own access row, while other roles change the
             // project-wide flag below.
             ScopeText.Text = UiTranslator.Text("Diese Sperre betrifft nur Ihr Maklerunternehmen. Das Projekt bleibt für andere Makler und für sämtliche Interessenten unverändert.");
@@ -62,11 +63,27 @@ public partial class ProjectBlockWindow : Window
         else
         {
             _isBlocked = project.IsGloballyBlocked;
-            ReasonTextBox.Text = project.GlobalBlockReason;
+            ReasonTextBox.Text = await TranslatedReasonAsync(nameof(RealEstateProject), project.Id, nameof(RealEstateProject.GlobalBlockReason), project.GlobalBlockReason);
+            _sourceLanguageCode = project.GlobalBlockReasonLanguageCode;
             ScopeText.Text = UiTranslator.Text("Diese Sperre wirkt projektweit. Exposés werden nicht gelöscht; Interessenten-Funktionen für dieses neue und ihre bestehenden Projekte bleiben verborgen.");
         }
 
         UpdateState();
+    }
+
+    /// <summary>
+    /// Reads the stored translation for the interface language as the project list does, with a
+    /// plain "ar" row standing in for "ar-EG"; without one the original reason is shown.
+    /// </summary>
+    private async Task<string> TranslatedReasonAsync(string entityType, Guid entityId, string fieldName, string original)
+    {
+        var currentLanguage = LocalizedTextService.NormalizeLanguageCode(MainWindow.CurrentLanguageCode);
+        var translation = await _database.LocalizedTextTranslations.AsNoTracking()
+            .Where(item => item.EntityType == entityType && item.EntityId == entityId && item.FieldName == fieldName &&
+                (item.LanguageCode == currentLanguage || (currentLanguage == "ar-EG" && item.LanguageCode == "ar")))
+            .OrderByDescending(item => item.LanguageCode == currentLanguage)
+            .FirstOrDefaultAsync();
+        return translation?.Text ?? original;
     }
 
     private void UpdateState()
@@ -87,8 +104,8 @@ public partial class ProjectBlockWindow : Window
             : UiTranslator.Text("Beim Speichern werden Übersetzungen für alle Oberflächensprachen vorbereitet.");
     }
     /// <summary>
-    /// "und" is the language code also written when a reason is cleared; nothing in this class
-    /// changes this field after it is set.
+    /// "und" is the language code also written when a reason is cleared; loading sets it from the
+    /// stored reason's language code.
     /// </summary>
     private string _sourceLanguageCode = "und";
 

@@ -208,7 +208,7 @@ public partial class ProjectEditWindow : Window
             {
                 OwnerCompanyId = _ownerCompanyId,
                 Origin = _isBrokeragePrivate ? ProjectOrigin.BrokeragePrivate : ProjectOrigin.DeveloperManaged,
-                SynchronizationMode = _isBrokeragePrivate ? SynchronizationMode.CompanyPrivate : SynchronizationMode.Shared,
+                SynchronizationMode = _isBrokeragePrivate ? SynchronizationMode.PrivateLocal : SynchronizationMode.Shared,
                 IsPrivate = _isBrokeragePrivate,
                 CreatedAtUtc = DateTime.UtcNow
             };

@@ -20,7 +20,8 @@ public static class ProjectBlockPolicy
         (type == Syvania.Core.Enums.CompanyType.PlatformOperator ||
             role == Syvania.Core.Enums.UserRole.BrokerageAdministrator ||
             ((role == Syvania.Core.Enums.UserRole.Agent ||
-                role == Syvania.Core.Enums.UserRole.DeveloperAdministrator) &&
+                role == Syvania.Core.Enums.UserRole.DeveloperAdministrator ||
+                role == Syvania.Core.Enums.UserRole.DeveloperEmployee) &&
                 companyId == ownerCompanyId));
 
     /// <summary>

@@ -65,9 +65,12 @@ public class ProjectJobsTests : IAsyncLifetime
     }
 
     [Fact]
-    public void Project_block_is_managed_by_the_owner_or_a_brokerage_admin_and_each_revision_moves_forward()
+    public void Project_block_is_managed_by_the_owners_developer_staff_or_a_brokerage_admin_and_each_revision_moves_forward()
     {
         Assert.True(ProjectBlockPolicy.CanManage(CompanyType.Developer, DeveloperAdministrator, Own, Own));
+        // ProjectsWindow offers the block to developer employees for their own company's projects.
+        Assert.True(ProjectBlockPolicy.CanManage(CompanyType.Developer, DeveloperEmployee, Own, Own));
+        Assert.False(ProjectBlockPolicy.CanManage(CompanyType.Developer, DeveloperEmployee, Other, Own));
         Assert.True(ProjectBlockPolicy.CanManage(CompanyType.Brokerage, BrokerageAdministrator, Other, Own));
         Assert.False(ProjectBlockPolicy.CanManage(CompanyType.Developer, DeveloperAdministrator, Other, Own));
         Assert.False(ProjectBlockPolicy.CanManage(CompanyType.Developer, DeveloperAdministrator, Own, null));

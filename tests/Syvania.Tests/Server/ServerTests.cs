@@ -282,17 +282,21 @@ public class ServerTests(StandInServer server)
 
     // ---- private inventory and customers ----
 
-    /// <summary>A brokerage administrator's private project, uploaded from a first device and downloaded by a second.</summary>
+    /// <summary>A brokerage administrator's new private project (local only, as ProjectEditWindow creates it), enabled and
+    /// uploaded from a first device and downloaded by a second.</summary>
     async Task<(SyvaniaServerClient Client, ServerIdentity Me, RealEstateProject Project)> PrivateRoundAsync(TestDatabase first, TestDatabase second)
     {
         var (client, me) = await server.SignInAsync(await server.NewAccountAsync(Account.Agent.CompanyId, UserRole.BrokerageAdministrator));
         var project = new RealEstateProject
         {
             Name = "Private Villas", OwnerCompanyId = me.CompanyId, Origin = ProjectOrigin.BrokeragePrivate, IsPrivate = true,
-            SynchronizationMode = SynchronizationMode.CompanyPrivate, Status = ProjectStatus.Completed, PropertyUnits = [Unit(Guid.NewGuid(), "V-7", 9_800_000m)]
+            SynchronizationMode = SynchronizationMode.PrivateLocal, Status = ProjectStatus.Completed, PropertyUnits = [Unit(Guid.NewGuid(), "V-7", 9_800_000m)]
         };
         await first.SeedAsync(BrokerageCompany(), project);
-        var uploaded = await PrivateInventory(first, client, me).SynchronizeAsync();
+        var inventory = PrivateInventory(first, client, me);
+        Assert.Equal(project.Id, Assert.Single(await inventory.LocalProjectsAsync()).Id);
+        await inventory.EnableAsync(project.Id);
+        var uploaded = await inventory.SynchronizeAsync();
         Assert.True(uploaded.IsSuccessful, uploaded.Error);
         Assert.Equal(1, uploaded.Uploaded);
 
