@@ -39,6 +39,7 @@ public sealed class ProjectOverviewWindow : Window
     private readonly Button _editProjectButton = new();
     private readonly Button _openUnitButton = new();
     private readonly Button _mediaButton = new();
+    private readonly Button _inventoryButton = new();
     private readonly Button _closeButton = new() { IsCancel = true };
 
     private ProjectOverviewWindow(ImmobilienDbContext database, Guid companyId, UserRole role, bool licenseAllowsChanges, RealEstateProject project, bool afterImport)
@@ -83,10 +84,12 @@ public sealed class ProjectOverviewWindow : Window
         _editProjectButton.Content = UiTranslator.Text("Projekt bearbeiten");
         _openUnitButton.Content = UiTranslator.Text("Einheit öffnen");
         _mediaButton.Content = UiTranslator.Text("Projektmediathek");
+        _inventoryButton.Content = InventoryText.Get("title", MainWindow.CurrentLanguageCode);
         _closeButton.Content = UiTranslator.Text("Schließen");
         _editProjectButton.Click += async (_, _) => await EditProjectAsync();
         _openUnitButton.Click += (_, _) => OpenUnit();
         _mediaButton.Click += async (_, _) => await OpenMediaLibraryAsync();
+        _inventoryButton.Click += async (_, _) => await OpenInventoryAsync();
         _closeButton.Click += (_, _) => Close();
 
         var header = new StackPanel();
@@ -98,7 +101,7 @@ public sealed class ProjectOverviewWindow : Window
         DockPanel.SetDock(header, Dock.Top);
 
         var footer = new DockPanel { Margin = new Thickness(0, 12, 0, 0), LastChildFill = false };
-        foreach (var button in new[] { _editProjectButton, _openUnitButton, _mediaButton })
+        foreach (var button in new[] { _editProjectButton, _openUnitButton, _mediaButton, _inventoryButton })
         {
             button.Padding = new Thickness(14, 6, 14, 6);
             button.Margin = new Thickness(0, 0, 8, 0);
@@ -245,6 +248,17 @@ public sealed class ProjectOverviewWindow : Window
     {
         new ProjectMediaLibraryWindow(_database, _projectId, !_canEdit, _afterImport) { Owner = this }.ShowDialog();
         await ReloadAsync();
+    }
+
+    /// <summary>
+    /// Everyone who may open the project sees its price list; editing needs
+    /// InventoryPricingPolicy.CanManage and a licence that allows changes.
+    /// </summary>
+    private async Task OpenInventoryAsync()
+    {
+        var company = await _database.Companies.AsNoTracking().SingleOrDefaultAsync(item => item.Id == _companyId);
+        var canManage = _licenseAllowsChanges && company is not null && InventoryPricingPolicy.CanManage(company, _role, _project);
+        new InventoryPriceListWindow(((App)Application.Current).ServerClient, _projectId, canManage, MainWindow.CurrentLanguageCode) { Owner = this }.ShowDialog();
     }
 
     private void AddColumn(string header, string path, double width)

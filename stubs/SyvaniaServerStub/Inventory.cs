@@ -57,6 +57,18 @@ public static partial class Program
 
     internal static string UnitRevision(object unit) => Sha256Hex(JsonSerializer.Serialize(unit, unit.GetType(), Web));
 
+    static RealEstateProject Entity(ProjectSyncItem p) =>
+        new() { Id = p.Id, OwnerCompanyId = p.OwnerCompanyId, Origin = p.Origin, IsGloballyBlocked = p.IsGloballyBlocked, Status = p.Status };
+
+    static PropertyStatus EffectiveStatus(ProjectSyncItem p, PropertyUnitSyncItem u) => InventoryPricingPolicy.EffectiveStatus(Entity(p), new PropertyUnit { Status = u.Status },
+        S.Reservations.Values.Where(r => r.PropertyUnitId == u.Id).Select(r => r.Status), HasUnresolvedConflict(u.Id), S.Ownerships.ContainsKey(u.Id));
+
+    /// <summary>The project's units as the price list shows them, each with the revision a publish must name.</summary>
+    static InventoryPriceList PriceList(ProjectSyncItem p) => new(p.Id, p.Name, S.CompanyName(p.OwnerCompanyId), p.DeveloperName, Now,
+        p.Units.OrderBy(u => u.Building).ThenBy(u => u.UnitNumber).Select(u => new InventoryUnit(u.Id, UnitRevision(u), u.UnitNumber, u.Building, u.ProjectPhase,
+            u.PropertyType, u.Floor, u.Bedrooms, u.LivingAreaSquareMeters, u.ViewDescription, u.Price, u.CurrencyCode ?? p.CurrencyCode, EffectiveStatus(p, u),
+            u.PaymentPlans.Select(x => new InventoryPlan(x.DownPaymentPercent, x.InstallmentPeriodMonths, x.InstallmentIntervalMonths, x.CashDiscountPercent)).ToArray(), false)).ToArray());
+
     internal sealed record Upload(IFormCollection Form, string? MetadataJson, string FileName, string ContentType, byte[] Bytes);
 
     /// <summary>Reads a multipart upload: the first file, and a JSON form field named "metadata" (or the
@@ -189,6 +201,48 @@ public static partial class Program
                 var project = S.Projects.GetValueOrDefault(media.Item.ProjectId);
                 if (project is null || !Visible(C(ctx), project)) throw Err(404, "catalog_media_not_found");
                 return Results.File(media.Bytes, media.Item.ContentType, media.Item.FileName);
+            }
+        });
+
+        // ---- inventory and price list (the client's InventoryPriceList / InventoryPriceRequest) ----
+        app.MapGet("/api/catalog/projects/{projectId:guid}/inventory-prices", (HttpContext ctx, Guid projectId) =>
+        {
+            lock (S.Gate)
+            {
+                var project = S.Projects.GetValueOrDefault(projectId);
+                if (project is null || !Visible(C(ctx), project)) throw Err(404, "catalog_project_not_found");
+                ExpireReservations();
+                return Ok(PriceList(project));
+            }
+        });
+
+        app.MapPost("/api/catalog/projects/{projectId:guid}/inventory-prices", async (HttpContext ctx, Guid projectId) =>
+        {
+            var body = await Body<InventoryPriceRequest>(ctx, "inventory_invalid");
+            lock (S.Gate)
+            {
+                var caller = C(ctx);
+                var project = S.Projects.GetValueOrDefault(projectId);
+                if (project is null || !Visible(caller, project)) throw Err(404, "catalog_project_not_found");
+                if (!InventoryPricingPolicy.CanManage(caller.Company, caller.User.Role, Entity(project))
+                    || LicenseAccessPolicy.Denial(caller.Company, caller.User.Role, caller.License, Now) is not null) throw Err(403, "inventory_forbidden");
+                // The same rules as InventoryDraft.Change, and 1 to 500 units a publication; nothing is saved unless every change passes.
+                if (body.Changes is not { Count: >= 1 and <= 500 } || body.Changes.Any(c => c is null || !InventoryPricingPolicy.ValidPrice(c.Price)
+                    || c.Plans?.Count > 20 || c.Plans?.Any(p => p is null || !InventoryPricingPolicy.ValidPlan(p)) == true)) throw Err(400, "inventory_invalid");
+                var units = project.Units.ToDictionary(u => u.Id);
+                if (body.Changes.Any(c => !units.TryGetValue(c.UnitId, out var u) || UnitRevision(u) != c.Revision)) throw Err(409, "inventory_conflict");
+                ExpireReservations();
+                if (body.Changes.Any(c => EffectiveStatus(project, units[c.UnitId]) != PropertyStatus.Available)) throw Err(409, "inventory_not_available");
+                foreach (var c in body.Changes)
+                    units[c.UnitId] = units[c.UnitId] with
+                    {
+                        Price = c.Price, UpdatedAtUtc = Now,
+                        PaymentPlans = c.Plans?.Select(p => new PaymentPlanSyncItem(Guid.NewGuid(), p.DownPaymentPercent, p.Months, p.IntervalMonths, p.DiscountPercent, Now, Now)).ToArray()
+                                       ?? units[c.UnitId].PaymentPlans
+                    };
+                // A newer UpdatedAtUtc keeps older catalog pushes from overwriting the published terms.
+                S.Projects[projectId] = project = project with { Units = project.Units.Select(u => units[u.Id]).ToArray(), UpdatedAtUtc = Now };
+                return Ok(PriceList(project));
             }
         });
 

@@ -370,6 +370,17 @@ public sealed class SyvaniaServerClient : ICustomerSyncTransport, IPrivateInvent
         return scores;
     }
 
+    // ----- Inventory and price list -----
+
+    public Task<ServerCatalogResult<InventoryPriceList>> GetInventoryPriceListAsync(Guid projectId, CancellationToken ct = default) =>
+        SendJsonAsync<InventoryPriceList>(HttpMethod.Get, $"api/catalog/projects/{projectId:D}/inventory-prices", null, ct);
+
+    /// <summary>
+    /// The server saves all changes or none; the answer is the project's new snapshot.
+    /// </summary>
+    public Task<ServerCatalogResult<InventoryPriceList>> PublishInventoryPricesAsync(Guid projectId, InventoryPriceRequest request, CancellationToken ct = default) =>
+        SendJsonAsync<InventoryPriceList>(HttpMethod.Post, $"api/catalog/projects/{projectId:D}/inventory-prices", request, ct);
+
     // ----- Reservations -----
 
     public Task<ServerCatalogResult<ReservationCommandResponse>> CreateReservationAsync(ReservationCreateRequest request, CancellationToken ct = default) =>
