@@ -84,7 +84,7 @@ internal sealed class InventoryPriceListWindow : Window
             new Window { Title = T("preview"), Owner = this, Width = 1000, Height = 760, Content = new DocumentViewer { Document = InventoryPriceDocument.Create(snapshot, rows, _language) } }.ShowDialog()));
         AddButton(footer, "csv", async () => await ExportAsync((snapshot, rows) =>
         {
-            var dialog = new SaveFileDialog { Title = T("csv"), Filter = "CSV (*.csv)|*.csv", FileName = $"{snapshot.Project} {snapshot.AsOfUtc:yyyy-MM-dd}.csv", DefaultExt = ".csv", AddExtension = true };
+            var dialog = new SaveFileDialog { Title = T("csv"), Filter = "CSV (*.csv)|*.csv", FileName = $"{string.Concat(snapshot.Project.Split(Path.GetInvalidFileNameChars()))} {snapshot.AsOfUtc:yyyy-MM-dd}.csv", DefaultExt = ".csv", AddExtension = true };
             if (dialog.ShowDialog(this) == true) File.WriteAllText(dialog.FileName, InventoryPriceExport.Csv(snapshot, rows, _language), new UTF8Encoding(true));
         }));
         AddButton(footer, "close", Close);
@@ -207,7 +207,7 @@ internal sealed class InventoryPriceListWindow : Window
         InventoryPriceChange[] changes;
         try { changes = changed.Select(d => d.Change()).ToArray(); }
         catch (InvalidOperationException exception) { MessageBox.Show(this, T(exception.Message)); return; }
-        var review = string.Join("\n", changed.Take(20).Select(d => $"{d.Source.Number}: {T("before")} {InventoryPriceExport.Money(d.Source.Price, d.Source.Currency, _language)} · {T("after")} {d.PriceText}"));
+        var review = string.Join("\n", changed.Take(20).Select(d => $"{d.Source.Number}: {T("before")} {InventoryPriceExport.Money(d.Source.Price, d.Source.Currency, _language)} · {T("after")} {d.PriceText}" + (d.Plans is null ? "" : $" · {T("plans")}: {d.Plans.Count}")));
         if (MessageBox.Show(this, T("confirm") + "\n\n" + review + (changed.Length > 20 ? "\n…" : ""), T("save"), MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
         IsEnabled = false;
         var result = await _client.PublishInventoryPricesAsync(_projectId, new InventoryPriceRequest(changes));

@@ -5,12 +5,14 @@ using Syvania.Core.Entities;
 using Syvania.Core.Enums;
 using Syvania.Core.Services;
 using Syvania.Core.Synchronization;
+using Syvania.Tests.Server;
 using Xunit;
 using static Syvania.Core.Enums.UserRole;
 
 namespace Syvania.Tests.Jobs;
 
-public class ProjectJobsTests : IAsyncLifetime
+[Collection("Server")]
+public class ProjectJobsTests(StandInServer server) : IAsyncLifetime
 {
     static readonly Guid Own = Guid.NewGuid(), Other = Guid.NewGuid();
     static readonly byte[] Png = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2, 3, 4];
@@ -129,5 +131,59 @@ public class ProjectJobsTests : IAsyncLifetime
         Assert.False(PrivateInventoryAccess.CanWrite(Other, UserRole.ReadOnly));
         Session(BrokerageAdministrator, licence with { EndsAtUtc = now.AddDays(-1) });
         Assert.False(PrivateInventoryAccess.CanRead(Other, BrokerageAdministrator));
+    }
+
+    [Fact]
+    public async Task Price_list_publishes_a_price_and_plans_that_the_next_catalog_download_brings_and_refuses_a_stale_revision()
+    {
+        var (client, me) = await server.SignInAsync(Account.Developer);
+        var unitId = Guid.NewGuid();
+        var marina = new RealEstateProject
+        {
+            Name = "Marina " + unitId.ToString("N")[..6], OwnerCompanyId = me.CompanyId, Status = ProjectStatus.UnderConstruction, Country = "Egypt",
+            PropertyUnits = [new PropertyUnit { Id = unitId, UnitNumber = "A-101", PropertyType = PropertyType.Apartment, Status = PropertyStatus.Available, LivingAreaSquareMeters = 85, Price = 2_400_000m }]
+        };
+        await using var local = await TestDatabase.CreateAsync();
+        await local.SeedAsync(new Company { Id = me.CompanyId, Name = "Nile Heights Developments", Type = CompanyType.Developer }, marina);
+        async Task SynchronizeAsync()
+        {
+            await using var context = local.Open();
+            var result = await new CatalogSynchronizationService(context, client).SynchronizeAsync(me.CompanyId);
+            Assert.True(result.IsSuccessful, result.Detail);
+        }
+        await SynchronizeAsync();
+
+        var draft = new InventoryDraft(Assert.Single((await client.GetInventoryPriceListAsync(marina.Id)).Payload!.Units), "en")
+            { PriceText = "2500000", Plans = [new InventoryPlan(10, 24, 3, null)] };
+        var change = draft.Change();
+        var published = await client.PublishInventoryPricesAsync(marina.Id, new InventoryPriceRequest([change]));
+        Assert.True(published.IsSuccessful, published.Detail);
+        Assert.Equal(2_500_000m, Assert.Single(published.Payload!.Units).Price);
+
+        await SynchronizeAsync();
+        var unit = await local.ReadAsync(c => c.PropertyUnits.Include(u => u.PaymentPlans).SingleAsync(u => u.Id == unitId));
+        var plan = Assert.Single(unit.PaymentPlans);
+        Assert.Equal((2_500_000m, 10m, 24, 3), (unit.Price, plan.DownPaymentPercent, plan.InstallmentPeriodMonths, plan.InstallmentIntervalMonths));
+        var stale = await client.PublishInventoryPricesAsync(marina.Id, new InventoryPriceRequest([change with { Price = 2_600_000m }]));
+        Assert.Equal((false, "inventory_conflict"), (stale.IsSuccessful, stale.ErrorCode));
+    }
+
+    [Fact]
+    public void Price_list_csv_has_one_row_per_plan_of_each_available_unit_with_a_valid_price()
+    {
+        InventoryUnit Unit(string number, PropertyStatus status, decimal price, params InventoryPlan[] plans) =>
+            new(Guid.NewGuid(), "r1", number, "B", "1", PropertyType.Villa, null, 3, 210.5m, "Sea", price, "EGP", status, plans, false);
+        var list = new InventoryPriceList(Guid.NewGuid(), "Marina Bay", "Nile Heights", "Nile Heights", new DateTime(2026, 5, 1, 8, 0, 0, DateTimeKind.Utc),
+            [Unit("V1", PropertyStatus.Available, 1000m, new(25, 12, 1, 10), new(0, 3, 1, null)), Unit("V2", PropertyStatus.Available, 500m),
+             Unit("V3", PropertyStatus.Reserved, 800m), Unit("V4", PropertyStatus.Available, 0m)]);
+
+        var csv = InventoryPriceExport.Csv(list, list.Units, "en");
+        var rows = csv.Split('\n').Where(line => line.StartsWith("\"V")).Select(line => line[..4]).ToArray();
+        Assert.Equal(["\"V1\"", "\"V1\"", "\"V2\""], rows);
+        Assert.StartsWith("\"Inventory and price list\";\"Marina Bay\";\"Nile Heights\"", csv);
+        Assert.Contains("\"2026-05-01T08:00:00.0000000Z\"", csv);
+        Assert.Contains("\"V1\";\"Villa\";\"B / 1\";\"210.5\";\"—\";\"3\";\"Sea\";\"1000.00\";\"EGP\"", csv);
+        Assert.Contains("After discount: 900.00 EGP · Down payment: 225.00 EGP\n11 × Instalment: 56.25 EGP + Last instalment: 56.25 EGP", csv);
+        Assert.Contains("\"V2\";\"Villa\";\"B / 1\";\"210.5\";\"—\";\"3\";\"Sea\";\"500.00\";\"EGP\";\"Please confirm payment terms\"", csv);
     }
 }
