@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using Microsoft.EntityFrameworkCore;
 using Syvania.Client.Infrastructure;
 using Syvania.Client.Localization;
@@ -66,6 +67,7 @@ public sealed class PropertyEditWindow : Window
     private readonly TextBlock _message = new() { TextWrapping = TextWrapping.Wrap, Foreground = System.Windows.Media.Brushes.Firebrick, Margin = new Thickness(0, 0, 0, 8) };
     private readonly Button _save = new() { IsDefault = true };
     private readonly Button _files = new();
+    private readonly Button _expose = new();
     private readonly Button _help = new();
     private readonly Button _cancel = new() { IsCancel = true };
     private readonly StackPanel _form = new();
@@ -127,18 +129,21 @@ public sealed class PropertyEditWindow : Window
 
         _save.Content = UiTranslator.Text("Speichern");
         _files.Content = UiTranslator.Text("Dateien und Medien");
+        _expose.Content = UiTranslator.Text("Exposé");
         _help.Content = UiTranslator.Text("Hilfe");
         _cancel.Content = UiTranslator.Text(readOnly ? "Schließen" : "Abbrechen");
         _save.Click += async (_, _) => await SaveAsync();
         _files.Click += (_, _) => OpenFiles();
+        _expose.Click += async (_, _) => await ShowExposeAsync();
         _help.Click += (_, _) => MessageBox.Show(this, PropertyAreaText.Help(_language), Title, MessageBoxButton.OK, MessageBoxImage.Information);
         _cancel.Click += (_, _) => Close();
         _save.Visibility = readOnly ? Visibility.Collapsed : Visibility.Visible;
         // Files belong to a stored unit, so the button appears only when editing one.
         _files.Visibility = propertyUnitId is null ? Visibility.Collapsed : Visibility.Visible;
+        _expose.Visibility = _files.Visibility;
 
         var footer = new DockPanel { LastChildFill = false, Margin = new Thickness(0, 12, 0, 0) };
-        foreach (var button in new[] { _files, _help })
+        foreach (var button in new[] { _files, _expose, _help })
         {
             button.Padding = new Thickness(14, 6, 14, 6);
             button.Margin = new Thickness(0, 0, 8, 0);
@@ -459,6 +464,115 @@ public sealed class PropertyEditWindow : Window
     {
         if (_propertyUnitId is not { } unitId) return;
         new PropertyFilesWindow(_database, unitId, _readOnly, _serverClient) { Owner = this }.ShowDialog();
+    }
+
+    /// <summary>
+    /// Builds the exposé from the stored unit, not from unsaved edits, and shows it; printing goes
+    /// through ExposeBrandPaginator. Offer fields without a column (contact) stay empty.
+    /// </summary>
+    private async Task ShowExposeAsync()
+    {
+        if (_propertyUnitId is not { } unitId) return;
+        _expose.IsEnabled = false;
+        try
+        {
+            var unit = await _database.PropertyUnits.AsNoTracking().Include(item => item.RealEstateProject).Include(item => item.PaymentPlans)
+                .SingleAsync(item => item.Id == unitId);
+            var project = unit.RealEstateProject!;
+            var files = await _database.PropertyFiles.AsNoTracking().Where(file => file.PropertyUnitId == unitId).ToListAsync();
+            var media = await _database.ProjectMediaFiles.AsNoTracking().Where(file => file.RealEstateProjectId == project.Id).ToListAsync();
+            var brokerage = await _database.Companies.AsNoTracking().Where(company => company.Id == _companyId).Select(company => company.Name).SingleOrDefaultAsync() ?? string.Empty;
+            var plans = await ExposeMediaLoader.LoadAsync(ExposeMediaLoader.SelectSources(unit, files, media), UiTranslator.Text);
+            var projectPlans = await ExposeMediaLoader.LoadAsync(media.Where(file => file.PropertyUnitId is null && file.Category == ProjectMediaCategory.ProjectFloorPlans)
+                .Select(file => new ExposeMediaSource(file.StoredFilePath, file.OriginalFileName, false)).ToArray(), UiTranslator.Text);
+            // The unit's own photos come first, then the project's; cover images lead each group.
+            var pictureFiles = files.Where(file => file.Category == PropertyFileCategory.Photo).OrderByDescending(file => file.IsCoverImage)
+                .Select(file => (file.StoredFilePath, file.OriginalFileName, ProjectMediaCategory.UnitPhoto))
+                .Concat(media.Where(file => file.PropertyUnitId == unitId ? file.IsAssignmentConfirmed && file.Category == ProjectMediaCategory.UnitPhoto
+                        : file.PropertyUnitId is null && file.Category is ProjectMediaCategory.ProjectOverview or ProjectMediaCategory.MarketingRender)
+                    .OrderByDescending(file => file.PropertyUnitId == unitId).ThenByDescending(file => file.IsCoverImage)
+                    .Select(file => (file.StoredFilePath, file.OriginalFileName, file.Category)));
+            var pictures = new List<ExposePicture>();
+            foreach (var (path, name, category) in pictureFiles)
+                foreach (var page in await ExposeMediaLoader.LoadAsync([new ExposeMediaSource(path, name, false)], UiTranslator.Text))
+                    if (page.Image is { } image) pictures.Add(new ExposePicture(image, ProjectMediaLibraryWindow.CategoryText(category) + " · " + name));
+
+            string Positive(decimal? value) => Number(value is > 0 ? value : null);
+            var facts = new[]
+            {
+                ("Immobilientyp", ProjectMediaLibraryWindow.PropertyTypeText(unit.PropertyType)), ("Wohnfläche m²", Positive(unit.LivingAreaSquareMeters)),
+                ("Bruttofläche m²", Positive(unit.GrossAreaSquareMeters)), ("Grundstücksfläche m²", Positive(unit.LandAreaSquareMeters)),
+                ("Gartenfläche m²", Positive(unit.GardenAreaSquareMeters)), ("Dachfläche m²", Positive(unit.RoofAreaSquareMeters)),
+                ("Schlafzimmer", Positive(unit.Bedrooms)), ("Badezimmer", Positive(unit.Bathrooms)),
+                ("Etage", unit.Floor?.ToString(CultureInfo.CurrentCulture) ?? string.Empty), ("Gebäude", unit.Building), ("Bauphase", unit.ProjectPhase)
+            }.Where(fact => fact.Item2.Length > 0).Select(fact => new ExposeFact(UiTranslator.Text(fact.Item1), fact.Item2)).ToArray();
+            var features = new[]
+            {
+                (unit.HasBalcony, "Balkon"), (unit.HasTerrace, "Terrasse"), (unit.HasGarden, "Garten"), (unit.HasPrivatePool, "Privatpool"), (unit.HasSharedPool, "Gemeinschaftspool"),
+                (unit.HasSeaView, "Meerblick"), (unit.HasPoolView, "Poolblick"), (unit.HasSeaAccess, "Meerzugang"), (unit.HasPrivateBeach, "Privatstrand"), (unit.HasElevator, "Aufzug"),
+                (unit.IsTopFloor, "Oberste Etage"), (unit.HasWaterFilter, "Wasserfilter"), (unit.IsFurnished, "Möbliert")
+            }.Where(feature => feature.Item1).Select(feature => UiTranslator.Text(feature.Item2));
+            // As in the reservation window, the unit's own payment fields stand in only when it has
+            // no plan rows and at least a down payment or period is set.
+            var terms = unit.PaymentPlans.OrderBy(plan => plan.DownPaymentPercent).ThenBy(plan => plan.InstallmentPeriodMonths)
+                .Select(plan => ((decimal?)plan.DownPaymentPercent, (int?)plan.InstallmentPeriodMonths, (int?)plan.InstallmentIntervalMonths, plan.CashDiscountPercent)).ToList();
+            if (terms.Count == 0 && (unit.DownPaymentPercent.HasValue || unit.InstallmentPeriodMonths.HasValue))
+                terms.Add((unit.DownPaymentPercent, unit.InstallmentPeriodMonths, unit.InstallmentIntervalMonths, unit.CashDiscountPercent));
+            var options = terms.Select((plan, index) => new ExposePlanColumn($"{UiTranslator.Text("Zahlungsplan")} {index + 1}", new[]
+            {
+                ("Anzahlung %", Number(plan.Item1)), ("Laufzeit (Monate)", plan.Item2?.ToString(CultureInfo.CurrentCulture) ?? string.Empty),
+                ("Ratenintervall (Monate)", plan.Item3?.ToString(CultureInfo.CurrentCulture) ?? string.Empty), ("Barzahlungsrabatt %", Number(plan.Item4))
+            }.Where(row => row.Item2.Length > 0).Select(row => new ExposeFact(UiTranslator.Text(row.Item1), row.Item2)).ToArray())).ToArray();
+            var costs = new[]
+            {
+                unit.HandoverDate is { } handover ? UiTranslator.Text("Übergabe") + ": " + handover.ToString("d", UiTranslator.Culture) : string.Empty,
+                unit.MaintenanceFee is { } fee ? UiTranslator.Text("Wartungsgebühr") + ": " + InventoryPriceExport.Money(fee, unit.CurrencyCode, _language) + " · " + FrequencyText(unit.MaintenanceFeeFrequency) : string.Empty
+            }.Where(line => line.Length > 0);
+
+            var offer = new StandardExposeOffer
+            {
+                Project = project.Name,
+                Unit = UiTranslator.Text("Einheit") + " " + unit.UnitNumber,
+                Location = string.Join(", ", new[] { project.District, project.City, project.Country }.Where(part => part.Length > 0)),
+                Brokerage = brokerage,
+                Price = InventoryPriceExport.Money(unit.Price, unit.CurrencyCode, _language),
+                Summary = unit.ViewDescription,
+                Features = string.Join(" · ", features),
+                ProjectDescription = project.Description,
+                Developer = project.DeveloperName,
+                AdditionalCosts = string.Join("\n", costs),
+                Status = StatusText(unit.Status),
+                Facts = facts,
+                Pictures = pictures,
+                FloorPlans = plans.Where(page => !page.IsPaymentPlan).ToArray(),
+                ProjectPlans = projectPlans,
+                PaymentOriginals = plans.Where(page => page.IsPaymentPlan).ToArray(),
+                PaymentOptions = options
+            };
+            var document = new StandardExposeDocument(UiTranslator.Text, UiTranslator.Culture, FlowDirection == FlowDirection.RightToLeft,
+                _companyId, ThemeManager.PersonalizationAccessFor(_companyId)).Create([offer]);
+            var title = UiTranslator.Text("Exposé") + " · " + offer.Unit;
+            var window = new Window { Title = title, Owner = this, Width = 1100, Height = 800, WindowStartupLocation = WindowStartupLocation.CenterOwner, Content = new DocumentViewer { Document = document } };
+            // The viewer's print button and Ctrl+P both print here, with the brand footer on every page.
+            CommandManager.AddPreviewExecutedHandler(window, (_, e) =>
+            {
+                if (e.Command != ApplicationCommands.Print) return;
+                e.Handled = true;
+                var dialog = new PrintDialog();
+                if (dialog.ShowDialog() == true) dialog.PrintDocument(new ExposeBrandPaginator(document.DocumentPaginator), title);
+            });
+            window.Show();
+        }
+        catch (Exception ex)
+        {
+            // Missing or unreadable media files do not end up here; the loader shows them as a note in the exposé.
+            ApplicationDiagnostics.LogException("PropertyEditWindow", ex);
+            MessageBox.Show(this, ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+        finally
+        {
+            _expose.IsEnabled = true;
+        }
     }
 
     private void Section(string heading)
