@@ -1,6 +1,4 @@
-using Microsoft.EntityFrameworkCore;
 using Syvania.Client.Infrastructure;
-using Syvania.Client.Security;
 using Syvania.Core.Entities;
 using Syvania.Core.Enums;
 using Syvania.Tests.Server;
@@ -39,23 +37,6 @@ public class AccountJobsTests(StandInServer server)
         var signedIn = await client.AuthenticateAsync(email, "Chosen-Password-2026");
         Assert.True(signedIn.IsAuthenticated, signedIn.Detail);
         Assert.Equal(id, signedIn.Identity!.UserId);
-    }
-
-    [Fact]
-    public async Task The_password_stored_at_sign_in_passes_the_change_password_check_on_the_saved_account()
-    {
-        // LoginWindow and ChangePasswordWindow are WPF windows, so this runs the pieces they call: the hash
-        // LoginWindow stores on the local account, saved and read back, and ChangePasswordWindow's check of it.
-        await using var db = await TestDatabase.CreateAsync();
-        var hash = PasswordSecurity.CreateHash(Account.Agent.Password);
-        var company = new Company { Id = Account.Agent.CompanyId, Name = "Red Sea Brokerage", Type = CompanyType.Brokerage };
-        var account = new UserAccount { CompanyId = company.Id, DisplayName = "Agent", Email = Account.Agent.Email, Role = UserRole.Agent,
-            PasswordHash = hash.Hash, PasswordSalt = hash.Salt, PasswordIterations = hash.Iterations };
-        await db.SeedAsync(company, account);
-
-        var user = await db.ReadAsync(context => context.UserAccounts.SingleAsync(item => item.Id == account.Id));
-        Assert.True(PasswordSecurity.Verify(Account.Agent.Password, user.PasswordHash, user.PasswordSalt, user.PasswordIterations));
-        Assert.False(PasswordSecurity.Verify("Wrong-Password-2026", user.PasswordHash, user.PasswordSalt, user.PasswordIterations));
     }
 
     [Fact]

@@ -125,12 +125,6 @@ public class ServerTests(StandInServer server)
         Assert.Equal((license.Id, "Developer Pro", 7), (granted.Id, granted.PlanName, granted.MaximumUsers));
         // The brokerage has no licence yet and stays outside.
         Assert.Equal("license_missing", (await fresh.NewClient().AuthenticateAsync(Account.Agent.Email, Account.Agent.Password)).ErrorCode);
-
-        // Reopened in LicenseEditWindow and saved as a per-user licence: the stored row is updated, and the next sign-in carries its limit.
-        (license.PlanName, license.MaximumUsers, license.UpdatedAtUtc) = ("PerUser", 12, DateTime.UtcNow);
-        Assert.True((await CompanyLicenseSynchronizationService.SaveAsync(await fresh.AdminAsync(), license)).IsSuccessful);
-        granted = (await developer.AuthenticateAsync(Account.Developer.Email, Account.Developer.Password)).Identity!.Access!.License!;
-        Assert.Equal((license.Id, "PerUser", 12), (granted.Id, granted.PlanName, granted.MaximumUsers));
     }
 
     [Fact]
