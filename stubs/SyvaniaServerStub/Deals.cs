@@ -309,8 +309,7 @@ public static partial class Program
                     return Ok(existing.Item);
                 }
                 if (state.Documents.Count >= 20) throw Err(413, "ownership_document_limit", "At most 20 documents per conflict.");
-                var name = upload.Form["originalFileName"].ToString() is { Length: > 0 } n ? Path.GetFileName(n) : upload.FileName;
-                var item = new OwnershipConflictDocumentItem(documentId, name, upload.Bytes.LongLength, Now);
+                var item = new OwnershipConflictDocumentItem(documentId, upload.FileName, upload.Bytes.LongLength, Now);
                 state.Documents.Add(new StoredFile<OwnershipConflictDocumentItem>(item, upload.Bytes, hash));
                 return Ok(item);
             }

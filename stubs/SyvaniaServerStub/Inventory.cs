@@ -384,7 +384,6 @@ public static partial class Program
                 if (draft.Revision != oldRevision) throw Err(409, "workspace_conflict", $"The draft is at revision {oldRevision}.");
                 var creator = old?["createdByUserAccountId"]?.GetValue<Guid>() ?? caller.User.Id;
                 if (!caller.IsPlatformAdmin && creator != caller.User.Id) throw Err(403, "workspace_forbidden");
-                // Stored as received, so members the Core record lacks (e.g. workspaceCompanyId) come back too.
                 var stored = (JsonObject)node.DeepClone();
                 stored["createdByUserAccountId"] = creator;
                 stored["revision"] = oldRevision + 1;

@@ -173,8 +173,6 @@ public static partial class Program
         _ => DateTime.SpecifyKind(value, DateTimeKind.Utc)
     };
 
-    internal static (int Offset, int Size) Page(int? offset, int size) => (Math.Max(0, offset ?? 0), size);
-
     internal static int? Next(int offset, int size, int total) => offset + size < total ? offset + size : null;
 
     // ---- health, authentication, sessions, preferences, users, audit, download codes, updates ----
@@ -201,27 +199,6 @@ public static partial class Program
         {
             var body = await Body<RoleSessionRequest>(ctx, "role_session_invalid");
             lock (S.Gate) return Ok(S.StartRoleSession(C(ctx), body));
-        });
-
-        app.MapGet("/api/auth/sessions", (HttpContext ctx) =>
-        {
-            lock (S.Gate)
-            {
-                var caller = C(ctx);
-                return Ok(S.Sessions.Values.Where(s => s.UserId == caller.User.Id).OrderByDescending(s => s.CreatedAtUtc)
-                    .Select(s => new { id = s.Id, createdAtUtc = s.CreatedAtUtc, expiresAtUtc = s.ExpiresAtUtc, platform = s.Platform, clientVersion = s.ClientVersion, deviceId = s.DeviceId, isCurrent = s.Id == caller.Session.Id }).ToArray());
-            }
-        });
-
-        app.MapDelete("/api/auth/sessions/{id:guid}", (HttpContext ctx, Guid id) =>
-        {
-            lock (S.Gate)
-            {
-                var caller = C(ctx);
-                var session = S.Sessions.Values.FirstOrDefault(s => s.Id == id && s.UserId == caller.User.Id) ?? throw Err(404, "session_not_found");
-                S.Sessions.Remove(session.Token);
-                return Results.NoContent();
-            }
         });
 
         app.MapPost("/api/auth/sessions/revoke-all", (HttpContext ctx) =>
@@ -273,19 +250,6 @@ public static partial class Program
                 caller.User.UpdatedAtUtc = Now;
                 var identity = S.Identity(caller);
                 return Ok(new { identity.PreferredThemeId, identity.CompanyThemeId, identity.EffectiveThemeId, identity.IsCompanyThemeEnforced });
-            }
-        });
-
-        app.MapGet("/api/branding/current", (HttpContext ctx) =>
-        {
-            lock (S.Gate)
-            {
-                var company = C(ctx).Company;
-                return Ok(new
-                {
-                    companyId = company.Id, companyName = company.Name, brandingMode = company.BrandingMode,
-                    logoContentType = company.CustomLogoContentType, logoData = company.CustomLogoData, enforcedThemeId = company.EnforcedThemeId
-                });
             }
         });
 
@@ -437,7 +401,7 @@ public static partial class Program
     }
 }
 
-public sealed record LoginRequest(string Email, string Password, string? Platform = null, string? ClientVersion = null, string? DeviceId = null);
+public sealed record LoginRequest(string Email, string Password);
 public sealed record RoleSessionRequest(Guid CompanyId, UserRole Role);
 public sealed record PasswordCodeRequest(string Email);
 public sealed record PasswordCompleteRequest(string Email, string Code, string NewPassword);
