@@ -1,9 +1,6 @@
 using System.IO.Compression;
 using System.Text;
-using Microsoft.EntityFrameworkCore;
 using Syvania.Client.Infrastructure;
-using Syvania.Core.Entities;
-using Syvania.Core.Enums;
 using Syvania.Core.Import;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
@@ -146,27 +143,6 @@ public sealed class ImportTests : IDisposable
         Assert.Equal(["A1", "B2"], twoNamed.Units.Select(u => u.UnitNumber));
         Assert.Single(twoNamed.UnresolvedRows, row => row.Contains("C3"));
         Assert.Single(ReadRows(["A1", "Apt", "50", "1000", "Pfund"]).UnresolvedRows);
-    }
-
-    [Fact]
-    public async Task Media_import_stores_each_content_once_and_refuses_a_batch_with_a_mislabelled_file()
-    {
-        await using var db = await TestDatabase.CreateAsync();
-        var project = new RealEstateProject { Name = "Sol" };
-        await db.SeedAsync(project);
-        await using var context = db.Open();
-        var pdf = Write("plan.pdf", "%PDF-1.4 plan");
-        var root = Path.Combine(folder, "store");
-        Task<int> Add(params string[] paths) => ProjectMediaImport.AddAsync(context, project.Id, paths, ProjectMediaCategory.Document, root);
-
-        await Assert.ThrowsAsync<InvalidOperationException>(() => Add(pdf, Write("photo.jpg", "%PDF-1.4 not a jpeg")));
-        Assert.False(Directory.Exists(root));
-        Assert.Equal(2, await Add(pdf, Write("copy.PDF", "%PDF-1.4 plan"), Write("a.png", [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1])));
-        Assert.Equal(0, await Add(pdf));
-
-        var stored = await context.ProjectMediaFiles.OrderBy(f => f.ContentType).ToListAsync();
-        Assert.Equal(["application/pdf", "image/png"], stored.Select(f => f.ContentType));
-        Assert.Equal(stored.Select(f => f.StoredFilePath).Order(), Directory.GetFiles(Path.Combine(root, "Projects", project.Id.ToString("N"))).Order());
     }
 
     [Fact]

@@ -5,8 +5,6 @@ using Xunit;
 
 namespace Syvania.Tests.Client;
 
-// AppSession and ServerReauthenticationGate are static; only this class touches them, and xunit
-// runs the tests of one class one after another.
 public class SecurityTests
 {
     static AccountAccessSnapshot Grant(TimeSpan fromNow) => new(DateTimeOffset.UtcNow + fromNow, null);

@@ -1,5 +1,3 @@
-using System.IO.Compression;
-using System.Xml.Linq;
 using Microsoft.EntityFrameworkCore;
 using Syvania.Client.Infrastructure;
 using Syvania.Core.Entities;
@@ -106,58 +104,5 @@ public sealed class WorkflowTests : IDisposable
         await context.PropertyUnits.ExecuteUpdateAsync(u => u.SetProperty(x => x.Price, 1m));
         await Apply(context, job.Id, null, 0, 0, 0);
         Assert.Equal((2, 2, 0, 100m, OnboardingJobStatus.Completed), await StateAsync(context, job.Id));
-    }
-
-    static readonly XNamespace W = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
-
-    XElement FillTemplate(string buyerLanguage)
-    {
-        var template = Path.Combine(folder, "template.docx");
-        if (!File.Exists(template))
-            using (var zip = ZipFile.Open(template, ZipArchiveMode.Create))
-            using (var writer = new StreamWriter(zip.CreateEntry("word/document.xml").Open()))
-                writer.Write("""
-                    <w:document xmlns:w="http://schemas.openxmlformats.org/wordprocessingml/2006/main"><w:body>
-                    <w:p><w:r><w:t>Käufer: {{Custo</w:t></w:r><w:r><w:t>merName}}</w:t></w:r></w:p>
-                    <w:tbl><w:tr><w:tc><w:p><w:r><w:t>{{UnitNumber}}</w:t></w:r></w:p></w:tc></w:tr></w:tbl>
-                    <w:sectPr><w:type w:val="continuous"/><w:pgSz w:w="12240"/></w:sectPr></w:body></w:document>
-                    """);
-        var before = File.ReadAllBytes(template);
-        var output = Path.Combine(folder, buyerLanguage + ".docx");
-        WordContractTemplateService.CreateFromTemplate(template, output,
-            new("C-1", "R-1", "Dev", "Max Muster", "", "", "", "Sol", "A-12", "", "", "", "", "", "", "", "", "2026-01-01", buyerLanguage), legalRightToLeft: true);
-        Assert.Equal(before, File.ReadAllBytes(template));
-        using var result = ZipFile.OpenRead(output);
-        using var stream = result.GetEntry("word/document.xml")!.Open();
-        return XDocument.Load(stream).Root!.Element(W + "body")!;
-    }
-
-    [Fact]
-    public void Contract_template_copy_gets_placeholders_split_across_runs_and_right_to_left_legal_text()
-    {
-        var body = FillTemplate("ar-EG");
-
-        var first = body.Elements(W + "p").First();
-        Assert.Equal("Käufer: Max Muster", string.Concat(first.Descendants(W + "t").Select(t => t.Value)));
-        Assert.NotNull(first.Element(W + "pPr")!.Element(W + "bidi"));
-        var cell = body.Element(W + "tbl")!.Descendants(W + "p").Single();
-        Assert.Equal("A-12", cell.Value);
-        Assert.Null(cell.Element(W + "pPr"));
-        var section = Assert.Single(body.Descendants(W + "sectPr"));
-        Assert.Same(body.Elements().Last(), section);
-        Assert.NotNull(section.Element(W + "bidi"));
-    }
-
-    [Fact]
-    public void Contract_for_another_buyer_language_adds_the_translation_in_its_own_section()
-    {
-        var body = FillTemplate("de");
-
-        Assert.Contains("Unverbindliche Übersetzung", body.Value);
-        var legalEnd = Assert.Single(body.Elements(W + "p").Elements(W + "pPr").Elements(W + "sectPr"));
-        Assert.Equal(("nextPage", true), (legalEnd.Element(W + "type")?.Attribute(W + "val")?.Value, legalEnd.Element(W + "bidi") is not null));
-        var last = Assert.IsType<XElement>(body.LastNode);
-        Assert.Equal((W + "sectPr", "12240"), (last.Name, last.Element(W + "pgSz")!.Attribute(W + "w")!.Value));
-        Assert.Null(last.Element(W + "type") ?? last.Element(W + "bidi"));
     }
 }

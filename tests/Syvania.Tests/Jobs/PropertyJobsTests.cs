@@ -45,7 +45,7 @@ public class PropertyJobsTests
     }
 
     [Fact]
-    public void Batch_edit_keeps_units_with_an_unresolved_ownership_conflict_blocked()
+    public void Ownership_conflict_policy_blocks_any_requested_status_while_the_conflict_is_open_or_in_review()
     {
         Assert.Equal(Blocked, OwnershipConflictStatusPolicy.Protect(Available, hasUnresolvedConflict: true));
         Assert.Equal(Sold, OwnershipConflictStatusPolicy.Protect(Sold, hasUnresolvedConflict: false));

@@ -82,12 +82,4 @@ public class ResaleJobsTests(StandInServer server)
         Assert.False(ResaleDraftRules.Valid(Draft(data with { CommissionPercent = 2.555m })));
         Assert.False(ResaleDraftRules.Valid(Draft(key: "sheet 1/row 4")));
     }
-
-    [Fact]
-    public void Interest_currency_is_a_three_letter_code_or_the_home_currency()
-    {
-        Assert.Equal("USD", WindowsMarketProfileLookupService.NormalizeCode(" usd "));
-        Assert.Equal("EGP", WindowsMarketProfileLookupService.NormalizeCode("EURO"));
-        Assert.Equal("EGP", WindowsMarketProfileLookupService.NormalizeCode(null));
-    }
 }

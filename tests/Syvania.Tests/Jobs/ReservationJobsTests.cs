@@ -122,10 +122,11 @@ public class ReservationJobsTests(StandInServer server) : IAsyncLifetime
     }
 
     [Fact]
-    public void Contract_draft_fills_a_Word_template_with_split_placeholders_and_appends_the_buyer_copy()
+    public void Contract_draft_fills_a_Word_template_with_split_placeholders_and_appends_the_buyer_copy_in_its_own_section()
     {
         var template = Template("<w:body><w:p><w:r><w:t>Käufer: {{Customer</w:t></w:r><w:r><w:t>Name}}, Einheit {{UnitNumber}}</w:t></w:r></w:p>"
-            + "<w:p><w:r><w:t>Adresse: {{CustomerAddress}}</w:t></w:r></w:p><w:sectPr><w:pgSz w:w=\"11906\"/></w:sectPr></w:body>");
+            + "<w:p><w:r><w:t>Adresse: {{CustomerAddress}}</w:t></w:r></w:p><w:tbl><w:tr><w:tc><w:p><w:r><w:t>{{UnitNumber}}</w:t></w:r></w:p></w:tc></w:tr></w:tbl>"
+            + "<w:sectPr><w:type w:val=\"continuous\"/><w:pgSz w:w=\"11906\"/></w:sectPr></w:body>");
         var draft = Path.Combine(folder, "out", "contract.docx");
 
         WordContractTemplateService.CreateFromTemplate(template, draft, Data("de"), legalRightToLeft: true);
@@ -135,9 +136,33 @@ public class ReservationJobsTests(StandInServer server) : IAsyncLifetime
         Assert.Equal("Käufer: Jörg Müller, Einheit A1", paragraphs[0]);
         Assert.Equal("Adresse: –", paragraphs[1]);
         Assert.NotNull(body.Elements(W + "p").First().Element(W + "pPr")!.Element(W + "bidi"));
-        Assert.True(paragraphs.Count > 4);
-        Assert.Equal(W + "sectPr", body.Elements().Last().Name);
+        // A placeholder in a table cell is filled, but the cell keeps its own direction.
+        var cell = body.Element(W + "tbl")!.Descendants(W + "p").Single();
+        Assert.Equal("A1", cell.Value);
+        Assert.Null(cell.Element(W + "pPr"));
+        // The legal text ends in a right-to-left section with a page break; the German copy follows in the template's last section.
+        Assert.Contains("Unverbindliche Übersetzung", body.Value);
+        var legalEnd = Assert.Single(body.Elements(W + "p").Elements(W + "pPr").Elements(W + "sectPr"));
+        Assert.Equal(("nextPage", true), (legalEnd.Element(W + "type")?.Attribute(W + "val")?.Value, legalEnd.Element(W + "bidi") is not null));
+        var last = Assert.IsType<XElement>(body.LastNode);
+        Assert.Equal((W + "sectPr", "11906"), (last.Name, last.Element(W + "pgSz")!.Attribute(W + "w")!.Value));
+        Assert.Null(last.Element(W + "type") ?? last.Element(W + "bidi"));
         Assert.Contains("{{Customer", string.Concat(Body(template).Descendants(W + "t").Select(t => t.Value)));
+    }
+
+    [Fact]
+    public void Contract_draft_for_an_Egyptian_Arabic_buyer_adds_no_copy_and_keeps_one_right_to_left_section()
+    {
+        var template = Template("<w:body><w:p><w:r><w:t>Käufer: {{CustomerName}}</w:t></w:r></w:p><w:sectPr><w:pgSz w:w=\"11906\"/></w:sectPr></w:body>");
+        var draft = Path.Combine(folder, "ar.docx");
+
+        WordContractTemplateService.CreateFromTemplate(template, draft, Data("ar-EG"), legalRightToLeft: true);
+
+        var body = Body(draft);
+        Assert.Equal("Käufer: Jörg Müller", Assert.Single(body.Elements(W + "p")).Value);
+        var section = Assert.Single(body.Descendants(W + "sectPr"));
+        Assert.Same(body.Elements().Last(), section);
+        Assert.NotNull(section.Element(W + "bidi"));
     }
 
     [Fact]

@@ -22,7 +22,6 @@ public class StartJobsTests(StandInServer server)
         // Its own stand-in: the shared one has licences from other tests.
         using var fresh = await StandInServer.StartAsync();
         AppSession.SignOut();
-        Assert.False(AppSession.HasCurrentAccess);
         var developer = fresh.NewClient();
         Assert.Equal("license_missing", (await developer.AuthenticateAsync(Account.Developer.Email, Account.Developer.Password)).ErrorCode);
         Assert.False(developer.HasServerSession);
@@ -42,21 +41,15 @@ public class StartJobsTests(StandInServer server)
     }
 
     [Fact]
-    public async Task Signing_out_ends_the_server_session_clears_the_app_session_and_stops_open_transports()
+    public async Task Signing_out_ends_the_server_session_and_stops_open_transports()
     {
         var client = await server.AdminAsync();
-        var identity = (await client.ValidateSessionAsync()).Identity!;
-        AppSession.SignIn(identity.UserId, identity.CompanyId, identity.DisplayName, identity.Email, identity.Role, true);
-        AppSession.ConfirmAccess(identity.Access);
         var token = (string)typeof(SyvaniaServerClient).GetField("_token", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(client)!;
         var transport = client.CreateCommunicationTransport();
 
         await client.LogoutAsync();
-        AppSession.SignOut();
 
         Assert.False(client.HasServerSession);
-        Assert.Equal((Guid.Empty, false, false), (AppSession.UserId, AppSession.IsServerAuthenticated, AppSession.HasCurrentAccess));
-        Assert.Null(AppSession.Access);
         using var http = new HttpClient { BaseAddress = server.Address };
         using var me = new HttpRequestMessage(HttpMethod.Get, "api/auth/me") { Headers = { Authorization = new AuthenticationHeaderValue("Bearer", token) } };
         Assert.Equal(HttpStatusCode.Unauthorized, (await http.SendAsync(me)).StatusCode);

@@ -92,10 +92,8 @@ public class WorkspaceJobsTests(StandInServer server)
     [Fact]
     public async Task The_administrator_previews_a_developers_pushed_inventory_and_changes_a_unit_price_with_a_reason()
     {
-        // Its own stand-in: the stub keeps the edit's null Notes, which breaks the developer catalog download of later tests.
-        using var fresh = await StandInServer.StartAsync();
         var (projectId, unitId) = (Guid.NewGuid(), Guid.NewGuid());
-        await fresh.LicenseAsync(Account.Developer.CompanyId);
+        await server.LicenseAsync(Account.Developer.CompanyId);
         await using (var db = await TestDatabase.CreateAsync())
         {
             await db.SeedAsync(new Company { Id = Account.Developer.CompanyId, Name = "Nile Heights Developments", Type = CompanyType.Developer }, new RealEstateProject
@@ -106,11 +104,11 @@ public class WorkspaceJobsTests(StandInServer server)
             });
             await using var context = db.Open();
             AppSession.SignIn(Guid.NewGuid(), Account.Developer.CompanyId, "Developer Administrator", Account.Developer.Email, Account.Developer.Role, true);
-            Assert.True((await new CatalogSynchronizationService(context, await fresh.ClientAsync(Account.Developer)).SynchronizeAsync(Account.Developer.CompanyId)).IsSuccessful);
+            Assert.True((await new CatalogSynchronizationService(context, await server.ClientAsync(Account.Developer)).SynchronizeAsync(Account.Developer.CompanyId)).IsSuccessful);
             AppSession.SignOut();
         }
 
-        var admin = await fresh.AdminAsync();
+        var admin = await server.AdminAsync();
         var project = Assert.Single((await admin.GetCompanyInventoryPreviewAsync(Account.Developer.CompanyId, 0)).Projects, p => p.Id == projectId);
         Assert.True(project.CanEdit);
         await admin.WorkspacePutAsync($"companies/{Account.Developer.CompanyId:D}/units",

@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Syvania.Client.Infrastructure;
+using Syvania.Client.Security;
 using Syvania.Core.Entities;
 using Syvania.Core.Enums;
 using Syvania.Core.Synchronization;
@@ -104,30 +105,6 @@ public class ServerTests(StandInServer server)
     }
 
     [Fact]
-    public async Task A_company_signs_in_only_after_its_licence_was_pushed_and_the_sign_in_carries_that_licence()
-    {
-        // Its own stand-in: the shared one has licences from other tests.
-        using var fresh = await StandInServer.StartAsync();
-        var developer = fresh.NewClient();
-        Assert.Equal("license_missing", (await developer.AuthenticateAsync(Account.Developer.Email, Account.Developer.Password)).ErrorCode);
-
-        var license = new CompanyLicense
-        {
-            CompanyId = Account.Developer.CompanyId, PlanName = "Developer Pro", Status = LicenseStatus.Active,
-            StartsAtUtc = DateTime.UtcNow.AddDays(-1), EndsAtUtc = DateTime.UtcNow.AddYears(1), MaximumUsers = 7
-        };
-        var pushed = await CompanyLicenseSynchronizationService.SaveAsync(await fresh.AdminAsync(), license);
-        Assert.True(pushed.IsSuccessful, pushed.Detail);
-
-        var signedIn = await developer.AuthenticateAsync(Account.Developer.Email, Account.Developer.Password);
-        Assert.True(signedIn.IsAuthenticated, signedIn.Detail);
-        var granted = signedIn.Identity!.Access!.License!;
-        Assert.Equal((license.Id, "Developer Pro", 7), (granted.Id, granted.PlanName, granted.MaximumUsers));
-        // The brokerage has no licence yet and stays outside.
-        Assert.Equal("license_missing", (await fresh.NewClient().AuthenticateAsync(Account.Agent.Email, Account.Agent.Password)).ErrorCode);
-    }
-
-    [Fact]
     public async Task A_platform_administrator_works_in_a_licensed_company_role_under_his_own_account()
     {
         using var fresh = await StandInServer.StartAsync();
@@ -226,9 +203,6 @@ public class ServerTests(StandInServer server)
         Assert.Equal(ReservationStatus.Confirmed, confirmed.Payload!.Status);
     }
 
-    // Fails on client bugs in ReservationSynchronizationService.ApplyDownloadAsync: server history entries added to a tracked
-    // reservation (line 422) are saved as Modified, so the update hits no row; a history entry by the developer's user (line 426)
-    // breaks the UserAccounts foreign key; a null ContractReference (line 637) is written to a NOT NULL column.
     [Fact]
     public async Task The_brokerage_synchronization_brings_back_the_developers_confirmation_with_a_decision_notice()
     {
@@ -332,8 +306,6 @@ public class ServerTests(StandInServer server)
         Assert.Equal(("Private Villas", "V-7", 9_800_000m), (copy.Name, Assert.Single(copy.PropertyUnits).UnitNumber, copy.PropertyUnits.Single().Price));
     }
 
-    // Fails on a Core bug: PrivateInventoryRules.Json (PrivateInventorySynchronization.cs line 83) reads the MemoryStream before the
-    // Utf8JsonWriter is flushed and returns "", so Content() is "" for every project and no edit after the first upload is ever sent.
     [Fact]
     public async Task A_private_project_edited_on_the_second_device_reaches_the_first()
     {
@@ -355,19 +327,26 @@ public class ServerTests(StandInServer server)
         Assert.Equal("Private Villas East", (await check.RealEstateProjects.SingleAsync(p => p.Id == project.Id)).Name);
     }
 
-    // CustomerSynchronizationService has no SynchronizeAsync in this branch: the round goes through the transport it is given.
     [Fact]
     public async Task A_customer_pushed_from_one_device_is_downloaded_with_the_same_revision_by_another()
     {
         var (client, me) = await server.SignInAsync(Account.Developer);
-        var id = Guid.NewGuid();
-        var data = new CustomerData { FullName = "Laila Hassan", Email = "laila@example.test", CurrencyCode = "EGP", MaximumBudget = 3_000_000m };
-        var pushed = Assert.Single((await client.UploadCustomersAsync(new CustomerPushRequest([new CustomerChange(id, "", data)]), default)).Results);
-        Assert.Null(pushed.Error);
+        await using var first = await TestDatabase.CreateAsync();
+        await using var second = await TestDatabase.CreateAsync();
+        var customer = new CustomerProfile { CompanyId = me.CompanyId, FullName = "Laila Hassan", Email = "laila@example.test", CurrencyCode = "EGP", MaximumBudget = 3_000_000m };
+        await first.SeedAsync(customer);
+        // MainWindow's customer stage, run on each device.
+        async Task<CustomerSyncState> RoundAsync(TestDatabase db, SyvaniaServerClient device)
+        {
+            var summary = await new CustomerSynchronizationService(db.Open, device, AppSession.CompanyId, () => CustomerImportAccess.CanImport(me.CompanyId, me.Role)).SynchronizeAsync();
+            Assert.True(summary.IsSuccessful, summary.Error);
+            return await db.ReadAsync(c => c.CustomerSyncStates.SingleAsync(s => s.CustomerProfileId == customer.Id));
+        }
 
-        var (otherDevice, _) = await server.SignInAsync(Account.Developer);
-        var copy = Assert.Single((await otherDevice.DownloadCustomersAsync(0, default)).Customers, c => c.Id == id);
-        Assert.Equal((pushed.Customer!.Revision, me.CompanyId, data), (copy.Revision, copy.CompanyId, copy.Data));
+        var pushed = await RoundAsync(first, client);
+        var copy = await RoundAsync(second, (await server.SignInAsync(Account.Developer)).Client);
+        Assert.Equal(pushed.Revision, copy.Revision);
+        Assert.Equal(CustomerData.From(customer), CustomerData.From(await second.ReadAsync(c => c.CustomerProfiles.SingleAsync(p => p.Id == customer.Id))));
     }
 
     // ---- no server ----
