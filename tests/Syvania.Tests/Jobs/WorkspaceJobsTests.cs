@@ -109,12 +109,23 @@ public class WorkspaceJobsTests(StandInServer server)
         }
 
         var admin = await server.AdminAsync();
-        var project = Assert.Single((await admin.GetCompanyInventoryPreviewAsync(Account.Developer.CompanyId, 0)).Projects, p => p.Id == projectId);
+        // The shared stand-in holds the developer's projects of other tests too, so the pages are read until the project turns up.
+        async Task<CompanyInventoryPreviewProject> PreviewAsync()
+        {
+            for (int? offset = 0; offset is { } next;)
+            {
+                var page = await admin.GetCompanyInventoryPreviewAsync(Account.Developer.CompanyId, next);
+                if (page.Projects.SingleOrDefault(p => p.Id == projectId) is { } found) return found;
+                offset = page.NextOffset;
+            }
+            throw new Xunit.Sdk.XunitException("The project is not in the preview.");
+        }
+        var project = await PreviewAsync();
         Assert.True(project.CanEdit);
         await admin.WorkspacePutAsync($"companies/{Account.Developer.CompanyId:D}/units",
             new WorkspaceUnitEdit(unitId, project.UnitRevisions[unitId], 2_550_000m, "EGP", 85m, 97m, "Sea view", null, "Price list 2026"));
 
-        var edited = Assert.Single((await admin.GetCompanyInventoryPreviewAsync(Account.Developer.CompanyId, 0)).Projects, p => p.Id == projectId);
+        var edited = await PreviewAsync();
         Assert.Equal((2_550_000m, 97m), (edited.Data.Units[0].Price, edited.Data.Units[0].GrossAreaSquareMeters));
         Assert.NotEqual(project.UnitRevisions[unitId], edited.UnitRevisions[unitId]);
     }
