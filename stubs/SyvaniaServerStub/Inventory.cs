@@ -51,7 +51,7 @@ public static partial class Program
     static PropertyStatus ServerStatus(PropertyUnitSyncItem u)
     {
         var reserved = u.Status != PropertyStatus.Sold && S.Reservations.Values.Any(r => r.PropertyUnitId == u.Id
-            && r.Status is ReservationStatus.Requested or ReservationStatus.Confirmed && r.ExpiresAtUtc > Now);
+            && IsActiveReservation(r.Status) && r.ExpiresAtUtc > Now);
         return OwnershipConflictStatusPolicy.Protect(reserved ? PropertyStatus.Reserved : u.Status, HasUnresolvedConflict(u.Id));
     }
 
