@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 using Microsoft.EntityFrameworkCore;
 using Syvania.Client.Infrastructure;
 using Syvania.Client.Localization;
@@ -467,8 +466,8 @@ public sealed class PropertyEditWindow : Window
     }
 
     /// <summary>
-    /// Builds the exposé from the stored unit, not from unsaved edits, and shows it; printing goes
-    /// through ExposeBrandPaginator. Offer fields without a column (contact) stay empty.
+    /// Builds the exposé from the stored unit, not from unsaved edits, and shows it; the viewer's print
+    /// button prints the document with its own footer. Offer fields without a column (contact) stay empty.
     /// </summary>
     private async Task ShowExposeAsync()
     {
@@ -553,14 +552,6 @@ public sealed class PropertyEditWindow : Window
                 _companyId, ThemeManager.PersonalizationAccessFor(_companyId)).Create([offer]);
             var title = UiTranslator.Text("Exposé") + " · " + offer.Unit;
             var window = new Window { Title = title, Owner = this, Width = 1100, Height = 800, WindowStartupLocation = WindowStartupLocation.CenterOwner, Content = new DocumentViewer { Document = document } };
-            // The viewer's print button and Ctrl+P both print here, with the brand footer on every page.
-            CommandManager.AddPreviewExecutedHandler(window, (_, e) =>
-            {
-                if (e.Command != ApplicationCommands.Print) return;
-                e.Handled = true;
-                var dialog = new PrintDialog();
-                if (dialog.ShowDialog() == true) dialog.PrintDocument(new ExposeBrandPaginator(document.DocumentPaginator), title);
-            });
             window.Show();
         }
         catch (Exception ex)

@@ -184,7 +184,9 @@ public static partial class Program
                         : Err(409, "reservation_status_invalid", $"{r.Status} cannot change to {target}.");
                 }
                 var now = Now;
-                var unitStatus = target switch
+                // A hold reserved no unit, so its end leaves the unit as it is (ReservationsWindow.SetInactiveStatusAsync).
+                var holdEnds = r.Status == ReservationStatus.Held && target is ReservationStatus.Rejected or ReservationStatus.Cancelled or ReservationStatus.Expired;
+                var unitStatus = holdEnds ? FindUnit(r.PropertyUnitId)?.Unit.Status ?? r.PropertyStatus : target switch
                 {
                     ReservationStatus.Completed => PropertyStatus.Sold,
                     ReservationStatus.Rejected or ReservationStatus.Cancelled or ReservationStatus.Expired => PropertyStatus.Available,
@@ -201,7 +203,7 @@ public static partial class Program
                         (extend ? $"+{body.ExtendByDays} days" : $"{r.Status} -> {target}") + (string.IsNullOrWhiteSpace(body.Reason) ? "" : ": " + body.Reason.Trim()), now, now)).ToArray()
                 };
                 S.Reservations[id] = updated;
-                if (!(unitStatus == PropertyStatus.Available && S.Reservations.Values.Any(x => x.Id != id && x.PropertyUnitId == r.PropertyUnitId && IsActiveReservation(x.Status))))
+                if (!holdEnds && !(unitStatus == PropertyStatus.Available && S.Reservations.Values.Any(x => x.Id != id && x.PropertyUnitId == r.PropertyUnitId && IsActiveReservation(x.Status))))
                     SetUnitStatus(r.PropertyUnitId, OwnershipConflictStatusPolicy.Protect(unitStatus, HasUnresolvedConflict(r.PropertyUnitId)));
                 if (target == ReservationStatus.Completed && !S.Ownerships.ContainsKey(r.PropertyUnitId))
                     SetOwner(r.PropertyUnitId, r.Customer.FullName, r.Customer.Email, r.Customer.Phone, r.Customer.CurrentAddress, now, OwnershipSourceType.InitialSale, r.Id, "initial_sale");

@@ -55,6 +55,14 @@ public static partial class Program
         return OwnershipConflictStatusPolicy.Protect(reserved ? PropertyStatus.Reserved : u.Status, HasUnresolvedConflict(u.Id));
     }
 
+    /// <summary>A unit whose terms were published keeps its price terms and plans against a catalog push, as
+    /// InventoryPricingPolicy.ApplyCatalogTerms keeps a centrally managed unit's.</summary>
+    static PropertyUnitSyncItem CatalogTerms(ProjectSyncItem? old, PropertyUnitSyncItem u) =>
+        S.PublishedUnits.Contains(u.Id) && old?.Units.FirstOrDefault(x => x.Id == u.Id) is { } kept
+            ? u with { Price = kept.Price, CurrencyCode = kept.CurrencyCode, DownPaymentPercent = kept.DownPaymentPercent, InstallmentPeriodMonths = kept.InstallmentPeriodMonths,
+                       InstallmentIntervalMonths = kept.InstallmentIntervalMonths, CashDiscountPercent = kept.CashDiscountPercent, PaymentPlans = kept.PaymentPlans }
+            : u;
+
     internal static string UnitRevision(object unit) => Sha256Hex(JsonSerializer.Serialize(unit, unit.GetType(), Web));
 
     static RealEstateProject Entity(ProjectSyncItem p) =>
@@ -126,7 +134,7 @@ public static partial class Program
                 {
                     // Last writer wins by UpdatedAtUtc; a unit with an unresolved ownership conflict stays blocked.
                     if (S.Projects.TryGetValue(p.Id, out var old) && old.UpdatedAtUtc > p.UpdatedAtUtc) continue;
-                    var guarded = p with { Units = p.Units.Select(u => u with { Status = ServerStatus(u) }).ToArray() };
+                    var guarded = p with { Units = p.Units.Select(u => CatalogTerms(old, u) with { Status = ServerStatus(u) }).ToArray() };
                     S.Projects[p.Id] = guarded;
                     projects++;
                     units += p.Units.Count;
@@ -240,7 +248,8 @@ public static partial class Program
                         PaymentPlans = c.Plans?.Select(p => new PaymentPlanSyncItem(Guid.NewGuid(), p.DownPaymentPercent, p.Months, p.IntervalMonths, p.DiscountPercent, Now, Now)).ToArray()
                                        ?? units[c.UnitId].PaymentPlans
                     };
-                // A newer UpdatedAtUtc keeps older catalog pushes from overwriting the published terms.
+                S.PublishedUnits.UnionWith(body.Changes.Select(c => c.UnitId));
+                // A newer UpdatedAtUtc keeps older catalog pushes out; later ones keep the published terms (CatalogTerms).
                 S.Projects[projectId] = project = project with { Units = project.Units.Select(u => units[u.Id]).ToArray(), UpdatedAtUtc = Now };
                 return Ok(PriceList(project));
             }

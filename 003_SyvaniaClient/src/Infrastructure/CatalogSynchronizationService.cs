@@ -202,7 +202,7 @@ public sealed class CatalogSynchronizationService
         // partner projects.
         var projects = await _database.RealEstateProjects
             .AsNoTracking()
-            .Include(p => p.PropertyUnits)
+            .Include(p => p.PropertyUnits).ThenInclude(u => u.PaymentPlans)
             .Where(p => p.OwnerCompanyId == companyId)
             .OrderBy(p => p.Id)
             .ToListAsync(cancellationToken);
@@ -263,7 +263,7 @@ public sealed class CatalogSynchronizationService
         // Only projects named in the payload are loaded. Local projects the server omits are left
         // untouched rather than deleted.
         var existingProjects = await _database.RealEstateProjects
-            .Include(p => p.PropertyUnits)
+            .Include(p => p.PropertyUnits).ThenInclude(u => u.PaymentPlans)
             .Where(p => incomingIds.Contains(p.Id))
             .ToDictionaryAsync(p => p.Id, cancellationToken);
         var existingAccesses = await _database.ProjectBrokerAccesses

@@ -137,24 +137,35 @@ public class ProjectJobsTests(StandInServer server) : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Price_list_publishes_a_price_and_plans_that_the_next_catalog_download_brings_and_refuses_a_stale_revision()
+    public async Task Price_list_publishes_a_price_and_plans_that_the_next_catalog_download_brings_a_later_upload_keeps_and_refuses_a_stale_revision()
     {
         var (client, me) = await server.SignInAsync(Account.Developer);
         var unitId = Guid.NewGuid();
         var marina = new RealEstateProject
         {
-            Name = "Marina " + unitId.ToString("N")[..6], OwnerCompanyId = me.CompanyId, Status = ProjectStatus.UnderConstruction, Country = "Egypt",
-            PropertyUnits = [new PropertyUnit { Id = unitId, UnitNumber = "A-101", PropertyType = PropertyType.Apartment, Status = PropertyStatus.Available, LivingAreaSquareMeters = 85, Price = 2_400_000m }]
+            Name = "Marina " + unitId.ToString("N")[..6], OwnerCompanyId = me.CompanyId, Status = ProjectStatus.UnderConstruction, Country = "Egypt", IsVisibleToAllBrokerages = true,
+            PropertyUnits = [new PropertyUnit { Id = unitId, UnitNumber = "A-101", PropertyType = PropertyType.Apartment, Status = PropertyStatus.Available, LivingAreaSquareMeters = 85, Price = 2_400_000m,
+                PaymentPlans = [new PropertyPaymentPlan { DownPaymentPercent = 20, InstallmentPeriodMonths = 36, InstallmentIntervalMonths = 3 }] }]
         };
         await using var local = await TestDatabase.CreateAsync();
+        await using var second = await TestDatabase.CreateAsync();
+        await using var brokerage = await TestDatabase.CreateAsync();
         await local.SeedAsync(new Company { Id = me.CompanyId, Name = "Nile Heights Developments", Type = CompanyType.Developer }, marina);
-        async Task SynchronizeAsync()
+        async Task SynchronizeAsync(TestDatabase device, Guid companyId)
         {
-            await using var context = local.Open();
-            var result = await new CatalogSynchronizationService(context, client).SynchronizeAsync(me.CompanyId);
+            await using var context = device.Open();
+            var result = await new CatalogSynchronizationService(context, client).SynchronizeAsync(companyId);
             Assert.True(result.IsSuccessful, result.Detail);
         }
-        await SynchronizeAsync();
+        Task<PropertyUnit> UnitAsync(TestDatabase device) => device.ReadAsync(c => c.PropertyUnits.Include(u => u.PaymentPlans).SingleAsync(u => u.Id == unitId));
+        await SynchronizeAsync(local, me.CompanyId);
+        await SynchronizeAsync(second, me.CompanyId);
+
+        // The plan stored on the developer's device reaches the brokerage.
+        (client, _) = await server.SignInAsync(Account.Agent);
+        await SynchronizeAsync(brokerage, Account.Agent.CompanyId);
+        Assert.Equal(36, Assert.Single((await UnitAsync(brokerage)).PaymentPlans).InstallmentPeriodMonths);
+        (client, _) = await server.SignInAsync(Account.Developer);
 
         var draft = new InventoryDraft(Assert.Single((await client.GetInventoryPriceListAsync(marina.Id)).Payload!.Units), "en")
             { PriceText = "2500000", Plans = [new InventoryPlan(10, 24, 3, null)] };
@@ -163,10 +174,24 @@ public class ProjectJobsTests(StandInServer server) : IAsyncLifetime
         Assert.True(published.IsSuccessful, published.Detail);
         Assert.Equal(2_500_000m, Assert.Single(published.Payload!.Units).Price);
 
-        await SynchronizeAsync();
-        var unit = await local.ReadAsync(c => c.PropertyUnits.Include(u => u.PaymentPlans).SingleAsync(u => u.Id == unitId));
+        // The next sync brings the published terms; the plan the server dropped is gone from the device.
+        await SynchronizeAsync(local, me.CompanyId);
+        var unit = await UnitAsync(local);
         var plan = Assert.Single(unit.PaymentPlans);
         Assert.Equal((2_500_000m, 10m, 24, 3), (unit.Price, plan.DownPaymentPercent, plan.InstallmentPeriodMonths, plan.InstallmentIntervalMonths));
+
+        // A second device that last synced before the publication edits the project; its upload leaves the published terms in place.
+        await using (var context = second.Open())
+        {
+            var project = await context.RealEstateProjects.SingleAsync(p => p.Id == marina.Id);
+            project.Description = "Edited offline";
+            project.UpdatedAtUtc = DateTime.UtcNow;
+            await context.SaveChangesAsync();
+        }
+        await SynchronizeAsync(second, me.CompanyId);
+        unit = await UnitAsync(second);
+        Assert.Equal((2_500_000m, 24), (unit.Price, Assert.Single(unit.PaymentPlans).InstallmentPeriodMonths));
+
         var stale = await client.PublishInventoryPricesAsync(marina.Id, new InventoryPriceRequest([change with { Price = 2_600_000m }]));
         Assert.Equal((false, "inventory_conflict"), (stale.IsSuccessful, stale.ErrorCode));
     }
