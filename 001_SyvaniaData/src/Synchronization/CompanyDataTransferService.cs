@@ -52,9 +52,10 @@ public static class CompanyDataTransferService
 
                 // Notifications are reassigned even when the reservation is missing or already
                 // moved.
-                var notifications = await database.ReservationDecisionNotifications
-                    .Where(item => item.PropertyReservationId == transfer.EntityId && item.CompanyId == transfer.PreviousCompanyId)
-                    .ToListAsync(cancellationToken);
+                var notifications = (await database.ReservationDecisionNotifications
+                    .Where(item => item.PropertyReservationId == transfer.EntityId)
+                    .ToListAsync(cancellationToken))
+                    .Where(item => item.CompanyId == transfer.PreviousCompanyId);
                 foreach (var notification in notifications)
                 {
                     notification.CompanyId = transfer.CompanyId;
