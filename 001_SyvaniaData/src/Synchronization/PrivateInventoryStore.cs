@@ -39,9 +39,8 @@ public static class PrivateInventoryStore
         var existingPlanUsesAnotherUnit = existingPlans.Any(p => planOwners[p.Id] != p.PropertyUnitId);
         if (unitBelongsToAnotherProject || existingPlanUsesAnotherUnit)
             throw new InvalidOperationException("Private inventory identifier ownership is not unique for this company");
-        // Only units with a gross area are removed when absent from the incoming data; units whose
-        // gross area is null are kept even if not sent.
-        foreach (var unit in target.PropertyUnits.Where(u => u.GrossAreaSquareMeters != null && !incomingUnitIds.Contains(u.Id)).ToArray())
+        // Units absent from the incoming data are removed, whatever their gross area.
+        foreach (var unit in target.PropertyUnits.Where(u => !incomingUnitIds.Contains(u.Id)).ToArray())
             db.PropertyUnits.Remove(unit);
         // Built after the removals but from the still-loaded collection, so a just-removed unit id
         // cannot reappear because its id was not in the incoming set.

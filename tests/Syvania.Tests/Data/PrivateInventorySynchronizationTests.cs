@@ -155,12 +155,12 @@ public class PrivateInventorySynchronizationTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Store_merge_updates_known_units_drops_plans_no_longer_sent_and_refuses_ids_of_other_projects()
+    public async Task Store_merge_updates_known_units_drops_units_and_plans_no_longer_sent_and_refuses_ids_of_other_projects()
     {
         await SeedLocalProjectAsync();
         var other = new RealEstateProject { Name = "Other" };
         var taken = new PropertyUnit { RealEstateProjectId = other.Id, UnitNumber = "X" };
-        await db.SeedAsync(other, taken);
+        await db.SeedAsync(other, taken, new PropertyUnit { RealEstateProjectId = ProjectId, UnitNumber = "Gone" });
         var unit = Data().Units[0];
 
         await using (var context = db.Open())
@@ -177,6 +177,7 @@ public class PrivateInventorySynchronizationTests : IAsyncLifetime
         var known = merged.PropertyUnits.Single(u => u.Id == UnitId);
         Assert.Equal(("Renamed", 750_000m, 0), (merged.Name, known.Price, known.PaymentPlans.Count));
         Assert.Single(merged.PropertyUnits.Single(u => u.UnitNumber == "A2").PaymentPlans);
+        Assert.DoesNotContain(merged.PropertyUnits, u => u.UnitNumber == "Gone");
         Assert.Equal(other.Id, await db.ReadAsync(c => c.PropertyUnits.Where(u => u.Id == taken.Id).Select(u => u.RealEstateProjectId).SingleAsync()));
     }
 }
