@@ -98,6 +98,7 @@ public partial class CompanyEditWindow
         }
 
         company.Name = name;
+        company.Type = type.Type;
         company.IsActive = ActiveCheckBox.IsChecked == true;
         // With no selection, StandardOnly is requested.
         var requestedBranding = (BrandingModeComboBox.SelectedItem as BrandingModeOption)?.Mode
