@@ -98,7 +98,7 @@ MinimumFloorTextBox.Text = customer.MinimumFloor?.ToString(CultureInfo.CurrentCu
 MaximumFloorTextBox.Text = customer.MaximumFloor?.ToString(CultureInfo.CurrentCulture) ?? "";
 // A stored year outside the offered range matches no item and leaves the selection empty.
 HandoverYearComboBox.SelectedItem = customer.LatestHandoverYear?.ToString(CultureInfo.CurrentCulture) ?? Localization.UiTranslator.Text("Beliebig");
-DownPaymentTextBox.Text = FormatWhole(customer.MaximumDownPaymentPercent);
+DownPaymentTextBox.Text = Format(customer.MaximumDownPaymentPercent);
 InstallmentTextBox.Text = customer.MinimumInstallmentMonths?.ToString(CultureInfo.CurrentCulture) ?? "";
 SeaViewCheckBox.IsChecked = customer.RequiresSeaView;
 SeaAccessCheckBox.IsChecked = customer.RequiresSeaAccess;
@@ -170,7 +170,7 @@ customer.CurrentAddress = CurrentAddressTextBox.Text.Trim();
 customer.CurrencyCode = CurrencyComboBox.SelectedItem?.ToString() ?? "EUR";
 customer.PreferredLanguageCode = (ContractLanguageComboBox.SelectedItem as LanguageOption)?.Code ?? "en";
 customer.PreferredLocation = LocationTextBox.Text.Trim();
-customer.RealEstateProjectId = (ProjectComboBox.SelectedItem as ProjectOption)?.Id;
+customer.RealEstateProjectId = ProjectComboBox.SelectedItem is ProjectOption project ? project.Id : customer.RealEstateProjectId;
 customer.PropertyType = (TypeComboBox.SelectedItem as TypeOption)?.Value;
 var budget = ParseDecimal(BudgetTextBox.Text);
 // Budget is stored with two decimals, e.g. 1234.567 becomes 1234.57.
