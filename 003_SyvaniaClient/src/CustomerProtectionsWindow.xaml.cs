@@ -92,8 +92,11 @@ public partial class CustomerProtectionsWindow : Window
             .OrderBy(project => project.Name)
             .Select(project => new ProjectOption(project.Id, project.Name))
             .ToListAsync();
+        ProjectComboBox.SelectionChanged -= Project_SelectionChanged;
         ProjectComboBox.ItemsSource = projects;
         ProjectComboBox.SelectedIndex = projects.Count > 0 ? 0 : -1;
+        ProjectComboBox.SelectionChanged += Project_SelectionChanged;
+        await LoadPropertyOptionsAsync();
 
         EventTypeComboBox.ItemsSource = Enum.GetValues<CustomerProtectionEventType>()
             .Select(value => new EventOption(value, EventText(value)))
@@ -102,6 +105,11 @@ public partial class CustomerProtectionsWindow : Window
     }
 
     private async void Project_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        await LoadPropertyOptionsAsync();
+    }
+
+    private async Task LoadPropertyOptionsAsync()
     {
         if (ProjectComboBox.SelectedItem is not ProjectOption project)
         {
