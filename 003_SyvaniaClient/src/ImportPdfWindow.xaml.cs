@@ -534,6 +534,8 @@ public partial class PdfImportWindow : Window
                 .SetProperty(item => item.ViewDescription, unit.ViewDescription)
                 .SetProperty(item => item.HasSeaView, unit.HasSeaView)
                 .SetProperty(item => item.HasPoolView, unit.HasPoolView)
+                .SetProperty(item => item.HasPrivatePool, unit.HasPrivatePool)
+                .SetProperty(item => item.HasSharedPool, unit.HasSharedPool)
                 .SetProperty(item => item.HasSeaAccess, unit.HasSeaAccess)
                 .SetProperty(item => item.HasPrivateBeach, unit.HasPrivateBeach)
                 .SetProperty(item => item.HasTerrace, unit.HasTerrace)
