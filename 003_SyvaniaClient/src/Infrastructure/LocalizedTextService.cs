@@ -35,9 +35,9 @@ public static class LocalizedTextService
 
         var sourceLanguage=NormalizeLanguageCode(bundle.SourceLanguageCode);
         var now=DateTime.UtcNow;
-        // Keys are normalized, so two codes mapping to the same value (for example "en-US" and
-        // "en-GB") make ToDictionary throw on the duplicate key.
-        var texts=bundle.Translations.Where(item=>!string.IsNullOrWhiteSpace(item.Value)).ToDictionary(item=>NormalizeLanguageCode(item.Key),item=>item.Value.Trim(),StringComparer.OrdinalIgnoreCase);
+        // Keys are normalized, so when two codes map to the same value (for example "en-US" and
+        // "en-GB") only the first text is kept.
+        var texts=bundle.Translations.Where(item=>!string.IsNullOrWhiteSpace(item.Value)).GroupBy(item=>NormalizeLanguageCode(item.Key),StringComparer.OrdinalIgnoreCase).ToDictionary(group=>group.Key,group=>group.First().Value.Trim(),StringComparer.OrdinalIgnoreCase);
         // The local original is the source of truth even when the optional translator omits its language.
         texts[sourceLanguage]=originalText.Trim();
         var existing=await database.LocalizedTextTranslations.Where(item=>item.EntityType==entityType&&item.EntityId==entityId&&item.FieldName==fieldName).ToListAsync(cancellationToken);
