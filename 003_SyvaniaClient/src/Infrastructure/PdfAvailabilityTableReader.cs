@@ -195,7 +195,7 @@ public static class PdfAvailabilityTableReader
     private static bool TryNumber(string value, bool price, out decimal number)
     {
         number = 0;
-        var text = Regex.Replace(value, @"(?i)\b(EGP|AED|EUR|USD|GBP|RUB|SAR|QAR|LE)\b|L\.E\.|E£|€|ج\.?\s*م\.", "");
+        var text = Regex.Replace(value, @"(?i)\bLE\.|\b(EGP|AED|EUR|USD|GBP|RUB|SAR|QAR|LE)\b|L\.E\.?|E£|€|ج\.?\s*م\.", "");
         text = Regex.Replace(text, @"\s", "");
         if (!Regex.IsMatch(text, @"^\d+(?:[.,]\d+)*$")) return false;
         // With both separators present, whichever appears last is the decimal point: "1.234,56"

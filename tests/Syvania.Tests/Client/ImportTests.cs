@@ -143,6 +143,8 @@ public sealed class ImportTests : IDisposable
         Assert.Equal(["A1", "B2"], twoNamed.Units.Select(u => u.UnitNumber));
         Assert.Single(twoNamed.UnresolvedRows, row => row.Contains("C3"));
         Assert.Single(ReadRows(["A1", "Apt", "50", "1000", "Pfund"]).UnresolvedRows);
+        var marked = ReadRows(["A1", "Apt", "50", "1000 LE."]).Units.Single();
+        Assert.Equal(("EGP", 1000m), (marked.Currency, marked.Price));
     }
 
     [Fact]
