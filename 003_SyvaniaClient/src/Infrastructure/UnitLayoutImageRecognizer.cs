@@ -309,7 +309,11 @@ internal static class UnitLayoutImageRecognizer
         return value.HasValue ? (int)value.Value : null;
     }
 
-    private static decimal? DecimalBefore(string text, string pattern) => NumberAfter(text, pattern);
+    private static decimal? DecimalBefore(string text, string pattern)
+    {
+        var match = Regex.Match(text, pattern, RegexOptions.IgnoreCase);
+        return match.Success ? ParseDecimal(match.Groups["value"].Value.Replace(",", ".")) : null;
+    }
 
     /// <summary>
     /// Commas are stripped as thousands separators. Unparsable input yields 0, which the 50,000
