@@ -136,10 +136,18 @@ public static class WordContractTemplateService
             var bidi = new XElement(W + "bidi", new XAttribute(W + "val", "1"));
             var style = properties.Element(W + "pStyle");
             // pStyle must stay the first child of pPr. bidi goes directly after it, or first when
-            // there is no style, and jc is appended at the end.
+            // there is no style, and jc goes before the elements that follow it in pPr, or at the end.
             if (style is null) properties.AddFirst(bidi);
             else style.AddAfterSelf(bidi);
-            properties.Add(new XElement(W + "jc", new XAttribute(W + "val", "right")));
+            var jc = new XElement(W + "jc", new XAttribute(W + "val", "right"));
+            var afterJc = properties.Elements().FirstOrDefault(element =>
+                element.Name == W + "textDirection" || element.Name == W + "textAlignment"
+                || element.Name == W + "textboxTightWrap" || element.Name == W + "outlineLvl"
+                || element.Name == W + "divId" || element.Name == W + "cnfStyle"
+                || element.Name == W + "rPr" || element.Name == W + "sectPr"
+                || element.Name == W + "pPrChange");
+            if (afterJc is null) properties.Add(jc);
+            else afterJc.AddBeforeSelf(jc);
         }
     }
 
@@ -201,7 +209,13 @@ public static class WordContractTemplateService
     {
         // At most one bidi element is kept. For left-to-right text it is simply left out.
         section.Element(W + "bidi")?.Remove();
-        if (rightToLeft) section.Add(new XElement(W + "bidi", new XAttribute(W + "val", "1")));
+        if (!rightToLeft) return;
+        var bidi = new XElement(W + "bidi", new XAttribute(W + "val", "1"));
+        var afterBidi = section.Elements().FirstOrDefault(element =>
+            element.Name == W + "rtlGutter" || element.Name == W + "docGrid"
+            || element.Name == W + "printerSettings" || element.Name == W + "sectPrChange");
+        if (afterBidi is null) section.Add(bidi);
+        else afterBidi.AddBeforeSelf(bidi);
     }
 
     private static void SetSectionBreakType(XElement section)

@@ -153,7 +153,7 @@ public class ReservationJobsTests(StandInServer server) : IAsyncLifetime
     [Fact]
     public void Contract_draft_for_an_Egyptian_Arabic_buyer_adds_no_copy_and_keeps_one_right_to_left_section()
     {
-        var template = Template("<w:body><w:p><w:r><w:t>Käufer: {{CustomerName}}</w:t></w:r></w:p><w:sectPr><w:pgSz w:w=\"11906\"/></w:sectPr></w:body>");
+        var template = Template("<w:body><w:p><w:pPr><w:rPr/></w:pPr><w:r><w:t>Käufer: {{CustomerName}}</w:t></w:r></w:p><w:sectPr><w:pgSz w:w=\"11906\"/><w:docGrid/></w:sectPr></w:body>");
         var draft = Path.Combine(folder, "ar.docx");
 
         WordContractTemplateService.CreateFromTemplate(template, draft, Data("ar-EG"), legalRightToLeft: true);
@@ -162,7 +162,9 @@ public class ReservationJobsTests(StandInServer server) : IAsyncLifetime
         Assert.Equal("Käufer: Jörg Müller", Assert.Single(body.Elements(W + "p")).Value);
         var section = Assert.Single(body.Descendants(W + "sectPr"));
         Assert.Same(body.Elements().Last(), section);
-        Assert.NotNull(section.Element(W + "bidi"));
+        // Direction and alignment go where the schema orders them, before run properties and the grid.
+        Assert.Equal(["bidi", "jc", "rPr"], body.Element(W + "p")!.Element(W + "pPr")!.Elements().Select(e => e.Name.LocalName));
+        Assert.Equal(["pgSz", "bidi", "docGrid"], section.Elements().Select(e => e.Name.LocalName));
     }
 
     [Fact]
