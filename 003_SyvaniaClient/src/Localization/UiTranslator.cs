@@ -104,6 +104,11 @@ public static partial class UiTranslator
                 break;
             case HeaderedContentControl headered when headered.Header is string header:
                 headered.Header = Text(header);
+                if (headered.Content is string headeredContent)
+                {
+                    headered.Content = Text(headeredContent);
+                }
+
                 break;
             case HeaderedItemsControl headered when headered.Header is string header:
                 headered.Header = Text(header);
