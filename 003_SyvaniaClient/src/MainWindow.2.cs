@@ -500,9 +500,9 @@ public partial class MainWindow : Window
             tile.Dispose();
         }
         WidgetsPanel.Children.Clear();
-        // Ids without an action are skipped, except for those the action table covers. Help and
-        // the exchange calculator are therefore shown only if the action table contains them.
-        var visible = _widgetIds.Where(actions.ContainsKey).ToList();
+        // Ids without an action are skipped, except help and the exchange calculator, which are
+        // handled by the tile itself and need no entry in the action table.
+        var visible = _widgetIds.Where(id => id is "help" or "exchangeCalculator" || actions.ContainsKey(id)).ToList();
         foreach (var id in visible)
         {
             var label = WidgetLabel(id, actions);
