@@ -17,6 +17,7 @@ public partial class OnboardingJobEditWindow : Window
     private readonly UserRole _role;
     private Guid? _initialCompanyId;
     private Guid? _initialProjectId;
+    private bool _suppressCompanyProjectLoad;
 
     // Raised after the data quality has been refreshed following a review of
     // the unresolved files.
@@ -137,9 +138,11 @@ public partial class OnboardingJobEditWindow : Window
 
         _initialCompanyId = job.CompanyId;
         _initialProjectId = job.RealEstateProjectId;
-        // Setting the company fires CompanyCombo_SelectionChanged, which also loads projects; the
-        // explicit await makes sure the list is loaded before the project is selected.
+        // Setting the company fires CompanyCombo_SelectionChanged, whose project load is skipped
+        // here; the explicit await makes sure the list is loaded before the project is selected.
+        _suppressCompanyProjectLoad = true;
         CompanyCombo.SelectedItem = companies.FirstOrDefault(item => item.Id == job.CompanyId);
+        _suppressCompanyProjectLoad = false;
         await LoadProjectsAsync(job.CompanyId);
         ProjectCombo.SelectedItem = ProjectCombo.Items.Cast<ProjectOption>()
             .FirstOrDefault(item =>
@@ -167,7 +170,7 @@ public partial class OnboardingJobEditWindow : Window
         object sender,
         System.Windows.Controls.SelectionChangedEventArgs e)
     {
-        if (CompanyCombo.SelectedItem is CompanyOption company)
+        if (!_suppressCompanyProjectLoad && CompanyCombo.SelectedItem is CompanyOption company)
         {
             await LoadProjectsAsync(company.Id);
         }
