@@ -263,9 +263,10 @@ public partial class OnboardingJobsWindow : Window
         // Matches an existing project of the same company case-insensitively, so confirming twice
         // or typing a differently cased title reuses that project instead of adding a duplicate.
         var normalizedName = projectName.Trim().ToUpperInvariant();
-        var project = await database.RealEstateProjects.FirstOrDefaultAsync(item =>
-            item.OwnerCompanyId == selected.CompanyId &&
-            item.Name.ToUpper() == normalizedName);
+        var project = (await database.RealEstateProjects
+                .Where(item => item.OwnerCompanyId == selected.CompanyId)
+                .ToListAsync())
+            .FirstOrDefault(item => item.Name.ToUpperInvariant() == normalizedName);
 
         if (project is null)
         {
