@@ -69,10 +69,12 @@ public partial class PaymentReceiptWindow : Window
     }
 
     /// <summary>
-    /// Tries the current culture first, then invariant with commas replaced by dots, so "12,5" is
-    /// read as 12.5 in an en-US culture too.
+    /// Tries the current culture without group separators first, then invariant with commas
+    /// replaced by dots, so "12,5" is read as 12.5 in an en-US culture too. Values with the
+    /// current culture's group separators are accepted last.
     /// </summary>
     private static bool TryParseAmount(string? text, out decimal amount) =>
-        decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out amount)
-        || decimal.TryParse(text?.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out amount);
+        decimal.TryParse(text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out amount)
+        || decimal.TryParse(text?.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out amount)
+        || decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out amount);
 }
