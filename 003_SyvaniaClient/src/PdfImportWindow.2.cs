@@ -254,8 +254,21 @@ public partial class PdfImportWindow : Window
                     // New children are tracked as additions and the unit's values are persisted
                     // separately. The unit is then marked Unchanged so SaveChanges does not write
                     // it a second time.
-                    TrackNewUnitChildren(importDatabase, existingUnit);
-                    await PersistExistingUnitValuesAsync(importDatabase, existingUnit);
+                    try
+                    {
+                        TrackNewUnitChildren(importDatabase, existingUnit);
+                        await PersistExistingUnitValuesAsync(importDatabase, existingUnit);
+                    }
+                    catch (Exception exception)
+                    {
+                        DeleteCopiedFiles(copiedDocumentPaths);
+                        MessageBox.Show(
+                            exception.Message,
+                            UiTranslator.Text("Import fehlgeschlagen"),
+                            MessageBoxButton.OK,
+                            MessageBoxImage.Error);
+                        return;
+                    }
                     importDatabase.Entry(existingUnit).State = EntityState.Unchanged;
                     updatedCount++;
                     continue;
