@@ -372,12 +372,12 @@ public partial class PdfImportWindow : Window
             foreach (var word in words)
             {
                 // Words whose bottom edge lies within 2 points of the first word of the current
-                // line are joined into one text line. Because the sort is top-down, then
-                // left-to-right, each line reads left to right, and a small baseline drift does
-                // not split it.
+                // line are joined into one text line. Each line is ordered left to right before it
+                // is written, so it reads left to right, and a small baseline drift does not split
+                // it.
                 if (lineBottom.HasValue && Math.Abs(word.BoundingBox.Bottom - lineBottom.Value) > 2d)
                 {
-                    builder.AppendLine(string.Join(' ', line.Select(item => item.Text)));
+                    builder.AppendLine(string.Join(' ', line.OrderBy(item => item.BoundingBox.Left).Select(item => item.Text)));
                     line.Clear();
                     lineBottom = null;
                 }
@@ -391,7 +391,7 @@ public partial class PdfImportWindow : Window
 
             if (line.Count > 0)
             {
-                builder.AppendLine(string.Join(' ', line.Select(item => item.Text)));
+                builder.AppendLine(string.Join(' ', line.OrderBy(item => item.BoundingBox.Left).Select(item => item.Text)));
             }
 
             // An empty line after each page keeps page boundaries visible to the regexes that run
