@@ -106,9 +106,9 @@ public partial class ProjectAccessWindow : Window
         var adjustments = new Dictionary<Guid, decimal>();
         foreach (var row in _rows)
         {
-            // The current culture is tried first, then invariant. In a German culture, "1.5"
-            // parses as 15 with the thousands separator, so the invariant fallback only applies
-            // when the culture parse fails.
+            // The current culture is tried first without thousands separators, then invariant,
+            // then the current culture with them. In a German culture, "1.5" fails the first
+            // parse and the invariant fallback reads it as 1.5.
             if (!TryParseDecimal(row.AdjustmentText, out decimal value))
             {
                 MessageBox.Show(
@@ -197,6 +197,7 @@ public partial class ProjectAccessWindow : Window
     }
 
     private static bool TryParseDecimal(string value, out decimal result)
-        => decimal.TryParse(value, out result)
-            || decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out result);
+        => decimal.TryParse(value, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out result)
+            || decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out result)
+            || decimal.TryParse(value, NumberStyles.Number, CultureInfo.CurrentCulture, out result);
 }
