@@ -59,8 +59,8 @@ public partial class ProjectEditWindow : Window
             new MonthOption(7, MonthName(7)), new MonthOption(8, MonthName(8)), new MonthOption(9, MonthName(9)),
             new MonthOption(10, MonthName(10)), new MonthOption(11, MonthName(11)), new MonthOption(12, MonthName(12))
         };
-        // This offers 31 years, from the current year through 30 years ahead. A stored completion
-        // year outside that range will not be selected.
+        // This offers 31 years, from the current year through 30 years ahead. LoadWindow widens
+        // the range when a stored completion year lies outside it.
         CompletionYearComboBox.ItemsSource = Enumerable.Range(DateTime.Today.Year, 31);
 
         Loaded += LoadWindow;
@@ -95,6 +95,8 @@ public partial class ProjectEditWindow : Window
             NameTextBox.Text = project.Name;
             DeveloperTextBox.Text = project.DeveloperName;
             CountryTextBox.Text = project.Country;
+            var currencies = (string[])CurrencyComboBox.ItemsSource;
+            if (!string.IsNullOrEmpty(project.CurrencyCode) && !currencies.Contains(project.CurrencyCode)) CurrencyComboBox.ItemsSource = currencies.Append(project.CurrencyCode).ToArray();
             CurrencyComboBox.SelectedItem = project.CurrencyCode;
             CityTextBox.Text = project.City;
             DistrictTextBox.Text = project.District;
@@ -102,6 +104,9 @@ public partial class ProjectEditWindow : Window
             StatusComboBox.SelectedItem = StatusComboBox.Items.Cast<StatusOption>().First(option => option.Value == project.Status);
             if (project.ExpectedCompletionDate is { } completion)
             {
+                var firstYear = Math.Min(completion.Year, DateTime.Today.Year);
+                var lastYear = Math.Max(completion.Year, DateTime.Today.Year + 30);
+                CompletionYearComboBox.ItemsSource = Enumerable.Range(firstYear, lastYear - firstYear + 1);
                 CompletionMonthComboBox.SelectedValue = completion.Month;
                 CompletionYearComboBox.SelectedItem = completion.Year;
             }
@@ -218,8 +223,7 @@ public partial class ProjectEditWindow : Window
         project.Name = projectName;
         project.DeveloperName = DeveloperTextBox.Text.Trim();
         project.Country = CountryTextBox.Text.Trim();
-        // Falls back to EGP if nothing is selected, for example when a stored code is not in the
-        // list.
+        // Falls back to EGP if nothing is selected.
         project.CurrencyCode = CurrencyComboBox.SelectedItem?.ToString() ?? "EGP";
         project.City = projectCity;
         project.District = DistrictTextBox.Text.Trim();
