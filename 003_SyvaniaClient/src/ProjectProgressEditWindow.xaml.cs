@@ -348,6 +348,12 @@ public partial class ProjectProgressEditWindow : Window
             return;
         }
 
+        if (!ReportDatePicker.SelectedDate.HasValue)
+        {
+            MessageBox.Show(UiTranslator.Text("Bitte gib ein Berichtsdatum ein."));
+            return;
+        }
+
         if (_planRows.Count == 0)
         {
             MessageBox.Show(UiTranslator.Text("Bitte lege mindestens einen Bereich für den Fortschrittsplan an."));
@@ -472,7 +478,7 @@ public partial class ProjectProgressEditWindow : Window
                     .SetProperty(file => file.UpdatedAtUtc, now));
         }
 
-        if (publish)
+        if (publish || _reportId.HasValue)
         {
             // The project figure follows the most recent published report by report date, then
             // creation time. That report is not necessarily the one just saved. Example:
