@@ -179,11 +179,13 @@ public partial class PropertiesWindow : Window
             // per quote unit, so dividing converts. For example, 3,000,000 EGP at 50 EGP per EUR
             // shows as 60,000 EUR. With no usable rate the price shows as 0.
             var displayedPrice = projectRateValue > 0 ? adjustedProjectCurrencyPrice / projectRateValue : 0;
+            var developerPrice = projectRateValue > 0 ? projectCurrencyPrice / projectRateValue : 0;
             // A fixed price that the owning company entered in the target currency replaces the
             // converted price. The access adjustment is still applied to it.
             var fixedPrice = offers.FixedPrice(unit.Id, unit.RealEstateProject.OwnerCompanyId, targetCurrency);
             if (fixedPrice != null)
             {
+                developerPrice = fixedPrice.Amount;
                 displayedPrice = CalculateAdjustedPrice(fixedPrice.Amount, access?.PriceAdjustmentType, access?.PriceAdjustmentValue ?? 0);
             }
 
@@ -247,7 +249,7 @@ public partial class PropertiesWindow : Window
                 TypeText(unit.PropertyType),
                 Core.Services.PropertyAreaText.Summary(unit.LivingAreaSquareMeters, unit.GrossAreaSquareMeters, MainWindow.CurrentLanguageCode),
                 $"{unit.Bedrooms} SZ / {unit.Bathrooms} Bad",
-                FormatMoney(displayedPrice, targetCurrency),
+                FormatMoney(developerPrice, targetCurrency),
                 FormatMoney(displayedPrice, targetCurrency),
                 Core.Services.PropertyPricePerArea.Summary(displayedPrice, unit.LivingAreaSquareMeters, unit.GrossAreaSquareMeters, targetCurrency, MainWindow.CurrentLanguageCode),
                 !IsBrokerView ? "–" : FormatMoney(brokerCommission, targetCurrency),
@@ -548,7 +550,16 @@ public partial class PropertiesWindow : Window
         var window = new ExchangeRatesWindow(_database) { Owner = this };
         window.ShowDialog();
         // Rates are reloaded first, so the previous currency can be kept if it is still offered.
-        await LoadRatesAsync(selectedCurrency);
+        // Selection changes raised while the rates are reset must not start a second load.
+        _currencyInitialized = false;
+        try
+        {
+            await LoadRatesAsync(selectedCurrency);
+        }
+        finally
+        {
+            _currencyInitialized = true;
+        }
         await LoadPropertiesAsync();
     }
 
