@@ -586,9 +586,15 @@ public partial class PropertyFilesWindow : Window
         await _database.SaveChangesAsync();
 
         var path = ApplicationPaths.ResolveStoredFilePath(file.StoredFilePath);
-        if (File.Exists(path))
+        try
         {
-            File.Delete(path);
+            if (File.Exists(path))
+            {
+                File.Delete(path);
+            }
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
         }
 
         await LoadFilesAsync();
