@@ -23,6 +23,7 @@ public partial class ReservationsWindow : Window
     private readonly CompanyType _companyType;
     private readonly SyvaniaServerClient _serverClient;
     private bool _refreshInProgress;
+    private bool _operationInProgress;
 
     public ReservationsWindow(
         ImmobilienDbContext database,
@@ -105,9 +106,9 @@ public partial class ReservationsWindow : Window
 
     private async void RefreshAfterSynchronization(object? sender, EventArgs e)
     {
-        // A sync that arrives during a running refresh is dropped, not queued. Events before
-        // Loaded are ignored because LoadWindow does the first load.
-        if (!IsLoaded || _refreshInProgress)
+        // A sync that arrives during a running refresh or status change is dropped, not queued.
+        // Events before Loaded are ignored because LoadWindow does the first load.
+        if (!IsLoaded || _refreshInProgress || _operationInProgress)
         {
             return;
         }
@@ -333,6 +334,7 @@ public partial class ReservationsWindow : Window
             return;
         }
 
+        using var operationScope = new OperationScope(this);
         // Any true result ends the handler, including a server rejection or error. The local path
         // below runs only when there is no server session.
         bool handledByServer = await TryApplyServerStatusAsync(selected.Id, ReservationStatus.Confirmed);
@@ -456,6 +458,7 @@ public partial class ReservationsWindow : Window
             return;
         }
 
+        using var operationScope = new OperationScope(this);
         // Holds are told apart by the "HLD-" prefix of their reference code. An expired hold
         // cannot be reopened, only replaced.
         if (selected.Status == ReservationStatus.Expired
@@ -490,6 +493,15 @@ public partial class ReservationsWindow : Window
         var reopened = reservation.Status == ReservationStatus.Expired;
         if (reopened)
         {
+            if (reservation.PropertyUnit is not null && reservation.PropertyUnit.Status != PropertyStatus.Available)
+            {
+                MessageBox.Show(
+                    UiTranslator.Text("Die Immobilie ist nicht mehr verfügbar."),
+                    UiTranslator.Text("Frist verlängern"), MessageBoxButton.OK, MessageBoxImage.Warning);
+                await LoadReservationsAsync();
+                return;
+            }
+
             reservation.Status = ReservationStatus.Confirmed;
             if (reservation.PropertyUnit is not null)
             {
@@ -621,6 +633,7 @@ public partial class ReservationsWindow : Window
 
     private async Task SetInactiveStatusAsync(Guid id, ReservationStatus status)
     {
+        using var operationScope = new OperationScope(this);
         bool handledByServer = await TryApplyServerStatusAsync(id, status);
         if (handledByServer)
         {
@@ -947,6 +960,19 @@ public partial class ReservationsWindow : Window
         new("Storniert", [ReservationStatus.Cancelled]),
         new("Abgelaufen", [ReservationStatus.Expired]),
     ];
+
+    private sealed class OperationScope : IDisposable
+    {
+        private readonly ReservationsWindow _window;
+
+        public OperationScope(ReservationsWindow window)
+        {
+            _window = window;
+            _window._operationInProgress = true;
+        }
+
+        public void Dispose() => _window._operationInProgress = false;
+    }
 
     private sealed record ReservationListItem(
         Guid Id,
