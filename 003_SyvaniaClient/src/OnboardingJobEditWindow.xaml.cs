@@ -375,10 +375,10 @@ public partial class OnboardingJobEditWindow : Window
         // The name match ignores case: "Villa Park" and "VILLA PARK" resolve to the same existing
         // project for this company, so repeated imports reuse it instead of creating duplicates.
         var normalizedName = projectName.Trim().ToUpperInvariant();
-        var project = await database.RealEstateProjects
-            .FirstOrDefaultAsync(item =>
-                item.OwnerCompanyId == companyId &&
-                item.Name.ToUpper() == normalizedName);
+        var project = (await database.RealEstateProjects
+                .Where(item => item.OwnerCompanyId == companyId)
+                .ToListAsync())
+            .FirstOrDefault(item => item.Name.ToUpperInvariant() == normalizedName);
 
         if (project is null)
         {
