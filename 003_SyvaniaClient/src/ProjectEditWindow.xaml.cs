@@ -327,9 +327,10 @@ public partial class ProjectEditWindow : Window
     {
         // Blank input counts as success with no value, which clears the field.
         if (string.IsNullOrWhiteSpace(text)) { value = null; return true; }
-        // The current culture is tried first. If that fails, commas are replaced with dots and the
-        // text is parsed invariantly, so "12,5" can still be read as 12.5.
-        if (decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out var parsed) || decimal.TryParse(text.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out parsed)) { value = parsed; return true; }
+        // The current culture without group separators is tried first. If that fails, commas are
+        // replaced with dots and the text is parsed invariantly, so "12,5" can still be read as
+        // 12.5; values with the current culture's group separators are accepted last.
+        if (decimal.TryParse(text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var parsed) || decimal.TryParse(text.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out parsed) || decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out parsed)) { value = parsed; return true; }
         value = null; return false;
     }
 }
