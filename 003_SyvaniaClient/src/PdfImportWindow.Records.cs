@@ -13,7 +13,7 @@ namespace Syvania.Client;
 
 public partial class PdfImportWindow : Window
 {
-#if false // SpreadsheetColumns is declared in full in PdfImportWindow.4.xaml.cs.
+#if false // SpreadsheetColumns is declared in full in PdfImportWindow.Matching.cs.
     private sealed partial record SpreadsheetColumns;
 #endif
 
