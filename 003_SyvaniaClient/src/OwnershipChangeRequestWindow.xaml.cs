@@ -83,12 +83,11 @@ public partial class OwnershipChangeRequestWindow : Window
         OpenFileDialog openFileDialog = new OpenFileDialog();
         openFileDialog.Title = "Eigentumsnachweis auswählen";
         openFileDialog.Filter = "Eigentumsnachweis (PDF oder Bild)|*.pdf;*.jpg;*.jpeg;*.png;*.webp";
-        OpenFileDialog openFileDialog2 = openFileDialog;
-        if (!openFileDialog2.ShowDialog(this).GetValueOrDefault())
+        if (!openFileDialog.ShowDialog(this).GetValueOrDefault())
         {
             return;
         }
-        FileInfo fileInfo = new FileInfo(openFileDialog2.FileName);
+        FileInfo fileInfo = new FileInfo(openFileDialog.FileName);
         // Upper bound is 15 × 1024 × 1024 = 15,728,640 bytes. A zero-length file is rejected too.
         if (!PermittedExtensions.Contains(fileInfo.Extension) || fileInfo.Length == 0L || fileInfo.Length > 15728640L)
         {
@@ -170,9 +169,9 @@ public partial class OwnershipChangeRequestWindow : Window
                 await _database.SaveChangesAsync();
             }
             // Uploads every pending conflict, not only this one. The returned set tells which
-            // conflicts were transferred.
-            HashSet<Guid> uploadedConflictIds = await OwnershipConflictSynchronizationService.UploadPendingAsync(_database, _serverClient);
-            string uploadResultText = (uploadedConflictIds.Contains(decision.ConflictId.Value) ? "Der Antrag ist lokal sicher vorgemerkt und wird bei erreichbarem Server erneut übertragen." : (proofAttached ? "Der Antrag und der Nachweis wurden an die Plattformverwaltung übertragen." : "Der Antrag wurde an die Plattformverwaltung übertragen. Ein Nachweis kann später ergänzt werden."));
+            // conflicts failed to transfer.
+            HashSet<Guid> failedConflictIds = await OwnershipConflictSynchronizationService.UploadPendingAsync(_database, _serverClient);
+            string uploadResultText = (failedConflictIds.Contains(decision.ConflictId.Value) ? "Der Antrag ist lokal sicher vorgemerkt und wird bei erreichbarem Server erneut übertragen." : (proofAttached ? "Der Antrag und der Nachweis wurden an die Plattformverwaltung übertragen." : "Der Antrag wurde an die Plattformverwaltung übertragen. Ein Nachweis kann später ergänzt werden."));
             MessageBox.Show("Die Eigentümeränderung wurde zur Prüfung eingereicht. Sie können normal weiterarbeiten; nur die verbindliche Eigentumsübernahme und ein Abschluss bleiben bis zur Entscheidung geschützt.\n\n" + uploadResultText, "Eigentümeränderung eingereicht", MessageBoxButton.OK, MessageBoxImage.Asterisk);
             // Setting DialogResult closes the dialog and reports success to the caller. It is
             // reached only when the local save and upload call did not throw.

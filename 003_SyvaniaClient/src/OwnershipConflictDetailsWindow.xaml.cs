@@ -62,8 +62,8 @@ public partial class OwnershipConflictDetailsWindow : Window
         CorrectOwnerButton.IsEnabled = details.Proofs.Count > 0;
         // An empty server owner name or the placeholder "–" counts as no registered owner, and the
         // warning replaces the comparison text.
-        bool flag = string.IsNullOrWhiteSpace(details.RawServerOwnerName) || details.RawServerOwnerName == "–";
-        WarningText.Text = (flag ? "Kritisch: Auf dem Server ist für diese Einheit kein registrierter Eigentümer hinterlegt. Der lokale Vergleichsbestand wird unten separat angezeigt." : details.LocalComparison);
+        bool noRegisteredOwner = string.IsNullOrWhiteSpace(details.RawServerOwnerName) || details.RawServerOwnerName == "–";
+        WarningText.Text = (noRegisteredOwner ? "Kritisch: Auf dem Server ist für diese Einheit kein registrierter Eigentümer hinterlegt. Der lokale Vergleichsbestand wird unten separat angezeigt." : details.LocalComparison);
     }
 
     private void Close_Click(object sender, RoutedEventArgs e)

@@ -20,39 +20,37 @@ internal class WorkspaceFormWindow : Window
         panel.Children.Add(new TextBlock { Text = hint, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0,0,0,14) });
         foreach (var (key,current) in values)
         {
-            var key1=key;
-            var current1=current;
             panel.Children.Add(new TextBlock
             {
-                Text = label(key1),
+                Text = label(key),
                 Margin = new Thickness(0, 6, 0, 4)
             });
-            if (choices?.TryGetValue(key1, out var options) == true)
+            if (choices?.TryGetValue(key, out var options) == true)
             {
                 var box = new ComboBox
                 {
                     ItemsSource = options.Select(o => new Choice(o.Value, o.Label)).ToArray(),
                     DisplayMemberPath = nameof(Choice.Label),
                     SelectedValuePath = nameof(Choice.Value),
-                    SelectedValue = current1,
+                    SelectedValue = current,
                     MinHeight = 32
                 };
                 box.IsEnabled = !readOnly;
                 panel.Children.Add(box);
-                fields[key1] = () => box.SelectedValue?.ToString() ?? "";
+                fields[key] = () => box.SelectedValue?.ToString() ?? "";
             }
             else{
                 var box = new TextBox
                 {
-                    Text = current1,
-                    MinHeight = key1 == "Notes" ? 110 : 32,
-                    MaxLength = key1 == "Notes" ? 4000 : 500,
-                    AcceptsReturn = key1 == "Notes",
+                    Text = current,
+                    MinHeight = key == "Notes" ? 110 : 32,
+                    MaxLength = key == "Notes" ? 4000 : 500,
+                    AcceptsReturn = key == "Notes",
                     TextWrapping = TextWrapping.Wrap
                 };
                 box.IsReadOnly = readOnly;
                 panel.Children.Add(box);
-                fields[key1] = () => box.Text;
+                fields[key] = () => box.Text;
             }
         }
         var status = new TextBlock { TextWrapping = TextWrapping.Wrap };

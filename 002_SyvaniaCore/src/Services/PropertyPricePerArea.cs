@@ -35,12 +35,12 @@ public static class PropertyPricePerArea
         // A blank currency yields the dash even when price and areas are valid.
         if (string.IsNullOrWhiteSpace(currency)) return "—";
         var values = new List<string>();
-        var living2 = Calculate(price, living);
+        var livingRate = Calculate(price, living);
         // The number uses the culture's grouping and decimal separators, while the area wording
         // follows the language code; the two may disagree.
-        if (living2 is not null) values.Add(living2.Value.ToString("N2", culture) + " " + currency + "/m² · " + (language == "de" ? "Wohnfläche" : language is "ar" or "ar-EG" ? "مساحة السكن" : language == "es" ? "superficie habitable" : language == "ru" ? "жилая площадь" : "living area"));
-        var gross2 = Calculate(price, gross);
-        if (gross2 is not null) values.Add(gross2.Value.ToString("N2", culture) + " " + currency + "/m² · " + (language == "de" ? "Bruttofläche" : language is "ar" or "ar-EG" ? "المساحة الإجمالية" : language == "es" ? "superficie bruta" : language == "ru" ? "общая площадь" : "gross area"));
+        if (livingRate is not null) values.Add(livingRate.Value.ToString("N2", culture) + " " + currency + "/m² · " + (language == "de" ? "Wohnfläche" : language is "ar" or "ar-EG" ? "مساحة السكن" : language == "es" ? "superficie habitable" : language == "ru" ? "жилая площадь" : "living area"));
+        var grossRate = Calculate(price, gross);
+        if (grossRate is not null) values.Add(grossRate.Value.ToString("N2", culture) + " " + currency + "/m² · " + (language == "de" ? "Bruttofläche" : language is "ar" or "ar-EG" ? "المساحة الإجمالية" : language == "es" ? "superficie bruta" : language == "ru" ? "общая площадь" : "gross area"));
         // Living rate comes first, gross second, one per line; with neither valid the result is a
         // single dash.
         return values.Count == 0 ? "—" : string.Join("\n", values);

@@ -44,15 +44,15 @@ public sealed class PrivateMediaSynchronizationService(Func<ImmobilienDbContext>
    {
     Progress?.Report(new(SynchronizationStage.PrivateMediaCheck,i,items.Count,SynchronizationProgressUnit.Files));
     // Yielding every 20 items lets progress reports reach the caller during long runs.
-    if(i%20==0&&Progress is not null)await Task.Yield();Authorize();var item=items[i]; var m=item.Metadata;await using var db2=factory();
+    if(i%20==0&&Progress is not null)await Task.Yield();Authorize();var item=items[i]; var m=item.Metadata;await using var itemDb=factory();
     // A local row with the same id must belong to this project. Once it has a hash, that hash must
     // match the remote one.
-    var row=await db2.ProjectMediaFiles.SingleOrDefaultAsync(f=>f.Id==m.Id,ct);if(row is not null&&(row.RealEstateProjectId!=project||row.ContentHash.Length>0&&!row.ContentHash.Equals(m.ContentHash,StringComparison.OrdinalIgnoreCase)))throw new PrivateInventoryException("private_inventory_denied");
+    var row=await itemDb.ProjectMediaFiles.SingleOrDefaultAsync(f=>f.Id==m.Id,ct);if(row is not null&&(row.RealEstateProjectId!=project||row.ContentHash.Length>0&&!row.ContentHash.Equals(m.ContentHash,StringComparison.OrdinalIgnoreCase)))throw new PrivateInventoryException("private_inventory_denied");
     // Without an id match, a row with identical content is reused. It is kept only if its file
     // exists and rehashes to the expected value.
-    var local=row??await db2.ProjectMediaFiles.FirstOrDefaultAsync(f=>f.RealEstateProjectId==project&&f.ContentHash==m.ContentHash&&f.PropertyUnitId==m.PropertyUnitId&&f.Category==m.Category,ct);var keep=local is not null&&File.Exists(ApplicationPaths.ResolveStoredFilePath(local.StoredFilePath))&&(await Hash(ApplicationPaths.ResolveStoredFilePath(local.StoredFilePath),ct)).Equals(m.ContentHash,StringComparison.OrdinalIgnoreCase);
+    var local=row??await itemDb.ProjectMediaFiles.FirstOrDefaultAsync(f=>f.RealEstateProjectId==project&&f.ContentHash==m.ContentHash&&f.PropertyUnitId==m.PropertyUnitId&&f.Category==m.Category,ct);var keep=local is not null&&File.Exists(ApplicationPaths.ResolveStoredFilePath(local.StoredFilePath))&&(await Hash(ApplicationPaths.ResolveStoredFilePath(local.StoredFilePath),ct)).Equals(m.ContentHash,StringComparison.OrdinalIgnoreCase);
     if(keep)continue;
-    if(m.PropertyUnitId is not null&&!await db2.PropertyUnits.AnyAsync(u=>u.Id==m.PropertyUnitId&&u.RealEstateProjectId==project,ct))throw new PrivateInventoryException("private_inventory_denied");
+    if(m.PropertyUnitId is not null&&!await itemDb.PropertyUnits.AnyAsync(u=>u.Id==m.PropertyUnitId&&u.RealEstateProjectId==project,ct))throw new PrivateInventoryException("private_inventory_denied");
     // The final name is the lowercased hash plus the lowercased extension. The temp file sits in
     // the same folder, so the later move stays within one directory.
     var folder=Path.Combine(filesRoot??ApplicationPaths.FilesFolder,"CompanyPrivate",company.ToString("N"),project.ToString("N"));Directory.CreateDirectory(folder);var path=Path.Combine(folder,m.ContentHash.ToLowerInvariant()+Path.GetExtension(m.OriginalFileName).ToLowerInvariant());var temp=Path.Combine(folder,Guid.NewGuid().ToString("N")+".partial");
@@ -62,10 +62,10 @@ public sealed class PrivateMediaSynchronizationService(Func<ImmobilienDbContext>
      if(new FileInfo(temp).Length!=m.FileSizeBytes||!(await Hash(temp,ct)).Equals(m.ContentHash,StringComparison.OrdinalIgnoreCase))throw new PrivateInventoryException("private_media_pending");
      // Read access and project ownership are checked again, the latter under the local gate,
      // before any row is written.
-     Authorize();File.Move(temp,path,true);using var gate=await PrivateInventoryLocalGate.EnterAsync(ct);if(!await PrivateInventoryStore.Owned(db2,company).AnyAsync(p=>p.Id==project,ct))throw new PrivateInventoryException("private_inventory_denied");
+     Authorize();File.Move(temp,path,true);using var gate=await PrivateInventoryLocalGate.EnterAsync(ct);if(!await PrivateInventoryStore.Owned(itemDb,company).AnyAsync(p=>p.Id==project,ct))throw new PrivateInventoryException("private_inventory_denied");
      // A reused row only gets its new path. The continue still runs the finally block.
-     var f=local??new ProjectMediaFile{Id=m.Id,RealEstateProjectId=project};if(local is null)db2.ProjectMediaFiles.Add(f);if(local is not null){f.StoredFilePath=path;await db2.SaveChangesAsync(ct);continue;}
-     f.PropertyUnitId=m.PropertyUnitId;f.Category=m.Category;f.OriginalFileName=m.OriginalFileName;f.ContentHash=m.ContentHash;f.FileSizeBytes=m.FileSizeBytes;f.StoredFilePath=path;f.ContentType=PrivateMediaRules.ContentType(m.OriginalFileName);f.RecognitionSummary=m.Description;f.CapturedAtUtc=m.CapturedAtUtc;f.IsCoverImage=m.IsCoverImage;f.IsAssignmentConfirmed=true;await db2.SaveChangesAsync(ct);
+     var f=local??new ProjectMediaFile{Id=m.Id,RealEstateProjectId=project};if(local is null)itemDb.ProjectMediaFiles.Add(f);if(local is not null){f.StoredFilePath=path;await itemDb.SaveChangesAsync(ct);continue;}
+     f.PropertyUnitId=m.PropertyUnitId;f.Category=m.Category;f.OriginalFileName=m.OriginalFileName;f.ContentHash=m.ContentHash;f.FileSizeBytes=m.FileSizeBytes;f.StoredFilePath=path;f.ContentType=PrivateMediaRules.ContentType(m.OriginalFileName);f.RecognitionSummary=m.Description;f.CapturedAtUtc=m.CapturedAtUtc;f.IsCoverImage=m.IsCoverImage;f.IsAssignmentConfirmed=true;await itemDb.SaveChangesAsync(ct);
     }finally{if(File.Exists(temp))File.Delete(temp);}
    }
    Progress?.Report(new(SynchronizationStage.PrivateMediaCheck,items.Count,items.Count,SynchronizationProgressUnit.Files));

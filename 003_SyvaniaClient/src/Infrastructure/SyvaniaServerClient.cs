@@ -680,8 +680,8 @@ public sealed class SyvaniaServerClient : ICustomerSyncTransport, IPrivateInvent
                 {
                     if (document.RootElement.TryGetProperty("error", out var error) && error.ValueKind == JsonValueKind.String)
                         code = error.GetString() ?? string.Empty;
-                    if (document.RootElement.TryGetProperty("detail", out var text2) && text2.ValueKind == JsonValueKind.String)
-                        detail = text2.GetString() ?? detail;
+                    if (document.RootElement.TryGetProperty("detail", out var detailElement) && detailElement.ValueKind == JsonValueKind.String)
+                        detail = detailElement.GetString() ?? detail;
                 }
             }
         }

@@ -11,7 +11,7 @@ using Xunit;
 namespace Syvania.Tests.Jobs;
 
 /// <summary>
-/// What lies under the start (issue 8): the access grant behind MainWindow's licence flags, and sign-out.
+/// What lies under the start: the access grant behind MainWindow's licence flags, and sign-out.
 /// </summary>
 [Collection("Server")]
 public class StartJobsTests(StandInServer server)
