@@ -32,7 +32,7 @@ public partial class CompanyEditWindow
         {
             // Loading waits for Loaded because it queries the database asynchronously. Without an
             // id nothing is loaded.
-            Loaded += new System.Windows.RoutedEventHandler(LoadCompany);
+            Loaded += LoadCompany;
         }
     }
 
@@ -48,7 +48,7 @@ public partial class CompanyEditWindow
         var license = await _database.CompanyLicenses.SingleAsync(item => item.CompanyId == _companyId.Value);
         NameTextBox.Text = company.Name;
         // Single throws if the stored type is not one of the three options.
-        TypeComboBox.SelectedItem = (CompanyTypeOption)TypeComboBox.ItemsSource.Cast<CompanyTypeOption>().Single(item => item.Type == company.Type);
+        TypeComboBox.SelectedItem = TypeComboBox.ItemsSource.Cast<CompanyTypeOption>().Single(item => item.Type == company.Type);
         ActiveCheckBox.IsChecked = company.IsActive;
         // Rebuilding the options also resets the selection to index 0 and enables or disables the
         // logo buttons for this licence.

@@ -8,7 +8,6 @@ using Syvania.Core.Communication;
 using Syvania.Core.Entities;
 using Syvania.Core.Import;
 using Syvania.Data;
-using ModalCardControl = System.Windows.Controls.Control;
 
 namespace Syvania.Client;
 

@@ -136,7 +136,7 @@ public partial class OwnershipChangeRequestWindow : Window
             // Reusing the existing conflict's source id ties a resubmission to the same source. A
             // new id is made only for a first report. An empty session user is sent as null rather
             // than as Guid.Empty.
-            OwnershipDecision decision = await PropertyOwnershipService.ReportClaimedConflictAsync(database: _database, propertyUnitId: _propertyUnitId, sourceType: OwnershipSourceType.ManualCorrection, sourceEntityId: _existingConflict?.SourceEntityId ?? Guid.NewGuid(), claimedOwnerName: ownerName, claimedOwnerEmail: ownerEmail, reportedByCompanyId: _companyId, reportedByUserAccountId: AppSession.UserId == Guid.Empty ? new Guid?() : AppSession.UserId, reason: reason);
+            OwnershipDecision decision = await PropertyOwnershipService.ReportClaimedConflictAsync(database: _database, propertyUnitId: _propertyUnitId, sourceType: OwnershipSourceType.ManualCorrection, sourceEntityId: _existingConflict?.SourceEntityId ?? Guid.NewGuid(), claimedOwnerName: ownerName, claimedOwnerEmail: ownerEmail, reportedByCompanyId: _companyId, reportedByUserAccountId: AppSession.UserId == Guid.Empty ? null : AppSession.UserId, reason: reason);
             if (!decision.ConflictId.HasValue)
             {
                 throw new InvalidOperationException("Der Eigentumsfall konnte nicht angelegt werden.");
