@@ -197,7 +197,5 @@ public partial class ProjectAccessWindow : Window
     }
 
     private static bool TryParseDecimal(string value, out decimal result)
-        => decimal.TryParse(value, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out result)
-            || decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out result)
-            || decimal.TryParse(value, NumberStyles.Number, CultureInfo.CurrentCulture, out result);
+        => DecimalInput.TryParse(value, CultureInfo.CurrentCulture, out result);
 }

@@ -492,13 +492,8 @@ public partial class ResaleOfferEditWindow : Window
 
     private static bool TryParseDecimal(string text, out decimal value)
     {
-        // The current culture without group separators is tried first, then the invariant
-        // culture, so "1234.5" is still accepted where the comma is the decimal separator.
-        // Values with the current culture's group separators are accepted last.
-        var withoutThousands = NumberStyles.Number & ~NumberStyles.AllowThousands;
-        return decimal.TryParse(text, withoutThousands, CultureInfo.CurrentCulture, out value) ||
-               decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out value) ||
-               decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out value);
+        // "1234.5" is still accepted where the comma is the decimal separator.
+        return Infrastructure.DecimalInput.TryParse(text, CultureInfo.CurrentCulture, out value);
     }
 
     private sealed record PropertyOption(Guid Id, Guid ProjectId, string ProjectName, string UnitNumber, string Label, string RegisteredOwnerName, string RegisteredOwnerEmail)

@@ -323,13 +323,9 @@ public partial class ResaleOfferInterestEditWindow : Window
 
     private static bool TryParsePositiveDecimal(string? text, out decimal value)
     {
-        // The UI culture without group separators is tried first and invariant culture second, so
-        // "1.5" can still parse where the comma is the decimal separator; values with the UI
-        // culture's group separators are accepted last. Zero and negative values are rejected.
-        return (decimal.TryParse(text, NumberStyles.Number & ~NumberStyles.AllowThousands, UiTranslator.Culture, out value)
-            || decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out value)
-            || decimal.TryParse(text, NumberStyles.Number, UiTranslator.Culture, out value))
-            && value > 0m;
+        // The UI culture is read first, so "1.5" can still parse where the comma is the decimal
+        // separator. Zero and negative values are rejected.
+        return DecimalInput.TryParse(text, UiTranslator.Culture, out value) && value > 0m;
     }
 
     private sealed record StatusOption(string Label, ResaleInterestStatus Value)
