@@ -100,29 +100,43 @@ public partial class CustomerFilesWindow : Window
 
         var folder = GetStorageFolder();
         Directory.CreateDirectory(folder);
-        foreach (var sourcePath in dialog.FileNames)
+        var added = new List<CustomerFile>();
+        try
         {
-            var source = new FileInfo(sourcePath);
-            // Each copy gets a fresh GUID name with the lower-cased original extension, so two
-            // picks with the same file name never collide; the original name is kept only in the
-            // row.
-            var destination = Path.Combine(folder, $"{Guid.NewGuid():N}{source.Extension.ToLowerInvariant()}");
-            // Overwrite is off, so an existing destination makes the copy throw instead of
-            // replacing another file.
-            File.Copy(sourcePath, destination, false);
-            _database.CustomerFiles.Add(new CustomerFile
+            foreach (var sourcePath in dialog.FileNames)
             {
-                CustomerProfileId = _customerId,
-                Category = selectedCategory.Value,
-                OriginalFileName = source.Name,
-                StoredFilePath = destination,
-                ContentType = ContentType(source.Extension),
-                FileSizeBytes = source.Length
-            });
+                var source = new FileInfo(sourcePath);
+                // Each copy gets a fresh GUID name with the lower-cased original extension, so two
+                // picks with the same file name never collide; the original name is kept only in the
+                // row.
+                var destination = Path.Combine(folder, $"{Guid.NewGuid():N}{source.Extension.ToLowerInvariant()}");
+                // Overwrite is off, so an existing destination makes the copy throw instead of
+                // replacing another file.
+                File.Copy(sourcePath, destination, false);
+                added.Add(_database.CustomerFiles.Add(new CustomerFile
+                {
+                    CustomerProfileId = _customerId,
+                    Category = selectedCategory.Value,
+                    OriginalFileName = source.Name,
+                    StoredFilePath = destination,
+                    ContentType = ContentType(source.Extension),
+                    FileSizeBytes = source.Length
+                }).Entity);
+            }
+            // All picked files are saved in one call after every copy.
+            await _database.SaveChangesAsync();
         }
-        // All picked files are saved in one call after every copy; if a copy throws midway,
-        // earlier copies stay on disk with no rows saved.
-        await _database.SaveChangesAsync();
+        catch
+        {
+            // A failed copy or save takes back the whole selection: its rows leave the shared
+            // context, so no later save stores them, and its copies are removed.
+            foreach (var file in added)
+            {
+                _database.Entry(file).State = EntityState.Detached;
+                File.Delete(file.StoredFilePath);
+            }
+            throw;
+        }
         await LoadFilesAsync();
     }
     private void FilesGrid_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e) => OpenSelectedFile();

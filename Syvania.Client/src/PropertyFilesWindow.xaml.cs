@@ -359,31 +359,44 @@ public partial class PropertyFilesWindow : Window
         var target = GetStorageFolder();
         Directory.CreateDirectory(target);
 
-        foreach (var sourcePath in dialog.FileNames)
+        var added = new List<PropertyFile>();
+        try
         {
-            var info = new FileInfo(sourcePath);
-            // The stored name is a new GUID plus the lowercased extension, so two uploads with the
-            // same original name never collide. With overwrite set to false, an existing target
-            // throws instead of being replaced.
-            var storedName = $"{Guid.NewGuid():N}{info.Extension.ToLowerInvariant()}";
-            var targetPath = Path.Combine(target, storedName);
-            // Each file is copied before its row is added. If a copy throws partway through, files
-            // copied earlier are already on disk, but no rows are saved because SaveChangesAsync
-            // is never reached.
-            File.Copy(sourcePath, targetPath, overwrite: false);
-
-            _database.PropertyFiles.Add(new PropertyFile
+            foreach (var sourcePath in dialog.FileNames)
             {
-                PropertyUnitId = _unitId,
-                Category = category.Value,
-                OriginalFileName = info.Name,
-                StoredFilePath = targetPath,
-                ContentType = ContentType(info.Extension),
-                FileSizeBytes = info.Length
-            });
-        }
+                var info = new FileInfo(sourcePath);
+                // The stored name is a new GUID plus the lowercased extension, so two uploads with the
+                // same original name never collide. With overwrite set to false, an existing target
+                // throws instead of being replaced.
+                var storedName = $"{Guid.NewGuid():N}{info.Extension.ToLowerInvariant()}";
+                var targetPath = Path.Combine(target, storedName);
+                // Each file is copied before its row is added.
+                File.Copy(sourcePath, targetPath, overwrite: false);
 
-        await _database.SaveChangesAsync();
+                added.Add(_database.PropertyFiles.Add(new PropertyFile
+                {
+                    PropertyUnitId = _unitId,
+                    Category = category.Value,
+                    OriginalFileName = info.Name,
+                    StoredFilePath = targetPath,
+                    ContentType = ContentType(info.Extension),
+                    FileSizeBytes = info.Length
+                }).Entity);
+            }
+
+            await _database.SaveChangesAsync();
+        }
+        catch
+        {
+            // A failed copy or save takes back the whole selection: its rows leave the shared
+            // context, so no later save stores them, and its copies are removed.
+            foreach (var file in added)
+            {
+                _database.Entry(file).State = EntityState.Detached;
+                File.Delete(file.StoredFilePath);
+            }
+            throw;
+        }
         await LoadFilesAsync();
     }
 

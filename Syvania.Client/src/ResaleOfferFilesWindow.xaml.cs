@@ -112,44 +112,59 @@ public partial class ResaleOfferFilesWindow
         var storageFolder = GetStorageFolder();
         Directory.CreateDirectory(storageFolder);
 
-        foreach (var sourcePath in dialog.FileNames)
+        var added = new List<ResaleOfferFile>();
+        try
         {
-            var sourceInfo = new FileInfo(sourcePath);
-            // Ownership documents are capped at 15 MiB (15 × 1024 × 1024 = 15,728,640 bytes). An
-            // oversized file is skipped with a warning, and the remaining selected files are still
-            // added.
-            if (category.Value == PropertyFileCategory.OwnershipProof && sourceInfo.Length > 15 * 1024 * 1024)
+            foreach (var sourcePath in dialog.FileNames)
             {
-                MessageBox.Show(UiTranslator.Text("Ein Eigentumsnachweis darf höchstens 15 MB groß sein."),
-                    UiTranslator.Text("Datei zu groß"),
-                    MessageBoxButton.OK,
-                    MessageBoxImage.Warning);
-                continue;
+                var sourceInfo = new FileInfo(sourcePath);
+                // Ownership documents are capped at 15 MiB (15 × 1024 × 1024 = 15,728,640 bytes). An
+                // oversized file is skipped with a warning, and the remaining selected files are still
+                // added.
+                if (category.Value == PropertyFileCategory.OwnershipProof && sourceInfo.Length > 15 * 1024 * 1024)
+                {
+                    MessageBox.Show(UiTranslator.Text("Ein Eigentumsnachweis darf höchstens 15 MB groß sein."),
+                        UiTranslator.Text("Datei zu groß"),
+                        MessageBoxButton.OK,
+                        MessageBoxImage.Warning);
+                    continue;
+                }
+
+                // A new GUID name keeps two uploads with the same original name from colliding. The
+                // extension is lowercased so ContentType and the shell's file association see one
+                // form.
+                var storedFileName = $"{Guid.NewGuid():N}{sourceInfo.Extension.ToLowerInvariant()}";
+                var storedPath = Path.Combine(storageFolder, storedFileName);
+                // With overwrite false, the copy throws rather than replacing an existing file at this
+                // path.
+                File.Copy(sourcePath, storedPath, overwrite: false);
+
+                added.Add(_database.ResaleOfferFiles.Add(new ResaleOfferFile
+                {
+                    PropertyResaleOfferId = _offerId,
+                    Category = category.Value,
+                    OriginalFileName = sourceInfo.Name,
+                    StoredFilePath = storedPath,
+                    ContentType = ContentType(sourceInfo.Extension),
+                    FileSizeBytes = sourceInfo.Length
+                }).Entity);
             }
 
-            // A new GUID name keeps two uploads with the same original name from colliding. The
-            // extension is lowercased so ContentType and the shell's file association see one
-            // form.
-            var storedFileName = $"{Guid.NewGuid():N}{sourceInfo.Extension.ToLowerInvariant()}";
-            var storedPath = Path.Combine(storageFolder, storedFileName);
-            // With overwrite false, the copy throws rather than replacing an existing file at this
-            // path.
-            File.Copy(sourcePath, storedPath, overwrite: false);
-
-            _database.ResaleOfferFiles.Add(new ResaleOfferFile
-            {
-                PropertyResaleOfferId = _offerId,
-                Category = category.Value,
-                OriginalFileName = sourceInfo.Name,
-                StoredFilePath = storedPath,
-                ContentType = ContentType(sourceInfo.Extension),
-                FileSizeBytes = sourceInfo.Length
-            });
+            // All rows from one selection are saved together at the end. Their files are already
+            // copied by this point.
+            await _database.SaveChangesAsync();
         }
-
-        // All rows from one selection are saved together at the end. Their files are already
-        // copied by this point.
-        await _database.SaveChangesAsync();
+        catch
+        {
+            // A failed copy or save takes back the whole selection: its rows leave the shared
+            // context, so no later save stores them, and its copies are removed.
+            foreach (var file in added)
+            {
+                _database.Entry(file).State = EntityState.Detached;
+                File.Delete(file.StoredFilePath);
+            }
+            throw;
+        }
         await LoadFilesAsync();
     }
 
