@@ -11,6 +11,11 @@ public partial class CompaniesWindow : Window
 {
     private readonly ImmobilienDbContext _database;
     private readonly UserRole _currentRole;
+    /// <summary>
+    /// Lets one load or status change at a time use the shared context; one asked for meanwhile
+    /// waits for it.
+    /// </summary>
+    private readonly SemaphoreSlim _databaseGate = new(1, 1);
 
     public CompaniesWindow(ImmobilienDbContext database, UserRole currentRole)
     {
@@ -36,46 +41,54 @@ public partial class CompaniesWindow : Window
         // The role is checked again on every load and action, not only when the window opens.
         EnsurePlatformAdministrator();
 
-        var selectedType = (TypeFilterComboBox.SelectedItem as TypeFilterOption)?.Type;
-        var query = _database.Companies
-            .AsNoTracking()
-            .Where(company => company.Type != CompanyType.PlatformOperator && !company.IsDemoEnvironment);
-
-        if (selectedType is not null)
+        await _databaseGate.WaitAsync();
+        try
         {
-            // Companies that are both developer and brokerage appear under either single-type
-            // filter. The nullable cast lets the enum compare with the nullable filter value.
-            query = query.Where(company =>
-                (CompanyType?)company.Type == selectedType ||
-                company.Type == CompanyType.DeveloperAndBrokerage);
+            var selectedType = (TypeFilterComboBox.SelectedItem as TypeFilterOption)?.Type;
+            var query = _database.Companies
+                .AsNoTracking()
+                .Where(company => company.Type != CompanyType.PlatformOperator && !company.IsDemoEnvironment);
+
+            if (selectedType is not null)
+            {
+                // Companies that are both developer and brokerage appear under either single-type
+                // filter. The nullable cast lets the enum compare with the nullable filter value.
+                query = query.Where(company =>
+                    (CompanyType?)company.Type == selectedType ||
+                    company.Type == CompanyType.DeveloperAndBrokerage);
+            }
+
+            var companies = await query
+                .OrderBy(company => company.Name)
+                .Select(company => new CompanyListItem(
+                    company.Id,
+                    company.Name,
+                    company.Type == CompanyType.DeveloperAndBrokerage
+                        ? UiTranslator.Text("Bauträger und Maklerbüro")
+                        : company.Type == CompanyType.Developer
+                            ? UiTranslator.Text("Bauträger")
+                            : UiTranslator.Text("Maklerbüro"),
+                    company.IsActive ? UiTranslator.Text("Aktiv") : UiTranslator.Text("Gesperrt"),
+                    company.IsActive,
+                    _database.UserAccounts.Count(user => user.CompanyId == company.Id),
+                    company.CreatedAtUtc.ToLocalTime().ToString("dd.MM.yyyy")))
+                .ToListAsync();
+
+            CompaniesGrid.ItemsSource = companies;
+            // Unknown language codes fall back to the German text.
+            SummaryText.Text = MainWindow.CurrentLanguageCode switch
+            {
+                "en" => $"{companies.Count} companies",
+                "es" => $"{companies.Count} empresas",
+                "ru" => $"{companies.Count} компаний",
+                "ar" or "ar-EG" => $"{companies.Count} شركات",
+                _ => $"{companies.Count} Unternehmen"
+            };
         }
-
-        var companies = await query
-            .OrderBy(company => company.Name)
-            .Select(company => new CompanyListItem(
-                company.Id,
-                company.Name,
-                company.Type == CompanyType.DeveloperAndBrokerage
-                    ? UiTranslator.Text("Bauträger und Maklerbüro")
-                    : company.Type == CompanyType.Developer
-                        ? UiTranslator.Text("Bauträger")
-                        : UiTranslator.Text("Maklerbüro"),
-                company.IsActive ? UiTranslator.Text("Aktiv") : UiTranslator.Text("Gesperrt"),
-                company.IsActive,
-                _database.UserAccounts.Count(user => user.CompanyId == company.Id),
-                company.CreatedAtUtc.ToLocalTime().ToString("dd.MM.yyyy")))
-            .ToListAsync();
-
-        CompaniesGrid.ItemsSource = companies;
-        // Unknown language codes fall back to the German text.
-        SummaryText.Text = MainWindow.CurrentLanguageCode switch
+        finally
         {
-            "en" => $"{companies.Count} companies",
-            "es" => $"{companies.Count} empresas",
-            "ru" => $"{companies.Count} компаний",
-            "ar" or "ar-EG" => $"{companies.Count} شركات",
-            _ => $"{companies.Count} Unternehmen"
-        };
+            _databaseGate.Release();
+        }
     }
 
     private async void TypeFilter_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
@@ -146,12 +159,20 @@ public partial class CompaniesWindow : Window
             return;
         }
 
-        // The row is loaded with tracking, unlike the list query, so the toggled flag is saved by
-        // SaveChangesAsync. SingleAsync throws if the company no longer exists.
-        var company = await _database.Companies.SingleAsync(item => item.Id == selected.Id);
-        company.IsActive = !company.IsActive;
-        company.UpdatedAtUtc = DateTime.UtcNow;
-        await _database.SaveChangesAsync();
+        await _databaseGate.WaitAsync();
+        try
+        {
+            // The row is loaded with tracking, unlike the list query, so the toggled flag is saved by
+            // SaveChangesAsync. SingleAsync throws if the company no longer exists.
+            var company = await _database.Companies.SingleAsync(item => item.Id == selected.Id);
+            company.IsActive = !company.IsActive;
+            company.UpdatedAtUtc = DateTime.UtcNow;
+            await _database.SaveChangesAsync();
+        }
+        finally
+        {
+            _databaseGate.Release();
+        }
         await LoadCompaniesAsync();
     }
 

@@ -16,6 +16,10 @@ public partial class TaskCenterWindow : Window
     private readonly CompanyType _companyType;
     private readonly Infrastructure.SyvaniaServerClient? _serverClient;
     private int _catalogDuplicateCount;
+    /// <summary>
+    /// Lets one load at a time use the context; a refresh asked for meanwhile waits for it.
+    /// </summary>
+    private readonly SemaphoreSlim _loadGate = new(1, 1);
 
     public TaskCenterWindow(
         DbContextOptions<ImmobilienDbContext> databaseOptions,
@@ -81,45 +85,53 @@ public partial class TaskCenterWindow : Window
 
     private async Task LoadTasksAsync()
     {
-        DateTime now = DateTime.UtcNow;
-        DateTime sevenDays = now.AddDays(7);
-        List<TaskListItem> tasks = [];
-        // Reset on every load, because only the platform branch sets the count and it must not
-        // keep a stale value.
-        _catalogDuplicateCount = 0;
-
-        if (_companyType == CompanyType.PlatformOperator && _role is UserRole.SuperAdministrator or UserRole.PlatformAdministrator)
+        await _loadGate.WaitAsync();
+        try
         {
-            await AddPlatformTasksAsync(tasks, now);
-        }
-        else if (_companyType == CompanyType.Brokerage)
-        {
-            await AddBrokerDecisionNotificationsAsync(tasks);
-            await AddBrokerTasksAsync(tasks, now, sevenDays);
-        }
-        else if (_companyType == CompanyType.Developer)
-        {
-            await AddDeveloperTasksAsync(tasks, now, sevenDays);
-        }
+            DateTime now = DateTime.UtcNow;
+            DateTime sevenDays = now.AddDays(7);
+            List<TaskListItem> tasks = [];
+            // Reset on every load, because only the platform branch sets the count and it must not
+            // keep a stale value.
+            _catalogDuplicateCount = 0;
 
-        // Lower PriorityOrder comes first, with 0 meaning urgent. Ties are ordered by due time and
-        // then by project name.
-        var orderedTasks = tasks
-            .OrderBy(item => item.PriorityOrder)
-            .ThenBy(item => item.DueAtUtc)
-            .ThenBy(item => item.Project)
-            .ToList();
+            if (_companyType == CompanyType.PlatformOperator && _role is UserRole.SuperAdministrator or UserRole.PlatformAdministrator)
+            {
+                await AddPlatformTasksAsync(tasks, now);
+            }
+            else if (_companyType == CompanyType.Brokerage)
+            {
+                await AddBrokerDecisionNotificationsAsync(tasks);
+                await AddBrokerTasksAsync(tasks, now, sevenDays);
+            }
+            else if (_companyType == CompanyType.Developer)
+            {
+                await AddDeveloperTasksAsync(tasks, now, sevenDays);
+            }
 
-        TasksGrid.ItemsSource = orderedTasks;
-        OpenCountText.Text = orderedTasks.Count.ToString();
-        UrgentCountText.Text = orderedTasks.Count(item => item.PriorityOrder == 0).ToString();
-        // Counts only items due between now and seven days from now, so overdue items are left out
-        // of this card.
-        NextWeekCountText.Text = orderedTasks.Count(item => item.DueAtUtc >= now && item.DueAtUtc <= sevenDays).ToString();
-        CatalogDuplicateCountText.Text = _catalogDuplicateCount.ToString();
-        SummaryText.Text = orderedTasks.Count == 0
-            ? Localization.UiTranslator.Text("Keine offenen Aufgaben")
-            : $"{orderedTasks.Count} {Localization.UiTranslator.Text("offene Aufgaben")}";
+            // Lower PriorityOrder comes first, with 0 meaning urgent. Ties are ordered by due time and
+            // then by project name.
+            var orderedTasks = tasks
+                .OrderBy(item => item.PriorityOrder)
+                .ThenBy(item => item.DueAtUtc)
+                .ThenBy(item => item.Project)
+                .ToList();
+
+            TasksGrid.ItemsSource = orderedTasks;
+            OpenCountText.Text = orderedTasks.Count.ToString();
+            UrgentCountText.Text = orderedTasks.Count(item => item.PriorityOrder == 0).ToString();
+            // Counts only items due between now and seven days from now, so overdue items are left out
+            // of this card.
+            NextWeekCountText.Text = orderedTasks.Count(item => item.DueAtUtc >= now && item.DueAtUtc <= sevenDays).ToString();
+            CatalogDuplicateCountText.Text = _catalogDuplicateCount.ToString();
+            SummaryText.Text = orderedTasks.Count == 0
+                ? Localization.UiTranslator.Text("Keine offenen Aufgaben")
+                : $"{orderedTasks.Count} {Localization.UiTranslator.Text("offene Aufgaben")}";
+        }
+        finally
+        {
+            _loadGate.Release();
+        }
     }
 
     private async Task AddPlatformTasksAsync(List<TaskListItem> tasks, DateTime now)
